@@ -1,0 +1,510 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using Autodesk.Revit.UI;
+using Autodesk.Revit.UI.Events;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Events;
+using ProtoCore.AST.AssociativeAST;
+using Newtonsoft.Json;
+using VMDataBridge;
+using RevitServices.Persistence;
+using Binding = System.Windows.Data.Binding;
+using Dynamo.Controls;
+using Dynamo.Graph.Nodes;
+using Dynamo.Wpf;
+
+namespace GUIComponents
+{
+    #region interfaces
+    /*
+        ******************** ACTIVE TYPES GRID
+        ******************** -------------------------------------------------
+    */
+    [NodeName("GetVisibilityAverageMultiPaths")]
+    [NodeCategory("SpatialAnalysisDynamo.SpatialAnalysisDynamo.SpatialRelations")]
+    [NodeDescription("Retrieves shortest visibility paths information and geometry from multiple origins \nto multiple destinations grouped by activity.")]
+    [InPortTypes("VisibilityGraph", "List<OutPortDictionary>", "List<OutPortDictionary>", "string")]
+    [InPortNames("VisibilityGraph", "Origins", "Destinations", "CSVFolderPath")]
+    [OutPortTypes("OutPortList", "string", "string", "Line")]
+    [OutPortNames("Activities", "OriginActivity", "DestinationActivity", "Paths")]
+    [IsDesignScriptCompatible]
+    public class ActiveTypesGridCustomNodeModel : NodeModel
+    {
+        #region properties
+
+        /// <summary>
+        /// Excluded from JSON, so results are not saved with the graph; they come back only when
+        /// the node runs again and the data bridge callback fires.
+        /// </summary>
+        [JsonIgnore]
+        public List<object> Results
+        {
+            // The DataGrid binds its DataContext to this list, so replace the whole list rather
+            // than editing it in place; an in-place edit raises no PropertyChanged.
+            get { return results; }
+            set
+            {
+                results = value;
+                RaisePropertyChanged("Results");
+                OnNodeModified();
+            }
+        }
+
+        [JsonIgnore]
+        public string From
+        {
+            get { return from; }
+            set
+            {
+                from = value;
+                RaisePropertyChanged("From");
+                OnNodeModified();
+            }
+        }
+
+        [JsonIgnore]
+        public string To
+        {
+            get { return to; }
+            set
+            {
+                to = value;
+                RaisePropertyChanged("To");
+                OnNodeModified();
+            }
+        }
+
+        private List<object> results = new List<object>();
+        private string from = "";
+        private string to = "";
+        #endregion
+        #region constructors
+
+        /// <summary>
+        /// The ports added here must stay in the same order as the InPortNames and OutPortNames
+        /// attributes, because the compiled graph passes arguments by position.
+        /// </summary>
+        public ActiveTypesGridCustomNodeModel()
+        {
+            AssociativeNode node = new ExprListNode();
+            InPorts.Add(new PortModel(PortType.Input, this, new PortData("VisibilityGraph", "Calculated visibility graph.")));
+            InPorts.Add(new PortModel(PortType.Input, this, new PortData("Origins", "List of origin points with associated activity types (See \"ActivityTypes\" component) from which paths should be build.")));
+            InPorts.Add(new PortModel(PortType.Input, this, new PortData("Destinations", "List of destination points with associated activity types (See \"ActivityTypes\" component) from which paths should be build.")));
+            // An empty string is the default, so the node can run when no CSV folder is connected.
+            InPorts.Add(new PortModel(PortType.Input, this, new PortData("CSVFolderPath", "Path to save output results as a CSV file.", AstFactory.BuildStringNode(""))));
+
+            OutPorts.Add(new PortModel(PortType.Output, this, new PortData("Activities", "Result array of values.")));
+            OutPorts.Add(new PortModel(PortType.Output, this, new PortData("OriginActivity", "Hovered origin activity.")));
+            OutPorts.Add(new PortModel(PortType.Output, this, new PortData("DestinationActivity", "Hovered destination activity.")));
+            OutPorts.Add(new PortModel(PortType.Output, this, new PortData("Paths", "Paths lines as Dynamo Geometry.")));
+            RegisterAllPorts();
+
+            // Lacing is disabled, so each input list comes in as one whole value and is not split
+            // across repeated calls.
+            ArgumentLacing = LacingStrategy.Disabled;
+        }
+
+        [JsonConstructor]
+        ActiveTypesGridCustomNodeModel(IEnumerable<PortModel> inPorts, IEnumerable<PortModel> outPorts) :
+            base(inPorts, outPorts)
+        {
+        }
+        #endregion
+
+        #region methods
+
+        #region abstract methods
+
+        protected override void OnBuilt()
+        {
+            base.OnBuilt();
+
+            // The callback is keyed by the node GUID. Dispose removes it with the same key, so a
+            // closed node gets no more data.
+            DataBridge.Instance.RegisterCallback(GUID.ToString(), DataBridgeCallback); //Action<object>
+        }
+
+        public override void Dispose()
+        {
+            base.Dispose();
+            DataBridge.Instance.UnregisterCallback(GUID.ToString());
+        }
+
+        /// <summary>
+        /// The data bridge sends the evaluated inputs as an ArrayList. Slot 0 holds the OutPortList
+        /// struct, boxed.
+        /// </summary>
+        private void DataBridgeCallback(object data)
+        {
+            var da = data as ArrayList;
+
+            // A null da, or a slot 0 that is not an OutPortList, makes val.Value throw.
+            // resultObject must also be a List<object>, or the cast below fails.
+            var val = da[0] as SpatialAnalysisDynamo.SpatialRelations.OutPortList?;
+            var res = new List<object>();
+            foreach (var item in (List<object>)val.Value.resultObject)
+            {
+                // Items go into a new list so the Results setter gets a fresh reference and the
+                // grid rebinds.
+                res.Add(item);     
+            }
+            Results = res;
+        }
+        #endregion
+        #endregion
+    }
+
+    public class ActiveTypesGridNodeModelNodeViewCustomization : INodeViewCustomization<ActiveTypesGridCustomNodeModel>
+    {
+        #region methods
+
+        public void CustomizeView(ActiveTypesGridCustomNodeModel model, NodeView nodeView)
+        {
+
+
+            ActiveTypesGridControl ele = new ActiveTypesGridControl(); // Actual WPF UI customization
+            var results_binding = new Binding("Results")
+            {
+                Source = model
+            };
+            // Only the DataGrid gets the binding. The rest of the control keeps its own
+            // DataContext.
+            ele.DataGrid.SetBinding(System.Windows.Controls.DataGrid.DataContextProperty, results_binding);
+
+            nodeView.inputGrid.Children.Add(ele);
+        }
+
+        public void Dispose()
+        {
+        }
+        #endregion
+    }
+
+
+    #endregion
+
+
+    /*
+        ******************** VISIBILITY TOOLTIP NODE
+        ******************** -------------------------------------------------
+    */
+    #region visibility line tooltip
+
+    [NodeName("VisibilityLineTooltip")]
+    [NodeCategory("SpatialAnalysisDynamo.SpatialAnalysisDynamo.ObjectVisibility")]
+    [NodeDescription("This component allows to display a tooltip window for segmented visibility analysis model lines. (To start tooltip connect at least Visibility input and MOVE some object in Revit)")]
+    [InPortTypes("RVisibility", "bool", "Func<int, object, object>")]
+    [InPortNames("Visibility", "Off", "Func")]
+    [OutPortTypes("string", "List<int>")]
+    [OutPortNames("LineRevitId", "RayIds")]
+    [IsDesignScriptCompatible]
+    public class LineTooltipNodeModel : NodeModel
+    {
+        #region properties
+
+        [JsonIgnore]
+        [Autodesk.DesignScript.Runtime.IsVisibleInDynamoLibrary(false)]
+        public int SelectedItem
+        {
+            get { return selectedItem; }
+            set
+            {
+                selectedItem = value;
+                RaisePropertyChanged("SelectedItem");
+                OnNodeModified();
+            }
+        }
+
+        [JsonIgnore]
+        [Autodesk.DesignScript.Runtime.IsVisibleInDynamoLibrary(false)]
+        public int HitCount
+        {
+            get { return hitCount; }
+            set
+            {
+                hitCount = value;
+                RaisePropertyChanged("HitCount");
+                OnNodeModified();
+            }
+        }
+
+        [JsonIgnore]
+        [Autodesk.DesignScript.Runtime.IsVisibleInDynamoLibrary(false)]
+        public double HitPerc
+        {
+            get { return hitPerc; }
+            set
+            {
+                hitPerc = value;
+                RaisePropertyChanged("HitPerc");
+                OnNodeModified();
+            }
+        }
+
+        [JsonIgnore]
+        [Autodesk.DesignScript.Runtime.IsVisibleInDynamoLibrary(false)]
+        public string CustomText
+        {
+            get { return customText; }
+            set
+            {
+                customText = value;
+                RaisePropertyChanged("CustomText");
+                OnNodeModified();
+            }
+        }
+
+        /// <summary>
+        /// -1 means nothing is hovered yet, or no hit data has been received.
+        /// </summary>
+        private int selectedItem = -1;
+        private int hitCount = -1;
+        private double hitPerc = -1;
+        private string customText = "";
+        #endregion
+
+        #region constructors
+
+
+        public LineTooltipNodeModel()
+        {
+            AssociativeNode node = new ExprListNode();
+            InPorts.Add(new PortModel(PortType.Input, this, new PortData("Visibility", "Visibility object.")));
+            InPorts.Add(new PortModel(PortType.Input, this, new PortData("Off", "If set to true, then tooltip window will stop appearing.")));
+            InPorts.Add(new PortModel(PortType.Input, this, new PortData("Func", "Allows to set a function in order to add custom text into tooltip. \nWaits Python function of two parameters: LineIndex(int) and Visibility(object) \nand with return type of string(as object). \nExample of Python output: OUT = Func[int, object,  object](f1) \nwhere f1 is described earlier function.")));
+
+            OutPorts.Add(new PortModel(PortType.Output, this, new PortData("LineRevitId", "Hovered Line Revit Element Id.")));
+            OutPorts.Add(new PortModel(PortType.Output, this, new PortData("RayIds", "Ray ids which are intersected hovered line.")));
+            RegisterAllPorts();
+
+            ArgumentLacing = LacingStrategy.Disabled;
+        }
+
+        [JsonConstructor]
+        LineTooltipNodeModel(IEnumerable<PortModel> inPorts, IEnumerable<PortModel> outPorts) :
+            base(inPorts, outPorts)
+        {
+        }
+        #endregion
+
+        #region methods
+
+        #region abstract methods
+
+        protected override void OnBuilt()
+        {
+            base.OnBuilt();
+
+            DataBridge.Instance.RegisterCallback(GUID.ToString(), DataBridgeCallback); //Action<object>
+        }
+
+        public override void Dispose()
+        {
+            base.Dispose();
+            DataBridge.Instance.UnregisterCallback(GUID.ToString());
+        }
+
+        /// <summary>
+        /// Slot 0 holds the visibility object and slot 1 holds the Off flag. If the Off input is
+        /// not a bool, it counts as false and the tooltip stays enabled.
+        /// </summary>
+        private void DataBridgeCallback(object data)
+        {
+            var da = data as ArrayList;
+            var vis = da[0] as SpatialAnalysisDynamo.RVisibility;
+            bool? enabled = da[1] as bool?;
+
+            UIApplication uiApp = DocumentManager.Instance.CurrentUIApplication;
+            // The tooltip is on unless Off is true. It does not start tracking now; it waits for
+            // the next model change in Revit, which is why the node description says to move an
+            // object.
+            if (!(enabled ?? false) == true)
+            {
+                Document doc = DocumentManager.Instance.CurrentDBDocument;
+
+                // This subscribes again on every run while the tooltip is on. A second run before
+                // any document change adds the handler a second time.
+                uiApp.Application.DocumentChanged += IdlingHandler2;
+            }
+            else
+            {
+                // Off removes only the Idling handler. A pending DocumentChanged handler can still
+                // re-add Idling after the next model change.
+                uiApp.Idling -= IdlingHandler;
+            }
+        }
+
+        /// <summary>
+        /// This fires once. It swaps itself for the Idling handler, so the line under the cursor is
+        /// polled only after the model has changed.
+        /// </summary>
+        void IdlingHandler2(object sender, DocumentChangedEventArgs e)
+        {
+            UIApplication uiapp2 = DocumentManager.Instance.CurrentUIApplication;
+            UIDocument uiDoc = uiapp2.ActiveUIDocument;
+
+            //check doc changes after script execution 
+            uiapp2.Idling += IdlingHandler;
+            uiapp2.Application.DocumentChanged -= IdlingHandler2;
+        }
+
+        /// <summary>
+        /// This runs on every Revit idle cycle. The setter already raises SelectedItem, so the
+        /// second raise only sends the same value again and updates the tooltip view a second time.
+        /// </summary>
+        public void IdlingHandler(object sender, IdlingEventArgs args)
+        {
+            // CurrentLineId is a static shared by every instance of this node, so all tooltip
+            // nodes show the same line.
+            SelectedItem = SpatialAnalysisDynamo.ObjectVisibility.CurrentLineId;
+            RaisePropertyChanged("SelectedItem");
+        }
+        #endregion
+        #endregion
+
+    }
+
+    public class LineTooltipNodeModelNodeViewCustomization : INodeViewCustomization<LineTooltipNodeModel>
+    {
+        #region methods
+
+        public void CustomizeView(LineTooltipNodeModel model, NodeView nodeView)
+        {
+            var ele = new LineTooltipControl(); // Actual WPF UI customization
+            nodeView.inputGrid.Children.Add(ele);
+
+            // The whole control binds to the model, so its bindings use the property names
+            // declared above.
+            ele.DataContext = model;
+        }
+
+        public void Dispose()
+        {
+        }
+
+        #endregion
+    }
+    #endregion
+
+
+    /*
+        ******************** ACTIVITY TYPES
+        ******************** -------------------------------------------------
+    */
+    [NodeName("ActivityTypes")]
+    [NodeCategory("SpatialAnalysisDynamo.SpatialAnalysisDynamo.SpatialRelations")]
+    [NodeDescription("List of Activity Types.")]
+    [InPortTypes("Point[]", "string")]
+    [InPortNames("LocationPoints", "CustomType")]
+    [OutPortTypes("Dictionary<Point, string>")]
+    [OutPortNames("Result")]
+    [IsDesignScriptCompatible]
+    public class SpatialRelationsActivityTypesCustomNodeModel : NodeModel
+    {
+        #region properties
+
+        /// <summary>
+        /// Not marked JsonIgnore, so the chosen activity is saved with the graph and restored on
+        /// load.
+        /// </summary>
+        [Autodesk.DesignScript.Runtime.IsVisibleInDynamoLibrary(false)]
+        public string SelectedItem
+        {
+            get { return selectedItem; }
+            set
+            {
+                selectedItem = value;
+                RaisePropertyChanged("SelectedItem");
+                OnNodeModified();
+            }
+        }
+
+        /// <summary>
+        /// The default must be a key in the activities map of the view customization, or
+        /// CustomizeView throws KeyNotFoundException.
+        /// </summary>
+        private string selectedItem = "Talking";
+        #endregion
+        #region constructors
+
+        public SpatialRelationsActivityTypesCustomNodeModel()
+        {
+            AssociativeNode node = new ExprListNode();
+            InPorts.Add(new PortModel(PortType.Input, this, new PortData("LocationPoints", "Location points which are needed to be labeled with selected activity type.")));
+            InPorts.Add(new PortModel(PortType.Input, this, new PortData("CustomType", "Allows to set custom activity type which is not in the default list.", AstFactory.BuildStringNode(""))));
+            OutPorts.Add(new PortModel(PortType.Output, this, new PortData("Result", "Result list with assigned activity type for each input point.")));
+            RegisterAllPorts();
+
+            ArgumentLacing = LacingStrategy.Disabled;
+        }
+
+        [JsonConstructor]
+        SpatialRelationsActivityTypesCustomNodeModel(IEnumerable<PortModel> inPorts, IEnumerable<PortModel> outPorts) :
+            base(inPorts, outPorts)
+        {
+        }
+        #endregion
+
+        #region methods
+
+        #region abstract methods
+
+
+        protected override void OnBuilt()
+        {
+            base.OnBuilt();
+
+            DataBridge.Instance.RegisterCallback(GUID.ToString(), DataBridgeCallback); //Action<object>
+        }
+
+        public override void Dispose()
+        {
+            base.Dispose();
+            DataBridge.Instance.UnregisterCallback(GUID.ToString());
+        }
+
+        /// <summary>
+        /// The callback only casts its input and ignores it. The output comes from the compiled
+        /// node, not from this model.
+        /// </summary>
+        private void DataBridgeCallback(object data)
+        {
+            var da = data as ArrayList;
+        }
+
+        #endregion
+        #endregion
+    }
+
+    public class SpatialRelationsActivityTypesNodeModelNodeViewCustomization : INodeViewCustomization<SpatialRelationsActivityTypesCustomNodeModel>
+    {
+        #region properties
+        /// <summary>
+        /// Each index must match the position of the item in cb_activity. Adding or reordering an
+        /// activity means changing both, or the combo box selects the wrong item.
+        /// </summary>
+        private readonly Dictionary<string, int> activities =
+            new Dictionary<string, int>() { { "Talking", 0 }, { "Eating", 1 }, { "Sleeping", 2 }, { "Working", 3 }, { "Relaxing", 4 }, { "Reading", 5 }, { "Hygiene", 6 }, { "Entrance", 7} };
+        #endregion
+        #region methods
+
+        public void CustomizeView(SpatialRelationsActivityTypesCustomNodeModel model, NodeView nodeView)
+        {
+
+            var ele = new SpatialRelationsActivityTypes(); // Actual WPF UI customization
+            nodeView.inputGrid.Children.Add(ele);
+
+            ele.DataContext = model;
+            // A saved SelectedItem that is not in the map, for example a custom type, throws here
+            // while the view is being built.
+            ele.cb_activity.SelectedIndex = activities[model.SelectedItem];
+        }
+
+        public void Dispose()
+        {
+        }
+
+        #endregion
+    }
+}

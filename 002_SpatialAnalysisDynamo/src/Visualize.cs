@@ -1,0 +1,508 @@
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Analysis;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using RevitServices.Persistence;
+using RevitServices.Transactions;
+using Point = Autodesk.DesignScript.Geometry.Point;
+
+
+
+namespace SpatialAnalysisDynamo
+{
+    /// <summary>
+    /// Shows per-point values as analysis results in a copy of a view, reusing a matching copy when
+    /// one already exists.
+    /// </summary>
+    public class Visualize
+    {
+        internal Visualize()
+        {
+
+        }
+
+                /// <summary>
+                /// PropertiesNames rows are used as 0 names, 1 descriptions, 2 units and 3 for the
+                /// style or view suffix, where only [3][0] is read. Properties[i] holds the values
+                /// for VantagePoints[i], one per name.
+                /// </summary>
+                public static void VisualizeResultsBasedOnView( List<Point> VantagePoints,
+                                                        double[][] Properties,
+                                                        List<List<string>> PropertiesNames,
+                                                        Revit.Elements.Views.View View = null ,
+                                                        bool AllInOneView = true,
+                                                        bool FilterNullPoints=true)
+        {
+            Document doc = RevitServices.Persistence.DocumentManager.Instance.CurrentDBDocument;
+            Autodesk.Revit.DB.View activeView = View.InternalElement as Autodesk.Revit.DB.View;
+            Autodesk.Revit.DB.View ResultView = null;
+
+            // Any open Dynamo transaction is closed first, because the Revit transactions below
+            // cannot start while another one is open.
+            TransactionManager.Instance.ForceCloseTransaction();
+
+            if (AllInOneView)
+            {
+                string properiesName = PropertiesNames[3][0];
+
+
+                // The loop runs at most until a view is found, or one step back from an analysis
+                // copy to its source view, then at most one duplication.
+                while (true)
+                {
+
+                    // A view already named "SRAnalysis ..." is a copy made here. It is reused when
+                    // it carries this property's name. Otherwise a sibling copy is searched for
+                    // through the source view id that is embedded in its name.
+                    if (activeView.Name.Contains("SRAnalysis"))
+                    {
+
+                        if (activeView.Name.Contains(properiesName))
+                        {
+                            ResultView = activeView;
+                            break;
+                        }
+
+                        // The name ends with "<source id> <property>", for example "SRAnalysis L1
+                        // 12345 count" gives 12345. lev[0] throws if the name does not have this
+                        // shape.
+                        MatchCollection lev = Regex.Matches(activeView.Name.ToLower(), "[0-9]+ [a-z2-3]+$");
+                        lev = Regex.Matches(lev[0].Value, "[0-9]+");
+                        int lv = Int32.Parse(lev[0].Value);
+                        ResultView = ViewLevelByName(string.Format("{0} {1}",
+                                                                    lv,
+                                                                    properiesName.ToLower())
+                                                                    , doc);
+                        if (!(ResultView is null)) break;
+
+                        // No sibling copy was found, so the loop restarts from the source view
+                        // with that id, and a new copy is made from it.
+                        activeView = doc.GetElement(new ElementId(lv)) as Autodesk.Revit.DB.View; //if it is gen level
+                        continue;
+
+
+
+                    }
+
+                    // If the view cannot be duplicated, ResultView stays null and the check below
+                    // throws.
+                    if (activeView.CanViewBeDuplicated(ViewDuplicateOption.Duplicate))
+                    {
+
+
+                        using (Transaction t = new Transaction( doc))
+                        {
+
+                            t.Start(string.Format("Create new [Analysis {0} {1}] View", activeView.Name, properiesName));
+                            ResultView = doc.GetElement(activeView.Duplicate(ViewDuplicateOption.WithDetailing)) as Autodesk.Revit.DB.View;
+                            // Braces are stripped from the name, and the source id is placed
+                            // before the property so the regex above can recover it later.
+                            ResultView.Name = string.Format("SRAnalysis {0} {1} {2}",
+                                activeView.Name.Replace("}", "").Replace("{", ""),
+                                activeView.Id,
+                                properiesName);
+
+
+                            t.Commit();
+                        }
+                    }
+                    break;
+                }
+
+
+                if (ResultView is null) { throw new Exception("Views couldn't be created"); }
+
+
+                using (Transaction t = new Transaction(doc))
+                {
+                    t.Start("Change view style");
+
+                    // Graphic style value 2 is written as a raw integer.
+                    ResultView.get_Parameter(BuiltInParameter.MODEL_GRAPHICS_STYLE).Set(2);
+                    t.Commit();
+                }
+
+
+                List<int> filteredPointIndexes = new List<int>();
+                if (FilterNullPoints)
+                {
+                    for (int i = 0; i < VantagePoints.Count<Point>(); i++)
+                    {
+                        // With FilterNullPoints on, a point is dropped when any one of its values
+                        // is exactly 0, not only when all of them are.
+                        if (Properties[i].Any( s=> s == 0))
+                        {
+                            filteredPointIndexes.Add(i);
+                        }
+
+                    }
+
+
+                }
+
+
+
+                createVisualisationForManyProperties(ResultView, PropertiesNames[0], PropertiesNames[1], VantagePoints, Properties, properiesName, filteredPointIndexes);
+
+
+            }
+            else
+            {
+
+
+
+
+                // Each property gets its own view, named "<source id> <property>".
+                for (int i = 0; i < PropertiesNames[0].Count(); i++)
+                {
+                    string name = PropertiesNames[0][i];
+                    string description = PropertiesNames[1][i];
+                    string unit = PropertiesNames[2][i];
+                    while (true)
+                    {
+
+                        if (activeView.Name.Contains("SRAnalysis"))
+                        {
+
+                            if (activeView.Name.Contains(name))
+                            {
+                                ResultView = activeView;
+                                break;
+                            }
+
+                            // This pattern allows only letters in the property part, unlike the
+                            // [a-z2-3] pattern above, so names containing digits or spaces fail to
+                            // match here.
+                            MatchCollection lev = Regex.Matches(activeView.Name.ToLower(), "[0-9]+ [a-z]+$");
+                            lev = Regex.Matches(lev[0].Value, "[0-9]+");
+                            int lv = Int32.Parse(lev[0].Value);
+                            ResultView = ViewLevelByName(string.Format("{0} {1}",
+                                                                        lv,
+                                                                        name.ToLower())
+                                                                        , doc);
+                            if (!(ResultView is null)) break;
+
+                            activeView = doc.GetElement(new ElementId(lv)) as Autodesk.Revit.DB.View; //if it is gen level
+
+
+
+                            continue;
+
+
+
+                        }
+
+                        // Unlike the all-in-one branch, an existing copy of a plain view is looked
+                        // up before a new one is duplicated.
+                        ResultView = ViewLevelByName(string.Format("{0} {1}",
+                                                                    activeView.Id,
+                                                                    name.ToLower())
+                                                                    , doc);
+
+
+
+                        if (ResultView is null && activeView.CanViewBeDuplicated(ViewDuplicateOption.Duplicate))
+                        {
+
+
+                            using (Transaction t = new Transaction(doc))
+                            {
+
+                                t.Start(string.Format("Create new [Analysis {0} {1}] View", activeView.Name, name));
+                                ResultView = doc.GetElement(activeView.Duplicate(ViewDuplicateOption.WithDetailing)) as Autodesk.Revit.DB.View;
+                                ResultView.Name = string.Format("SRAnalysis {0} {1} {2}",
+                                    activeView.Name.Replace("}", "").Replace("{", ""),
+                                    activeView.Id,
+                                    name);
+
+
+                                t.Commit();
+                            }
+                        }
+                        break;
+
+
+
+
+
+
+                    }
+
+                    if (ResultView is null) { throw new Exception("Views couldn't be created"); }
+
+
+                    using (Transaction t = new Transaction(doc))
+                    {
+                        t.Start("Change view style");
+                        ResultView.get_Parameter(BuiltInParameter.MODEL_GRAPHICS_STYLE).Set(2);
+                        t.Commit();
+                    }
+
+                    createVisualisationForOneProperty(ResultView, name, description, unit, VantagePoints, Properties, i);
+                }
+            }
+        }
+
+                /// <summary>
+                /// Returns the first view whose lower-cased name contains LevelName, so LevelName
+                /// must already be lower case. Because this is a substring match, "12 count" also
+                /// matches a view named "112 count".
+                /// </summary>
+                internal static Autodesk.Revit.DB.View ViewLevelByName(string LevelName, Autodesk.Revit.DB.Document Doc)
+        {
+            FilteredElementCollector viewcol = new FilteredElementCollector(Doc);
+            viewcol.OfClass(typeof(Autodesk.Revit.DB.View));
+            foreach (Element el in viewcol)
+            {
+                Autodesk.Revit.DB.View vg = (Autodesk.Revit.DB.View)el;
+
+                if (vg.Name.ToLower().Contains(LevelName)) return vg;
+            }
+
+            return null;
+        }
+
+                /// <summary>
+                /// Primitive ids per view id, so that a rerun removes the previous points first.
+                /// The dictionary is static and lives only for the session, so after a restart the
+                /// lookup in the else branch throws KeyNotFoundException.
+                /// </summary>
+                private static Dictionary<int, List<int>> SFPids = new Dictionary<int, List<int>>();
+
+
+        private static void createVisualisationForOneProperty(Autodesk.Revit.DB.View activeview , string PropertieName , string PropertieDescription , string PropertieUnit ,List<Point> VantagePoints ,double[][] Properties ,int PropertyInd)
+        {
+            int resultIndex = -1;
+
+                        Autodesk.Revit.DB.Document doc = RevitServices.Persistence.DocumentManager.Instance.CurrentDBDocument;
+
+
+            SpatialFieldManager sfm = SpatialFieldManager.GetSpatialFieldManager(activeview);
+            if (sfm == null)
+            {
+                sfm = SpatialFieldManager.CreateSpatialFieldManager(activeview, 1);
+            }
+
+            sfm.SetMeasurementNames(new List<string>() { PropertieName });
+
+
+
+            Utils.CreateStyle(doc, 
+                PropertieName,
+                moreColors: false);
+
+
+
+            IList<Autodesk.Revit.DB.XYZ> points = new List<Autodesk.Revit.DB.XYZ>();
+            IList<ValueAtPoint> values = new List<ValueAtPoint>();
+
+            IList<int> registeredResults = sfm.GetRegisteredResults();
+
+            // The first run registers the schema. Later runs reuse the first registered result and
+            // clear the primitives recorded earlier.
+            if (registeredResults.Count == 0)
+            {
+
+                AnalysisResultSchema resultSchema = new AnalysisResultSchema(PropertieName , PropertieName);
+                resultSchema.SetUnits(unitNames: new List<string> { PropertieUnit}, unitMultipliers: Enumerable.Repeat(1D, 1).ToList());
+
+                resultIndex = sfm.RegisterResult(resultSchema);
+
+                SFPids[activeview.Id.IntegerValue] = new List<int>();
+
+
+
+
+
+
+            }
+            else
+            {
+                resultIndex = registeredResults.First();
+                foreach (int id in SFPids[activeview.Id.IntegerValue])
+                {
+                    sfm.RemoveSpatialFieldPrimitive(id);
+                }
+                SFPids[activeview.Id.IntegerValue].Clear();
+            }
+
+
+            // There is always one open primitive, which is filled on every 1000th point, after
+            // which a new one is opened. The last one gets the remainder and may be empty.
+            int numberOfSF = sfm.AddSpatialFieldPrimitive();
+            SFPids[activeview.Id.IntegerValue].Add(numberOfSF);
+            
+            var j = 1;
+            for (int i = 0; i < VantagePoints.Count(); i++)
+            {
+                Point point = VantagePoints[i];
+                double val = Properties[i][PropertyInd];
+
+                // In non-3D views, only points within 1/3.048 ft (0.1 m, about 0.328 ft) of the
+                // view level elevation are shown. Skipped points do not advance j.
+                if (activeview.GetType().Name != "View3D")
+                {
+                    var ampl = activeview.GenLevel.Elevation;
+                    if (ampl + 1/3.048 <= point.Z / 0.3048 || point.Z / 0.3048 <= ampl - 1/3.048) { continue; }
+
+
+                }
+                Autodesk.Revit.DB.XYZ xyz = new Autodesk.Revit.DB.XYZ (point.X / 0.3048, point.Y / 0.3048, point.Z / 0.3048);
+
+                // One value per point, which must match the single measurement name set above.
+                values.Add(new ValueAtPoint(new List<double> { val }));
+                points.Add(xyz);
+                if (j % 1000 == 0) // BatchSize
+                {
+
+
+                    FieldDomainPointsByXYZ pointsByXYZ = new FieldDomainPointsByXYZ(points);
+                    FieldValues valueList = new FieldValues(values);
+                    sfm.UpdateSpatialFieldPrimitive(numberOfSF, pointsByXYZ, valueList, resultIndex);
+                    numberOfSF = sfm.AddSpatialFieldPrimitive();
+                    SFPids[activeview.Id.IntegerValue].Add(numberOfSF);
+                    values.Clear();
+                    points.Clear();
+
+                }
+                j++;
+            }
+
+
+            // adding the rest 
+            FieldDomainPointsByXYZ pointsByXYZ1 = new FieldDomainPointsByXYZ(points);
+            FieldValues valueList1 = new FieldValues(values);
+            sfm.UpdateSpatialFieldPrimitive(numberOfSF, pointsByXYZ1, valueList1, resultIndex);
+
+           
+        }
+
+        /// <summary>
+        /// All properties go into one primitive set. Every Properties[i] must have exactly
+        /// PropertieNames.Count values.
+        /// </summary>
+        private static void createVisualisationForManyProperties(Autodesk.Revit.DB.View activeview, List<string> PropertieNames, List<string> PropertiesDescription, List<Point> VantagePoints, double[][] Properties, string StyleName,List<int> filteredPointIndexes = null)
+        {
+            int resultIndex = -1;
+
+            Autodesk.Revit.DB.Document doc = RevitServices.Persistence.DocumentManager.Instance.CurrentDBDocument;
+
+
+            SpatialFieldManager sfm = SpatialFieldManager.GetSpatialFieldManager(activeview);
+            if (sfm == null)
+            {
+                // The measurement count is fixed when the manager is created, so a reused view
+                // that was built with a different count gets mismatched names.
+                sfm = SpatialFieldManager.CreateSpatialFieldManager(activeview, PropertieNames.Count());
+            }
+
+            sfm.SetMeasurementNames(PropertieNames);
+
+
+
+            ElementId Analysisstyle = Utils.CreateStyle(doc,
+                StyleName,
+                moreColors: false);
+
+
+
+            IList<Autodesk.Revit.DB.XYZ> points = new List<Autodesk.Revit.DB.XYZ>();
+            IList<ValueAtPoint> values = new List<ValueAtPoint>();
+
+            IList<int> registeredResults = sfm.GetRegisteredResults();
+
+            if (registeredResults.Count == 0)
+            {
+
+                AnalysisResultSchema resultSchema = new AnalysisResultSchema(StyleName, StyleName);
+
+                
+               
+                resultIndex = sfm.RegisterResult(resultSchema);
+
+                SFPids[activeview.Id.IntegerValue] = new List<int>();
+
+
+
+
+
+
+            }
+            else
+            {
+                resultIndex = registeredResults.First();
+                foreach (int id in SFPids[activeview.Id.IntegerValue])
+                {
+                    sfm.RemoveSpatialFieldPrimitive(id);
+                }
+                SFPids[activeview.Id.IntegerValue].Clear();
+            }
+
+
+            int numberOfSF = sfm.AddSpatialFieldPrimitive();
+            SFPids[activeview.Id.IntegerValue].Add(numberOfSF);
+
+            var j = 1;
+            for (int i = 0; i < VantagePoints.Count(); i++)
+            {
+                // The Contains check is linear for each point, so filtering costs O(n·k).
+                if (filteredPointIndexes != null && filteredPointIndexes.Contains(i))
+                {
+                    continue;
+                }
+
+                Point point = VantagePoints[i];
+
+                double[] val = Properties[i];
+
+                if (activeview.GetType().Name != "View3D")
+                {
+                    var ampl = activeview.GenLevel.Elevation;
+                    if (ampl + 1 / 3.048 <= point.Z / 0.3048 || point.Z / 0.3048 <= ampl - 1 / 3.048) { continue; }
+
+
+                }
+                Autodesk.Revit.DB.XYZ xyz = new Autodesk.Revit.DB.XYZ(point.X / 0.3048, point.Y / 0.3048, point.Z / 0.3048);
+
+                values.Add(new ValueAtPoint(val)); // as many values as names
+                points.Add(xyz);
+                if (j % 1000 == 0) // BatchSize
+                {
+
+
+                    FieldDomainPointsByXYZ pointsByXYZ = new FieldDomainPointsByXYZ(points);
+                    FieldValues valueList = new FieldValues(values);
+                    sfm.UpdateSpatialFieldPrimitive(numberOfSF, pointsByXYZ, valueList, resultIndex);
+                    numberOfSF = sfm.AddSpatialFieldPrimitive();
+                    SFPids[activeview.Id.IntegerValue].Add(numberOfSF);
+                    values.Clear();
+                    points.Clear();
+
+                }
+                j++;
+            }
+
+
+            // adding the rest 
+            FieldDomainPointsByXYZ pointsByXYZ1 = new FieldDomainPointsByXYZ(points);
+            FieldValues valueList1 = new FieldValues(values);
+            sfm.UpdateSpatialFieldPrimitive(numberOfSF, pointsByXYZ1, valueList1, resultIndex);
+
+
+
+            using (Transaction t = new Transaction(doc))
+            {
+                t.Start("Change Analysis style for view");
+
+                // The style is applied only here. The single-property path creates its style but
+                // never assigns it to the view.
+                activeview.AnalysisDisplayStyleId = Analysisstyle;
+                t.Commit();
+            }
+        }
+
+
+    }
+}
