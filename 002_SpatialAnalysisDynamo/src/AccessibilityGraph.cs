@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.DesignScript.Geometry;
-using GPU;
+using static SpatialAnalysisDynamo.GPU;
 using System.Threading.Tasks;
 using Autodesk.Revit.DB;
 using Autodesk.DesignScript.Runtime;

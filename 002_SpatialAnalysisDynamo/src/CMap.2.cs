@@ -8,14 +8,12 @@ using Revit.Elements.Views;
 using Autodesk.Revit.Creation;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Newtonsoft.Json;
-using Autodesk.Revit.Utility;
 using System.Threading.Tasks;
 using Autodesk.Revit.UI.Selection;
 using Autodesk.DesignScript.Geometry;
 using Autodesk.DesignScript.Runtime;
 using Autodesk.Revit.DB.Analysis;
 using System.Runtime.CompilerServices;
-using DynamoAnimation1;
 
 namespace SpatialAnalysisDynamo
 {

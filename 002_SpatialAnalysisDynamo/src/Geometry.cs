@@ -1,6 +1,6 @@
 using Autodesk.DesignScript.Geometry;
 using Autodesk.DesignScript.Runtime;
-using GPU;
+using static SpatialAnalysisDynamo.GPU;
 using Revit.Elements;
 using Revit.GeometryConversion;
 using RevitServices.Persistence;

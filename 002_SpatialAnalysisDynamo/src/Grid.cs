@@ -2,8 +2,6 @@ using System.Collections.Generic;
 using Autodesk.DesignScript.Runtime;
 using Autodesk.DesignScript.Geometry;
 using ProtoGeometry = global::Autodesk.DesignScript.Geometry;
-using SpatialAnalysis.Agents;
-using SpatialAnalysis.SpacePlanning;
 
 namespace SpatialAnalysisDynamo
 {

@@ -8,7 +8,7 @@ using RevitServices.Persistence;
 using Autodesk.Revit.DB;
 using System.Threading.Tasks;
 using System.Runtime.InteropServices;
-using SpatialAnalysisDynamo.GPU;
+using static SpatialAnalysisDynamo.GPU;
 
 namespace SpatialAnalysisDynamo
 {
