@@ -12,7 +12,7 @@ using DS = Autodesk.DesignScript.Geometry;
 namespace Example
 {
     /// <summary>What the graph's nodes hand on to the nodes after them.</summary>
-    class Graph
+    partial class Graph
     {
         public Autodesk.Revit.DB.Document Doc;
         public Geometry Geometry;

@@ -6,10 +6,12 @@
 // default marshalling:
 //  - SharedPoint[] / SharedLine[] arrive as pointers to packed floats (12 / 24 bytes a record);
 //  - `out T[]` with SizeParamIndex arrives as T** and is filled with a malloc'ed block, which Mono
-//    copies into a managed array and then frees;
+//    copies into a managed array (Mono 6.8 does not free the block afterwards; a caller declaring
+//    `out IntPtr` instead copies with Marshal.Copy and frees with Marshal.FreeHGlobal = free);
 //  - StringBuilder(256) arrives as a char buffer; at most 255 characters plus NUL are written;
 //  - strings arrive as const char*.
-// Failures write a text containing "ERROR" into the log and leave the out arrays null, size 0.
+// Failures write a text containing "ERROR" into the log; the out arrays are then empty (size 0),
+// never null pointers. No C++ exception leaves an entry point.
 // Units: coordinates in feet (as the Revit side); isovist properties in m, m², m³ and degrees,
 // with the code's factor 0.3048.
 
@@ -237,8 +239,10 @@ public:
 
 // ---------------------------------------------------------------- graphs
 
-// Direct links. weightIsLength: the matrix value is the length (accessibility) or 1 (visibility).
-// Every point is linked to itself (length 0), as the C# CPU builders do.
+// Direct links: hits = dist = link length (ft) or +inf. Pair (i, j) is linked when its length is
+// within linkSize (+LINK_TOL; linkSize <= 0 or non-finite: no limit) and the segment between the
+// points lifted by `lift` crosses no triangle. Every point is linked to itself (length 0), as the
+// C# CPU builders do.
 void buildLinks(const SharedPoint* vp, int n, double lift, double linkSize, const Scene& scene,
                 std::vector<float>& hits, std::vector<float>& dist) {
     bool limit = linkSize > 0 && std::isfinite(linkSize);
@@ -261,7 +265,7 @@ void buildLinks(const SharedPoint* vp, int n, double lift, double linkSize, cons
 // Floyd–Warshall over dist with predecessor matrix parent (row = source, starts as the row index).
 // With turns: a path through k that is as long as the current one (within EQUAL_TOL) and has fewer
 // turns (links) replaces it. Rows are independent for a fixed k (row k and column k never change
-// during step k), so they run in parallel.
+// during step k, as dist[k][k] = 0), so they run in parallel.
 void floydWarshall(int n, std::vector<float>& dist, std::vector<int>& parent, std::vector<float>* turns) {
     parent.resize((size_t)n * n);
     for (int i = 0; i < n; ++i) std::fill(parent.begin() + (size_t)i * n, parent.begin() + (size_t)(i + 1) * n, i);

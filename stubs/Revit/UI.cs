@@ -3,7 +3,7 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.Creation
 {
-    public class Document
+    public partial class Document
     {
         internal readonly Autodesk.Revit.DB.Document Doc;
         internal Document(Autodesk.Revit.DB.Document doc) { Doc = doc; }
@@ -12,13 +12,13 @@ namespace Autodesk.Revit.Creation
 
 namespace Autodesk.Revit.UI
 {
-    public class UIDocument
+    public partial class UIDocument
     {
         public Autodesk.Revit.DB.Document Document { get; }
         public UIDocument(Autodesk.Revit.DB.Document document) { Document = document; }
     }
 
-    public class UIApplication
+    public partial class UIApplication
     {
         public UIDocument ActiveUIDocument { get; set; }
         public Autodesk.Revit.ApplicationServices.Application Application { get; } = new Autodesk.Revit.ApplicationServices.Application();

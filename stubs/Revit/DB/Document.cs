@@ -26,7 +26,7 @@ namespace Autodesk.Revit.DB
         ALL_MODEL_MARK = -1001203, ROOM_NAME = -1006921, ELEM_FAMILY_PARAM = -1002052, VIEWER_BOUND_ACTIVE_FAR = -1005156, PANEL_MATERIAL = -1114103
     }
 
-    public class Category
+    public partial class Category
     {
         readonly Dictionary<int, bool> visibleIn = new Dictionary<int, bool>();
         public ElementId Id { get; internal set; }
@@ -53,7 +53,7 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class Categories : IEnumerable<Category>
+    public partial class Categories : IEnumerable<Category>
     {
         readonly Document doc;
         readonly Dictionary<BuiltInCategory, Category> items = new Dictionary<BuiltInCategory, Category>();
@@ -102,7 +102,7 @@ namespace Autodesk.Revit.DB
 
     public enum GraphicsStyleType { Projection, Cut }
 
-    public class GraphicsStyle : Element
+    public partial class GraphicsStyle : Element
     {
         public Category GraphicsStyleCategory { get; internal set; }
         public GraphicsStyleType GraphicsStyleType => GraphicsStyleType.Projection;
@@ -114,7 +114,7 @@ namespace Autodesk.Revit.DB
         internal Settings(Document doc) { Categories = new Categories(doc); }
     }
 
-    public class Document : IDisposable
+    public partial class Document : IDisposable
     {
         readonly SortedDictionary<int, Element> elements = new SortedDictionary<int, Element>();
         int nextId = 1000000;

@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.DB
 {
-    public class Element : IDisposable
+    public partial class Element : IDisposable
     {
         public ElementId Id { get; internal set; }
         public virtual string Name { get; set; } = "";
@@ -82,7 +82,7 @@ namespace Autodesk.Revit.DB
         internal Definition(string name) { Name = name; }
     }
 
-    public class Parameter
+    public partial class Parameter
     {
         object value;
         internal BuiltInParameter BuiltIn = BuiltInParameter.INVALID;
@@ -124,13 +124,13 @@ namespace Autodesk.Revit.DB
         internal LocationCurve(Curve c) { Curve = c; }
     }
 
-    public class Level : Element
+    public partial class Level : Element
     {
         public double Elevation { get; internal set; }
         public double ProjectElevation => Elevation;
     }
 
-    public class Material : Element
+    public partial class Material : Element
     {
         public int Transparency { get; set; }
         public Color Color { get; set; } = new Color(128, 128, 128);
@@ -148,7 +148,7 @@ namespace Autodesk.Revit.DB
     }
     public class FamilySymbol : ElementType { }
     public class PanelType : FamilySymbol { }
-    public class FamilyInstance : Element
+    public partial class FamilyInstance : Element
     {
         public FamilySymbol Symbol => Document.GetElement(TypeId) as FamilySymbol;
         public XYZ FacingOrientation { get; internal set; } = XYZ.BasisY;
@@ -171,7 +171,7 @@ namespace Autodesk.Revit.DB
         public ViewFamily ViewFamily { get; internal set; }
     }
 
-    public class View : Element
+    public partial class View : Element
     {
         public virtual ViewType ViewType { get; internal set; }
         public bool IsTemplate => false;
@@ -185,9 +185,9 @@ namespace Autodesk.Revit.DB
         public override string Name { get => base.Name; set { if (Document != null && Document.Views().Any(v => v != this && v.Name == value)) throw new ArgumentException("Name must be unique."); base.Name = value; } }
     }
 
-    public class ViewPlan : View { }
+    public partial class ViewPlan : View { }
 
-    public class ViewSection : View
+    public partial class ViewSection : View
     {
         public static ViewSection CreateSection(Document document, ElementId viewFamilyTypeId, BoundingBoxXYZ sectionBox)
         {
@@ -207,7 +207,7 @@ namespace Autodesk.Revit.DB
         public ViewOrientation3D(XYZ eyePosition, XYZ upDirection, XYZ forwardDirection) { EyePosition = eyePosition; UpDirection = upDirection; ForwardDirection = forwardDirection; }
     }
 
-    public class View3D : View
+    public partial class View3D : View
     {
         public bool IsPerspective { get; internal set; }
         internal ViewOrientation3D Orientation = new ViewOrientation3D(XYZ.Zero, XYZ.BasisZ, XYZ.BasisY);
