@@ -151,6 +151,30 @@ namespace GUIComponents
             }
             Results = res;
         }
+
+        /// <summary>
+        /// Activities is the averaged result; the hovered cell's From and To pick the activities
+        /// whose paths are drawn. The bridge data is [Activities].
+        /// </summary>
+        [Autodesk.DesignScript.Runtime.IsVisibleInDynamoLibrary(false)]
+        public override IEnumerable<AssociativeNode> BuildOutputAst(List<AssociativeNode> inputAstNodes)
+        {
+            var activities = AstFactory.BuildFunctionCall(
+                new Func<SpatialAnalysisDynamo.VisibilityGraphSimple, List<SpatialAnalysisDynamo.SpatialRelations.OutPortDictionary>, List<SpatialAnalysisDynamo.SpatialRelations.OutPortDictionary>, string, SpatialAnalysisDynamo.SpatialRelations.OutPortList>(SpatialAnalysisDynamo.SpatialRelations.GetVisibilityAverageMultiPaths),
+                inputAstNodes);
+            var paths = AstFactory.BuildFunctionCall(
+                new Func<SpatialAnalysisDynamo.SpatialRelations.OutPortList, string, string, List<List<Autodesk.DesignScript.Geometry.Line>>>(SpatialAnalysisDynamo.SpatialRelations.GetActivitiesPath),
+                new List<AssociativeNode> { GetAstIdentifierForOutputIndex(0), AstFactory.BuildStringNode(From), AstFactory.BuildStringNode(To) });
+            return new[]
+            {
+                AstFactory.BuildAssignment(GetAstIdentifierForOutputIndex(0), activities),
+                AstFactory.BuildAssignment(GetAstIdentifierForOutputIndex(1), AstFactory.BuildStringNode(From)),
+                AstFactory.BuildAssignment(GetAstIdentifierForOutputIndex(2), AstFactory.BuildStringNode(To)),
+                AstFactory.BuildAssignment(GetAstIdentifierForOutputIndex(3), paths),
+                AstFactory.BuildAssignment(AstFactory.BuildIdentifier(AstIdentifierBase + "_dataBridge"),
+                    DataBridge.GenerateBridgeDataAst(GUID.ToString(), AstFactory.BuildExprList(new List<AssociativeNode> { GetAstIdentifierForOutputIndex(0) })))
+            };
+        }
         #endregion
         #endregion
     }
@@ -211,6 +235,10 @@ namespace GUIComponents
             set
             {
                 selectedItem = value;
+                // ObjectVisibility.GetReverceRays keeps the values of the selected line.
+                HitCount = SpatialAnalysisDynamo.ObjectVisibility.HitCount;
+                HitPerc = SpatialAnalysisDynamo.ObjectVisibility.HitPerc;
+                CustomText = SpatialAnalysisDynamo.ObjectVisibility.Custom;
                 RaisePropertyChanged("SelectedItem");
                 OnNodeModified();
             }
@@ -360,6 +388,26 @@ namespace GUIComponents
             SelectedItem = SpatialAnalysisDynamo.ObjectVisibility.CurrentLineId;
             RaisePropertyChanged("SelectedItem");
         }
+
+        /// <summary>
+        /// LineRevitId starts or stops the tooltip; RayIds are the rays of the selected line. The
+        /// bridge data is [Visibility, Off].
+        /// </summary>
+        [Autodesk.DesignScript.Runtime.IsVisibleInDynamoLibrary(false)]
+        public override IEnumerable<AssociativeNode> BuildOutputAst(List<AssociativeNode> inputAstNodes)
+        {
+            var lineId = AstFactory.BuildFunctionCall(new Func<bool, string>(SpatialAnalysisDynamo.ObjectVisibility.Tooltip), new List<AssociativeNode> { inputAstNodes[1] });
+            var rays = AstFactory.BuildFunctionCall(
+                new Func<SpatialAnalysisDynamo.RVisibility, int, Func<int, object, object>, List<int>>(SpatialAnalysisDynamo.ObjectVisibility.GetReverceRays),
+                new List<AssociativeNode> { inputAstNodes[0], AstFactory.BuildIntNode(SelectedItem), inputAstNodes[2] });
+            return new[]
+            {
+                AstFactory.BuildAssignment(GetAstIdentifierForOutputIndex(0), lineId),
+                AstFactory.BuildAssignment(GetAstIdentifierForOutputIndex(1), rays),
+                AstFactory.BuildAssignment(AstFactory.BuildIdentifier(AstIdentifierBase + "_dataBridge"),
+                    DataBridge.GenerateBridgeDataAst(GUID.ToString(), AstFactory.BuildExprList(new List<AssociativeNode> { inputAstNodes[0], inputAstNodes[1] })))
+            };
+        }
         #endregion
         #endregion
 
@@ -471,6 +519,31 @@ namespace GUIComponents
         private void DataBridgeCallback(object data)
         {
             var da = data as ArrayList;
+        }
+
+        /// <summary>
+        /// The points are labelled with CustomType when it is given, else with the chosen
+        /// activity. The bridge data is [LocationPoints, CustomType].
+        /// </summary>
+        [Autodesk.DesignScript.Runtime.IsVisibleInDynamoLibrary(false)]
+        public override IEnumerable<AssociativeNode> BuildOutputAst(List<AssociativeNode> inputAstNodes)
+        {
+            var type = AstFactory.BuildFunctionCall(new Func<string, string, string>(ActivityType), new List<AssociativeNode> { inputAstNodes[1], AstFactory.BuildStringNode(SelectedItem) });
+            var result = AstFactory.BuildFunctionCall(
+                new Func<string, List<Autodesk.DesignScript.Geometry.Point>, SpatialAnalysisDynamo.SpatialRelations.OutPortDictionary>(SpatialAnalysisDynamo.SpatialRelations.CreateActivityTypesDisctionary),
+                new List<AssociativeNode> { type, inputAstNodes[0] });
+            return new[]
+            {
+                AstFactory.BuildAssignment(GetAstIdentifierForOutputIndex(0), result),
+                AstFactory.BuildAssignment(AstFactory.BuildIdentifier(AstIdentifierBase + "_dataBridge"),
+                    DataBridge.GenerateBridgeDataAst(GUID.ToString(), AstFactory.BuildExprList(inputAstNodes)))
+            };
+        }
+
+        [Autodesk.DesignScript.Runtime.IsVisibleInDynamoLibrary(false)]
+        public static string ActivityType(string CustomType, string SelectedItem)
+        {
+            return string.IsNullOrEmpty(CustomType) ? SelectedItem : CustomType;
         }
 
         #endregion

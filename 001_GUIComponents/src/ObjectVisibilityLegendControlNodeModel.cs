@@ -51,6 +51,26 @@ namespace GUIComponents
         [JsonConstructor]
         private ObjectVisibilityLegendControlNodeModel(IEnumerable<PortModel> inPorts, IEnumerable<PortModel> outPorts) : base(inPorts, outPorts)
         {
+            subWindow = new ObjectVisibilitySplash();
+            subWindow.Show();
+        }
+
+        /// <summary>
+        /// MappedColors gives each value the colour of its group; the bridge data is [Colors,
+        /// Values, GrNum, Title], as DataBridgeCallback reads it.
+        /// </summary>
+        [Autodesk.DesignScript.Runtime.IsVisibleInDynamoLibrary(false)]
+        public override IEnumerable<AssociativeNode> BuildOutputAst(List<AssociativeNode> inputAstNodes)
+        {
+            var mapped = AstFactory.BuildFunctionCall(
+                new Func<List<DSCore.Color>, List<double>, int, List<DSCore.Color>>(SpatialAnalysisDynamo.ObjectVisibility.MapColors),
+                new List<AssociativeNode> { inputAstNodes[0], inputAstNodes[1], inputAstNodes[2] });
+            return new[]
+            {
+                AstFactory.BuildAssignment(GetAstIdentifierForOutputIndex(0), mapped),
+                AstFactory.BuildAssignment(AstFactory.BuildIdentifier(AstIdentifierBase + "_dataBridge"),
+                    VMDataBridge.DataBridge.GenerateBridgeDataAst(GUID.ToString(), AstFactory.BuildExprList(inputAstNodes)))
+            };
         }
 
                
@@ -229,6 +249,7 @@ namespace GUIComponents
             ObjectVisibilityLegend aboutControl = new ObjectVisibilityLegend();
 
             aboutControl.DataContext = model;
+            nodeView.inputGrid.Children.Add(aboutControl);
         }
 
         public void Dispose()

@@ -162,7 +162,7 @@ namespace GUIComponents
       DataBridge.Instance.UnregisterCallback(GUID.ToString());
     }
 
-    public delegate System.Collections.Generic.List<Element> abc(string x, Geometry y);
+    public delegate System.Collections.Generic.List<Element> abc(string x, SpatialAnalysisDynamo.Geometry y);
     /// <summary>
     /// Receives the node's evaluated output through DataBridge. The payload is treated as an
     /// ArrayList whose second item is the Geometry result; any other item type leaves all counters
@@ -172,7 +172,7 @@ namespace GUIComponents
     {
       var a = data as System.Collections.ArrayList;
 
-      var newGeometry = a[1] as Geometry;
+      var newGeometry = a[1] as SpatialAnalysisDynamo.Geometry;
 
       // A failed or non-Geometry evaluation keeps the previous counters instead of clearing them.
       if (newGeometry == null) return;
@@ -206,7 +206,28 @@ namespace GUIComponents
       DoorsValue = string.Format("{0} / {1}",
       newGeometry.ElementsToCategory.Where(s => s.Value == BuiltInCategory.OST_Doors).Count(),
       newGeometry.FacesToCategory.Where(s => s.Value == BuiltInCategory.OST_Doors).Count());
-     
+
+      WindowsValue = string.Format("{0} / {1}",
+      newGeometry.ElementsToCategory.Where(s => s.Value == BuiltInCategory.OST_Windows).Count(),
+      newGeometry.FacesToCategory.Where(s => s.Value == BuiltInCategory.OST_Windows).Count());
+    }
+
+    /// <summary>
+    /// The output is the prepared geometry; the node's GUID names its scene files. The bridge data
+    /// is [GUID, Geometry], read back by DataBridgeCallback.
+    /// </summary>
+    [IsVisibleInDynamoLibrary(false)]
+    public override IEnumerable<AssociativeNode> BuildOutputAst(List<AssociativeNode> inputAstNodes)
+    {
+      var geometry = AstFactory.BuildFunctionCall(
+        new Func<List<Element>, string, string, int?, List<Element>, SpatialAnalysisDynamo.Geometry>(General.getGeometry),
+        new List<AssociativeNode> { inputAstNodes[0], AstFactory.BuildStringNode(GUID.ToString()), inputAstNodes[1], inputAstNodes[2], inputAstNodes[3] });
+      return new[]
+      {
+        AstFactory.BuildAssignment(GetAstIdentifierForOutputIndex(0), geometry),
+        AstFactory.BuildAssignment(AstFactory.BuildIdentifier(AstIdentifierBase + "_dataBridge"),
+          DataBridge.GenerateBridgeDataAst(GUID.ToString(), AstFactory.BuildExprList(new List<AssociativeNode> { AstFactory.BuildStringNode(GUID.ToString()), GetAstIdentifierForOutputIndex(0) })))
+      };
     }
   }
 }

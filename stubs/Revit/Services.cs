@@ -40,7 +40,11 @@ namespace RevitServices.Transactions
     }
 }
 
-namespace RevitServices.Elements { }
+namespace RevitServices.Elements
+{
+    /// <summary>Only the namespace is imported by the project; no member is called.</summary>
+    public class ElementBinder { }
+}
 
 namespace Revit.Elements
 {
