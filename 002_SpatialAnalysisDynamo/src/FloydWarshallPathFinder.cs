@@ -12,7 +12,7 @@ namespace SpatialAnalysisDynamo
     internal static class FloydWarshallPathFinder
     {
         /// <summary>Two path lengths closer than this count as equally long.</summary>
-        const float Tolerance = 1e-4f;
+        const float Tolerance = 1e-3f;
 
         static bool IsEdge(float d) { return d != float.MaxValue && !float.IsInfinity(d); }
 
