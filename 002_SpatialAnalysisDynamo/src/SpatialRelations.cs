@@ -537,7 +537,7 @@ namespace SpatialAnalysisDynamo
                 foreach (var path in pathLines)
                 {
                     List<Autodesk.DesignScript.Geometry.Line> pathLine = new List<Autodesk.DesignScript.Geometry.Line>();
-                    foreach (Painting.CLine elem in path)
+                    foreach (CLine elem in path)
                     {
                         var p = Autodesk.DesignScript.Geometry.Point.ByCoordinates(
                             elem.Start.X, elem.Start.Y, elem.Start.Z);
@@ -626,8 +626,9 @@ namespace SpatialAnalysisDynamo
                 new List<string>(){"MetricCloseness", "MetricBetweenness", "MetricStepDepth"},
                 new List<string>(){"Accumulates short accessibility distance lengths for each point to all other points.",
                     "Number of times particular point is participate in shortest path calculation from each point to all others.",
+                    "Shortest accessibility distance from Input point to all other points."
                 },
-                new List<string>(){"Mm", "Counts"},
+                new List<string>(){"Mm", "Counts", "M"},
                 new List<string>(){"Accessibility"},
             };
             Stopwatch timer = Stopwatch.StartNew();
@@ -654,8 +655,9 @@ namespace SpatialAnalysisDynamo
                 new List<string>(){"MetricCloseness", "MetricBetweenness", "MetricStepDepth"},
                 new List<string>(){"Accumulates short accessibility distance lengths for each point to all other points.",
                     "Number of times particular point is participate in shortest path calculation from each point to all others.",
+                    "Shortest accessibility distance from Input point to all other points."
                 },
-                new List<string>(){"Mm", "Counts"},
+                new List<string>(){"Mm", "Counts", "M"},
                 new List<string>(){"Accessibility"},
             };
             Stopwatch timer = Stopwatch.StartNew();
@@ -711,7 +713,7 @@ namespace SpatialAnalysisDynamo
         public struct OutPortList
         {
             public List<object> resultObject;
-            public List<List<Painting.CLine>>[,] Lines; // from object to object
+            public List<List<CLine>>[,] Lines; // from object to object
             /// <summary>
             /// Distance means above the diagonal, step means below it.
             /// </summary>

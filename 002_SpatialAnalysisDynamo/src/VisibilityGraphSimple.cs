@@ -9,6 +9,10 @@ using Autodesk.Revit.DB;
 using System.Threading.Tasks;
 using System.Runtime.InteropServices;
 using static SpatialAnalysisDynamo.GPU;
+using Face = Autodesk.Revit.DB.Face;
+using Mesh = Autodesk.Revit.DB.Mesh;
+using Solid = Autodesk.Revit.DB.Solid;
+using Line = Autodesk.DesignScript.Geometry.Line;
 
 namespace SpatialAnalysisDynamo
 {
@@ -106,7 +110,7 @@ namespace SpatialAnalysisDynamo
             // The native call allocates and fills all four matrices and reports their length in
             // rlen. The vantage points are passed already in feet with the section height applied,
             // and 0 is passed as the height argument.
-            CalculateVisibilityGraph(vp, VantagePoints.Count(), 0, LinkSizeFt, Geometry.SceneObjPath, out GlobalVisibilityAdjMatrix, out GlobalVisibilityDistMatrix, out GlobalVisibilityTurnMatrix, out GlobalVisibilityNextMatrix, out rlen, log, "");
+            CalculateVisibilityGraph(vp, VantagePoints.Count(), 0, UseLinkSize ? LinkSizeFt : 0, Geometry.SceneObjPath, out GlobalVisibilityAdjMatrix, out GlobalVisibilityDistMatrix, out GlobalVisibilityTurnMatrix, out GlobalVisibilityNextMatrix, out rlen, log, "");
 
             // The native side reports failure only through text in the log buffer, so a log
             // containing "ERROR" is turned into an exception before the returned arrays are used.
@@ -240,14 +244,8 @@ namespace SpatialAnalysisDynamo
                     // The distance is the edge weight, in feet, written to the distance matrix.
                     float dist = (float)v1.DistanceTo(v2, 10);
 
-                    // Both branches run the same sight test, so UseLinkSize and LinkSize currently
-                    // make no difference to which pairs are linked.
-                    if (UseLinkSize && dist <= LinkSize)
-                    {
-                        if (!CheckIntersectionKD(sf, st))
-                            AddToGlobalVisibilityAdjMatrix((int)i, (int)j, dist);
-                    }
-                    else
+                    // With UseLinkSize only pairs within LinkSizeFt are tested and linked.
+                    if (!UseLinkSize || dist <= LinkSizeFt)
                     {
                         if (!CheckIntersectionKD(sf, st))
                             AddToGlobalVisibilityAdjMatrix((int)i, (int)j, dist);
