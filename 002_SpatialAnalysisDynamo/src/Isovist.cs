@@ -299,8 +299,8 @@ namespace SpatialAnalysisDynamo
                 int face = f;
                 // Stair and floor faces, and faces of elements hidden in the view, are left
                 // uncoloured.
-                if (Geometry.FacesToCategory[face] == (int)Autodesk.Revit.DB.BuiltInCategory.OST_Stairs) { continue; }
-                if (Geometry.FacesToCategory[face] == (int)Autodesk.Revit.DB.BuiltInCategory.OST_Floors) { continue; }
+                if ((int)Geometry.FacesToCategory[face] == (int)Autodesk.Revit.DB.BuiltInCategory.OST_Stairs) { continue; }
+                if ((int)Geometry.FacesToCategory[face] == (int)Autodesk.Revit.DB.BuiltInCategory.OST_Floors) { continue; }
                 if (doc.GetElement(Geometry.FaceToElements[face]).IsHidden(activeView)) { continue; }
                 Autodesk.Revit.DB.Face sphFc = Geometry.Faces[face];
                 Autodesk.Revit.DB.XYZ normal = sphFc.ComputeNormal(new Autodesk.Revit.DB.UV());
@@ -385,8 +385,8 @@ namespace SpatialAnalysisDynamo
             for (int i = 0; i < Section.Global1DGrid.Count; i++)
             {
                 int face = Section.GlobalFaceForEachLocalGrid[Section.From1DTo2DGridList[i]];
-                if (Geometry.FacesToCategory[face] == (int)Autodesk.Revit.DB.BuiltInCategory.OST_Stairs) { continue; }
-                if (Geometry.FacesToCategory[face] == (int)Autodesk.Revit.DB.BuiltInCategory.OST_Topography) { continue; }
+                if ((int)Geometry.FacesToCategory[face] == (int)Autodesk.Revit.DB.BuiltInCategory.OST_Stairs) { continue; }
+                if ((int)Geometry.FacesToCategory[face] == (int)Autodesk.Revit.DB.BuiltInCategory.OST_Topography) { continue; }
                 // Global1DGrid is in feet, so p is in metres here, and dividing by FtToM below
                 // returns to feet.
                 Vector3d p = Section.Global1DGrid[i] * Utils.FtToM;

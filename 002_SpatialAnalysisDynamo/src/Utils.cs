@@ -16,7 +16,7 @@ namespace SpatialAnalysisDynamo
         /// <summary>
         /// This is metres per foot; for example, 10 ft × 0.3048 = 3.048 m.
         /// </summary>
-        internal const double ConvertFootToMeter = 0.30479999999999996;
+        internal const double FtToM = 0.30479999999999996;
         internal const double ConvertRadToGrad = (180 / Math.PI);
         internal const double EPSILON = 1e-7;
 

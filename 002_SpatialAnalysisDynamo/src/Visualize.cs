@@ -291,7 +291,7 @@ namespace SpatialAnalysisDynamo
 
             Utils.CreateStyle(doc, 
                 PropertieName,
-                moreColors: false);
+                isSurface: false);
 
 
 
@@ -306,7 +306,7 @@ namespace SpatialAnalysisDynamo
             {
 
                 AnalysisResultSchema resultSchema = new AnalysisResultSchema(PropertieName , PropertieName);
-                resultSchema.SetUnits(unitNames: new List<string> { PropertieUnit}, unitMultipliers: Enumerable.Repeat(1D, 1).ToList());
+                resultSchema.SetUnits(new List<string> { PropertieUnit}, Enumerable.Repeat(1D, 1).ToList());
 
                 resultIndex = sfm.RegisterResult(resultSchema);
 
@@ -404,7 +404,7 @@ namespace SpatialAnalysisDynamo
 
             ElementId Analysisstyle = Utils.CreateStyle(doc,
                 StyleName,
-                moreColors: false);
+                isSurface: false);
 
 
 

@@ -45,7 +45,7 @@ namespace RevitServices.Elements { }
 namespace Revit.Elements
 {
     /// <summary>Dynamo's wrapper of a Revit element.</summary>
-    public class Element
+    public partial class Element
     {
         public DB.Element InternalElement { get; }
         public Element(DB.Element element) { InternalElement = element; }
@@ -79,7 +79,7 @@ namespace Revit.Elements
         }
     }
 
-    public class FamilyInstance : Element { public FamilyInstance(DB.Element e) : base(e) { } }
+    public partial class FamilyInstance : Element { public FamilyInstance(DB.Element e) : base(e) { } }
 }
 
 namespace Revit.Elements.Views

@@ -17,7 +17,7 @@ namespace Autodesk.Revit.DB
         OST_Rooms = -2000160, OST_Levels = -2000240, OST_Views = -2000279, OST_Materials = -2000700,
         OST_Lines = -2000051, OST_Furniture = -2000080, OST_Casework = -2001000, OST_SketchLines = -2000045,
         OST_AnalysisDisplayStyle = -2000580, OST_AnalysisResults = -2000545, OST_IOSSketchGrid = -2000300,
-        OST_GenericAnnotation = -2000150, OST_TextNotes = -2000300 - 1
+        OST_GenericAnnotation = -2000150, OST_TextNotes = -2000300 - 1, OST_Topography = -2001340
     }
 
     public enum BuiltInParameter

@@ -65,7 +65,7 @@ namespace Autodesk.Revit.DB
         public void Dispose() { }
     }
 
-    public class ElementType : Element
+    public partial class ElementType : Element
     {
         public string FamilyName { get; internal set; } = "";
     }
@@ -111,7 +111,7 @@ namespace Autodesk.Revit.DB
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class Location { }
+    public partial class Location { }
     public class LocationPoint : Location
     {
         public XYZ Point { get; internal set; }
