@@ -10,14 +10,14 @@ using Newtonsoft.Json.Linq;
 
 namespace Autodesk.Revit.ApplicationServices
 {
-    public class Application
+    public partial class Application
     {
         public string VersionNumber => "2020";
 
         /// <summary>
         /// Reads {"elements": [...]}; each element has "class" (Floor, FloorType, Wall, WallType,
         /// FamilyInstance, FamilySymbol, Room, Level, Material, View3D, ViewPlan, ViewFamilyType,
-        /// Element), optional "id", "category" (a BuiltInCategory name), "name", "typeId",
+        /// Element, FillPatternElement), optional "id", "category" (a BuiltInCategory name), "name", "typeId",
         /// "levelId", "params" (name: number, string or {"elementId": id, "group", "type"}),
         /// "builtInParams" (BuiltInParameter name: value), "solids" ([{"loop": [[x, y], ...],
         /// "zmin", "zmax"}]), "instance" (solids through a GeometryInstance), "location" ([x, y, z]
@@ -58,6 +58,7 @@ namespace Autodesk.Revit.ApplicationServices
                 case "ViewPlan": return new ViewPlan();
                 case "ViewFamilyType": return new ViewFamilyType();
                 case "Element": return new Element();
+                case "FillPatternElement": return new FillPatternElement();
                 default: throw new ArgumentException("Unknown element class " + cls);
             }
         }

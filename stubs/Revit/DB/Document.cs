@@ -86,7 +86,7 @@ namespace Autodesk.Revit.DB
         {
             if (parent.SubCategories.Contains(name)) throw new ArgumentException("The name is already in use.");
             var sub = new Category { Name = name, Parent = parent };
-            var style = new GraphicsStyle { GraphicsStyleCategory = sub };
+            var style = sub.Style = new GraphicsStyle { GraphicsStyleCategory = sub };
             doc.Add(style, BuiltInCategory.OST_Lines, name);
             sub.Id = new ElementId(style.Id.IntegerValue + 1);
             doc.ReserveId();
@@ -155,7 +155,7 @@ namespace Autodesk.Revit.DB
 
         public ICollection<ElementId> Delete(ElementId id)
         {
-            if (!elements.Remove(id.IntegerValue)) throw new ArgumentException("The element does not exist.");
+            if (!elements.Remove(id.IntegerValue) && !DeleteSubcategory(id)) throw new ArgumentException("The element does not exist.");
             return new List<ElementId> { id };
         }
         public ICollection<ElementId> Delete(ICollection<ElementId> ids) => ids.SelectMany(Delete).ToList();
@@ -200,9 +200,10 @@ namespace Autodesk.Revit.DB
     public class ElementCategoryFilter : ElementFilter
     {
         readonly int id;
-        public ElementCategoryFilter(BuiltInCategory category) { id = (int)category; }
+        readonly bool inverted;
+        public ElementCategoryFilter(BuiltInCategory category, bool inverted = false) { id = (int)category; this.inverted = inverted; }
         public ElementCategoryFilter(ElementId categoryId) { id = categoryId.IntegerValue; }
-        internal override bool Passes(Element e) => e.Category != null && e.Category.Id.IntegerValue == id;
+        internal override bool Passes(Element e) => (e.Category != null && e.Category.Id.IntegerValue == id) != inverted;
     }
 
     public class ElementClassFilter : ElementFilter
@@ -291,6 +292,7 @@ namespace Autodesk.Revit.DB
         {
             targets = elementIds.Select(view.Document.GetElement).Where(e => e != null).ToList();
         }
+        public ReferenceIntersector(ElementFilter filter, FindReferenceTarget target, View3D view) { targets = new FilteredElementCollector(view.Document).WherePasses(filter).ToList(); }
 
         public ReferenceWithContext FindNearest(XYZ origin, XYZ direction)
         {

@@ -146,7 +146,7 @@ namespace Autodesk.Revit.DB
     {
         public WallType WallType => Document.GetElement(TypeId) as WallType;
     }
-    public class FamilySymbol : ElementType { }
+    public partial class FamilySymbol : ElementType { }
     public class PanelType : FamilySymbol { }
     public partial class FamilyInstance : Element
     {
