@@ -205,6 +205,7 @@ namespace SpatialAnalysisDynamo
                     var selItem = tempList.Find(s => s.Item2 == maxDist);
 
                     rVisibility.RayToElementIdPerRay[i] = selItem.Item1;
+                    rVisibility.RayToLineIdPerRay[i] = selItem.Item3;
                     rVisibility.ElementsHitCounts[selItem.Item1]++;
                     rVisibility.RayHitsPerElementPercentage[selItem.Item1] += scaleFactor;
                     rVisibility.LinesHitCounts[selItem.Item3]++;

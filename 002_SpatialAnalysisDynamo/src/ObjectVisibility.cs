@@ -144,6 +144,7 @@ namespace SpatialAnalysisDynamo
                 {
                     var modelLine = CObjectVisibility.AddModelSegmentLine(gstyle, visibility.ElementLines[j], j);
                     ModelLines.Add(modelLine);
+                    visibility.ElementLinesToModelLinesIds.Add(modelLine == null ? -1 : modelLine.IntegerValue);
                 }
             }
 
@@ -235,7 +236,8 @@ namespace SpatialAnalysisDynamo
         /// Helper methods
         /// </summary>
         [IsVisibleInDynamoLibrary(false)]
-        public static GUIHelpers.Forms.LineTooltip LineTooltipWindow = null;
+        // A GUIHelpers.Forms.LineTooltip, typed late-bound so that the class loads where WPF is not installed.
+        public static dynamic LineTooltipWindow = null;
         [IsVisibleInDynamoLibrary(false)]
         public static string CurrentLine = "";
         [IsVisibleInDynamoLibrary(false)]

@@ -1,0 +1,16 @@
+using System.Windows;
+
+namespace GUIHelpers.Forms
+{
+    /// <summary>
+    /// Tooltip shown beside an analysis line under the cursor: its hit count, hit percentage and
+    /// a custom text (see ObjectVisibility.IdlingHandler).
+    /// </summary>
+    public partial class LineTooltip : Window
+    {
+        public LineTooltip()
+        {
+            InitializeComponent();
+        }
+    }
+}
