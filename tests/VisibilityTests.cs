@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using RevitServices.Persistence;
+using SpatialAnalysisDynamo;
+using Xunit;
+using DS = Autodesk.DesignScript.Geometry;
+using RE = Revit.Elements;
+
+namespace Tests
+{
+    /// <summary>Object and room visibility on the example model, with rays chosen here.</summary>
+    public class VisibilityTests
+    {
+        /// <summary>An isovist at the section height (5.25 ft): x0, y0, x1, y1 per ray, eye to end.</summary>
+        static RIsovist Isovist(params double[] rays)
+        {
+            var iso = new RIsovist(rays.Length / 4, 5.25, 360);
+            for (int i = 0; i < rays.Length; i += 4)
+            {
+                iso.VantagePointsFt.Add(new Vector3d(rays[i], rays[i + 1], 5.25));
+                iso.RaysFt.Add(new Vector3d(rays[i + 2], rays[i + 3], 5.25));
+                iso.RaysToVantagePoints.Add(i / 4);
+                iso.HitObjectsIdToRays.Add(-1);
+            }
+            return iso;
+        }
+
+        static Document Doc => DocumentManager.Instance.CurrentDBDocument;
+        static T Get<T>(int id) where T : RE.Element => (T)RE.Element.Wrap(Doc.GetElement(new ElementId(id)));
+
+        /// <summary>The cabinet (x 2..6, y 16..19.5) hit three times on its east side and once on
+        /// its south side.</summary>
+        static (List<RE.Element> els, RIsovist iso, List<RIntersection> hits, Geometry geo, CMap section) Cabinet()
+        {
+            var geo = Model.Geometry();
+            var els = new List<RE.Element> { Get<RE.Element>(500) };
+            var iso = Isovist(10, 17, 0, 17, 10, 17, 0, 18, 10, 17, 0, 16.5, 4, 10, 4, 25);
+            var hits = (List<RIntersection>)ObjectVisibility.CalculateVisibilityRays(els, iso, Get<RE.Views.View3D>(900))["Intersections"];
+            return (els, iso, hits, geo, (CMap)Grid.CreateSection(geo, 1.6)["Section"]);
+        }
+
+        static RVisibility General(bool colour = false)
+        {
+            var c = Cabinet();
+            return (RVisibility)ObjectVisibility.GeneralVisibility(c.els, c.iso, c.hits, c.geo, c.section, 0, 1, 0, colour, colour)["Visibility"];
+        }
+
+        static RVisibility Custom(bool dynamoLines, out List<DS.Line> lines)
+        {
+            var c = Cabinet();
+            var r = ObjectVisibility.GeneralVisibilityCustom(c.els, c.iso, c.hits, c.geo, c.section, 0, dynamoLines);
+            lines = (List<DS.Line>)r["DSGLines"];
+            return (RVisibility)r["Visibility"];
+        }
+
+        static RVisibility Rooms() => (RVisibility)ObjectVisibility.RoomVisibility(Isovist(10, 10, 30, 10, 10, 10, 10, 15, 10, 10, -5, 10), true)["Visibility"];
+
+        static CLine Line(RVisibility v, int hits) => v.ElementLines[Array.IndexOf(v.LinesHitCounts, hits)];
+
+        [Fact]
+        public void CalculateVisibilityRays_CountsAHitOnlyBeforeTheRaysEnd()
+        {
+            Model.Open();
+            var els = new List<RE.Element> { Get<RE.Element>(500) };
+            var hits = (List<RIntersection>)ObjectVisibility.CalculateVisibilityRays(els, Isovist(10, 17, 0, 17, 10, 17, 8, 17, 10, 17, 18, 17), Get<RE.Views.View3D>(900))["Intersections"];
+            var hit = Assert.Single(hits);
+            Assert.Equal(0, hit.RayIndex);
+            Assert.True(hit.IntersectionPoint.IsAlmostEqualTo(new XYZ(6, 17, 5.25)));
+        }
+
+        [Fact]
+        public void GeneralVisibility_GivesHitsToTheClosestSectionLineOfTheElement()
+        {
+            var v = General();
+            Assert.Equal(new[] { 4 }, v.ElementsHitCounts);
+            Assert.Equal(new[] { 0, 0, 1, 3 }, v.LinesHitCounts.OrderBy(h => h));
+            Assert.True(Line(v, 3).Start.X == 6 && Line(v, 3).End.X == 6);
+            Assert.True(Line(v, 1).Start.Y == 16 && Line(v, 1).End.Y == 16);
+        }
+
+        [Fact]
+        public void GeneralVisibility_ColoursTheElementAndItsLinesByHitCounts()
+        {
+            var v = General(true);
+            var ogs = Doc.ActiveView.GetElementOverrides(new ElementId(500));
+            Assert.Equal(910, ogs.SurfaceForegroundPatternId.IntegerValue);
+            Func<int, string> colour = hits => ((GraphicsStyle)((ModelLine)Doc.GetElement(new ElementId(
+                v.ElementLinesToModelLinesIds[Array.IndexOf(v.LinesHitCounts, hits)]))).LineStyle).GraphicsStyleCategory.LineColor.ToString();
+            Assert.Equal("(0, 0, 255)", colour(3));
+            Assert.Equal("(102, 255, 0)", colour(1));
+            Assert.Equal(2, v.ElementLinesToModelLinesIds.Count(id => id != -1));
+        }
+
+        [Fact]
+        public void GeneralVisibilityCustom_MakesDynamoLinesInMetresOrModelLines()
+        {
+            Custom(true, out var lines);
+            Assert.Equal(4, lines.Count);
+            Assert.Equal(15 * 0.3048, lines.Sum(l => l.Length), 6);
+            Assert.All(lines, l => Assert.Equal(1.6, l.StartPoint.Z, 6));
+            var v = Custom(false, out lines);
+            Assert.Empty(lines);
+            Assert.All(v.ElementLinesToModelLinesIds, id => Assert.IsType<ModelLine>(Doc.GetElement(new ElementId(id))));
+            Assert.Equal(4, v.ElementLinesToModelLinesIds.Count);
+        }
+
+        [Fact]
+        public void RoomVisibility_GivesARayToTheFarthestRoomBoundaryItCrosses()
+        {
+            Model.Open();
+            var v = Rooms();
+            Assert.Equal(new[] { 1, 1 }, v.ElementsHitCounts);
+            Assert.Equal(new[] { 1, 0, 0 }, v.RayToElementIdPerRay);
+            var line = v.ElementLines[v.RayToLineIdPerRay[0]];
+            Assert.True(line.Start.X == 20.25 && line.End.X == 20.25);
+            Assert.Equal(2, v.ElementLinesToModelLinesIds.Count(id => id != -1));
+        }
+
+        [Fact]
+        public void GetReverceRays_ReturnsTheRaysOfALineMadeByEachNode()
+        {
+            foreach (var v in new[] { General(true), Custom(false, out _) })
+            {
+                int id = v.ElementLinesToModelLinesIds[Array.IndexOf(v.LinesHitCounts, 3)];
+                Assert.Equal(new[] { 0, 1, 2 }, ObjectVisibility.GetReverceRays(v, id, null));
+                Assert.Equal(3, ObjectVisibility.HitCount);
+            }
+            var rooms = Rooms();
+            Assert.Equal(new[] { 0 }, ObjectVisibility.GetReverceRays(rooms, rooms.ElementLinesToModelLinesIds[rooms.RayToLineIdPerRay[0]], null));
+        }
+
+        [Fact]
+        public void MoveCameraAlongPath_SetsTheCameraInFeetFromAPointInMetres()
+        {
+            Model.Open();
+            var view = Get<RE.Views.PerspectiveView>(901);
+            SpatialAnalysisDynamo.General.MoveCameraAlongPath(view, DS.Point.ByCoordinates(3.048, 1.524, 1.6), DS.Vector.ByCoordinates(0, 1, 0));
+            var v3d = (View3D)view.InternalElement;
+            Assert.True(v3d.GetOrientation().EyePosition.IsAlmostEqualTo(new XYZ(10, 5, 1.6 / 0.3048)));
+            Assert.True(v3d.GetOrientation().ForwardDirection.IsAlmostEqualTo(XYZ.BasisY));
+            Assert.Equal(0, v3d.LookupParameter("Far Clip Active").AsInteger());
+        }
+
+        [Fact]
+        public void App_StartsUpAndShutsDownFromTheHost()
+        {
+            var app = new SpatialAnalysisDynamo.Helpers.App();
+            var host = new UIControlledApplication();
+            Assert.Equal(Result.Succeeded, app.OnStartup(host));
+            Assert.Same(app, SpatialAnalysisDynamo.Helpers.App.Instance);
+            Assert.Equal(Result.Succeeded, app.OnShutdown(host));
+        }
+    }
+}
