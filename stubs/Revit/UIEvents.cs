@@ -6,6 +6,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI.Events;
+#pragma warning disable CS0067 // the events are for subscribing only: no host here raises them
 
 namespace Autodesk.Revit.UI
 {
@@ -30,7 +31,7 @@ namespace Autodesk.Revit.UI
 
     public partial class UIDocument
     {
-        public Autodesk.Revit.DB.View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
+        public Autodesk.Revit.DB.View ActiveView => Document.ActiveView;
         /// <summary>One open window, showing the active view.</summary>
         public IList<UIView> GetOpenUIViews() => new List<UIView> { new UIView(Document.ActiveView) };
     }

@@ -54,7 +54,6 @@ namespace Autodesk.Revit.DB
     public abstract class CurveElement : Element
     {
         public Curve GeometryCurve { get; internal set; }
-        public SketchPlane SketchPlane { get; internal set; }
         public Element LineStyle { get; set; }
     }
     public class ModelCurve : CurveElement { }
@@ -116,7 +115,7 @@ namespace Autodesk.Revit.Creation
             var plane = sketchPlane.GetPlane();
             if (new[] { curve.GetEndPoint(0), curve.GetEndPoint(1) }.Any(p => Math.Abs((p - plane.Origin).DotProduct(plane.Normal)) > 1e-6))
                 throw new ArgumentException("Curve must be in the plane.");
-            return Doc.Add(new Autodesk.Revit.DB.ModelLine { GeometryCurve = curve, SketchPlane = sketchPlane }, Autodesk.Revit.DB.BuiltInCategory.OST_Lines, "Model Lines");
+            return Doc.Add(new Autodesk.Revit.DB.ModelLine { GeometryCurve = curve }, Autodesk.Revit.DB.BuiltInCategory.OST_Lines, "Model Lines");
         }
     }
 }
