@@ -49,9 +49,12 @@ namespace Example
 
         static void Grids(Graph g)
         {
-            Console.WriteLine("== PrepareGeometry (General.getGeometry)");
-            g.Geometry = General.getGeometry(new List<Revit.Elements.Element>(), Guid.NewGuid().ToString(), "IsObstacle", 0, null);
+            Console.WriteLine("== PrepareGeometry node (General.getGeometry), default inputs");
+            var prepare = new GUIComponents.PrepareGeometryCustomNodeModel();
+            g.Geometry = (Geometry)Dynamo.Engine.NodeEvaluator.Evaluate(prepare)[0];
             var geo = g.Geometry;
+            Console.WriteLine("  counters (elements / faces): floors {0}, walls {1}, windows {2}, doors {3}, stairs and ramps {4}, columns {5}, masses {6}, triangles {7}",
+                prepare.FloorsValue, prepare.WallsValue, prepare.WindowsValue, prepare.DoorsValue, prepare.StairsValue, prepare.ColumnsValue, prepare.MassesValue, prepare.TrianglesValue);
             foreach (var byCat in geo.ElementsToCategory.GroupBy(kv => kv.Value))
                 Console.WriteLine("  {0}: {1} elements, {2} faces", byCat.Key, byCat.Count(), geo.FacesToCategory.Count(f => f.Value == byCat.Key));
             Console.WriteLine("  analysis faces {0}, obstacle faces {1}, triangles {2}", geo.FaceIdsAnalysis.Count, geo.FaceIdsObstacle.Count, geo.TrianglesCount);
