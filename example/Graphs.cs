@@ -28,15 +28,15 @@ namespace Example
             var probes = new[] { from, DS.Point.ByCoordinates(6.096, 3.048, 0), to };
 
             Console.WriteLine("== SpatialRelations.BuildVisibilityGraphSimple (CellSize 1 m, ViewHeight 1.6 m)");
-            var vg = (VisibilityGraphSimple)SpatialRelations.BuildVisibilityGraphSimple(g.Geometry, points, none, view)["VisibilityGraph"];
-            g.VisibilityGraph = vg;
+            var vg = (VisibilityGraphSimple)SpatialRelations.BuildVisibilityGraphSimple(g.Geometry, points, none, view, GPU: g.Gpu)["VisibilityGraph"];
+            if (!g.Gpu) g.VisibilityGraph = vg;
             PrintGraph(points, vg.GlobalVisibilityAdjMatrix, SpatialRelations.GetVisibilityPathSimple(vg, from, to),
                 SpatialRelations.CalculateVisibilityPropertiesSimple(vg, from), probes);
 
             Console.WriteLine("== SpatialRelations.BuildAccessibilityGraphSimple (CellSize 1 m, ViewHeight 1.6 m, LinkSize 1.5 m)");
-            var ag = (AccessibilityGraphSimple)SpatialRelations.BuildAccessibilityGraphSimple(g.Geometry, points, none, view, 1.6, 1.5)["AccessibilityGraph"];
+            var ag = (AccessibilityGraphSimple)SpatialRelations.BuildAccessibilityGraphSimple(g.Geometry, points, none, view, 1.6, 1.5, g.Gpu)["AccessibilityGraph"];
             PrintGraph(points, ag.GlobalAccessAdjMatrix, SpatialRelations.GetAccessibilityPathSimple(ag, from, to),
-                SpatialRelations.CalculateAccessibilityPropertiesSimple(ag, from), probes);
+                SpatialRelations.CalculateAccessibilityPropertiesSimple(ag, from, g.Gpu), probes);
         }
 
         static void PrintGraph(List<DS.Point> points, float[] adj, List<DS.Line> path, Dictionary<string, object> props, DS.Point[] probes)

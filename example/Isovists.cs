@@ -23,32 +23,34 @@ namespace Example
             var alongX = points.Select(p => DS.Vector.ByCoordinates(1, 0, 0)).ToList();
 
             Console.WriteLine("== Isovist.Isovist2D (ViewRange 20 m, 360°, Precision 10°)");
-            var iso = Isovist.Isovist2D(g.Geometry, g.Section, points, 20, none, 360, 10);
-            g.Isovist2D = (RIsovist)iso["Isovist"];
-            PrintIsovist2D(g.Isovist2D, points);
+            var iso = Isovist.Isovist2D(g.Geometry, g.Section, points, 20, none, 360, 10, g.Gpu);
+            var iso2D = (RIsovist)iso["Isovist"];
+            if (!g.Gpu) g.Isovist2D = iso2D;
+            PrintIsovist2D(iso2D, points);
             var names = (List<List<string>>)iso["PropertiesNames"];
             Console.WriteLine("  properties of {0}:", P(points[0]));
             for (int i = 0; i < names[0].Count; i++)
                 Console.WriteLine("    {0} = {1:0.###} {2}", names[0][i], ((double[][])iso["Properties"])[0][i], names[2][i]);
 
             Console.WriteLine("== Isovist.Isovist2D (90° along +X)");
-            var view90 = (RIsovist)Isovist.Isovist2D(g.Geometry, g.Section, points, 20, alongX, 90, 10)["Isovist"];
+            var view90 = (RIsovist)Isovist.Isovist2D(g.Geometry, g.Section, points, 20, alongX, 90, 10, g.Gpu)["Isovist"];
             PrintIsovist2D(view90, points);
             Console.WriteLine("  Area (m²): {0}", string.Join(", ", view90.PropertiesPerVantagePoints.Select(p => p[1].ToString("0.###"))));
 
             Console.WriteLine("== Isovist.GetRays, GetHitPoints, GetSurface (360° isovist)");
-            var rays = Isovist.GetRays(g.Isovist2D);
+            var rays = Isovist.GetRays(iso2D);
             Console.WriteLine("  rays per vantage point: {0}; first: {1}-{2}", string.Join(", ", rays.Select(r => r.Count)), P(rays[0][0].StartPoint), P(rays[0][0].EndPoint));
-            Console.WriteLine("  hit points per vantage point: {0}", string.Join(", ", Isovist.GetHitPoints(g.Isovist2D).Select(h => h.Count)));
-            var surfaces = Isovist.GetSurface(g.Isovist2D);
+            Console.WriteLine("  hit points per vantage point: {0}", string.Join(", ", Isovist.GetHitPoints(iso2D).Select(h => h.Count)));
+            var surfaces = Isovist.GetSurface(iso2D);
             Console.WriteLine("  {0} surfaces, perimeter points: {1}", surfaces.Count, string.Join(", ", surfaces.Select(s => s.PerimeterPoints.Count)));
 
             Console.WriteLine("== Isovist.Isovist3D (ViewHeight 1.6 m, 360° / 10°, vertical 90° / 10°, tilt 0)");
-            var iso3 = Isovist.Isovist3D(g.Geometry, points, 1.6, 20, none);
+            var iso3 = Isovist.Isovist3D(g.Geometry, points, 1.6, 20, none, GPU: g.Gpu);
             var r3 = (RIsovist)iso3["Isovist"];
             for (int v = 0; v < points.Count; v++)
                 Console.WriteLine("  {0}: {1} rays, hits on {2}, Volume {3:0.##} m³", P(points[v]), r3.RaysToVantagePoints.Count(i => i == v), HitIds(r3, v), r3.PropertiesPerVantagePoints[v][0]);
 
+            if (g.Gpu) return;
             Console.WriteLine("== Visualize.VisualizeResultsBasedOnView (2D properties of the {0} grid points on plan \"Level 1\")", g.VantagePoints.Count);
             var grid = Isovist.Isovist2D(g.Geometry, g.Section, g.VantagePoints, 20, none, 360, 10);
             var plan = new Revit.Elements.Views.FloorPlanView((Autodesk.Revit.DB.ViewPlan)g.Doc.GetElement(new Autodesk.Revit.DB.ElementId(902)));

@@ -18,6 +18,8 @@ namespace Example
         public Geometry Geometry;
         public CMap Section;
         public List<DS.Point> VantagePoints;
+        /// <summary>The GPU input of the nodes that have one.</summary>
+        public bool Gpu;
     }
 
     static partial class Program
@@ -37,6 +39,11 @@ namespace Example
             Graphs(g);
             Visibility(g);
             Nodes(g);
+
+            Console.WriteLine("==== The nodes with a GPU input once more, with GPU = true (the native acceleration library)");
+            g.Gpu = true;
+            Isovists(g);
+            Graphs(g);
         }
 
         static partial void Isovists(Graph g);

@@ -60,6 +60,29 @@ namespace Tests
             for (int i = 0; i < m[0].Length; i++) Assert.Equal(m[0][i], m[1][i]);
         }
 
+        static void SameIsovist(RIsovist cpu, RIsovist gpu, double tolerance)
+        {
+            Assert.Equal(cpu.RaysToVantagePoints, gpu.RaysToVantagePoints);
+            Assert.Equal(cpu.HitObjectsIdToRays, gpu.HitObjectsIdToRays);
+            for (int i = 0; i < cpu.RaysFt.Count(); i++) Assert.True(cpu.RaysFt[i].DistanceTo(gpu.RaysFt[i], 6) < 1e-3);
+            for (int v = 0; v < cpu.PropertiesPerVantagePoints.Count(); v++)
+                for (int k = 0; k < cpu.PropertiesPerVantagePoints[v].Length; k++)
+                    Assert.True(Math.Abs(cpu.PropertiesPerVantagePoints[v][k] - gpu.PropertiesPerVantagePoints[v][k]) <= tolerance * Math.Max(1, Math.Abs(cpu.PropertiesPerVantagePoints[v][k])), $"point {v} property {k}");
+        }
+
+        [Fact]
+        public void IsovistsOnTheGpuEqualTheCpu()
+        {
+            var geo = Model.Geometry();
+            var r = Grid.CreateVantagePointsAndSectionByFloors(geo, 1, 1.6);
+            var pts = (List<DS.Point>)r["VantagePoints"];
+            var dirs = pts.Select(p => DS.Vector.ByCoordinates(1, 1, 0)).ToList();
+            var iso2 = new[] { false, true }.Select(gpu => (RIsovist)Isovist.Isovist2D(geo, (CMap)r["Section"], pts, 20, dirs, 120, 5, gpu)["Isovist"]).ToArray();
+            SameIsovist(iso2[0], iso2[1], 1e-4);
+            var iso3 = new[] { false, true }.Select(gpu => (RIsovist)Isovist.Isovist3D(geo, pts.Take(5).ToList(), 1.6, 20, new List<DS.Vector>(), GPU: gpu)["Isovist"]).ToArray();
+            SameIsovist(iso3[0], iso3[1], 1e-4);
+        }
+
         [Fact]
         public void AMissingSceneFileRaisesTheLibrarysError()
         {

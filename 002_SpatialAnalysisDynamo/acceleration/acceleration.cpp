@@ -418,7 +418,7 @@ void isovist2DProperties(const P2& eye, const std::vector<P2>& hit, const std::v
     double drift = std::hypot(dx, dy) * M;
     double driftAngle = drift > 1e-12 ? std::atan2(dy, dx) / DEG : 0;
     if (driftAngle < 0) driftAngle += 360;
-    if (driftAngle >= 360) driftAngle -= 360;
+    if ((float)driftAngle >= 360.0f) driftAngle = 0;  // the float result stays in [0, 360)
 
     double v[ISOVIST2D_PROPS] = {
         per,                                               // 0 Perimeter, m
