@@ -17,15 +17,6 @@ namespace SpatialAnalysisDynamo
     /// </summary>
     internal class CIsovist2D
     {
-        [DllImport("acceleration.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
-        static extern void CalculateIsovist2D(SharedPoint[] vp, SharedPoint[] vd, int sizevd,
-            SharedLine[] obst, int sizeobst, double ViewHeight, double ViewRange, double HorizontalViewAngle,
-            double HorizontalPrecision,
-            string path, [Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 12)] out SharedPoint[] hits,
-            [Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 13)] out float[] props,
-            out int hitsSize, out int propsSize, [Out, MarshalAs(UnmanagedType.LPStr)] StringBuilder log,
-            string logPath);
-
         /// <summary>
         /// Rows: names (in the order of the Isovist2DPropertiesNames node and of every properties
         /// array), descriptions, units, and the suffix of styles and analysis views.

@@ -17,14 +17,6 @@ namespace SpatialAnalysisDynamo
     /// </summary>
     internal class CIsovist3D
     {
-        [DllImport("acceleration.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
-        static extern void CalculateIsovist3D(SharedPoint[] vp, SharedPoint[] vd, int sizevd,
-            double ViewHeight, double ViewRange, double HorizontalViewAngle, double HorizontalPrecision, double VerticalViewAngle, double VerticalPrecision,
-            string path, [Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 12)] out SharedPoint[] hits,
-            [Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 13)] out float[] props,
-            out int hitsSize, out int propsSize, [Out, MarshalAs(UnmanagedType.LPStr)] StringBuilder log,
-            string logPath);
-
         /// <summary>Rows: names, descriptions, units, and the suffix of styles and analysis views.</summary>
         public static List<List<string>> PropertiesNames = new List<List<string>>()
         {

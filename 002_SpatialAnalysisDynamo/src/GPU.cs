@@ -74,7 +74,7 @@ namespace SpatialAnalysisDynamo
         /// index 13. The two arrays are sized independently.
         /// </summary>
         [DllImport("acceleration.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
-        unsafe static extern void CalculateIsovist2D(SharedPoint[] vp, SharedPoint[] vd, int sizevd,
+        internal unsafe static extern void CalculateIsovist2D(SharedPoint[] vp, SharedPoint[] vd, int sizevd,
             SharedLine[] obst, int sizeobst, double ViewHeight, double ViewRange, double HorizontalViewAngle,
             double HorizontalPrecision,
             string path, [Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 12)] out SharedPoint[] hits,
@@ -87,7 +87,7 @@ namespace SpatialAnalysisDynamo
         /// out-array size indices are the same as in the 2D call.
         /// </summary>
         [DllImport("acceleration.dll", CharSet = CharSet.Ansi, CallingConvention = CallingConvention.Cdecl)]
-        unsafe static extern void CalculateIsovist3D(SharedPoint[] vp, SharedPoint[] vd, int sizevd,
+        internal unsafe static extern void CalculateIsovist3D(SharedPoint[] vp, SharedPoint[] vd, int sizevd,
             double ViewHeight, double ViewRange, double HorizontalViewAngle, double HorizontalPrecision, double VerticalViewAngle, double VerticalPrecision,
             string path, [Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 12)] out SharedPoint[] hits,
             [Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 13)] out float[] props,
