@@ -126,9 +126,7 @@ namespace ProtoCore.AST.AssociativeAST
 
         public static IntNode BuildIntNode(long value) => new IntNode(value);
 
-        public static DoubleNode BuildDoubleNode(double value) => new DoubleNode(value);
 
-        public static BooleanNode BuildBooleanNode(bool value) => new BooleanNode(value);
 
         public static ExprListNode BuildExprList(List<AssociativeNode> nodes) =>
             new ExprListNode { Exprs = nodes ?? new List<AssociativeNode>() };

@@ -43,9 +43,6 @@ namespace Autodesk.DesignScript.Geometry
 
         public static Vector ByCoordinates(double x, double y, double z) => new Vector(x, y, z);
 
-        public static Vector ByTwoPoints(Point start, Point end) =>
-            new Vector(end.X - start.X, end.Y - start.Y, end.Z - start.Z);
-
         public double X { get; }
         public double Y { get; }
         public double Z { get; }

@@ -12,7 +12,6 @@ namespace Autodesk.Revit.ApplicationServices
 {
     public partial class Application
     {
-        public string VersionNumber => "2020";
 
         /// <summary>
         /// Reads {"elements": [...]}; each element has "class" (Floor, FloorType, Wall, WallType,

@@ -30,7 +30,6 @@ namespace Autodesk.Revit.DB.Analysis
         public Color MaxColor { get; set; }
         public Color MinColor { get; set; }
         public void SetIntermediateColors(IList<AnalysisDisplayColorEntry> colors) { intermediate = new List<AnalysisDisplayColorEntry>(colors); }
-        public IList<AnalysisDisplayColorEntry> GetIntermediateColors() => intermediate;
     }
 
     public class AnalysisDisplayLegendSettings
@@ -143,7 +142,6 @@ namespace Autodesk.Revit.DB.Analysis
 
         public int RegisterResult(AnalysisResultSchema schema) { results.Add(schema); return results.Count - 1; }
         public IList<int> GetRegisteredResults() => Enumerable.Range(0, results.Count).ToList();
-        public AnalysisResultSchema GetResultSchema(int index) => results[index];
 
         public int AddSpatialFieldPrimitive() => AddSpatialFieldPrimitive(null, Transform.Identity);
         public int AddSpatialFieldPrimitive(Face face, Transform transform)

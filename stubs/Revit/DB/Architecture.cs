@@ -36,7 +36,6 @@ namespace Autodesk.Revit.DB.Architecture
 
     public class Stairs : Element
     {
-        public ICollection<ElementId> GetStairsRuns() => Document.All.OfType<StairsRun>().Where(r => r.StairsId == Id).Select(r => r.Id).ToList();
     }
 
     public class StairsRun : Element

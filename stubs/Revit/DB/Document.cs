@@ -35,7 +35,6 @@ namespace Autodesk.Revit.DB
         public Material Material { get; set; }
         public Color LineColor { get; set; } = new Color(0, 0, 0);
         public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
-        public bool AllowsBoundParameters => true;
         public bool get_AllowsVisibilityControl(View view) => true;
         public bool get_Visible(View view) => !visibleIn.TryGetValue(view.Id.IntegerValue, out bool v) || v;
         public void set_Visible(View view, bool visible) { visibleIn[view.Id.IntegerValue] = visible; }
@@ -123,8 +122,6 @@ namespace Autodesk.Revit.DB
         public Autodesk.Revit.ApplicationServices.Application Application { get; internal set; }
         public string Title { get; internal set; } = "";
         public string PathName { get; internal set; } = "";
-        public bool IsFamilyDocument => false;
-        public bool IsModifiable => Transaction.Open(this) != null;
         public View ActiveView { get; set; }
 
         public Document()
@@ -187,7 +184,6 @@ namespace Autodesk.Revit.DB
         }
         public TransactionStatus Commit() { open.Remove(doc); return status = TransactionStatus.Committed; }
         public TransactionStatus RollBack() { open.Remove(doc); return status = TransactionStatus.RolledBack; }
-        public TransactionStatus GetStatus() => status;
         public bool HasStarted() => status == TransactionStatus.Started;
         public void Dispose() { if (status == TransactionStatus.Started) RollBack(); }
     }
@@ -246,10 +242,8 @@ namespace Autodesk.Revit.DB
         FilteredElementCollector Keep(Func<Element, bool> f) { items = items.Where(f).ToList(); return this; }
         public FilteredElementCollector WherePasses(ElementFilter filter) => Keep(filter.Passes);
         public FilteredElementCollector OfCategory(BuiltInCategory category) => WherePasses(new ElementCategoryFilter(category));
-        public FilteredElementCollector OfCategoryId(ElementId categoryId) => WherePasses(new ElementCategoryFilter(categoryId));
         public FilteredElementCollector OfClass(Type type) => WherePasses(new ElementClassFilter(type));
         public FilteredElementCollector WhereElementIsNotElementType() => Keep(e => !(e is ElementType));
-        public FilteredElementCollector WhereElementIsElementType() => Keep(e => e is ElementType);
         public FilteredElementCollector Excluding(ICollection<ElementId> ids)
         {
             if (ids == null || ids.Count == 0) throw new ArgumentException("The input collection is empty.");
@@ -258,9 +252,6 @@ namespace Autodesk.Revit.DB
         }
         public IList<Element> ToElements() => items.ToList();
         public ICollection<ElementId> ToElementIds() => items.Select(e => e.Id).ToList();
-        public Element FirstElement() => items.FirstOrDefault();
-        public ElementId FirstElementId() => items.FirstOrDefault()?.Id;
-        public int GetElementCount() => items.Count();
         public IEnumerator<Element> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -269,7 +260,6 @@ namespace Autodesk.Revit.DB
     {
         public ElementId ElementId { get; }
         public XYZ GlobalPoint { get; internal set; }
-        public ElementId LinkedElementId => ElementId.InvalidElementId;
         public Reference(ElementId id) { ElementId = id; }
     }
 

@@ -21,7 +21,6 @@ namespace Autodesk.Revit.DB
         // Solids given directly, or through a GeometryInstance (families).
         internal readonly List<Solid> Solids = new List<Solid>();
         internal bool SolidsInInstance;
-        public bool Pinned { get; set; }
         public bool IsValidObject => Document != null && Document.GetElement(Id) == this;
 
         public ElementId GetTypeId() => TypeId;
@@ -89,10 +88,8 @@ namespace Autodesk.Revit.DB
         public Definition Definition { get; }
         public StorageType StorageType { get; }
         public bool IsReadOnly { get; internal set; }
-        public bool HasValue => value != null;
         internal Parameter(Definition d, StorageType s, object v) { Definition = d; StorageType = s; value = v; }
         public int AsInteger() => value is ElementId e ? e.IntegerValue : Convert.ToInt32(value ?? 0);
-        public double AsDouble() => Convert.ToDouble(value ?? 0.0);
         public string AsString() => value?.ToString();
         public string AsValueString() => value?.ToString();
         public ElementId AsElementId() => value as ElementId ?? ElementId.InvalidElementId;
@@ -127,7 +124,6 @@ namespace Autodesk.Revit.DB
     public partial class Level : Element
     {
         public double Elevation { get; internal set; }
-        public double ProjectElevation => Elevation;
     }
 
     public partial class Material : Element
@@ -152,7 +148,6 @@ namespace Autodesk.Revit.DB
     {
         public FamilySymbol Symbol => Document.GetElement(TypeId) as FamilySymbol;
         public XYZ FacingOrientation { get; internal set; } = XYZ.BasisY;
-        public Element Host { get; internal set; }
     }
     public class GenericForm : Element
     {
@@ -177,7 +172,6 @@ namespace Autodesk.Revit.DB
         public bool IsTemplate => false;
         public Level GenLevel => Document.GetElement(LevelId) as Level;
         public BoundingBoxXYZ CropBox { get; set; }
-        public bool CropBoxActive { get; set; }
         public DisplayStyle DisplayStyle { get; set; } = DisplayStyle.HLR;
         public ViewDetailLevel DetailLevel { get; set; } = ViewDetailLevel.Coarse;
         public XYZ ViewDirection { get; internal set; } = new XYZ(0, 0, -1);

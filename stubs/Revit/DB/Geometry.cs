@@ -15,7 +15,6 @@ namespace Autodesk.Revit.DB
 
     public abstract class GeometryObject : APIObject
     {
-        public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
         public bool Visibility => true;
     }
 
@@ -25,7 +24,6 @@ namespace Autodesk.Revit.DB
     {
         public abstract XYZ GetEndPoint(int index);
         public abstract double Length { get; }
-        public virtual bool IsBound => true;
         public abstract XYZ Evaluate(double parameter, bool normalized);
         public abstract IList<XYZ> Tessellate();
         public abstract Curve CreateTransformed(Transform t);
@@ -58,7 +56,6 @@ namespace Autodesk.Revit.DB
             if (start.DistanceTo(end) < 1e-9) throw new ArgumentException("Curve length is too small.");
             return new Line(start, end);
         }
-        public static Line CreateUnbound(XYZ origin, XYZ direction) => new Line(origin, origin + direction);
         public XYZ Origin => s;
         public XYZ Direction => (e - s).Normalize();
         public override XYZ GetEndPoint(int index) => index == 0 ? s : e;
@@ -75,7 +72,6 @@ namespace Autodesk.Revit.DB
         public CurveLoop() { }
         public static CurveLoop Create(IList<Curve> curves) { var l = new CurveLoop(); l.curves.AddRange(curves); return l; }
         public void Append(Curve c) => curves.Add(c);
-        public int NumberOfCurves() => curves.Count;
         public IEnumerator<Curve> GetEnumerator() => curves.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -85,7 +81,6 @@ namespace Autodesk.Revit.DB
         readonly Line line;
         internal Edge(Line line) { this.line = line; }
         public Curve AsCurve() => line;
-        public double ApproximateLength => line.Length;
         public IList<XYZ> Tessellate() => line.Tessellate();
     }
 
@@ -127,7 +122,6 @@ namespace Autodesk.Revit.DB
         }
         public XYZ ComputeNormal(UV point) => Normal;
 
-        public EdgeArray EdgeLoops => null;
         public IList<CurveLoop> GetEdgesAsCurveLoops()
         {
             var loop = new CurveLoop();
@@ -183,7 +177,6 @@ namespace Autodesk.Revit.DB
     public class PlanarFace : Face
     {
         internal PlanarFace(List<XYZ> vertices, XYZ normal, Element owner) { Vertices = vertices; Normal = normal; Owner = owner; }
-        public XYZ FaceNormal => Normal;
         public XYZ Origin => Vertices[0];
     }
 

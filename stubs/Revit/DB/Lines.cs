@@ -18,7 +18,6 @@ namespace Autodesk.Revit.DB
         internal GraphicsStyle Style;
         readonly Dictionary<GraphicsStyleType, int> lineWeights = new Dictionary<GraphicsStyleType, int>();
         public void SetLineWeight(int lineWeight, GraphicsStyleType graphicsStyleType) { lineWeights[graphicsStyleType] = lineWeight; }
-        public int? GetLineWeight(GraphicsStyleType graphicsStyleType) => lineWeights.TryGetValue(graphicsStyleType, out int w) ? w : (int?)null;
         public GraphicsStyle GetGraphicsStyle(GraphicsStyleType graphicsStyleType) => Style;
     }
 
