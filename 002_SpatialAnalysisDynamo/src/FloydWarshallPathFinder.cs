@@ -22,8 +22,18 @@ namespace SpatialAnalysisDynamo
         /// </summary>
         internal static void CalculateFloydWarshalEqualityCheckParallel(ParallelOptions options, float[] adj, ref int[] next, ref float[] dist, ref float[] turns, int n)
         {
-            float[] d = dist, t = turns;
-            int[] p = next;
+            Run(options, next, dist, turns, n);
+        }
+
+        /// <summary>Floyd–Warshall on dist, without turns: only a strictly shorter path is taken.</summary>
+        internal static void CalculateFloydWarshalParallel(ParallelOptions options, float[] adj, ref int[] next, ref float[] dist, int n)
+        {
+            Run(options, next, dist, null, n);
+        }
+
+        static void Run(ParallelOptions options, int[] p, float[] d, float[] t, int n)
+        {
+            float tolerance = t == null ? 0 : Tolerance;
             for (int k = 0; k < n; k++)
             {
                 int kk = k;
@@ -36,40 +46,12 @@ namespace SpatialAnalysisDynamo
                         float kj = d[kk * n + j];
                         if (!IsEdge(kj) || j == kk) continue;
                         float through = ik + kj, current = d[i * n + j];
-                        float throughTurns = t[i * n + kk] + t[kk * n + j];
-                        bool shorter = !IsEdge(current) || through < current - Tolerance;
-                        bool sameButStraighter = IsEdge(current) && Math.Abs(through - current) <= Tolerance && throughTurns < t[i * n + j];
+                        bool shorter = !IsEdge(current) || through < current - tolerance;
+                        bool sameButStraighter = t != null && IsEdge(current) && Math.Abs(through - current) <= Tolerance && t[i * n + kk] + t[kk * n + j] < t[i * n + j];
                         if (shorter || sameButStraighter)
                         {
                             d[i * n + j] = shorter ? through : current;
-                            t[i * n + j] = throughTurns;
-                            p[i * n + j] = p[kk * n + j];
-                        }
-                    }
-                });
-            }
-        }
-
-        /// <summary>Floyd–Warshall on dist, without turns.</summary>
-        internal static void CalculateFloydWarshalParallel(ParallelOptions options, float[] adj, ref int[] next, ref float[] dist, int n)
-        {
-            float[] d = dist;
-            int[] p = next;
-            for (int k = 0; k < n; k++)
-            {
-                int kk = k;
-                Parallel.For(0, n, options, i =>
-                {
-                    float ik = d[i * n + kk];
-                    if (!IsEdge(ik) || i == kk) return;
-                    for (int j = 0; j < n; j++)
-                    {
-                        float kj = d[kk * n + j];
-                        if (!IsEdge(kj) || j == kk) continue;
-                        float current = d[i * n + j];
-                        if (!IsEdge(current) || ik + kj < current)
-                        {
-                            d[i * n + j] = ik + kj;
+                            if (t != null) t[i * n + j] = t[i * n + kk] + t[kk * n + j];
                             p[i * n + j] = p[kk * n + j];
                         }
                     }
