@@ -66,6 +66,11 @@ namespace Example
                 Console.WriteLine("  {0}: {1} elements, {2} faces", byCat.Key, byCat.Count(), geo.FacesToCategory.Count(f => f.Value == byCat.Key));
             Console.WriteLine("  analysis faces {0}, obstacle faces {1}, triangles {2}", geo.FaceIdsAnalysis.Count, geo.FaceIdsObstacle.Count, geo.TrianglesCount);
             Console.WriteLine("  scene file {0} ({1} lines)", geo.SceneObjPath, File.ReadAllLines(geo.SceneObjPath).Length);
+            // Dynamo's scheduler runs a node again when it is modified with a forced run.
+            prepare.Modified += (node, force) => { if (force) Dynamo.Engine.NodeEvaluator.Evaluate(node); };
+            prepare.ButtonCommand.Execute(null);
+            Console.WriteLine("  after Refresh, counters: floors {0}, walls {1}, windows {2}, doors {3}, stairs and ramps {4}, columns {5}, masses {6}, triangles {7}",
+                prepare.FloorsValue, prepare.WallsValue, prepare.WindowsValue, prepare.DoorsValue, prepare.StairsValue, prepare.ColumnsValue, prepare.MassesValue, prepare.TrianglesValue);
 
             Console.WriteLine("== Grid.CreateVantagePointsAndSectionByFloors (CellSize 0.3 m, SectionHeight 1.6 m)");
             var byFloors = Grid.CreateVantagePointsAndSectionByFloors(geo, 0.3, 1.6, 9000);

@@ -35,12 +35,15 @@ namespace Tests
             for (int i = 0; i < cpu.Count; i++) Assert.True(cpu[i].StartPoint.DistanceTo(gpu[i].StartPoint) < 1e-6 && cpu[i].EndPoint.DistanceTo(gpu[i].EndPoint) < 1e-6);
         }
 
-        [Fact]
-        public void VisibilityGraphOnTheGpuEqualsTheCpu()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void VisibilityGraphOnTheGpuEqualsTheCpu(bool useLinkSize)
         {
             var geo = Model.Geometry();
             var pts = Grid1m(geo);
-            var g = new[] { false, true }.Select(gpu => (VisibilityGraphSimple)SpatialRelations.BuildVisibilityGraphSimple(geo, pts, None, View(), 1.6, false, 0.6, gpu)["VisibilityGraph"]).ToArray();
+            // 1.999 m: the pairs 2 m apart lie just beyond the link size.
+            var g = new[] { false, true }.Select(gpu => (VisibilityGraphSimple)SpatialRelations.BuildVisibilityGraphSimple(geo, pts, None, View(), 1.6, useLinkSize, 1.999, gpu)["VisibilityGraph"]).ToArray();
             SameMatrix(g[0].GlobalVisibilityDistMatrix, g[1].GlobalVisibilityDistMatrix);
             SameMatrix(g[0].GlobalVisibilityTurnMatrix, g[1].GlobalVisibilityTurnMatrix);
             var path = g.Select(v => SpatialRelations.GetVisibilityPathSimple(v, DS.Point.ByCoordinates(2, 1, 0), DS.Point.ByCoordinates(10, 1, 0))).ToArray();

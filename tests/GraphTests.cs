@@ -68,6 +68,15 @@ namespace Tests
         }
 
         [Fact]
+        public void APairInsideTheDoorOpeningIsLinkedThoughTheWallGoesOnBeyondIt()
+        {
+            // The segment runs along the opening (y 8..12 ft) towards the wall's upper part.
+            var geo = Model.Geometry();
+            var pts = new List<DS.Point> { P(20 * Ft, 9 * Ft), P(20 * Ft, 11 * Ft) };
+            Assert.True(Linked(Vis(geo, pts).GlobalVisibilityAdjMatrix, pts, 20 * Ft, 9 * Ft, 20 * Ft, 11 * Ft));
+        }
+
+        [Fact]
         public void GetVisibilityPathSimpleTurnsThroughTheDoor()
         {
             var geo = Model.Geometry();

@@ -78,8 +78,12 @@ namespace Tests
         [Fact]
         public void VisualizeResultsBasedOnViewFillsAnalysisViews()
         {
-            var points = Points(5, 5, 33, 5);
-            var result = Isovist2D(null, points, 20, Default, 360, 10);
+            // Over 1000 points, so that the results go in more than one primitive.
+            var geometry = Model.Geometry();
+            var grid = Grid.CreateVantagePointsAndSectionByFloors(geometry, 0.2, 1.6);
+            var points = (List<DS.Point>)grid["VantagePoints"];
+            Assert.True(points.Count > 1000);
+            var result = Isovist.Isovist2D(geometry, (CMap)grid["Section"], points, 20, Default, 360, 30);
             var props = (double[][])result["Properties"];
             var doc = DocumentManager.Instance.CurrentDBDocument;
             var plan = new Revit.Elements.Views.FloorPlanView((ViewPlan)doc.GetElement(new ElementId(902)));
@@ -92,11 +96,13 @@ namespace Tests
             Assert.IsType<ViewPlan>(all);
             Assert.Equal(2, all.get_Parameter(BuiltInParameter.MODEL_GRAPHICS_STYLE).AsInteger());
             Assert.Equal("Isovist2D", doc.GetElement(all.AnalysisDisplayStyleId).Name);
-            var primitive = SpatialFieldManager.GetSpatialFieldManager(all).Primitives.Values.Single();
-            Assert.Equal(33, ((FieldDomainPointsByXYZ)primitive.Points).Points[1].X, 9);
-            Assert.Equal(props[1], primitive.Values.Values[1].Values);
-            var area = SpatialFieldManager.GetSpatialFieldManager(views.Single(v => v.Name.EndsWith(" Area"))).Primitives.Values.Single();
-            Assert.Equal(props.Select(p => p[1]), area.Values.Values.Select(v => v.Values.Single()));
+            var primitives = SpatialFieldManager.GetSpatialFieldManager(all).Primitives.Values.ToList();
+            // FilterNullPoints leaves out the points with a value of 0 here.
+            var kept = Enumerable.Range(0, points.Count).Where(i => !props[i].Contains(0)).ToList();
+            Assert.Equal(kept.Select(i => Math.Round(points[i].X / Ft, 9)), primitives.SelectMany(p => ((FieldDomainPointsByXYZ)p.Points).Points).Select(p => Math.Round(p.X, 9)));
+            Assert.Equal(kept.Select(i => props[i]), primitives.SelectMany(p => p.Values.Values).Select(v => v.Values.ToArray()));
+            var area = SpatialFieldManager.GetSpatialFieldManager(views.Single(v => v.Name.EndsWith(" Area"))).Primitives.Values;
+            Assert.Equal(props.Select(p => p[1]), area.SelectMany(p => p.Values.Values).Select(v => v.Values.Single()));
         }
 
         [Fact]

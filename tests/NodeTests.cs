@@ -23,7 +23,7 @@ namespace Tests
                 "{\"id\":61,\"class\":\"FamilySymbol\",\"category\":\"OST_Windows\",\"params\":{\"Glass Material\":{\"elementId\":60,\"group\":\"PG_MATERIALS\",\"type\":\"Material\"}}}," +
                 "{\"id\":62,\"class\":\"FamilyInstance\",\"category\":\"OST_Windows\",\"typeId\":61,\"params\":{\"IsObstacle\":1},\"instance\":true," +
                 "\"solids\":[{\"loop\":[[3,0.1],[6,0.1],[6,0.4],[3,0.4]],\"zmin\":3,\"zmax\":7}]},";
-            Model.Open(Model.Box(10, window));
+            var doc = Model.Open(Model.Box(10, window));
             var node = new PrepareGeometryCustomNodeModel();
             var geometry = (Geometry)NodeEvaluator.Evaluate(node)[0];
             Assert.Equal("1 / 1", node.FloorsValue);
@@ -32,6 +32,11 @@ namespace Tests
             Assert.Equal(geometry.TrianglesCount.ToString(), node.TrianglesValue);
             Assert.True(File.Exists(geometry.SceneObjPath));
             Assert.Contains(node.GUID.ToString(), geometry.SceneObjPath);
+            // Refresh after the window is gone: Dynamo runs a node modified with a forced run again.
+            doc.Delete(new ElementId(62));
+            node.Modified += (n, force) => { if (force) NodeEvaluator.Evaluate(n); };
+            node.ButtonCommand.Execute(null);
+            Assert.Equal("0 / 0", node.WindowsValue);
         }
 
         [Fact]

@@ -528,7 +528,7 @@ namespace GUIComponents
         [Autodesk.DesignScript.Runtime.IsVisibleInDynamoLibrary(false)]
         public override IEnumerable<AssociativeNode> BuildOutputAst(List<AssociativeNode> inputAstNodes)
         {
-            var type = AstFactory.BuildFunctionCall(new Func<string, string, string>(ActivityType), new List<AssociativeNode> { inputAstNodes[1], AstFactory.BuildStringNode(SelectedItem) });
+            var type = AstFactory.BuildFunctionCall(new Func<string, string, string>(SpatialAnalysisDynamo.SpatialRelations.ActivityType), new List<AssociativeNode> { inputAstNodes[1], AstFactory.BuildStringNode(SelectedItem) });
             var result = AstFactory.BuildFunctionCall(
                 new Func<string, List<Autodesk.DesignScript.Geometry.Point>, SpatialAnalysisDynamo.SpatialRelations.OutPortDictionary>(SpatialAnalysisDynamo.SpatialRelations.CreateActivityTypesDisctionary),
                 new List<AssociativeNode> { type, inputAstNodes[0] });
@@ -538,12 +538,6 @@ namespace GUIComponents
                 AstFactory.BuildAssignment(AstFactory.BuildIdentifier(AstIdentifierBase + "_dataBridge"),
                     DataBridge.GenerateBridgeDataAst(GUID.ToString(), AstFactory.BuildExprList(inputAstNodes)))
             };
-        }
-
-        [Autodesk.DesignScript.Runtime.IsVisibleInDynamoLibrary(false)]
-        public static string ActivityType(string CustomType, string SelectedItem)
-        {
-            return string.IsNullOrEmpty(CustomType) ? SelectedItem : CustomType;
         }
 
         #endregion

@@ -91,7 +91,7 @@ namespace GUIComponents
     private string massesValue = "0";
 
     /// <summary>
-    /// Toggled by ButtonCommand; the shown code only flips it and marks the node modified.
+    /// Toggled by ButtonCommand (Refresh), which also makes Dynamo run the node again.
     /// </summary>
     public bool val = false;
 
@@ -134,8 +134,8 @@ namespace GUIComponents
     private void Flip(object obj)
     {
       val = !val;
-      // Passing false marks the node modified without forcing re-execution.
-      OnNodeModified(false);
+      // Passing true forces Dynamo to run the node again, so the model is read anew.
+      OnNodeModified(true);
     }
 
     /// <summary>

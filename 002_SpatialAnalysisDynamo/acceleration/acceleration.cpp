@@ -42,7 +42,7 @@ const double DEG = PI / 180.0;
 const float INF = std::numeric_limits<float>::infinity();
 const double SEG_EPS = 1e-6;     // a blocker must lie strictly inside the segment: EPS < t < 1-EPS
 const double RAY_EPS = 1e-6;     // ray hits closer than this (ft) to the eye are ignored
-const float LINK_TOL = 0.01f;    // ft of slack on the link size (float rounding of grid points)
+const float LINK_TOL = 0.01f;    // ft of slack on the accessibility link size, as AccessibilityGraphSimple has
 const float EQUAL_TOL = 1e-3f;   // ft: path lengths this close count as equal (turn check)
 const double SHARED_END = 0.01;  // ft: obstacle lines whose ends are this close are connected
 
@@ -240,10 +240,10 @@ public:
 // ---------------------------------------------------------------- graphs
 
 // Direct links: hits = dist = link length (ft) or +inf. Pair (i, j) is linked when its length is
-// within linkSize (+LINK_TOL; linkSize <= 0 or non-finite: no limit) and the segment between the
+// within linkSize (+slack; linkSize <= 0 or non-finite: no limit) and the segment between the
 // points lifted by `lift` crosses no triangle. Every point is linked to itself (length 0), as the
 // C# CPU builders do.
-void buildLinks(const SharedPoint* vp, int n, double lift, double linkSize, const Scene& scene,
+void buildLinks(const SharedPoint* vp, int n, double lift, double linkSize, float slack, const Scene& scene,
                 std::vector<float>& hits, std::vector<float>& dist) {
     bool limit = linkSize > 0 && std::isfinite(linkSize);
     hits.assign((size_t)n * n, INF);
@@ -254,7 +254,7 @@ void buildLinks(const SharedPoint* vp, int n, double lift, double linkSize, cons
         for (int j = i; j < n; ++j) {
             V3 b(vp[j]);
             float d = (float)len(b - a);
-            if (limit && d > (float)linkSize + LINK_TOL) continue;
+            if (limit && d > linkSize + slack) continue;
             if (j != i && scene.blocked(a + V3(0, 0, lift), b + V3(0, 0, lift))) continue;
             dist[(size_t)i * n + j] = dist[(size_t)j * n + i] = d;
         }
@@ -470,7 +470,7 @@ ACC_EXPORT void CalculateVisibilityGraph(const SharedPoint* vp, int size, double
         if (!e.empty()) return e;
         Scene scene(std::move(tris));
         triangles = scene.size();
-        buildLinks(vp, size, vh, ls, scene, h, d);
+        buildLinks(vp, size, vh, ls, 0, scene, h, d);
         for (auto& x : h) if (!std::isinf(x)) x = 1;
         t = h;
         floydWarshall(size, d, p, &t);
@@ -483,7 +483,7 @@ ACC_EXPORT void CalculateVisibilityGraph(const SharedPoint* vp, int size, double
                                                      std::to_string(triangles) + " triangles");
 }
 
-// Accessibility graph (AccessibilityGraph.cs / GPU.cs). Link when length <= LinkSize and the
+// Accessibility graph (AccessibilityGraph.cs / GPU.cs). Link when length <= LinkSize + LINK_TOL and the
 // segment between the points as given is free. hits: link length (ft) or +inf; dist: shortest
 // path length (ft) or +inf; parent as in the visibility graph. N*N, row-major, row = source.
 ACC_EXPORT void CalculateAccessibilityGraph(const SharedPoint* vp, int size, double LinkSize, const char* path,
@@ -499,7 +499,7 @@ ACC_EXPORT void CalculateAccessibilityGraph(const SharedPoint* vp, int size, dou
         if (!e.empty()) return e;
         Scene scene(std::move(tris));
         triangles = scene.size();
-        buildLinks(vp, size, 0, LinkSize, scene, h, d);
+        buildLinks(vp, size, 0, LinkSize, LINK_TOL, scene, h, d);
         floydWarshall(size, d, p, nullptr);
         return "";
     });

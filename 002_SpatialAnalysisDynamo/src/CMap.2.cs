@@ -405,8 +405,9 @@ namespace SpatialAnalysisDynamo
             double v = inv_det * rayVector.DotProduct(Q);
             //The intersection lies outside of the triangle
             if (v < 0f || u + v > 1f) return false;
+            // rayVector runs from one point to the other, so only a hit between the two counts.
             double t = inv_det * edge2.DotProduct(Q);
-            if (t > EPSILON) //ray intersection
+            if (t > EPSILON && t < 1 - EPSILON) //ray intersection
             {
                 return true;
             }

@@ -1,4 +1,5 @@
 using System.Windows;
+using Autodesk.DesignScript.Runtime;
 
 namespace GUIHelpers.Forms
 {
@@ -6,6 +7,7 @@ namespace GUIHelpers.Forms
     /// Tooltip shown beside an analysis line under the cursor: its hit count, hit percentage and
     /// a custom text (see ObjectVisibility.IdlingHandler).
     /// </summary>
+    [IsVisibleInDynamoLibrary(false)]
     public partial class LineTooltip : Window
     {
         public LineTooltip()

@@ -704,6 +704,15 @@ namespace SpatialAnalysisDynamo
             }
             return typeDictionary;
         }
+        /// <summary>
+        /// The activity of the ActivityTypes node: CustomType when it is given, else the chosen
+        /// item. It lives here because Dynamo imports no functions from an assembly with NodeModels.
+        /// </summary>
+        [IsVisibleInDynamoLibrary(false)]
+        public static string ActivityType(string CustomType, string SelectedItem)
+        {
+            return string.IsNullOrEmpty(CustomType) ? SelectedItem : CustomType;
+        }
         [IsVisibleInDynamoLibrary(false)]
         public struct OutPortDictionary
         {

@@ -1,4 +1,5 @@
 using System;
+using Autodesk.DesignScript.Runtime;
 
 namespace SpatialAnalysisDynamo
 {
@@ -6,6 +7,7 @@ namespace SpatialAnalysisDynamo
     /// A plain 3D vector or point in the units of its caller (feet on the Revit side). Operators
     /// return new objects, so a vector is never changed by arithmetic.
     /// </summary>
+    [IsVisibleInDynamoLibrary(false)]
     public class Vector3d
     {
         public double X { get; set; }

@@ -450,8 +450,8 @@ namespace SpatialAnalysisDynamo
             else
             {
                 FloydWarshallPathFinder.GetShortestPathIds(GlobalVisibilityNextMatrix, Grid.Global1DGrid.Count(), FromInd, Toind, ref Paths);
-                // Remove is called with the distance and adjacency matrices after the route is
-                // read, so this changes state that later calls and the measure method read.
+                // Remove reads the distance and adjacency matrices to drop needless inner points
+                // from the route; it changes only the route, not the matrices.
                 FloydWarshallPathFinder.Remove(GlobalVisibilityDistMatrix,
                                                 GlobalVisibilityAdjMatrix,
                                                Grid.Global1DGrid.Count(),

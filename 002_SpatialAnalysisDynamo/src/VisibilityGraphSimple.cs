@@ -318,8 +318,8 @@ namespace SpatialAnalysisDynamo
                 return null;
 
             FloydWarshallPathFinder.GetShortestPathIds(GlobalVisibilityNextMatrix, VantagePoints.Count(), FromInd, Toind, ref path);
-            // Remove is called with the distance and adjacency matrices after the path ids are
-            // read, so the path must be taken before these matrices change.
+            // Remove reads the distance and adjacency matrices to drop needless inner points
+            // from the path; it changes only the path, not the matrices.
             FloydWarshallPathFinder.Remove(GlobalVisibilityDistMatrix, GlobalVisibilityAdjMatrix, VantagePoints.Count(), path);
             var result = CreateLinesFromPoints(path,0);
 

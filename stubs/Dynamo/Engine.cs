@@ -82,6 +82,11 @@ namespace Dynamo.Engine
 
         private static object Call(FunctionCallNode call, Dictionary<string, object> scope)
         {
+            // Dynamo imports no functions from an assembly that defines NodeModel types: such a
+            // call resolves to nothing and gives null. This stand-in is one assembly for several
+            // of Dynamo's, the data bridge's among them, so it is left out.
+            var assembly = call.Function.Method.DeclaringType.Assembly;
+            if (assembly != typeof(NodeModel).Assembly && DefinesNodeModels(assembly)) return null;
             var parameters = call.Function.Method.GetParameters();
             if (parameters.Length != call.FormalArguments.Count)
                 throw new InvalidOperationException($"{call.Function.Method.Name} takes {parameters.Length} arguments, the AST gives {call.FormalArguments.Count}.");
@@ -97,6 +102,14 @@ namespace Dynamo.Engine
                 ExceptionDispatchInfo.Capture(e.InnerException).Throw();
                 throw;
             }
+        }
+
+        private static bool DefinesNodeModels(Assembly assembly)
+        {
+            Type[] types;
+            try { types = assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException e) { types = e.Types; }
+            return types.Any(t => t != null && typeof(NodeModel).IsAssignableFrom(t));
         }
 
         /// <summary>

@@ -78,7 +78,7 @@ namespace Autodesk.Revit.DB.Analysis
     public class ValueAtPoint
     {
         public IList<double> Values { get; }
-        public ValueAtPoint(IList<double> values) { Values = values; }
+        public ValueAtPoint(IList<double> values) { Values = new List<double>(values); }
     }
 
     public abstract class FieldDomainPoints
@@ -89,21 +89,21 @@ namespace Autodesk.Revit.DB.Analysis
     public class FieldDomainPointsByUV : FieldDomainPoints
     {
         public IList<UV> Points { get; }
-        public FieldDomainPointsByUV(IList<UV> points) { Points = points; }
+        public FieldDomainPointsByUV(IList<UV> points) { Points = new List<UV>(points); }
         public override int Count => Points.Count;
     }
 
     public class FieldDomainPointsByXYZ : FieldDomainPoints
     {
         public IList<XYZ> Points { get; }
-        public FieldDomainPointsByXYZ(IList<XYZ> points) { Points = points; }
+        public FieldDomainPointsByXYZ(IList<XYZ> points) { Points = new List<XYZ>(points); }
         public override int Count => Points.Count;
     }
 
     public class FieldValues
     {
         public IList<ValueAtPoint> Values { get; }
-        public FieldValues(IList<ValueAtPoint> values) { Values = values; }
+        public FieldValues(IList<ValueAtPoint> values) { Values = new List<ValueAtPoint>(values); }
     }
 
     /// <summary>One primitive: the face it lies on (or none, for points), its points and values.</summary>

@@ -143,13 +143,14 @@ namespace Autodesk.Revit.DB
             return Polygon.Contains(poly, p.DotProduct(u), p.DotProduct(v), tol);
         }
 
-        /// <summary>Orthogonal projection on the face's plane; null outside the face.</summary>
+        /// <summary>Orthogonal projection on the face's plane, UV in its plane axes; null outside the face.</summary>
         public IntersectionResult Project(XYZ point)
         {
             double d = (point - Vertices[0]).DotProduct(Normal);
             XYZ onPlane = point - Normal * d;
             if (!ContainsInPlane(onPlane, 1e-6)) return null;
-            return new IntersectionResult { XYZPoint = onPlane, Distance = Math.Abs(d), UVPoint = new UV(0, 0) };
+            Axes(out XYZ u, out XYZ v);
+            return new IntersectionResult { XYZPoint = onPlane, Distance = Math.Abs(d), UVPoint = new UV(onPlane.DotProduct(u), onPlane.DotProduct(v)) };
         }
 
         /// <summary>Ear clipping in the face's plane, so concave faces work.</summary>
