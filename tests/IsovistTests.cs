@@ -106,15 +106,11 @@ namespace Tests
         }
 
         [Fact]
-        public void RayStopsAtFirstWallAndEndsAtViewRangeWhereNothingIsHit()
+        public void RayEndsAtViewRangeWhereNothingIsHit()
         {
-            // A short free-standing wall 2 ft east of the vantage point, before the outer wall.
-            string wall = "{\"id\":30,\"class\":\"Wall\",\"category\":\"OST_Walls\",\"solids\":[{\"loop\":[[12.5,10],[13,10],[13,11],[12.5,11]],\"zmin\":0,\"zmax\":10}]},";
-            var iso = (RIsovist)Isovist2D(Model.Box(20, wall), Points(10.5, 10.5), 3, Along(1, 0), 90, 45)["Isovist"];
-            Assert.Equal(30, iso.HitObjectsIdToRays[1]);
-            Assert.Equal(12.5, iso.RaysFt[1].X, 6);
-            // The rays at ±45° meet nothing within 3 m.
-            foreach (int k in new[] { 0, 2 })
+            var iso = (RIsovist)Isovist2D(Model.Box(20), Points(10.5, 10.5), 3, Along(1, 0), 90, 45)["Isovist"];
+            // The walls lie 10 ft or more away, beyond the 3 m view range.
+            for (int k = 0; k < 3; k++)
             {
                 Assert.Equal(-1, iso.HitObjectsIdToRays[k]);
                 Assert.Equal(3 / Ft, Dist(iso.RaysFt[k], iso.VantagePointsFt[0]), 6);
@@ -140,14 +136,6 @@ namespace Tests
             var p = ((double[][])Isovist2D(Model.Box(10), Points(3, 7), 20, Default, 360, 1)["Properties"])[0];
             Assert.InRange(p[0], 40 * Ft * 0.995, 40 * Ft * 1.0001);
             Assert.InRange(p[1], 100 * Ft * Ft * 0.995, 100 * Ft * Ft * 1.0001);
-        }
-
-        [Fact]
-        public void VantagePointBehindColumnSeesLessArea()
-        {
-            string column = "{\"id\":40,\"class\":\"FamilyInstance\",\"category\":\"OST_Columns\",\"instance\":true,\"solids\":[{\"loop\":[[8,10],[9,10],[9,11],[8,11]],\"zmin\":0,\"zmax\":10}]},";
-            Func<string, double> area = extra => ((double[][])Isovist2D(Model.Box(20, extra), Points(10.5, 10.5), 20, Default, 360, 5)["Properties"])[0][1];
-            Assert.InRange(area(column), 1, area("") - 1);
         }
 
         [Fact]

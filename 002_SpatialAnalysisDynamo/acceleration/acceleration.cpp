@@ -97,8 +97,8 @@ template <class F> std::string guarded(const char* who, F body) {
 
 struct Tri { V3 v0, e1, e2; };
 
-// Reads `v x y z` and `f a b c ...` lines (1-based, `a/b/c` and negative indices accepted,
-// polygons fanned into triangles). Returns an error text when the file is unusable, else "".
+// Reads the `v x y z` and `f i j k` (1-based triangle) lines that Geometry.CreateSceneObjFile
+// writes. Returns an error text when the file is unusable, else "".
 std::string loadObj(const char* path, std::vector<Tri>& tris) {
     if (!path || !*path) return "no scene OBJ file given";
     std::ifstream in(path);
@@ -117,18 +117,10 @@ std::string loadObj(const char* path, std::vector<Tri>& tris) {
             if (!(ls >> v.x >> v.y >> v.z)) return "bad vertex in OBJ line " + std::to_string(lineNo);
             verts.push_back(v);
         } else if (tag == "f") {
-            std::vector<int> idx;
-            std::string tok;
-            while (ls >> tok) {
-                long k = std::strtol(tok.c_str(), nullptr, 10);
-                long i = k > 0 ? k - 1 : (long)verts.size() + k;
-                if (k == 0 || i < 0 || i >= (long)verts.size()) return "bad face index in OBJ line " + std::to_string(lineNo);
-                idx.push_back((int)i);
-            }
-            for (size_t j = 2; j < idx.size(); ++j) {
-                const V3& a = verts[idx[0]];
-                tris.push_back({a, verts[idx[j - 1]] - a, verts[idx[j]] - a});
-            }
+            size_t i, j, k;
+            if (!(ls >> i >> j >> k)) return "bad face in OBJ line " + std::to_string(lineNo);
+            const V3& a = verts[i - 1];
+            tris.push_back({a, verts[j - 1] - a, verts[k - 1] - a});
         }
     }
     if (in.bad()) return std::string("cannot read scene OBJ file ") + path;
@@ -298,12 +290,6 @@ void floydWarshall(int n, std::vector<float>& dist, std::vector<int>& parent, st
     }
 }
 
-std::string checkPoints(const SharedPoint* vp, int n) {
-    if (n < 0 || (n > 0 && !vp)) return "no points";
-    if ((double)n * n > (double)std::numeric_limits<int>::max()) return "too many points for an N*N matrix";
-    return "";
-}
-
 // ---------------------------------------------------------------- isovists
 
 // Horizontal angle (degrees, CCW from +X) and tilt (degrees above horizontal) of a view direction.
@@ -440,9 +426,8 @@ void isovist2DProperties(const P2& eye, const std::vector<P2>& hit, const std::v
     for (int k = 0; k < ISOVIST2D_PROPS; ++k) out[k] = (float)v[k];
 }
 
-// Number of rays of one fan, or -1 for unusable angles.
+// Number of rays of one fan.
 int rayCount(double angle, double precision) {
-    if (!(precision > 0) || !(angle >= 0) || angle / precision > 1e6) return -1;
     return (int)(angle / precision) + 1;
 }
 
@@ -464,9 +449,8 @@ ACC_EXPORT void CalculateVisibilityGraph(const SharedPoint* vp, int size, double
     std::vector<int> p;
     size_t triangles = 0;
     std::string err = guarded("CalculateVisibilityGraph", [&]() -> std::string {
-        std::string e = checkPoints(vp, size);
         std::vector<Tri> tris;
-        if (e.empty()) e = loadObj(path, tris);
+        std::string e = loadObj(path, tris);
         if (!e.empty()) return e;
         Scene scene(std::move(tris));
         triangles = scene.size();
@@ -493,9 +477,8 @@ ACC_EXPORT void CalculateAccessibilityGraph(const SharedPoint* vp, int size, dou
     std::vector<int> p;
     size_t triangles = 0;
     std::string err = guarded("CalculateAccessibilityGraph", [&]() -> std::string {
-        std::string e = checkPoints(vp, size);
         std::vector<Tri> tris;
-        if (e.empty()) e = loadObj(path, tris);
+        std::string e = loadObj(path, tris);
         if (!e.empty()) return e;
         Scene scene(std::move(tris));
         triangles = scene.size();
@@ -523,9 +506,6 @@ ACC_EXPORT void CalculateIsovist2D(const SharedPoint* vp, const SharedPoint* vd,
     std::vector<float> outProps;
     int nr = rayCount(HorizontalViewAngle, HorizontalPrecision);
     std::string err = guarded("CalculateIsovist2D", [&]() -> std::string {
-        if (sizevd < 0 || (sizevd > 0 && !vp) || sizeobst < 0 || (sizeobst > 0 && !obst)) return "bad input arrays";
-        if (!(ViewRange > 0)) return "view range must be > 0";
-        if (nr < 0) return "view angle must be >= 0 and precision > 0";
         bool full = std::fabs(HorizontalViewAngle - 360) < 1e-9;
         outHits.resize((size_t)sizevd * nr);
         outProps.resize((size_t)sizevd * ISOVIST2D_PROPS);
@@ -585,9 +565,6 @@ ACC_EXPORT void CalculateIsovist3D(const SharedPoint* vp, const SharedPoint* vd,
     int nh = rayCount(HorizontalViewAngle, HorizontalPrecision), nv = rayCount(VerticalViewAngle, VerticalPrecision);
     size_t triangles = 0;
     std::string err = guarded("CalculateIsovist3D", [&]() -> std::string {
-        if (sizevd < 0 || (sizevd > 0 && !vp)) return "bad input arrays";
-        if (!(ViewRange > 0)) return "view range must be > 0";
-        if (nh < 0 || nv < 0) return "view angles must be >= 0 and precisions > 0";
         std::vector<Tri> tris;
         std::string e = loadObj(path, tris);
         if (!e.empty()) return e;
@@ -622,7 +599,7 @@ ACC_EXPORT void CalculateIsovist3D(const SharedPoint* vp, const SharedPoint* vd,
     *hits = toMalloc(outHits); *props = toMalloc(outProps);
     *hitsSize = (int)outHits.size(); *propsSize = (int)outProps.size();
     writeLog(log, logPath, !err.empty() ? err : "CalculateIsovist3D: " + std::to_string(sizevd) + " vantage points, " +
-                                                     std::to_string(std::max(nh, 0) * std::max(nv, 0)) + " rays each, " +
+                                                     std::to_string(nh * nv) + " rays each, " +
                                                      std::to_string(triangles) + " triangles");
 }
 
@@ -637,12 +614,10 @@ ACC_EXPORT void CalculateIsovist3D(const SharedPoint* vp, const SharedPoint* vd,
 ACC_EXPORT void CalculateAccessibilityMeasures(const float* dist, const int* next, int n, int fromId,
                                                double** closeness, double** betweenness, double** stepDepth,
                                                char* log) {
-    const size_t N = n > 0 ? (size_t)n : 0;
+    const size_t N = (size_t)n;
     std::vector<double> clo, bet, step;
     std::string err = guarded("CalculateAccessibilityMeasures", [&]() -> std::string {
         clo.assign(N, 0); bet.assign(N, 0); step.assign(N, 0);
-        if (n <= 0 || !dist || !next) return "bad matrices or size";
-        if (fromId < 0 || fromId >= n) return "start index out of range";
         const float* row = dist + (size_t)fromId * N;
         float maxRow = -INF;
         for (size_t y = 0; y < N; ++y)
@@ -656,9 +631,9 @@ ACC_EXPORT void CalculateAccessibilityMeasures(const float* dist, const int* nex
                 const size_t v = (size_t)i * N;
                 for (int y = 0; y < n; ++y) {
                     int c = y;
-                    for (int steps = 0; c != i && steps <= n; ++steps) {  // steps: guard against a cycle
+                    while (c != i) {
                         int p = next[v + c];
-                        if (p == -1 || p == c || p < 0 || p >= n) break;
+                        if (p == -1 || p == c) break;
                         local[c] += 1;
                         c = p;
                     }

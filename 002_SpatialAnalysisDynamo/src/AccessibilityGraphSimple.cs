@@ -66,8 +66,10 @@ namespace SpatialAnalysisDynamo
                     XYZ le = new XYZ(VantagePoints[j].X, VantagePoints[j].Y, VantagePoints[j].Z + ViewHeight);
                     if (!CheckIntersectionRevitApi(ls, le, Dist))
                     {
-                        GlobalAccessAdjMatrix[i * n + j] = GlobalAccessAdjMatrix[j * n + i] = Dist;
-                        GlobalAccessDistMatrix[i * n + j] = GlobalAccessDistMatrix[j * n + i] = Dist;
+                        GlobalAccessAdjMatrix[i * n + j] = Dist;
+                        GlobalAccessAdjMatrix[j * n + i] = Dist;
+                        GlobalAccessDistMatrix[i * n + j] = Dist;
+                        GlobalAccessDistMatrix[j * n + i] = Dist;
                     }
                 }
             });

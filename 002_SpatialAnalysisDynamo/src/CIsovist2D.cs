@@ -80,9 +80,14 @@ namespace SpatialAnalysisDynamo
                 Isovist.PropertiesPerVantagePoints[v] = props.Skip(v * 17).Take(17).Select(p => (double)p).ToArray();
                 for (int r = v * raysCount; r < (v + 1) * raysCount; r++)
                 {
-                    double dx = hits[r].x - eye.X, dy = hits[r].y - eye.Y, length = Math.Sqrt(dx * dx + dy * dy);
+                    double dx = hits[r].x - eye.X;
+                    double dy = hits[r].y - eye.Y;
+                    double length = Math.Sqrt(dx * dx + dy * dy);
                     int line = -1;
-                    if (length > 0) { Cast(eye, dx / length, dy / length, length + 1e-3, Section.SectionLines, out line); }
+                    if (length > 0)
+                    {
+                        Cast(eye, dx / length, dy / length, length + 1e-3, Section.SectionLines, out line);
+                    }
                     AddRay(Isovist, Section, v, new Vector3d(hits[r].x, hits[r].y, eye.Z), line);
                 }
             }
@@ -115,11 +120,22 @@ namespace SpatialAnalysisDynamo
             Line = -1;
             for (int s = 0; s < Lines.Count; s++)
             {
-                double ex = Lines[s].e.x - Lines[s].s.x, ey = Lines[s].e.y - Lines[s].s.y;
-                double wx = Lines[s].s.x - eye.X, wy = Lines[s].s.y - eye.Y, den = dx * ey - dy * ex;
-                if (Math.Abs(den) < 1e-12) { continue; }
-                double t = (wx * ey - wy * ex) / den, u = (wx * dy - wy * dx) / den;
-                if (t > 1e-6 && t < range && u >= -1e-9 && u <= 1 + 1e-9) { range = t; Line = s; }
+                double ex = Lines[s].e.x - Lines[s].s.x;
+                double ey = Lines[s].e.y - Lines[s].s.y;
+                double wx = Lines[s].s.x - eye.X;
+                double wy = Lines[s].s.y - eye.Y;
+                double den = dx * ey - dy * ex;
+                if (Math.Abs(den) < 1e-12)
+                {
+                    continue;
+                }
+                double t = (wx * ey - wy * ex) / den;
+                double u = (wx * dy - wy * dx) / den;
+                if (t > 1e-6 && t < range && u >= -1e-9 && u <= 1 + 1e-9)
+                {
+                    range = t;
+                    Line = s;
+                }
             }
             return range;
         }
@@ -193,22 +209,39 @@ namespace SpatialAnalysisDynamo
             return new[] { a.s, a.e }.Any(p => new[] { b.s, b.e }.Any(q => Dist(new Vector3d(p.x, p.y), new Vector3d(q.x, q.y)) <= 0.01));
         }
 
+        /// <summary>Positive when o, a, b turn counter-clockwise.</summary>
+        static double Turn(Vector3d o, Vector3d a, Vector3d b)
+        {
+            return (a.X - o.X) * (b.Y - o.Y) - (a.Y - o.Y) * (b.X - o.X);
+        }
+
         /// <summary>Area of the convex hull (monotone chain).</summary>
         static double HullArea(List<Vector3d> points)
         {
-            List<Vector3d> sorted = points.OrderBy(p => p.X).ThenBy(p => p.Y).ToList(), hull = new List<Vector3d>();
-            for (int pass = 0; pass < 2; pass++, sorted.Reverse())
+            List<Vector3d> sorted = points.OrderBy(p => p.X).ThenBy(p => p.Y).ToList();
+            List<Vector3d> hull = new List<Vector3d>();
+            // The lower chain, then the upper chain over the points in reverse order.
+            for (int pass = 0; pass < 2; pass++)
             {
                 int start = hull.Count;
                 foreach (Vector3d p in sorted)
                 {
-                    while (hull.Count >= start + 2 && (hull[hull.Count - 1].X - hull[hull.Count - 2].X) * (p.Y - hull[hull.Count - 2].Y) - (hull[hull.Count - 1].Y - hull[hull.Count - 2].Y) * (p.X - hull[hull.Count - 2].X) <= 0) { hull.RemoveAt(hull.Count - 1); }
+                    while (hull.Count >= start + 2 && Turn(hull[hull.Count - 2], hull[hull.Count - 1], p) <= 0)
+                    {
+                        hull.RemoveAt(hull.Count - 1);
+                    }
                     hull.Add(p);
                 }
                 hull.RemoveAt(hull.Count - 1);
+                sorted.Reverse();
             }
             double area2 = 0;
-            for (int k = 0; k < hull.Count; k++) { area2 += hull[k].X * hull[(k + 1) % hull.Count].Y - hull[k].Y * hull[(k + 1) % hull.Count].X; }
+            for (int k = 0; k < hull.Count; k++)
+            {
+                Vector3d a = hull[k];
+                Vector3d b = hull[(k + 1) % hull.Count];
+                area2 += a.X * b.Y - a.Y * b.X;
+            }
             return Math.Abs(area2) / 2;
         }
     }

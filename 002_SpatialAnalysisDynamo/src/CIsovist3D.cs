@@ -71,7 +71,7 @@ namespace SpatialAnalysisDynamo
             if (log.ToString().Contains("ERROR")) { throw new Exception(log.ToString()); }
 
             List<CTriangle> triangles = Triangles(Geometry);
-            int raysCount = hitsSize / Math.Max(vp.Length, 1);
+            int raysCount = hitsSize / vp.Length;
             RIsovist Isovist = new RIsovist(vp.Length, ViewHeight / Utils.FtToM, HorizontalViewAngle);
             for (int v = 0; v < vp.Length; v++)
             {

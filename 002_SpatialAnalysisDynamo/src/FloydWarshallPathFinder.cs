@@ -65,8 +65,7 @@ namespace SpatialAnalysisDynamo
             path.Clear();
             int current = to;
             path.Add(current);
-            // A path has at most n vertices; the bound keeps a broken matrix from looping.
-            for (int steps = 0; current != from && steps < n; steps++)
+            while (current != from)
             {
                 current = next[from * n + current];
                 path.Add(current);

@@ -11,9 +11,8 @@ namespace SpatialAnalysisDynamo
         internal Geometry getGeometry(List<Revit.Elements.Element> elements, string guid, string IsObstacleTag, int? TransparencyThreshold, List<Revit.Elements.Element> elementsOut)
         {
             Geometry geometry = new Geometry(guid);
-            // A null list means that none was given: the whole document is searched and nothing
-            // is left out.
-            geometry.PrepareGeometry(elements ?? new List<Revit.Elements.Element>(), IsObstacleTag, TransparencyThreshold, elementsOut ?? new List<Revit.Elements.Element>());
+            // A null list means that none was given: the whole document is searched.
+            geometry.PrepareGeometry(elements ?? new List<Revit.Elements.Element>(), IsObstacleTag, TransparencyThreshold, elementsOut);
             geometry.CreateSceneObjFile();
             return geometry;
         }

@@ -63,6 +63,5 @@ namespace SpatialAnalysisDynamo
         public static bool operator !=(Vector3d a, Vector3d b) { return !(a == b); }
         public override bool Equals(object obj) { return obj is Vector3d v && this == v; }
         public override int GetHashCode() { return X.GetHashCode() ^ (Y.GetHashCode() * 397) ^ (Z.GetHashCode() * 7919); }
-        public override string ToString() { return string.Format("({0}, {1}, {2})", X, Y, Z); }
     }
 }

@@ -50,24 +50,6 @@ namespace ProtoCore.AST.AssociativeAST
         public override string ToString() => Value.ToString();
     }
 
-    public class DoubleNode : AssociativeNode
-    {
-        public DoubleNode(double value) { Value = value; }
-
-        public double Value { get; }
-
-        public override string ToString() => Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
-    }
-
-    public class BooleanNode : AssociativeNode
-    {
-        public BooleanNode(bool value) { Value = value; }
-
-        public bool Value { get; }
-
-        public override string ToString() => Value ? "true" : "false";
-    }
-
     /// <summary>A list literal: {a, b, c}.</summary>
     public class ExprListNode : AssociativeNode
     {
@@ -136,12 +118,6 @@ namespace ProtoCore.AST.AssociativeAST
         /// to the delegate's parameter type, as the engine does (lists to List&lt;T&gt; or arrays,
         /// numbers between integer and floating types, a single value to a one-item list).
         /// </summary>
-        public static FunctionCallNode BuildFunctionCall(Delegate function, List<AssociativeNode> arguments) =>
-            new FunctionCallNode(function, arguments);
-
-        public static FunctionCallNode BuildFunctionCall<TResult>(Func<TResult> function, List<AssociativeNode> arguments) =>
-            new FunctionCallNode(function, arguments);
-
         public static FunctionCallNode BuildFunctionCall<T1, TResult>(Func<T1, TResult> function, List<AssociativeNode> arguments) =>
             new FunctionCallNode(function, arguments);
 
@@ -155,9 +131,6 @@ namespace ProtoCore.AST.AssociativeAST
             new FunctionCallNode(function, arguments);
 
         public static FunctionCallNode BuildFunctionCall<T1, T2, T3, T4, T5, TResult>(Func<T1, T2, T3, T4, T5, TResult> function, List<AssociativeNode> arguments) =>
-            new FunctionCallNode(function, arguments);
-
-        public static FunctionCallNode BuildFunctionCall<T1, T2, T3, T4, T5, T6, TResult>(Func<T1, T2, T3, T4, T5, T6, TResult> function, List<AssociativeNode> arguments) =>
             new FunctionCallNode(function, arguments);
     }
 }

@@ -67,10 +67,6 @@ namespace Dynamo.Engine
                     return s.Value;
                 case IntNode n:
                     return n.Value;
-                case DoubleNode d:
-                    return d.Value;
-                case BooleanNode bo:
-                    return bo.Value;
                 case ExprListNode list:
                     return list.Exprs.Select(e => Eval(e, scope)).ToList();
                 case FunctionCallNode call:
@@ -113,69 +109,28 @@ namespace Dynamo.Engine
         }
 
         /// <summary>
-        /// Converts a value to a parameter type as the engine marshals arguments: lists to
-        /// List&lt;T&gt;, IList&lt;T&gt;, IEnumerable&lt;T&gt;, T[] or ArrayList (item by item), a single value
-        /// to a one-item list, numbers between integer and floating types (doubles rounded), null to
-        /// a value type's default.
+        /// Converts a value to a parameter type as the engine marshals the node's arguments: a
+        /// list to List&lt;T&gt; item by item, a number to another number type, null to a value
+        /// type's default.
         /// </summary>
         public static object Convert(object value, Type target)
         {
             if (target == typeof(object)) return value;
             if (value == null) return target.IsValueType && Nullable.GetUnderlyingType(target) == null ? Activator.CreateInstance(target) : null;
-            var underlying = Nullable.GetUnderlyingType(target);
-            if (underlying != null) target = underlying;
+            target = Nullable.GetUnderlyingType(target) ?? target;
             if (target.IsInstanceOfType(value)) return value;
-
-            if (IsNumber(value.GetType()) && (IsNumber(target) || target == typeof(bool)))
-            {
-                if (IsInteger(target) && (value is double || value is float || value is decimal))
-                    value = Math.Round(System.Convert.ToDouble(value, CultureInfo.InvariantCulture), MidpointRounding.AwayFromZero);
+            if (IsNumber(value.GetType()) && IsNumber(target))
                 return System.Convert.ChangeType(value, target, CultureInfo.InvariantCulture);
-            }
-            if (value is bool && IsNumber(target))
-                return System.Convert.ChangeType(value, target, CultureInfo.InvariantCulture);
-
-            var itemType = ListItemType(target);
-            if (itemType != null)
+            if (value is IEnumerable items && target.IsGenericType && target.GetGenericTypeDefinition() == typeof(List<>))
             {
-                var items = value is IEnumerable e && !(value is string) ? e.Cast<object>() : new[] { value };
-                var converted = items.Select(x => Convert(x, itemType));
-                if (target.IsArray)
-                {
-                    var list = converted.ToList();
-                    var array = Array.CreateInstance(itemType, list.Count);
-                    for (int i = 0; i < list.Count; i++) array.SetValue(list[i], i);
-                    return array;
-                }
-                if (itemType == typeof(object) && target.IsAssignableFrom(typeof(ArrayList)))
-                    return new ArrayList(converted.ToList());
-                var typed = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(itemType));
-                foreach (var x in converted) typed.Add(x);
-                if (target.IsInstanceOfType(typed)) return typed;
+                var typed = (IList)Activator.CreateInstance(target);
+                foreach (var x in items) typed.Add(Convert(x, target.GetGenericArguments()[0]));
+                return typed;
             }
             throw new InvalidCastException($"Cannot convert a {value.GetType().Name} to the parameter type {target.Name}.");
         }
 
-        /// <summary>The item type when <paramref name="t"/> is a list type the engine fills item by item, else null.</summary>
-        private static Type ListItemType(Type t)
-        {
-            if (t.IsArray) return t.GetElementType();
-            if (t == typeof(ArrayList) || t == typeof(IList) || t == typeof(IEnumerable) || t == typeof(ICollection)) return typeof(object);
-            if (t.IsGenericType)
-            {
-                var def = t.GetGenericTypeDefinition();
-                if (def == typeof(List<>) || def == typeof(IList<>) || def == typeof(ICollection<>) || def == typeof(IEnumerable<>)
-                    || def == typeof(IReadOnlyList<>) || def == typeof(IReadOnlyCollection<>))
-                    return t.GetGenericArguments()[0];
-            }
-            return null;
-        }
-
-        private static bool IsInteger(Type t) =>
-            t == typeof(int) || t == typeof(long) || t == typeof(short) || t == typeof(byte)
-            || t == typeof(uint) || t == typeof(ulong) || t == typeof(ushort) || t == typeof(sbyte);
-
         private static bool IsNumber(Type t) =>
-            IsInteger(t) || t == typeof(double) || t == typeof(float) || t == typeof(decimal);
+            t == typeof(int) || t == typeof(long) || t == typeof(short) || t == typeof(byte) || t == typeof(double) || t == typeof(float);
     }
 }

@@ -45,18 +45,16 @@ namespace Dynamo.UI.Commands
     public class DelegateCommand : ICommand
     {
         private readonly Action<object> execute;
-        private readonly Predicate<object> canExecute;
 
-        public DelegateCommand(Action<object> execute, Predicate<object> canExecute = null)
+        public DelegateCommand(Action<object> execute)
         {
             this.execute = execute ?? throw new ArgumentNullException(nameof(execute));
-            this.canExecute = canExecute;
         }
 
         /// <summary>Never raised: whether the command can run does not change.</summary>
         public event EventHandler CanExecuteChanged { add { } remove { } }
 
-        public bool CanExecute(object parameter) => canExecute == null || canExecute(parameter);
+        public bool CanExecute(object parameter) => true;
 
         public void Execute(object parameter) => execute(parameter);
     }

@@ -27,7 +27,7 @@ namespace Autodesk.Revit.ApplicationServices
         public Document OpenDocumentFile(string path)
         {
             var json = JObject.Parse(File.ReadAllText(path));
-            var doc = new Document { Application = this, PathName = Path.GetFullPath(path), Title = Path.GetFileNameWithoutExtension(path) };
+            var doc = new Document { Application = this };
             foreach (JObject j in json["elements"])
             {
                 Element e = Create((string)j["class"] ?? "Element");

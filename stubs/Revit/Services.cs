@@ -54,7 +54,6 @@ namespace Revit.Elements
         public DB.Element InternalElement { get; }
         public Element(DB.Element element) { InternalElement = element; }
         public int Id => InternalElement.Id.IntegerValue;
-        public string UniqueId => InternalElement.UniqueId;
         public string Name => InternalElement.Name;
         /// <summary>The element's extent in metres; null when it has no geometry.</summary>
         public Autodesk.DesignScript.Geometry.BoundingBox BoundingBox

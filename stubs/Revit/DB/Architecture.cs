@@ -9,15 +9,12 @@ namespace Autodesk.Revit.DB
         internal List<BoundarySegment> Boundary = new List<BoundarySegment>();
         public IList<IList<BoundarySegment>> GetBoundarySegments(SpatialElementBoundaryOptions options)
             => new List<IList<BoundarySegment>> { Boundary.ToList() };
-        public double Area => System.Math.Abs(Polygon.SignedArea(Boundary.Select(b => new[] { b.GetCurve().GetEndPoint(0).X, b.GetCurve().GetEndPoint(0).Y }).ToList()));
         public Level Level => Document.GetElement(LevelId) as Level;
     }
 
     public class SpatialElementBoundaryOptions
     {
-        public SpatialElementBoundaryLocation SpatialElementBoundaryLocation { get; set; }
     }
-    public enum SpatialElementBoundaryLocation { Finish, Center, CoreBoundary, CoreCenter }
 
     public class BoundarySegment
     {

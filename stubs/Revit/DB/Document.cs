@@ -38,8 +38,6 @@ namespace Autodesk.Revit.DB
         public bool get_AllowsVisibilityControl(View view) => true;
         public bool get_Visible(View view) => !visibleIn.TryGetValue(view.Id.IntegerValue, out bool v) || v;
         public void set_Visible(View view, bool visible) { visibleIn[view.Id.IntegerValue] = visible; }
-        public static Category GetCategory(Document document, BuiltInCategory c) => document.Settings.Categories.get_Item(c);
-        public static Category GetCategory(Document document, ElementId id) => document.Settings.Categories.All.FirstOrDefault(c => c.Id == id);
     }
 
     public class CategoryNameMap : IEnumerable<Category>
@@ -120,8 +118,6 @@ namespace Autodesk.Revit.DB
         public Settings Settings { get; }
         public Autodesk.Revit.Creation.Document Create { get; }
         public Autodesk.Revit.ApplicationServices.Application Application { get; internal set; }
-        public string Title { get; internal set; } = "";
-        public string PathName { get; internal set; } = "";
         public View ActiveView { get; set; }
 
         public Document()
@@ -148,7 +144,6 @@ namespace Autodesk.Revit.DB
         internal IEnumerable<View> Views() => elements.Values.OfType<View>();
 
         public Element GetElement(ElementId id) => id != null && elements.TryGetValue(id.IntegerValue, out Element e) ? e : null;
-        public Element GetElement(string uniqueId) => elements.Values.FirstOrDefault(e => e.UniqueId == uniqueId);
 
         public ICollection<ElementId> Delete(ElementId id)
         {
@@ -157,10 +152,8 @@ namespace Autodesk.Revit.DB
         }
         public ICollection<ElementId> Delete(ICollection<ElementId> ids) => ids.SelectMany(Delete).ToList();
 
-        public int RegenerateCount { get; private set; }
-        public void Regenerate() { RegenerateCount++; }
+        public void Regenerate() { }
         public void Dispose() { }
-        public bool Close(bool save) => true;
     }
 
     public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error }

@@ -11,7 +11,6 @@ namespace Autodesk.Revit.DB
     {
         public ElementId Id { get; internal set; }
         public virtual string Name { get; set; } = "";
-        public string UniqueId => "uid-" + Id;
         public Document Document { get; internal set; }
         public Category Category { get; internal set; }
         public Location Location { get; internal set; }
@@ -21,13 +20,11 @@ namespace Autodesk.Revit.DB
         // Solids given directly, or through a GeometryInstance (families).
         internal readonly List<Solid> Solids = new List<Solid>();
         internal bool SolidsInInstance;
-        public bool IsValidObject => Document != null && Document.GetElement(Id) == this;
 
         public ElementId GetTypeId() => TypeId;
         public ParameterSet Parameters => new ParameterSet(ParameterList);
         public Parameter LookupParameter(string name) => ParameterList.FirstOrDefault(p => p.Definition.Name == name);
         public Parameter get_Parameter(BuiltInParameter p) => ParameterList.FirstOrDefault(q => q.BuiltIn == p);
-        public IList<Parameter> GetParameters(string name) => ParameterList.Where(p => p.Definition.Name == name).ToList();
 
         internal Parameter AddParameter(string name, StorageType storage, object value, BuiltInParameter builtIn = BuiltInParameter.INVALID)
         {
@@ -112,7 +109,6 @@ namespace Autodesk.Revit.DB
     public class LocationPoint : Location
     {
         public XYZ Point { get; internal set; }
-        public double Rotation => 0;
         internal LocationPoint(XYZ p) { Point = p; }
     }
     public class LocationCurve : Location

@@ -10,12 +10,10 @@ namespace Autodesk.Revit.DB
     public abstract class APIObject : IDisposable
     {
         public virtual void Dispose() { }
-        public bool IsValidObject => true;
     }
 
     public abstract class GeometryObject : APIObject
     {
-        public bool Visibility => true;
     }
 
     public enum SetComparisonResult { Disjoint = 4, Overlap = 8, Subset = 16, Superset = 32, Equal = 64 }
@@ -26,7 +24,6 @@ namespace Autodesk.Revit.DB
         public abstract double Length { get; }
         public abstract XYZ Evaluate(double parameter, bool normalized);
         public abstract IList<XYZ> Tessellate();
-        public abstract Curve CreateTransformed(Transform t);
         public Reference Reference { get; internal set; }
 
         /// <summary>Two lines in plan: Overlap with the crossing point, else Disjoint.</summary>
@@ -56,13 +53,11 @@ namespace Autodesk.Revit.DB
             if (start.DistanceTo(end) < 1e-9) throw new ArgumentException("Curve length is too small.");
             return new Line(start, end);
         }
-        public XYZ Origin => s;
         public XYZ Direction => (e - s).Normalize();
         public override XYZ GetEndPoint(int index) => index == 0 ? s : e;
         public override double Length => s.DistanceTo(e);
         public override XYZ Evaluate(double parameter, bool normalized) => s + (e - s) * (normalized ? parameter : parameter / Length);
         public override IList<XYZ> Tessellate() => new List<XYZ> { s, e };
-        public override Curve CreateTransformed(Transform t) => new Line(t.OfPoint(s), t.OfPoint(e));
     }
 
 
@@ -88,7 +83,6 @@ namespace Autodesk.Revit.DB
     {
         public XYZ XYZPoint { get; set; }
         public UV UVPoint { get; set; }
-        public double Distance { get; set; }
         public double Parameter { get; set; }
     }
 
@@ -150,7 +144,7 @@ namespace Autodesk.Revit.DB
             XYZ onPlane = point - Normal * d;
             if (!ContainsInPlane(onPlane, 1e-6)) return null;
             Axes(out XYZ u, out XYZ v);
-            return new IntersectionResult { XYZPoint = onPlane, Distance = Math.Abs(d), UVPoint = new UV(onPlane.DotProduct(u), onPlane.DotProduct(v)) };
+            return new IntersectionResult { XYZPoint = onPlane, UVPoint = new UV(onPlane.DotProduct(u), onPlane.DotProduct(v)) };
         }
 
         /// <summary>Ear clipping in the face's plane, so concave faces work.</summary>
