@@ -232,12 +232,12 @@ public:
 // ---------------------------------------------------------------- graphs
 
 // Direct links: hits = dist = link length (ft) or +inf. Pair (i, j) is linked when its length is
-// within linkSize (+slack; linkSize <= 0 or non-finite: no limit) and the segment between the
+// within linkSize (+slack; linkSize <= 0: no limit) and the segment between the
 // points lifted by `lift` crosses no triangle. Every point is linked to itself (length 0), as the
 // C# CPU builders do.
 void buildLinks(const SharedPoint* vp, int n, double lift, double linkSize, float slack, const Scene& scene,
                 std::vector<float>& hits, std::vector<float>& dist) {
-    bool limit = linkSize > 0 && std::isfinite(linkSize);
+    bool limit = linkSize > 0;
     hits.assign((size_t)n * n, INF);
     dist.assign((size_t)n * n, INF);
     #pragma omp parallel for schedule(dynamic, 8)
@@ -439,7 +439,7 @@ int rayCount(double angle, double precision) {
 // containing "ERROR" on failure, into log.
 
 // Visibility graph (declaration of VisibilityGraphSimple.cs, 12 parameters). Points are lifted by vh
-// for the sight test; ls > 0 limits the link length (ls <= 0 or non-finite: no limit).
+// for the sight test; ls > 0 limits the link length (ls <= 0: no limit).
 // hits: 1 linked / +inf; dist: shortest path length (ft); turns: links on that path; parent:
 // predecessor of column j on the path from row i (starts as i). All N*N, row-major, row = source.
 ACC_EXPORT void CalculateVisibilityGraph(const SharedPoint* vp, int size, double vh, double ls, const char* path,

@@ -115,8 +115,7 @@ namespace ProtoCore.AST.AssociativeAST
 
         /// <summary>
         /// A call of the delegate with the given arguments. At evaluation each argument is converted
-        /// to the delegate's parameter type, as the engine does (lists to List&lt;T&gt; or arrays,
-        /// numbers between integer and floating types, a single value to a one-item list).
+        /// to the delegate's parameter type, as the engine does (see NodeEvaluator.Convert).
         /// </summary>
         public static FunctionCallNode BuildFunctionCall<T1, TResult>(Func<T1, TResult> function, List<AssociativeNode> arguments) =>
             new FunctionCallNode(function, arguments);

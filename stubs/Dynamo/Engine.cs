@@ -131,6 +131,6 @@ namespace Dynamo.Engine
         }
 
         private static bool IsNumber(Type t) =>
-            t == typeof(int) || t == typeof(long) || t == typeof(short) || t == typeof(byte) || t == typeof(double) || t == typeof(float);
+            t == typeof(int) || t == typeof(long) || t == typeof(double);
     }
 }
