@@ -19,7 +19,8 @@ namespace Autodesk.Revit.ApplicationServices
         /// Element, FillPatternElement), optional "id", "category" (a BuiltInCategory name), "name", "typeId",
         /// "levelId", "params" (name: number, string or {"elementId": id, "group", "type"}),
         /// "builtInParams" (BuiltInParameter name: value), "solids" ([{"loop": [[x, y], ...],
-        /// "zmin", "zmax"}]), "instance" (solids through a GeometryInstance), "location" ([x, y, z]
+        /// "zmin", "zmax"}]), "instance" (solids through a GeometryInstance), "origin" and "rotation" (degrees about Z: where the family's
+        /// coordinates, in which its solids are then given, stand), "location" ([x, y, z]
         /// or [[x, y, z], [x, y, z]]), "elevation" (levels), "transparency" (materials),
         /// "boundary" (rooms: [{"start": [x, y], "end": [x, y], "element": id}]), "viewFamily",
         /// "perspective", "eye", "forward", "up" (views).
@@ -91,9 +92,10 @@ namespace Autodesk.Revit.ApplicationServices
             }
             foreach (var p in (j["builtInParams"] as JObject)?.Properties() ?? Enumerable.Empty<JProperty>())
                 e.AddParameter(p.Name, StorageType.Integer, (int)p.Value, (BuiltInParameter)Enum.Parse(typeof(BuiltInParameter), p.Name));
-            foreach (JObject s in j["solids"] ?? new JArray())
-                e.Solids.Add(new Solid(s["loop"].Select(q => new[] { (double)q[0], (double)q[1] }).ToList(), (double)s["zmin"], (double)s["zmax"], e));
             e.SolidsInInstance = (bool?)j["instance"] ?? false;
+            if (j["origin"] != null) e.Placement = Transform.CreateTranslation(Xyz(j["origin"])).Multiply(Transform.CreateRotationAtPoint(XYZ.BasisZ, ((double?)j["rotation"] ?? 0) * Math.PI / 180, XYZ.Zero));
+            foreach (JObject s in j["solids"] ?? new JArray())
+                e.Solids.Add(new Solid(s["loop"].Select(q => new[] { (double)q[0], (double)q[1] }).ToList(), (double)s["zmin"], (double)s["zmax"], e).Transformed(e.Placement));
             var loc = j["location"];
             if (loc != null) e.Location = loc[0] is JArray ? (Location)new LocationCurve(Line.CreateBound(Xyz(loc[0]), Xyz(loc[1]))) : new LocationPoint(Xyz(loc));
 

@@ -20,6 +20,8 @@ namespace Autodesk.Revit.DB
         // Solids given directly, or through a GeometryInstance (families).
         internal readonly List<Solid> Solids = new List<Solid>();
         internal bool SolidsInInstance;
+        // Where the family's own coordinates stand in the model (solids are kept in world coordinates).
+        internal Transform Placement = Transform.Identity;
 
         public ElementId GetTypeId() => TypeId;
         public ParameterSet Parameters => new ParameterSet(ParameterList);
@@ -45,7 +47,9 @@ namespace Autodesk.Revit.DB
             {
                 var inner = new GeometryElement();
                 inner.Objects.AddRange(solids);
-                ge.Objects.Add(new GeometryInstance { Geometry = inner, Owner = this });
+                var symbol = new GeometryElement();
+                symbol.Objects.AddRange(solids.Select(s => ((Solid)s).Transformed(Placement.Inverse)));
+                ge.Objects.Add(new GeometryInstance { Geometry = inner, FamilyGeometry = symbol, Transform = Placement, Owner = this });
             }
             else ge.Objects.AddRange(solids);
             return ge;

@@ -266,6 +266,13 @@ namespace Autodesk.Revit.DB
 
         internal Outline Extent => Outline.Of(Loop.Select(p => new XYZ(p[0], p[1], ZMin)).Concat(Loop.Select(p => new XYZ(p[0], p[1], ZMax))));
 
+        /// <summary>The prism moved by a transform that turns about the vertical axis only.</summary>
+        internal Solid Transformed(Transform t)
+        {
+            var loop = Loop.Select(p => t.OfPoint(new XYZ(p[0], p[1], 0))).Select(q => new[] { q.X, q.Y }).ToList();
+            return new Solid(loop, ZMin + t.Origin.Z, ZMax + t.Origin.Z, Owner);
+        }
+
         /// <summary>The prism clipped to an axis-aligned box; null when nothing is left.</summary>
         internal Solid Clip(Outline box)
         {
@@ -287,12 +294,13 @@ namespace Autodesk.Revit.DB
 
     public class GeometryInstance : GeometryObject
     {
-        internal GeometryElement Geometry;
+        internal GeometryElement Geometry, FamilyGeometry;
         internal Element Owner;
         public GeometryElement GetInstanceGeometry() => Geometry;
-        public GeometryElement GetSymbolGeometry() => Geometry;
-        public GeometryElement SymbolGeometry => Geometry;
-        public Transform Transform => Transform.Identity;
+        /// <summary>The family's own geometry, in the family's coordinates.</summary>
+        public GeometryElement GetSymbolGeometry() => FamilyGeometry;
+        public GeometryElement SymbolGeometry => FamilyGeometry;
+        public Transform Transform { get; internal set; } = Transform.Identity;
         public ElementType Symbol => (Owner as FamilyInstance)?.Symbol ?? Owner?.Document?.GetElement(Owner.GetTypeId()) as ElementType;
     }
 
