@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
 using Dynamo.Engine;
 using GUIComponents;
 using RevitServices.Persistence;
@@ -95,6 +96,75 @@ namespace Tests
             var mapped = ObjectVisibility.MapColors(new List<DSCore.Color> { red, blue }, new List<double> { 0, 4, 5, 9, 10 }, 3);
             Assert.Equal(new[] { 0, 0, 128, 128, 255 }, mapped.Select(c => (int)c.Red));
             Assert.Equal(new[] { 255, 255, 128, 128, 0 }, mapped.Select(c => (int)c.Blue));
+        }
+
+        static readonly RVisibility TooltipVisibility = new RVisibility
+        {
+            ElementLinesToModelLinesIds = new List<int> { 7 }, RayToLineIdPerRay = new[] { 0 },
+            RayHitsPerLinePercentage = new[] { 1.0 }, LinesHitCounts = new[] { 1 },
+        };
+
+        /// <summary>A tooltip node in a newly opened model, built as the engine builds it for its
+        /// first run; idles counts the calls of its Idling handler.</summary>
+        static LineTooltipNodeModel TooltipNode(out UIApplication uiApp, out Func<int> idles)
+        {
+            Model.Open();
+            uiApp = DocumentManager.Instance.CurrentUIApplication;
+            var node = new LineTooltipNodeModel { SelectedItem = 7 };
+            // The evaluator builds the node (OnBuilt registers its data bridge), then calls Tooltip,
+            // whose WPF window type does not load under Mono.
+            try { NodeEvaluator.Evaluate(node, TooltipVisibility, true); } catch (TypeLoadException) { }
+            int calls = 0;
+            node.PropertyChanged += (s, e) => { if (e.PropertyName == "HitCount") calls++; };
+            idles = () => calls;
+            return node;
+        }
+
+        /// <summary>A run of the node: its bridge data [Visibility, Off] handed over as the engine does
+        /// after the Tooltip call, which cannot run under Mono.</summary>
+        static void RunTooltip(LineTooltipNodeModel node, bool off) =>
+            VMDataBridge.DataBridge.BridgeData(node.GUID.ToString(), new List<object> { TooltipVisibility, off });
+
+        [Fact]
+        public void VisibilityLineTooltipNodeRunTwiceTracksTheLineOncePerIdle()
+        {
+            var node = TooltipNode(out var uiApp, out var idles);
+            RunTooltip(node, false);
+            RunTooltip(node, false);
+            uiApp.Application.RaiseDocumentChanged();
+            // A run while the tooltip is tracking, then another change.
+            RunTooltip(node, false);
+            uiApp.Application.RaiseDocumentChanged();
+            uiApp.RaiseIdling();
+            Assert.Equal(1, idles());
+        }
+
+        [Fact]
+        public void VisibilityLineTooltipNodeSetOffDoesNotStartAtTheNextChange()
+        {
+            var node = TooltipNode(out var uiApp, out var idles);
+            RunTooltip(node, false);
+            RunTooltip(node, false);
+            RunTooltip(node, true);
+            uiApp.Application.RaiseDocumentChanged();
+            uiApp.RaiseIdling();
+            Assert.Equal(0, idles());
+        }
+
+        [Fact]
+        public void VisibilityLineTooltipNodeDeletedIsNoLongerCalledByRevit()
+        {
+            var node = TooltipNode(out var uiApp, out var idles);
+            RunTooltip(node, false);
+            uiApp.Application.RaiseDocumentChanged();
+            uiApp.RaiseIdling();
+            Assert.Equal(1, idles());
+            RunTooltip(node, false);
+            node.Dispose();
+            uiApp.RaiseIdling();
+            uiApp.Application.RaiseDocumentChanged();
+            uiApp.RaiseIdling();
+            Assert.Equal(1, idles());
         }
     }
 }

@@ -331,6 +331,10 @@ namespace GUIComponents
         {
             base.Dispose();
             DataBridge.Instance.UnregisterCallback(GUID.ToString());
+            // A deleted node or a closed graph leaves no handler behind in Revit.
+            UIApplication uiApp = DocumentManager.Instance.CurrentUIApplication;
+            uiApp.Idling -= IdlingHandler;
+            uiApp.Application.DocumentChanged -= IdlingHandler2;
         }
 
         /// <summary>
@@ -351,15 +355,17 @@ namespace GUIComponents
             {
                 Document doc = DocumentManager.Instance.CurrentDBDocument;
 
-                // This subscribes again on every run while the tooltip is on. A second run before
-                // any document change adds the handler a second time.
+                // Removing it first keeps one handler however often the node runs before the next
+                // document change.
+                uiApp.Application.DocumentChanged -= IdlingHandler2;
                 uiApp.Application.DocumentChanged += IdlingHandler2;
             }
             else
             {
-                // Off removes only the Idling handler. A pending DocumentChanged handler can still
-                // re-add Idling after the next model change.
+                // Off removes the Idling handler and a pending DocumentChanged handler, so no later
+                // model change starts the tooltip again.
                 uiApp.Idling -= IdlingHandler;
+                uiApp.Application.DocumentChanged -= IdlingHandler2;
             }
         }
 
@@ -373,6 +379,7 @@ namespace GUIComponents
             UIDocument uiDoc = uiapp2.ActiveUIDocument;
 
             //check doc changes after script execution 
+            uiapp2.Idling -= IdlingHandler;
             uiapp2.Idling += IdlingHandler;
             uiapp2.Application.DocumentChanged -= IdlingHandler2;
         }

@@ -6,7 +6,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI.Events;
-#pragma warning disable CS0067 // the events are for subscribing only: no host here raises them
+#pragma warning disable CS0067 // events without a Raise member are for subscribing only: no host here raises them
 
 namespace Autodesk.Revit.UI
 {
@@ -27,6 +27,8 @@ namespace Autodesk.Revit.UI
     public partial class UIApplication
     {
         public event EventHandler<IdlingEventArgs> Idling;
+        /// <summary>The host is idle: calls the Idling handlers, as Revit does between user actions.</summary>
+        public void RaiseIdling() => Idling?.Invoke(this, new IdlingEventArgs());
     }
 
     public partial class UIDocument
@@ -99,6 +101,8 @@ namespace Autodesk.Revit.ApplicationServices
     public partial class Application
     {
         public event EventHandler<DocumentChangedEventArgs> DocumentChanged;
+        /// <summary>A model was changed: calls the DocumentChanged handlers, as Revit does after a change.</summary>
+        public void RaiseDocumentChanged() => DocumentChanged?.Invoke(this, new DocumentChangedEventArgs());
     }
 }
 
