@@ -84,7 +84,7 @@ namespace GUIComponents
         /// </summary>
         public static HttpClient client = new HttpClient();
 
-        public void CustomizeView(AboutControlNodeModel model, NodeView nodeView)
+        public async void CustomizeView(AboutControlNodeModel model, NodeView nodeView)
         {
             var uc = new AboutControl();
             
@@ -93,16 +93,18 @@ namespace GUIComponents
             string currentVersion = Utils.GetAssemblyVersion();
 
             uc.labelVersion.Content =  "Current version: " + currentVersion;
+            nodeView.inputGrid.Children.Add(uc);
+            uc.DataContext = model;
             
             client.DefaultRequestHeaders.Accept.Clear();
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             string newVersion = "";
             try
             {
-                // .Result blocks the UI thread until the request finishes or fails; any failure,
-                // including a missing "v" field or a non-JSON body, falls to the catch and leaves
-                // newVersion empty.
-                var response2 = client.GetStringAsync("http://updates.example/sad/home/GetVersion").Result;
+                // The request is awaited, so the UI thread goes on while it runs and the labels
+                // below are set when it ends; any failure, including a missing "v" field or a
+                // non-JSON body, falls to the catch and leaves newVersion empty.
+                var response2 = await client.GetStringAsync("http://updates.example/sad/home/GetVersion");
                 var json = JsonConvert.DeserializeObject(response2);
                 dynamic stuff = json;
 
@@ -120,9 +122,6 @@ namespace GUIComponents
                 uc.labelNewVersion.Content = "Available version: " + newVersion;
                 uc.labelNewLink.Visibility = Visibility.Visible;
             }
-
-            nodeView.inputGrid.Children.Add(uc);
-            uc.DataContext = model;
         }
         public void Dispose() { }
 
