@@ -104,8 +104,8 @@ namespace GUIComponents
 
             ArrayList dataArray = data as ArrayList;
 
-            // Values and group count are required; without either, the legend is left as it was.
-            // Colours may be null and then produce an empty list.
+            // Values and group count are required; without either, or with no values, the legend
+            // is left as it was. Colours may be null and then produce an empty list.
             if (dataArray[1] == null)
                 return;            
             if (dataArray[2] == null)
@@ -115,6 +115,8 @@ namespace GUIComponents
                                  new ArrayList() : dataArray[0] as ArrayList;
                         
             ArrayList val_list = dataArray[1] as ArrayList;
+            if (val_list.Count == 0)
+                return;
             // The group count arrives as a boxed script value, so it is read back through its text
             // form.
             int n_groups = Int32.Parse(dataArray[2].ToString());
@@ -143,21 +145,19 @@ namespace GUIComponents
             // own spacing.
             DSCore.ColorRange1D cr = DSCore.ColorRange1D.ByColorsAndParameters(cols, new List<double>());
                         
+            // The group count is capped by the number of values before rowHeight and stepVal are
+            // computed from it, so the rows always span the whole value range.
+            if (n_groups > vals.Count)
+                n_groups = vals.Count;
+
             // Each colour row gets an equal star share; for 10 groups rowHeight is 0.1, and the
             // extra title row takes the same share.
             double rowHeight = (double)1 / n_groups;
             // stepVal spreads the colour parameter from 1 down to 0 across the groups; with 10
-            // groups it is 1/9, so row 9 samples parameter 0. A group count of 1 divides by zero
-            // here and gives infinity.
-            double stepVal = (double)1 / (n_groups-1);
+            // groups it is 1/9, so row 9 samples parameter 0. A single group samples parameter 1.
+            double stepVal = n_groups > 1 ? (double)1 / (n_groups-1) : 0;
             double maxVal = vals.Max();
             double minVal = vals.Min();
-
-            // The group count is capped by the number of values, but rowHeight and stepVal above
-            // were computed from the uncapped count, so with fewer values the rows stop before
-            // reaching the top of the value range.
-            if (n_groups > vals.Count)
-                n_groups = vals.Count;
 
             for (int i = 0; i < n_groups; i++)            
             {
