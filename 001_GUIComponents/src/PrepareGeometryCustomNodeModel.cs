@@ -139,13 +139,13 @@ namespace GUIComponents
     }
 
     /// <summary>
-    /// Used by Dynamo when loading a saved graph. It receives the saved ports and does not assign
-    /// ButtonCommand, so the command is null on nodes created this way.
+    /// Used by Dynamo when loading a saved graph. It receives the saved ports and assigns
+    /// ButtonCommand as the other constructor does.
     /// </summary>
     [JsonConstructor]
     private PrepareGeometryCustomNodeModel(IEnumerable<PortModel> inPorts, IEnumerable<PortModel> outPorts) : base(inPorts, outPorts)
     {
-      
+      ButtonCommand = new DelegateCommand(Flip);
     }
     protected override void OnBuilt()
     {
