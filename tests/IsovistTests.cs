@@ -97,12 +97,149 @@ namespace Tests
             Assert.Equal(2, all.get_Parameter(BuiltInParameter.MODEL_GRAPHICS_STYLE).AsInteger());
             Assert.Equal("Isovist2D", doc.GetElement(all.AnalysisDisplayStyleId).Name);
             var primitives = SpatialFieldManager.GetSpatialFieldManager(all).Primitives.Values.ToList();
-            // FilterNullPoints leaves out the points with a value of 0 here.
-            var kept = Enumerable.Range(0, points.Count).Where(i => !props[i].Contains(0)).ToList();
+            // FilterNullPoints leaves out the points whose values are all 0.
+            var kept = Enumerable.Range(0, points.Count).Where(i => !props[i].All(v => v == 0)).ToList();
             Assert.Equal(kept.Select(i => Math.Round(points[i].X / Ft, 9)), primitives.SelectMany(p => ((FieldDomainPointsByXYZ)p.Points).Points).Select(p => Math.Round(p.X, 9)));
             Assert.Equal(kept.Select(i => props[i]), primitives.SelectMany(p => p.Values.Values).Select(v => v.Values.ToArray()));
             var area = SpatialFieldManager.GetSpatialFieldManager(views.Single(v => v.Name.EndsWith(" Area"))).Primitives.Values;
             Assert.Equal(props.Select(p => p[1]), area.SelectMany(p => p.Values.Values).Select(v => v.Values.Single()));
+        }
+
+        /// <summary>The example's floor grid (1 m cells) with its 2D isovist properties.</summary>
+        static Dictionary<string, object> GridIsovist(out List<DS.Point> points)
+        {
+            var geometry = Model.Geometry();
+            var grid = Grid.CreateVantagePointsAndSectionByFloors(geometry, 1, 1.6);
+            points = (List<DS.Point>)grid["VantagePoints"];
+            return Isovist.Isovist2D(geometry, (CMap)grid["Section"], points, 20, Default, 360, 30);
+        }
+
+        static View AnalysisView(string name)
+            => new FilteredElementCollector(DocumentManager.Instance.CurrentDBDocument).OfClass(typeof(View)).Cast<View>().SingleOrDefault(v => v.Name == name);
+
+        static Revit.Elements.Views.View Wrap(View view) => (Revit.Elements.Views.View)Revit.Elements.Element.Wrap(view);
+
+        static Revit.Elements.Views.View Plan() => Wrap((View)DocumentManager.Instance.CurrentDBDocument.GetElement(new ElementId(902)));
+
+        static List<XYZ> ShownPoints(View view)
+            => SpatialFieldManager.GetSpatialFieldManager(view).Primitives.Values.SelectMany(p => ((FieldDomainPointsByXYZ)p.Points).Points).ToList();
+
+        /// <summary>A new session: the primitive ids recorded by the previous one are gone.</summary>
+        static void Restart()
+            => ((System.Collections.IDictionary)typeof(Visualize).GetField("SFPids", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
+
+        [Fact]
+        public void VisualizeWithoutViewUsesTheActiveView()
+        {
+            var result = GridIsovist(out var points);
+            Visualize.VisualizeResultsBasedOnView(points, (double[][])result["Properties"], (List<List<string>>)result["PropertiesNames"]);
+            Assert.NotEmpty(ShownPoints(AnalysisView("SRAnalysis Level 1 902 Isovist2D")));
+        }
+
+        [Fact]
+        public void VisualizeRerunFromThePlanReusesItsAnalysisView()
+        {
+            var result = GridIsovist(out var points);
+            var names = (List<List<string>>)result["PropertiesNames"];
+            Visualize.VisualizeResultsBasedOnView(points, (double[][])result["Properties"], names, Plan());
+            Visualize.VisualizeResultsBasedOnView(points, (double[][])result["Properties"], names, Plan());
+            Assert.Equal(points.Count, ShownPoints(AnalysisView("SRAnalysis Level 1 902 Isovist2D")).Count);
+        }
+
+        [Fact]
+        public void VisualizeRerunOnAnalysisViewsAfterARestartReplacesTheirPoints()
+        {
+            var result = GridIsovist(out var points);
+            var props = (double[][])result["Properties"];
+            var names = (List<List<string>>)result["PropertiesNames"];
+            Visualize.VisualizeResultsBasedOnView(points, props, names, Plan(), true);
+            Visualize.VisualizeResultsBasedOnView(points, props, names, Plan(), false);
+            Restart();
+            var all = AnalysisView("SRAnalysis Level 1 902 Isovist2D");
+            var area = AnalysisView("SRAnalysis Level 1 902 Area");
+            Visualize.VisualizeResultsBasedOnView(points, props, names, Wrap(all), true);
+            Visualize.VisualizeResultsBasedOnView(points, props, names, Wrap(area), false);
+            Assert.Equal(points.Count, ShownPoints(all).Count);
+            Assert.Equal(points.Count, ShownPoints(area).Count);
+        }
+
+        [Fact]
+        public void VisualizeEachPropertyFromTheAllInOneView()
+        {
+            var result = GridIsovist(out var points);
+            var props = (double[][])result["Properties"];
+            var names = (List<List<string>>)result["PropertiesNames"];
+            Visualize.VisualizeResultsBasedOnView(points, props, names, Plan(), true);
+            Visualize.VisualizeResultsBasedOnView(points, props, names, Wrap(AnalysisView("SRAnalysis Level 1 902 Isovist2D")), false);
+            Assert.Equal(props.Select(p => p[16]), SpatialFieldManager.GetSpatialFieldManager(AnalysisView("SRAnalysis Level 1 902 DriftAngle")).Primitives.Values.SelectMany(p => p.Values.Values).Select(v => v.Values.Single()));
+        }
+
+        [Fact]
+        public void VisualizeFewerPropertiesOnTheAllInOneView()
+        {
+            var result = GridIsovist(out var points);
+            var props = (double[][])result["Properties"];
+            var names = (List<List<string>>)result["PropertiesNames"];
+            Visualize.VisualizeResultsBasedOnView(points, props, names, Plan(), true);
+            // Area and DriftAngle only, as the Isovist2DPropertiesNames node ticks them.
+            var two = names.Take(3).Select(row => new List<string> { row[1], row[16] }).Concat(new[] { names[3] }).ToList();
+            var view = AnalysisView("SRAnalysis Level 1 902 Isovist2D");
+            Visualize.VisualizeResultsBasedOnView(points, props.Select(p => new[] { p[1], p[16] }).ToArray(), two, Wrap(view), true);
+            var sfm = SpatialFieldManager.GetSpatialFieldManager(view);
+            Assert.Equal(new[] { "Area", "DriftAngle" }, sfm.MeasurementNames);
+            Assert.All(sfm.Primitives.Values.SelectMany(p => p.Values.Values), v => Assert.Equal(2, v.Values.Count));
+        }
+
+        [Fact]
+        public void VisualizeAreaAfterAreaDistWeigthGetsItsOwnView()
+        {
+            var result = GridIsovist(out var points);
+            var props = (double[][])result["Properties"];
+            var names = (List<List<string>>)result["PropertiesNames"];
+            Func<int, List<List<string>>> only = k => names.Take(3).Select(row => new List<string> { row[k] }).Concat(new[] { names[3] }).ToList();
+            Visualize.VisualizeResultsBasedOnView(points, props.Select(p => new[] { p[2] }).ToArray(), only(2), Plan(), false);
+            Visualize.VisualizeResultsBasedOnView(points, props.Select(p => new[] { p[1] }).ToArray(), only(1), Plan(), false);
+            var values = new Func<string, IEnumerable<double>>(n => SpatialFieldManager.GetSpatialFieldManager(AnalysisView("SRAnalysis Level 1 902 " + n)).Primitives.Values.SelectMany(p => p.Values.Values).Select(v => v.Values.Single()));
+            Assert.Equal(props.Select(p => p[2]), values("AreaDistWeigth"));
+            Assert.Equal(props.Select(p => p[1]), values("Area"));
+        }
+
+        [Fact]
+        public void VisualizeOnASectionViewShowsEveryPoint()
+        {
+            var result = GridIsovist(out var points);
+            var doc = DocumentManager.Instance.CurrentDBDocument;
+            var section = ViewSection.CreateSection(doc, new ElementId(903), new BoundingBoxXYZ { Min = new XYZ(0, 0, 0), Max = new XYZ(40, 20, 10) });
+            Visualize.VisualizeResultsBasedOnView(points, (double[][])result["Properties"], (List<List<string>>)result["PropertiesNames"], Wrap(section));
+            Assert.Equal(points.Count, ShownPoints(AnalysisView("SRAnalysis " + section.Name + " " + section.Id + " Isovist2D")).Count);
+        }
+
+        [Fact]
+        public void FacedResultsGiveEachFaceOnlyItsOwnPoints()
+        {
+            string second = "{\"class\":\"Floor\",\"category\":\"OST_Floors\",\"typeId\":20,\"solids\":[{\"loop\":[[11,0],[21,0],[21,11],[11,11]],\"zmin\":-1,\"zmax\":0}]},";
+            var geometry = Model.Geometry(Model.Box(10, second));
+            var doc = DocumentManager.Instance.CurrentDBDocument;
+            doc.ActiveView = (View)doc.GetElement(new ElementId(900));
+            var section = (CMap)Grid.CreateVantagePointsAndSectionByFloors(geometry, 1, 1.6)["Section"];
+            var faces = Enumerable.Range(0, section.Global1DGrid.Count).Select(i => section.GlobalFaceForEachLocalGrid[section.From1DTo2DGridList[i]]).ToList();
+            Assert.Equal(2, faces.Distinct().Count());
+            Isovist.VisualizeFacedResultsOnCurrentView(geometry, section, faces.Select(f => new double[] { f }).ToArray(), new List<string> { "Face" }, "Faces");
+            var primitives = SpatialFieldManager.GetSpatialFieldManager(doc.ActiveView).Primitives.Values.ToList();
+            Assert.Equal(2, primitives.Count);
+            Assert.All(primitives, p => Assert.Equal(faces.Count(f => f == p.Values.Values[0].Values[0]), p.Points.Count));
+            Assert.All(primitives, p => Assert.Single(p.Values.Values.Select(v => v.Values[0]).Distinct()));
+        }
+
+        [Fact]
+        public void FacedResultsOnASectionViewShowEveryPoint()
+        {
+            var geometry = Model.Geometry();
+            var doc = DocumentManager.Instance.CurrentDBDocument;
+            doc.ActiveView = ViewSection.CreateSection(doc, new ElementId(903), new BoundingBoxXYZ { Min = new XYZ(0, 0, 0), Max = new XYZ(40, 20, 10) });
+            var section = (CMap)Grid.CreateVantagePointsAndSectionByFloors(geometry, 1, 1.6)["Section"];
+            Isovist.VisualizeFacedResultsOnCurrentView(geometry, section, section.Global1DGrid.Select(p => new[] { 1.0 }).ToArray(), new List<string> { "One" }, "Ones");
+            Assert.Equal(section.Global1DGrid.Count, SpatialFieldManager.GetSpatialFieldManager(doc.ActiveView).Primitives.Values.Sum(p => p.Points.Count));
         }
 
         [Fact]

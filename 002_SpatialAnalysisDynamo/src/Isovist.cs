@@ -129,7 +129,7 @@ namespace SpatialAnalysisDynamo
                     {
                         if (kv.Value.Contains(GUID))
                         {
-                            doc.Delete(kv.Key);
+                            if (doc.GetElement(kv.Key) != null) doc.Delete(kv.Key);
                             idsToRemove.Add(kv.Key);
                         }
                     }
@@ -393,11 +393,11 @@ namespace SpatialAnalysisDynamo
                 double[] vals = Properties[i];
                 // Grid points without properties are skipped.
                 if(vals == null) { continue; }
-                if(!activeView.Name.Contains("3D"))
+                if(!activeView.Name.Contains("3D") && activeView.GenLevel != null)
                 {
                     double lvl = activeView.GenLevel.Elevation;
-                    // In views not named "3D", only points within 100 m of the view's level
-                    // elevation are kept. Every comparison is made in feet.
+                    // In views not named "3D" that have a level, only points within 100 m of the
+                    // view's level elevation are kept. Every comparison is made in feet.
                     if(!(lvl + 100 / Utils.FtToM > p.Z/ Utils.FtToM && p.Z / Utils.FtToM > lvl - 100 / Utils.FtToM)) { continue; }
                 }
 
@@ -415,9 +415,8 @@ namespace SpatialAnalysisDynamo
 
             foreach (KeyValuePair<int, Tuple<int, List<int>>> kvp in AVF2Faces)
             {
-                // The counter restarts for each face. The value lists are cleared only at a flush,
-                // so whatever follows the last flush of one face goes out in the final update
-                // after that face's loop.
+                // The counter restarts for each face. The value lists are cleared at each flush
+                // and after the final update of each face, so no face gets another's points.
                 count = 1;
                 int avfidx = kvp.Value.Item1;
                 for(int v = 0;v < kvp.Value.Item2.Count();v++)
@@ -449,6 +448,8 @@ namespace SpatialAnalysisDynamo
                 pnts3 = new Autodesk.Revit.DB.Analysis.FieldDomainPointsByUV(uvPts);
                 vals3 = new Autodesk.Revit.DB.Analysis.FieldValues(valList);
                 sfm.UpdateSpatialFieldPrimitive(avfidx, pnts3, vals3, resultIdx);
+                valList.Clear();
+                uvPts.Clear();
             }
 
         }
@@ -466,8 +467,11 @@ namespace SpatialAnalysisDynamo
             var watch = System.Diagnostics.Stopwatch.StartNew();
 
             // if view direction is not provided, default views will be generated
+            bool defaultIsTemp = false;
             if (ViewDirections.Count != VantagePoints.Count)
-            { ViewDirections = Enumerable.Repeat(Vector.ByCoordinates(0, 1, 0), VantagePoints.Count).ToList(); }
+            { ViewDirections = Enumerable.Repeat(Vector.ByCoordinates(0, 1, 0), VantagePoints.Count).ToList();
+                defaultIsTemp = true;
+            }
 
             double[][] Properties;
             Vector3d[][] HitPoints;
@@ -483,6 +487,10 @@ namespace SpatialAnalysisDynamo
 
             watch.Stop();
             var elapsedMs = watch.ElapsedMilliseconds;
+            if(defaultIsTemp)
+            {
+                foreach (Vector vd in ViewDirections) { vd.Dispose(); }
+            }
 
             return new Dictionary<string, object>
             {
@@ -603,11 +611,13 @@ namespace SpatialAnalysisDynamo
                 Revit.Elements.Element ele = Elements[e];
                 Autodesk.DesignScript.Geometry.Point loc = null;
                 // Point-located elements use their point, and curve-located ones use the curve's
-                // point at parameter 0.5. Any other location kind leaves cur null.
+                // point at parameter 0.5. Any other location kind leaves cur null, and the element
+                // gets no note.
                 if (ele.GetLocation() is Autodesk.DesignScript.Geometry.Point) loc = (ele.GetLocation() as Autodesk.DesignScript.Geometry.Point);
                 else
                 {
                     Autodesk.DesignScript.Geometry.Curve cur = ele.GetLocation() as Autodesk.DesignScript.Geometry.Curve;
+                    if (cur == null) continue;
                     loc = cur.PointAtParameter(0.5);
                 }
                 // The location is in metres and is divided by FtToM to give Revit feet.

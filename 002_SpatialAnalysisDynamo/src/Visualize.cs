@@ -36,7 +36,7 @@ namespace SpatialAnalysisDynamo
                                                         bool FilterNullPoints=true)
         {
             Document doc = RevitServices.Persistence.DocumentManager.Instance.CurrentDBDocument;
-            Autodesk.Revit.DB.View activeView = View.InternalElement as Autodesk.Revit.DB.View;
+            Autodesk.Revit.DB.View activeView = View == null ? doc.ActiveView : View.InternalElement as Autodesk.Revit.DB.View;
             Autodesk.Revit.DB.View ResultView = null;
 
             // Any open Dynamo transaction is closed first, because the Revit transactions below
@@ -59,7 +59,7 @@ namespace SpatialAnalysisDynamo
                     if (activeView.Name.Contains("SRAnalysis"))
                     {
 
-                        if (activeView.Name.Contains(properiesName))
+                        if (activeView.Name.EndsWith(" " + properiesName))
                         {
                             ResultView = activeView;
                             break;
@@ -86,9 +86,13 @@ namespace SpatialAnalysisDynamo
 
                     }
 
-                    // If the view cannot be duplicated, ResultView stays null and the check below
-                    // throws.
-                    if (activeView.CanViewBeDuplicated(ViewDuplicateOption.Duplicate))
+                    // An existing copy of the view is reused, else a new one is duplicated. If the
+                    // view cannot be duplicated, ResultView stays null and the check below throws.
+                    ResultView = ViewLevelByName(string.Format("{0} {1}",
+                                                                activeView.Id,
+                                                                properiesName.ToLower())
+                                                                , doc);
+                    if (ResultView is null && activeView.CanViewBeDuplicated(ViewDuplicateOption.WithDetailing))
                     {
 
 
@@ -130,9 +134,9 @@ namespace SpatialAnalysisDynamo
                 {
                     for (int i = 0; i < VantagePoints.Count<Point>(); i++)
                     {
-                        // With FilterNullPoints on, a point is dropped when any one of its values
-                        // is exactly 0, not only when all of them are.
-                        if (Properties[i].Any( s=> s == 0))
+                        // With FilterNullPoints on, a point is dropped when all of its values are
+                        // exactly 0.
+                        if (Properties[i].All( s=> s == 0))
                         {
                             filteredPointIndexes.Add(i);
                         }
@@ -166,16 +170,15 @@ namespace SpatialAnalysisDynamo
                         if (activeView.Name.Contains("SRAnalysis"))
                         {
 
-                            if (activeView.Name.Contains(name))
+                            if (activeView.Name.EndsWith(" " + name))
                             {
                                 ResultView = activeView;
                                 break;
                             }
 
-                            // This pattern allows only letters in the property part, unlike the
-                            // [a-z2-3] pattern above, so names containing digits or spaces fail to
-                            // match here.
-                            MatchCollection lev = Regex.Matches(activeView.Name.ToLower(), "[0-9]+ [a-z]+$");
+                            // The same pattern as above, so that the all-in-one view's name, whose
+                            // suffix holds a digit, matches here too.
+                            MatchCollection lev = Regex.Matches(activeView.Name.ToLower(), "[0-9]+ [a-z2-3]+$");
                             lev = Regex.Matches(lev[0].Value, "[0-9]+");
                             int lv = Int32.Parse(lev[0].Value);
                             ResultView = ViewLevelByName(string.Format("{0} {1}",
@@ -194,7 +197,7 @@ namespace SpatialAnalysisDynamo
 
                         }
 
-                        // Unlike the all-in-one branch, an existing copy of a plain view is looked
+                        // As in the all-in-one branch, an existing copy of a plain view is looked
                         // up before a new one is duplicated.
                         ResultView = ViewLevelByName(string.Format("{0} {1}",
                                                                     activeView.Id,
@@ -203,7 +206,7 @@ namespace SpatialAnalysisDynamo
 
 
 
-                        if (ResultView is null && activeView.CanViewBeDuplicated(ViewDuplicateOption.Duplicate))
+                        if (ResultView is null && activeView.CanViewBeDuplicated(ViewDuplicateOption.WithDetailing))
                         {
 
 
@@ -246,9 +249,9 @@ namespace SpatialAnalysisDynamo
         }
 
                 /// <summary>
-                /// Returns the first view whose lower-cased name contains LevelName, so LevelName
-                /// must already be lower case. Because this is a substring match, "12 count" also
-                /// matches a view named "112 count".
+                /// Returns the first view whose lower-cased name ends with a space and LevelName, so
+                /// LevelName must already be lower case. "12 count" does not match a view named
+                /// "112 count" nor "12 counts".
                 /// </summary>
                 internal static Autodesk.Revit.DB.View ViewLevelByName(string LevelName, Autodesk.Revit.DB.Document Doc)
         {
@@ -258,7 +261,7 @@ namespace SpatialAnalysisDynamo
             {
                 Autodesk.Revit.DB.View vg = (Autodesk.Revit.DB.View)el;
 
-                if (vg.Name.ToLower().Contains(LevelName)) return vg;
+                if (vg.Name.ToLower().EndsWith(" " + LevelName)) return vg;
             }
 
             return null;
@@ -266,8 +269,8 @@ namespace SpatialAnalysisDynamo
 
                 /// <summary>
                 /// Primitive ids per view id, so that a rerun removes the previous points first.
-                /// The dictionary is static and lives only for the session, so after a restart the
-                /// lookup in the else branch throws KeyNotFoundException.
+                /// The dictionary is static and lives only for the session, so after a restart a
+                /// view missing from it has all its primitives cleared instead.
                 /// </summary>
                 private static Dictionary<int, List<int>> SFPids = new Dictionary<int, List<int>>();
 
@@ -289,7 +292,7 @@ namespace SpatialAnalysisDynamo
 
 
 
-            Utils.CreateStyle(doc, 
+            ElementId Analysisstyle = Utils.CreateStyle(doc, 
                 PropertieName,
                 isSurface: false);
 
@@ -321,6 +324,7 @@ namespace SpatialAnalysisDynamo
             else
             {
                 resultIndex = registeredResults.First();
+                if (!SFPids.ContainsKey(activeview.Id.IntegerValue)) { sfm.Clear(); SFPids[activeview.Id.IntegerValue] = new List<int>(); }
                 foreach (int id in SFPids[activeview.Id.IntegerValue])
                 {
                     sfm.RemoveSpatialFieldPrimitive(id);
@@ -340,9 +344,9 @@ namespace SpatialAnalysisDynamo
                 Point point = VantagePoints[i];
                 double val = Properties[i][PropertyInd];
 
-                // In non-3D views, only points within 1/3.048 ft (0.1 m, about 0.328 ft) of the
-                // view level elevation are shown. Skipped points do not advance j.
-                if (activeview.GetType().Name != "View3D")
+                // In non-3D views with a level, only points within 1/3.048 ft (0.1 m, about 0.328
+                // ft) of the view level elevation are shown. Skipped points do not advance j.
+                if (activeview.GetType().Name != "View3D" && activeview.GenLevel != null)
                 {
                     var ampl = activeview.GenLevel.Elevation;
                     if (ampl + 1/3.048 <= point.Z / 0.3048 || point.Z / 0.3048 <= ampl - 1/3.048) { continue; }
@@ -376,7 +380,12 @@ namespace SpatialAnalysisDynamo
             FieldValues valueList1 = new FieldValues(values);
             sfm.UpdateSpatialFieldPrimitive(numberOfSF, pointsByXYZ1, valueList1, resultIndex);
 
-           
+            using (Transaction t = new Transaction(doc))
+            {
+                t.Start("Change Analysis style for view");
+                activeview.AnalysisDisplayStyleId = Analysisstyle;
+                t.Commit();
+            }
         }
 
         /// <summary>
@@ -391,10 +400,20 @@ namespace SpatialAnalysisDynamo
 
 
             SpatialFieldManager sfm = SpatialFieldManager.GetSpatialFieldManager(activeview);
+            // The measurement count is fixed when the manager is created, so a reused view that
+            // was built with a different count gets a new manager.
+            if (sfm != null && sfm.NumberOfMeasurements != PropertieNames.Count())
+            {
+                using (Transaction t = new Transaction(doc))
+                {
+                    t.Start("Delete AVF manager");
+                    doc.Delete(sfm.Id);
+                    t.Commit();
+                }
+                sfm = null;
+            }
             if (sfm == null)
             {
-                // The measurement count is fixed when the manager is created, so a reused view
-                // that was built with a different count gets mismatched names.
                 sfm = SpatialFieldManager.CreateSpatialFieldManager(activeview, PropertieNames.Count());
             }
 
@@ -433,6 +452,7 @@ namespace SpatialAnalysisDynamo
             else
             {
                 resultIndex = registeredResults.First();
+                if (!SFPids.ContainsKey(activeview.Id.IntegerValue)) { sfm.Clear(); SFPids[activeview.Id.IntegerValue] = new List<int>(); }
                 foreach (int id in SFPids[activeview.Id.IntegerValue])
                 {
                     sfm.RemoveSpatialFieldPrimitive(id);
@@ -457,7 +477,7 @@ namespace SpatialAnalysisDynamo
 
                 double[] val = Properties[i];
 
-                if (activeview.GetType().Name != "View3D")
+                if (activeview.GetType().Name != "View3D" && activeview.GenLevel != null)
                 {
                     var ampl = activeview.GenLevel.Elevation;
                     if (ampl + 1 / 3.048 <= point.Z / 0.3048 || point.Z / 0.3048 <= ampl - 1 / 3.048) { continue; }
@@ -496,8 +516,6 @@ namespace SpatialAnalysisDynamo
             {
                 t.Start("Change Analysis style for view");
 
-                // The style is applied only here. The single-property path creates its style but
-                // never assigns it to the view.
                 activeview.AnalysisDisplayStyleId = Analysisstyle;
                 t.Commit();
             }
