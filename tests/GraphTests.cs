@@ -144,6 +144,33 @@ namespace Tests
             Assert.Null(SpatialRelations.GetAccessibilityPathSimple(Acc(geo, pts, 2), pts[0], pts[1]));
         }
 
+        [Fact]
+        public void APlacedFamilyInstanceGivenAsAnElementBlocksTheSightWhereItStands()
+        {
+            // Not an obstacle of Geometry (IsObstacle 0), so the graphs triangulate it themselves: a
+            // 10 x 0.5 ft slab in its family's coordinates, turned 90 degrees and moved to x 5.5..6 ft.
+            string slab = "{\"id\":85,\"class\":\"FamilyInstance\",\"category\":\"OST_GenericModel\",\"params\":{\"IsObstacle\":0},\"instance\":true,\"origin\":[6,0.5,0],\"rotation\":90,\"solids\":[{\"loop\":[[0,0],[10,0],[10,0.5],[0,0.5]],\"zmin\":0,\"zmax\":10}]},";
+            var geo = Model.Geometry(Model.Box(10, slab));
+            Assert.DoesNotContain(85, geo.ElementIds.Keys);
+            var doc = DocumentManager.Instance.CurrentDBDocument;
+            var elements = new List<Revit.Elements.Element> { new Revit.Elements.Element(doc.GetElement(new ElementId(85))) };
+            var pts = new List<DS.Point> { P(1, 1.5), P(2.5, 1.5) };
+            var vg = (VisibilityGraphSimple)SpatialRelations.BuildVisibilityGraphSimple(geo, pts, elements, View())["VisibilityGraph"];
+            Assert.False(Linked(vg.GlobalVisibilityAdjMatrix, pts, 1, 1.5, 2.5, 1.5));
+            // The same for VisibilityGraph on the section's grid: no link crosses the slab.
+            var section = (CMap)Grid.CreateVantagePointsAndSectionByFloors(geo, 1, 1.6)["Section"];
+            var ids = geo.ElementIds.Keys.Concat(new[] { 85 }).Select(i => new ElementId(i)).ToList();
+            var full = new VisibilityGraph(geo, section, ids, (View3D)doc.GetElement(new ElementId(900)));
+            full.CalculateCPU(false, 100);
+            var grid = section.GlobalPoints;
+            Assert.Contains(grid, p => p.X / Ft < 5.5);
+            Assert.Contains(grid, p => p.X / Ft > 6);
+            for (int i = 0; i < grid.Count; i++)
+                for (int j = 0; j < grid.Count; j++)
+                    if ((grid[i].X / Ft < 5.5) != (grid[j].X / Ft < 5.5))
+                        Assert.True(float.IsInfinity(full.GlobalVisibilityAdjMatrix[i * grid.Count + j]));
+        }
+
         /// <summary>Edges 0-1-2-3 (1 each) and 0-4-3 (1.5 each): two paths of length 3 from 0 to 3.</summary>
         static void HandMade(out float[] adj, out float[] dist, out float[] turns, out int[] next)
         {

@@ -120,5 +120,23 @@ namespace Tests
             Assert.DoesNotContain(wall.Id, g.ElementIds.Keys);
             Assert.Equal(3, g.ElementsToCategory.Count(e => e.Value == BuiltInCategory.OST_Walls));
         }
+
+        [Fact]
+        public void PlacedAndRotatedFamilyInstancesGiveTheirFacesWhereTheyStand()
+        {
+            // Each solid is 2 x 1 ft in its family's coordinates; turned 90 (180) degrees and moved.
+            Func<int, string, string, string, double, string> placed = (id, cls, cat, origin, rot) =>
+                $"{{\"id\":{id},\"class\":\"{cls}\",\"category\":\"{cat}\",\"typeId\":20,\"instance\":true,\"origin\":[{origin},0],\"rotation\":{rot},\"solids\":[{{\"loop\":[[0,0],[2,0],[2,1],[0,1]],\"zmin\":0,\"zmax\":1}}]}},";
+            var g = Model.Geometry(Model.Box(10, placed(81, "FamilyInstance", "OST_Mass", "3,3", 90) + placed(82, "FamilyInstance", "OST_GenericModel", "8,3", 90)
+                + placed(83, "FamilyInstance", "OST_Ramps", "5,8", 180) + placed(84, "Floor", "OST_Floors", "10,1", 90)));
+            var expected = new Dictionary<int, double[]> { { 81, new double[] { 2, 3, 3, 5 } }, { 82, new double[] { 7, 8, 3, 5 } }, { 83, new double[] { 3, 5, 7, 8 } }, { 84, new double[] { 9, 10, 1, 3 } } };
+            foreach (var e in expected)
+            {
+                var v = g.FaceToElements.Where(f => f.Value.IntegerValue == e.Key).Select(f => g.Faces[f.Key].Triangulate())
+                    .SelectMany(m => Enumerable.Range(0, m.NumTriangles).SelectMany(i => new[] { 0, 1, 2 }.Select(k => m.get_Triangle(i).get_Vertex(k)))).ToList();
+                Assert.NotEmpty(v);
+                Assert.Equal(e.Value, new[] { v.Min(p => p.X), v.Max(p => p.X), v.Min(p => p.Y), v.Max(p => p.Y) }.Select(x => Math.Round(x, 6)));
+            }
+        }
     }
 }

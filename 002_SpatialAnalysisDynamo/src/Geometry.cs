@@ -876,9 +876,9 @@ namespace SpatialAnalysisDynamo
                 Autodesk.Revit.DB.GeometryElement geomElef = e.get_Geometry(options);
                 List<Autodesk.Revit.DB.FaceArray> faceArrays = geomElef.Where(s => s is Autodesk.Revit.DB.Solid).Select(s => s as Autodesk.Revit.DB.Solid).Select(s => s.Faces).ToList();
 
-                var query = geomElef.Where(s => s is Autodesk.Revit.DB.GeometryInstance).Select(s => s as Autodesk.Revit.DB.GeometryInstance).Select(s => s.SymbolGeometry);
-                // Floors may hold solids inside instances. For these, symbol geometry is read,
-                // which is in the family's own coordinates rather than placed ones.
+                var query = geomElef.Where(s => s is Autodesk.Revit.DB.GeometryInstance).Select(s => s as Autodesk.Revit.DB.GeometryInstance).Select(s => s.GetInstanceGeometry());
+                // Floors may hold solids inside instances. For these, instance geometry is read,
+                // which is in the model's coordinates, where the instance is placed.
                 faceArrays.AddRange(query.SelectMany(s => s).Where(s => s as Autodesk.Revit.DB.Solid != null).Select(s => s as Autodesk.Revit.DB.Solid).Select(s => s.Faces).ToList());
 
                 List<Autodesk.Revit.DB.Face> facesOnly = new List<Autodesk.Revit.DB.Face>();
@@ -948,7 +948,7 @@ namespace SpatialAnalysisDynamo
                 Autodesk.Revit.DB.GeometryElement geomElef = e.get_Geometry(options);
 
                 List<Autodesk.Revit.DB.FaceArray> faceArrays = new List<Autodesk.Revit.DB.FaceArray>();
-                var query = geomElef.Where(s => s is Autodesk.Revit.DB.GeometryInstance).Select(s => s as Autodesk.Revit.DB.GeometryInstance).Select(s => s.SymbolGeometry);
+                var query = geomElef.Where(s => s is Autodesk.Revit.DB.GeometryInstance).Select(s => s as Autodesk.Revit.DB.GeometryInstance).Select(s => s.GetInstanceGeometry());
                 faceArrays.AddRange(query.SelectMany(s => s).Where(s => s as Autodesk.Revit.DB.Solid != null).Select(s => s as Autodesk.Revit.DB.Solid).Select(s => s.Faces).ToList());
 
                 List<Autodesk.Revit.DB.Face> faces2 = new List<Autodesk.Revit.DB.Face>();
@@ -1068,7 +1068,7 @@ namespace SpatialAnalysisDynamo
 
                 Autodesk.Revit.DB.GeometryElement geomElef = e.get_Geometry(options);
                 List<Autodesk.Revit.DB.FaceArray> faceArrays = geomElef.Where(s => s is Autodesk.Revit.DB.Solid).Select(s => s as Autodesk.Revit.DB.Solid).Select(s => s.Faces).ToList();
-                var query = geomElef.Where(s => s is Autodesk.Revit.DB.GeometryInstance).Select(s => s as Autodesk.Revit.DB.GeometryInstance).Select(s => s.SymbolGeometry);
+                var query = geomElef.Where(s => s is Autodesk.Revit.DB.GeometryInstance).Select(s => s as Autodesk.Revit.DB.GeometryInstance).Select(s => s.GetInstanceGeometry());
                 faceArrays.AddRange(query.SelectMany(s => s).Where(s => s as Autodesk.Revit.DB.Solid != null).Select(s => s as Autodesk.Revit.DB.Solid).Select(s => s.Faces).ToList());
 
                 foreach (Autodesk.Revit.DB.FaceArray faceArray in faceArrays)
@@ -1103,7 +1103,7 @@ namespace SpatialAnalysisDynamo
 
                 Autodesk.Revit.DB.GeometryElement geomElef = e.get_Geometry(options);
                 List<Autodesk.Revit.DB.FaceArray> faceArrays = geomElef.Where(s => s is Autodesk.Revit.DB.Solid).Select(s => s as Autodesk.Revit.DB.Solid).Select(s => s.Faces).ToList();
-                var query = geomElef.Where(s => s is Autodesk.Revit.DB.GeometryInstance).Select(s => s as Autodesk.Revit.DB.GeometryInstance).Select(s => s.SymbolGeometry);
+                var query = geomElef.Where(s => s is Autodesk.Revit.DB.GeometryInstance).Select(s => s as Autodesk.Revit.DB.GeometryInstance).Select(s => s.GetInstanceGeometry());
                 faceArrays.AddRange(query.SelectMany(s => s).Where(s => s as Autodesk.Revit.DB.Solid != null).Select(s => s as Autodesk.Revit.DB.Solid).Select(s => s.Faces).ToList());
 
                 foreach (Autodesk.Revit.DB.FaceArray faceArray in faceArrays)

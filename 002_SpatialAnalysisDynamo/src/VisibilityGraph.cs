@@ -164,7 +164,7 @@ namespace SpatialAnalysisDynamo
                         .Select(s => s.Faces)
                         .ToList();
                     // Get list of instances in geometry.
-                    var geometryInstances = eGeometry.Where(s => s is GeometryInstance).Select(s => s as GeometryInstance).Select(s => s.SymbolGeometry);
+                    var geometryInstances = eGeometry.Where(s => s is GeometryInstance).Select(s => s as GeometryInstance).Select(s => s.GetInstanceGeometry());
 
                     // Add list of faces from geometry instances.
                     solidFaceArray.AddRange(

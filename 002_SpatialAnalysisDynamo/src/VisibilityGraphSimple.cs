@@ -160,7 +160,7 @@ namespace SpatialAnalysisDynamo
                     GeometryElement gee = e.get_Geometry(op);
 
                     List<FaceArray> fas = gee.Where(s => s is Solid).Select(s => s as Solid).Select(s => s.Faces).ToList();
-                    IEnumerable<GeometryElement> gex = gee.Where(s => s is GeometryInstance).Select(s => s as GeometryInstance).Select(s => s.SymbolGeometry);
+                    IEnumerable<GeometryElement> gex = gee.Where(s => s is GeometryInstance).Select(s => s as GeometryInstance).Select(s => s.GetInstanceGeometry());
 
                     // Instance geometry items that are not solids give null after the cast and are
                     // dropped.
