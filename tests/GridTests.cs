@@ -122,6 +122,21 @@ namespace Tests
         }
 
         [Fact]
+        public void RunsOfEveryMultistoryStairsAreLeftToTheirGroup()
+        {
+            // Two multistory stairs, 81 (stairs 61, 62) and 82 (stairs 63); runs 71..73, one per stairs.
+            string json = "{\"id\":50,\"class\":\"FamilySymbol\",\"category\":\"OST_StairsRuns\"},";
+            for (int i = 1; i <= 3; i++)
+                json += $"{{\"id\":{60 + i},\"class\":\"Stairs\",\"category\":\"OST_Stairs\",\"typeId\":50,\"instance\":true,\"solids\":[{{\"loop\":[[{2 * i},1],[{2 * i + 1},1],[{2 * i + 1},3],[{2 * i},3]],\"zmin\":0,\"zmax\":0.5}}]}}," +
+                    $"{{\"id\":{70 + i},\"class\":\"StairsRun\",\"category\":\"OST_StairsRuns\",\"stairs\":{60 + i},\"solids\":[{{\"loop\":[[{2 * i},1],[{2 * i + 1},1],[{2 * i + 1},2],[{2 * i},2]],\"zmin\":0,\"zmax\":0.5}},{{\"loop\":[[{2 * i},2],[{2 * i + 1},2],[{2 * i + 1},3],[{2 * i},3]],\"zmin\":0,\"zmax\":1}}]}},";
+            json += "{\"id\":81,\"class\":\"MultistoryStairs\",\"category\":\"OST_MultistoryStairs\",\"stairs\":[61,62]},{\"id\":82,\"class\":\"MultistoryStairs\",\"category\":\"OST_MultistoryStairs\",\"stairs\":[63]},";
+            var g = Model.Geometry(Model.Box(10, json));
+            Assert.Contains(81, g.ElementIds.Keys);
+            Assert.Contains(82, g.ElementIds.Keys);
+            Assert.DoesNotContain(g.FaceToElements.Values, id => id.IntegerValue > 70 && id.IntegerValue < 74);
+        }
+
+        [Fact]
         public void PlacedAndRotatedFamilyInstancesGiveTheirFacesWhereTheyStand()
         {
             // Each solid is 2 x 1 ft in its family's coordinates; turned 90 (180) degrees and moved.

@@ -802,9 +802,9 @@ namespace SpatialAnalysisDynamo
             foreach (Autodesk.Revit.DB.Element e in multiStairs)
             {
                 var mpStair = e as Autodesk.Revit.DB.Architecture.MultistoryStairs;
-                // stairIds is replaced for each multistory stair, so the run check further down
-                // sees only the ids of the last one.
-                stairIds = mpStair.GetAllStairsIds().ToList();
+                // stairIds gathers the stairs of every multistory stair, for the run check further
+                // down.
+                stairIds.AddRange(mpStair.GetAllStairsIds());
 
                 // Only the first stair of the multistory group is read. Its faces stand for the
                 // whole group, under the group's element id.

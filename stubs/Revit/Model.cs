@@ -16,14 +16,15 @@ namespace Autodesk.Revit.ApplicationServices
         /// <summary>
         /// Reads {"elements": [...]}; each element has "class" (Floor, FloorType, Wall, WallType,
         /// FamilyInstance, FamilySymbol, Room, Level, Material, View3D, ViewPlan, ViewFamilyType,
-        /// Element, FillPatternElement), optional "id", "category" (a BuiltInCategory name), "name", "typeId",
+        /// Element, FillPatternElement, Stairs, StairsRun, MultistoryStairs), optional "id", "category" (a BuiltInCategory name), "name", "typeId",
         /// "levelId", "params" (name: number, string or {"elementId": id, "group", "type"}),
         /// "builtInParams" (BuiltInParameter name: value), "solids" ([{"loop": [[x, y], ...],
         /// "zmin", "zmax"}]), "instance" (solids through a GeometryInstance), "origin" and "rotation" (degrees about Z: where the family's
         /// coordinates, in which its solids are then given, stand), "location" ([x, y, z]
         /// or [[x, y, z], [x, y, z]]), "elevation" (levels), "transparency" (materials),
         /// "boundary" (rooms: [{"start": [x, y], "end": [x, y], "element": id}]), "viewFamily",
-        /// "perspective", "eye", "forward", "up" (views).
+        /// "perspective", "eye", "forward", "up" (views), "stairs" (a run: its stairs' id; a
+        /// multistory stairs: the ids of its stairs).
         /// </summary>
         public Document OpenDocumentFile(string path)
         {
@@ -59,6 +60,9 @@ namespace Autodesk.Revit.ApplicationServices
                 case "ViewFamilyType": return new ViewFamilyType();
                 case "Element": return new Element();
                 case "FillPatternElement": return new FillPatternElement();
+                case "Stairs": return new Stairs();
+                case "StairsRun": return new StairsRun();
+                case "MultistoryStairs": return new MultistoryStairs();
                 default: throw new ArgumentException("Unknown element class " + cls);
             }
         }
@@ -119,6 +123,8 @@ namespace Autodesk.Revit.ApplicationServices
                     if (v.IsPerspective) v.AddParameter("Far Clip Active", StorageType.Integer, 1, BuiltInParameter.VIEWER_BOUND_ACTIVE_FAR);
                     break;
                 case ViewPlan p: p.ViewType = ViewType.FloorPlan; break;
+                case StairsRun sr: if (j["stairs"] != null) sr.StairsId = new ElementId((int)j["stairs"]); break;
+                case MultistoryStairs ms: foreach (var id in j["stairs"] ?? new JArray()) ms.StairsIds.Add(new ElementId((int)id)); break;
             }
         }
     }
