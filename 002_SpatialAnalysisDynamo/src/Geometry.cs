@@ -1277,8 +1277,10 @@ namespace SpatialAnalysisDynamo
                 bool skipTransparent;
                 if (mat != null)
                     skipTransparent = mat.Transparency > TransparencyThreshold && TransparencyThreshold > 0;
+                // Without a glass material a window counts as transparent unless it is tagged as
+                // an obstacle.
                 else
-                    skipTransparent = true;
+                    skipTransparent = e.LookupParameter(IsObstacleTag) == null || e.LookupParameter(IsObstacleTag).AsInteger() == 0;
 
                 if (skipTransparent) { continue; }
 
