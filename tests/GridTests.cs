@@ -120,5 +120,38 @@ namespace Tests
             Assert.DoesNotContain(wall.Id, g.ElementIds.Keys);
             Assert.Equal(3, g.ElementsToCategory.Count(e => e.Value == BuiltInCategory.OST_Walls));
         }
+
+        [Fact]
+        public void RunsOfEveryMultistoryStairsAreLeftToTheirGroup()
+        {
+            // Two multistory stairs, 81 (stairs 61, 62) and 82 (stairs 63); runs 71..73, one per stairs.
+            string json = "{\"id\":50,\"class\":\"FamilySymbol\",\"category\":\"OST_StairsRuns\"},";
+            for (int i = 1; i <= 3; i++)
+                json += $"{{\"id\":{60 + i},\"class\":\"Stairs\",\"category\":\"OST_Stairs\",\"typeId\":50,\"instance\":true,\"solids\":[{{\"loop\":[[{2 * i},1],[{2 * i + 1},1],[{2 * i + 1},3],[{2 * i},3]],\"zmin\":0,\"zmax\":0.5}}]}}," +
+                    $"{{\"id\":{70 + i},\"class\":\"StairsRun\",\"category\":\"OST_StairsRuns\",\"stairs\":{60 + i},\"solids\":[{{\"loop\":[[{2 * i},1],[{2 * i + 1},1],[{2 * i + 1},2],[{2 * i},2]],\"zmin\":0,\"zmax\":0.5}},{{\"loop\":[[{2 * i},2],[{2 * i + 1},2],[{2 * i + 1},3],[{2 * i},3]],\"zmin\":0,\"zmax\":1}}]}},";
+            json += "{\"id\":81,\"class\":\"MultistoryStairs\",\"category\":\"OST_MultistoryStairs\",\"stairs\":[61,62]},{\"id\":82,\"class\":\"MultistoryStairs\",\"category\":\"OST_MultistoryStairs\",\"stairs\":[63]},";
+            var g = Model.Geometry(Model.Box(10, json));
+            Assert.Contains(81, g.ElementIds.Keys);
+            Assert.Contains(82, g.ElementIds.Keys);
+            Assert.DoesNotContain(g.FaceToElements.Values, id => id.IntegerValue > 70 && id.IntegerValue < 74);
+        }
+
+        [Fact]
+        public void PlacedAndRotatedFamilyInstancesGiveTheirFacesWhereTheyStand()
+        {
+            // Each solid is 2 x 1 ft in its family's coordinates; turned 90 (180) degrees and moved.
+            Func<int, string, string, string, double, string> placed = (id, cls, cat, origin, rot) =>
+                $"{{\"id\":{id},\"class\":\"{cls}\",\"category\":\"{cat}\",\"typeId\":20,\"instance\":true,\"origin\":[{origin},0],\"rotation\":{rot},\"solids\":[{{\"loop\":[[0,0],[2,0],[2,1],[0,1]],\"zmin\":0,\"zmax\":1}}]}},";
+            var g = Model.Geometry(Model.Box(10, placed(81, "FamilyInstance", "OST_Mass", "3,3", 90) + placed(82, "FamilyInstance", "OST_GenericModel", "8,3", 90)
+                + placed(83, "FamilyInstance", "OST_Ramps", "5,8", 180) + placed(84, "Floor", "OST_Floors", "10,1", 90)));
+            var expected = new Dictionary<int, double[]> { { 81, new double[] { 2, 3, 3, 5 } }, { 82, new double[] { 7, 8, 3, 5 } }, { 83, new double[] { 3, 5, 7, 8 } }, { 84, new double[] { 9, 10, 1, 3 } } };
+            foreach (var e in expected)
+            {
+                var v = g.FaceToElements.Where(f => f.Value.IntegerValue == e.Key).Select(f => g.Faces[f.Key].Triangulate())
+                    .SelectMany(m => Enumerable.Range(0, m.NumTriangles).SelectMany(i => new[] { 0, 1, 2 }.Select(k => m.get_Triangle(i).get_Vertex(k)))).ToList();
+                Assert.NotEmpty(v);
+                Assert.Equal(e.Value, new[] { v.Min(p => p.X), v.Max(p => p.X), v.Min(p => p.Y), v.Max(p => p.Y) }.Select(x => Math.Round(x, 6)));
+            }
+        }
     }
 }
