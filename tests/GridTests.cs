@@ -81,6 +81,17 @@ namespace Tests
         }
 
         [Fact]
+        public void ByRoomsLeavesOutAnUnplacedAndANotEnclosedRoom()
+        {
+            string json = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "model.json"));
+            int placed = Points(Grid.CreateVantagePointsAndSectionByRooms(Model.Geometry(json), 0.3, 1.6)).Count;
+            json = json.Replace("\"elements\": [", "\"elements\": [ { \"id\": 602, \"class\": \"Room\", \"name\": \"Room 3\", \"levelId\": 10 },");
+            Assert.Equal(placed, Points(Grid.CreateVantagePointsAndSectionByRooms(Model.Geometry(json), 0.3, 1.6)).Count);
+            // Placed, but with no boundary.
+            Assert.Equal(placed, Points(Grid.CreateVantagePointsAndSectionByRooms(Model.Geometry(json.Replace("\"Room 3\",", "\"Room 3\", \"location\": [5, 5, 0],")), 0.3, 1.6)).Count);
+        }
+
+        [Fact]
         public void GetSectionLinesGivesMetres()
         {
             var s = Section(Grid.CreateSection(Model.Geometry(), 1.6));

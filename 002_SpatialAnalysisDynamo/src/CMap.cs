@@ -157,6 +157,7 @@ namespace SpatialAnalysisDynamo
                             SectionLinesToElementIds.Add(Ids[k].IntegerValue);
                             segment.Dispose();
                         }
+                        sectionLine.Dispose();
                         start.Dispose();
                         end.Dispose();
                     }
@@ -248,6 +249,7 @@ namespace SpatialAnalysisDynamo
                                 {
                                     grid = new List<Vector3d>();
                                     grid = GenerateGridForRamps(face);
+                                    gridindexed = null;
                                     break;
                                 }
                                 // GridZLift is added again after projection, because the projected
@@ -347,6 +349,7 @@ namespace SpatialAnalysisDynamo
                                 {
                                     grid = new List<Vector3d>();
                                     grid = GenerateGridForRamps(face);
+                                    gridindexed = null;
                                     break;
                                 }
                                 grid.Add(new Vector3d(p.X, p.Y, (iResult.XYZPoint.Z + GridZLift)));
@@ -366,7 +369,7 @@ namespace SpatialAnalysisDynamo
                     grid = GenerateGridForStairRun(face);
                     if (grid != null)
                     {
-                        AddLocalGridToGlobalGrid(grid, faceindex, gridindexed);
+                        AddLocalGridToGlobalGrid(grid, faceindex, null);
 
                     }
                 }
@@ -387,15 +390,17 @@ namespace SpatialAnalysisDynamo
             {
                 //Get location point
                 LocationPoint lp = room.Location as LocationPoint;
+                // A room that is not placed has no location and no boundary, so it gets no grid.
+                if (lp == null) continue;
                 float minx = float.MaxValue;
                 float miny = float.MaxValue;
-                // The max values start at 0, so rooms lying wholly at negative coordinates get a
-                // box that stretches to the origin.
-                float maxx = 0;
-                float maxy = 0;
+                float maxx = float.MinValue;
+                float maxy = float.MinValue;
                 List<SharedLine> localSecLines = new List<SharedLine>();
                 List<SharedLine> localRoomSecLines = new List<SharedLine>();
                 GetRoomSectionLines(sectionHeightFt, room, ref minx, ref miny, ref maxx, ref maxy, localSecLines);
+                // A room that is not enclosed has no boundary lines to bound a grid, so it gets none.
+                if (localSecLines.Count == 0) continue;
 
                 foreach (SharedLine line in localSecLines)
                 {
@@ -682,6 +687,7 @@ namespace SpatialAnalysisDynamo
                     }
                 }
             }
+            BMP.Dispose();
 
             return grid;
         }
@@ -716,6 +722,7 @@ namespace SpatialAnalysisDynamo
 
             // Every room's filled bitmap is written to disk as a side effect.
             DrawBMP(BMP, startFillPoint, RoomId);
+            BMP.Dispose();
             return grid;
         }
 
@@ -769,6 +776,8 @@ namespace SpatialAnalysisDynamo
                 Vector3d testLineEnd = new Vector3d(line.e.x - min.X + XOffset, line.e.y - min.Y + YOffset);
                 Drawpixellines(confBBoxWidth, confBBoxHeight, countX, countY, graph, pen, testLineSTart, testLineEnd);
             }
+            pen.Dispose();
+            graph.Dispose();
 
             StartPoint = CalculateFillPoint(min, LocationPoint, XOffset, YOffset, confBBoxWidth, confBBoxHeight, countX, countY);
 
@@ -810,6 +819,8 @@ namespace SpatialAnalysisDynamo
                 Vector3d testLineEnd = new Vector3d(line.e.x - min.X + XOffset, line.e.y - min.Y + YOffset);
                 Drawpixellines(confBBoxWidth, confBBoxHeight, countX, countY, graph, pen, testLineSTart, testLineEnd);
             }
+            pen.Dispose();
+            graph.Dispose();
             Autodesk.Revit.DB.Mesh mesh = Face.Triangulate();
             // Centroid of a triangle: the mean of its three vertex coordinates.
             Func<double, double, double, double> s = (a, b, c) => (a + b + c) / 3.0;
