@@ -134,6 +134,41 @@ namespace Tests
             Assert.Equal(new double[] { 0, 1, 2 }, Column(r, 2), new Near(1e-5));
         }
 
+        /// <summary>The graphs that BuildAccessibilityGraph and BuildVisibilityGraph make on the
+        /// floor grid (0.3 m cells) of a 10 ft box, and the field of BuildShortestPathsField
+        /// towards To.</summary>
+        static AccessibilityGraph Field(DS.Point to, out List<DS.Vector> vectors, out VisibilityGraph vg)
+        {
+            var geo = Model.Geometry(Model.Box(10));
+            var section = (CMap)Grid.CreateVantagePointsAndSectionByFloors(geo, 0.3, 1.6)["Section"];
+            var ids = geo.ElementIds.Select(s => new ElementId(s.Key)).ToList();
+            var ag = new AccessibilityGraph(geo, section, ids, View().InternalElement as View3D, 0, false);
+            ag.CalculateCPU();
+            vg = new VisibilityGraph(geo, section, ids, View().InternalElement as View3D, 1.6, 0.6);
+            vg.CalculateCPU();
+            vectors = (List<DS.Vector>)SpatialRelations.BuildShortestPathsField(geo, section, ag, to)["vectors"];
+            return ag;
+        }
+
+        [Fact]
+        public void FieldPathWalksFromTheStartToTheEndPoint()
+        {
+            DS.Point from = P(0.6, 0.6), to = P(2.4, 2.1);
+            var path = Field(to, out var vectors, out _).FindShortAccessibilityPath(from, to, vectors);
+            // It stops where it reaches the end point, with no lines of length 0 after it.
+            Assert.All(path, l => Assert.InRange(l.Length, 0.19, 0.21));
+            Assert.True(path.Last().EndPoint.DistanceTo(to) < 0.15);
+        }
+
+        [Fact]
+        public void GetFieldPathFromEyeHeightStepsTowardsTheDestination()
+        {
+            DS.Point to = P(2.4, 2.1);
+            var ag = Field(to, out var vectors, out var vg);
+            var path = ((List<List<DS.Point>>)SpatialRelations.GetFieldPath(vectors, ag, vg, new List<DS.Point> { DS.Point.ByCoordinates(0.6, 0.6, 1.6) }, to)["path"])[0];
+            Assert.Contains(path, p => Math.Sqrt(Math.Pow(p.X - to.X, 2) + Math.Pow(p.Y - to.Y, 2)) < 0.3);
+        }
+
         [Fact]
         public void UnreachablePairsGiveNoPath()
         {

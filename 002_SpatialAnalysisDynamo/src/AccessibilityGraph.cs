@@ -359,11 +359,11 @@ namespace SpatialAnalysisDynamo
                 {
                     int c = y;
                     // The walk follows the next-matrix from the target back toward the source,
-                    // counting each visited point, and stops at -1 or at a self-pointing entry,
-                    // which marks a pair never linked.
+                    // counting each visited point, and stops at -1, at a self-pointing entry or at a
+                    // point the source cannot reach, which marks a pair never linked.
                     while (j != c)
                     {
-                        if (GlobalAccessNextMatrix[v + c] == -1 || c == GlobalAccessNextMatrix[v + c])
+                        if (GlobalAccessNextMatrix[v + c] == -1 || c == GlobalAccessNextMatrix[v + c] || GlobalAccessDistMatrix[v + c] == float.PositiveInfinity)
                         {
                             break;
                         }
@@ -509,9 +509,10 @@ namespace SpatialAnalysisDynamo
                     List<Tuple<int, double, double>> weights = new List<Tuple<int, double, double>>();
                     List<double> visibility = new List<double>();
 
+                    Point currLocFlat = Point.ByCoordinates(currLoc.X, currLoc.Y, 0);
                     for (int j = 0; j < points.Count(); j++)
                     {
-                        if (points[j].DistanceTo(currLoc) <= SearchDist)
+                        if (points[j].DistanceTo(currLocFlat) <= SearchDist)
                         {
                             // Only points linked to the start point in the given matrix steer the
                             // walk.
@@ -597,9 +598,9 @@ namespace SpatialAnalysisDynamo
 
 
                 Grid.GetClosestPointOnGridForOnePoint(new Vector3d(Cr.X / 0.3048, Cr.Y / 0.3048, 0), out ind);
-                // The loop stops early once the walker is back at the start point, where the field
+                // The loop stops early once the walker reaches the end point, where the field
                 // converges.
-                if (ind == fromId)
+                if (ind == toId)
                 {
                     break;
                 }
