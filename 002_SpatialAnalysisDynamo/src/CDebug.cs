@@ -184,11 +184,10 @@ namespace SpatialAnalysisDynamo
 
 
             ///////////Results
+            // Without a Result only the input files are written.
+            if (Result == null) return;
             //header
             lines = new List<string>();
-            // Result defaults to null, so every result write below needs a non-null Result;
-            // otherwise a NullReferenceException is thrown after the input files have already been
-            // written.
             lines.Add(Result.RaysFt.Count().ToString());
             foreach (var l in Result.RaysFt)
             {
@@ -470,6 +469,7 @@ namespace SpatialAnalysisDynamo
             }
 
             ///////////Rays
+            if (Result == null) return;
             //////header
             lines = new List<string>();
             lines.Add(Result.RaysFt.Count().ToString());
@@ -591,10 +591,12 @@ namespace SpatialAnalysisDynamo
 
             File.Copy(Geometry.SceneObjPath, FullPath + "revit_obj.obj", true);
 
+            // Without Properties only the input and graph files are written.
+            if (Properties == null) return;
             lines = new List<string>();
             lines.Add(bytes.ToString());
             // Columns 0, 1 and 2 of each Properties row go to closeness, betweenness and step
-            // depth, narrowed to float. Properties defaults to null, and a null value throws here.
+            // depth, narrowed to float.
             foreach (var l in Properties.Select(s => s[0]))
             {
                 lines.Add(string.Format("{0}", (float)l).Replace(",", "."));
@@ -706,9 +708,9 @@ namespace SpatialAnalysisDynamo
                 }
             }
             if (transpose)
-                return table;
-            else
                 return List.Transpose(table);
+            else
+                return table;
         }
     }
 }
