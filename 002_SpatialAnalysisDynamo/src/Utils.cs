@@ -178,7 +178,7 @@ namespace SpatialAnalysisDynamo
                 }
                 catch (Exception ex)
                 {
-                    sketch_id = sketch_style.Id;
+                    sketch_id = elementsFiltered.Cast<AnalysisDisplayStyle>().ElementAt(0).Id;
                     Debug.WriteLine(ex.Message);
                 }
             }
