@@ -108,6 +108,24 @@ namespace Tests
         }
 
         [Fact]
+        public void GeneralVisibility_OfA3DIsovistSkipsHitsOnAnElementThatTheSectionDoesNotCut()
+        {
+            // A cabinet (0..7 ft, cut at 5.25 ft) and a table (0..2.5 ft, below the cut) seen from (15, 10).
+            string furniture =
+                "{\"id\":500,\"class\":\"FamilyInstance\",\"category\":\"OST_GenericModel\",\"name\":\"Cabinet\",\"params\":{\"IsObstacle\":0},\"solids\":[{\"loop\":[[2,16],[6,16],[6,19.5],[2,19.5]],\"zmin\":0,\"zmax\":7}]}," +
+                "{\"id\":501,\"class\":\"FamilyInstance\",\"category\":\"OST_GenericModel\",\"name\":\"Table\",\"params\":{\"IsObstacle\":0},\"solids\":[{\"loop\":[[8,8],[12,8],[12,12],[8,12]],\"zmin\":0,\"zmax\":2.5}]},";
+            var geo = Model.Geometry(Model.Box(20, furniture));
+            var els = new List<RE.Element> { Get<RE.Element>(500), Get<RE.Element>(501) };
+            var iso = (RIsovist)SpatialAnalysisDynamo.Isovist.Isovist3D(geo, new List<DS.Point> { DS.Point.ByCoordinates(15 * 0.3048, 10 * 0.3048, 0) }, 1.6, 20, new List<DS.Vector>())["Isovist"];
+            var hits = (List<RIntersection>)ObjectVisibility.CalculateVisibilityRays(els, iso, Get<RE.Views.View3D>(900))["Intersections"];
+            Assert.Contains(hits, h => h.ElementIndex == 1);
+            var v = (RVisibility)ObjectVisibility.GeneralVisibility(els, iso, hits, geo, (CMap)Grid.CreateSection(geo, 1.6)["Section"])["Visibility"];
+            Assert.True(v.ElementsHitCounts[0] > 0);
+            Assert.Equal(hits.Count(h => h.ElementIndex == 0), v.ElementsHitCounts[0]);
+            Assert.Equal(v.ElementsHitCounts[0], v.LinesHitCounts.Sum());
+        }
+
+        [Fact]
         public void RoomVisibility_GivesARayToTheFarthestRoomBoundaryItCrosses()
         {
             Model.Open();
@@ -130,6 +148,43 @@ namespace Tests
             }
             var rooms = Rooms();
             Assert.Equal(new[] { 0 }, ObjectVisibility.GetReverceRays(rooms, rooms.ElementLinesToModelLinesIds[rooms.RayToLineIdPerRay[0]], null));
+        }
+
+        /// <summary>A column family (2 x 1 ft in its own coordinates) placed at (14, 6) and turned 90°.</summary>
+        const string PlacedColumn = "{\"id\":400,\"class\":\"FamilyInstance\",\"category\":\"OST_Columns\",\"name\":\"Column\",\"instance\":true,\"origin\":[14,6,0],\"rotation\":90," +
+            "\"solids\":[{\"loop\":[[-1,-0.5],[1,-0.5],[1,0.5],[-1,0.5]],\"zmin\":0,\"zmax\":10}]},";
+
+        [Fact]
+        public void ObjectSceneOLD_PutsAPlacedFamilyWhereItStands()
+        {
+            Model.Open(Model.Box(20, PlacedColumn));
+            var vertices = new CObjectVisibilityOLD().CreateObjectScene(new List<RE.Element> { Get<RE.Element>(400) })
+                .SelectMany(t => new[] { t.get_Vertex(0), t.get_Vertex(1), t.get_Vertex(2) }).ToList();
+            Assert.Equal(12 * 3, vertices.Count);
+            Assert.All(vertices, p => Assert.True(p.X >= 13.5 - 1e-9 && p.X <= 14.5 + 1e-9 && p.Y >= 5 - 1e-9 && p.Y <= 7 + 1e-9, p.ToString()));
+        }
+
+        [Fact]
+        public void ObjectSceneOLD_TakesTwoFamiliesInARowWithAnEmptySolid()
+        {
+            // Families whose coarse geometry is an empty solid, as Revit gives for symbolic-only families.
+            string empty = "{\"id\":ID,\"class\":\"FamilyInstance\",\"category\":\"OST_GenericModel\",\"instance\":true,\"solids\":[{\"loop\":[],\"zmin\":0,\"zmax\":0}]},";
+            Model.Open(Model.Box(20, empty.Replace("ID", "501") + empty.Replace("ID", "502") + PlacedColumn));
+            var scene = new CObjectVisibilityOLD().CreateObjectScene(new List<RE.Element> { Get<RE.Element>(501), Get<RE.Element>(502), Get<RE.Element>(400) });
+            Assert.Equal(12, scene.Count);
+        }
+
+        [Fact]
+        public void SimpleVisibilityCPU_OLD_CountsHitsAtTheSamePlanPointOnce()
+        {
+            Model.Open();
+            var column = new List<RE.Element> { Get<RE.Element>(400) };
+            // From (33, 5) ft, eye 1.6 m: two targets behind the column's east face at (30, 5) at two heights, one at (30, 4.81).
+            var targets = new[] { new[] { new Vector3d(25, 5, 3), new Vector3d(25, 5, 8), new Vector3d(25, 4.5, 5) } };
+            var vis = new CObjectVisibilityOLD();
+            vis.CalculateSimpleVisibilityCPU(null, column, new List<DS.Point> { DS.Point.ByCoordinates(33 * 0.3048, 5 * 0.3048, 0) }, Get<RE.Views.View3D>(900), targets, 0, 1, 1.6);
+            Assert.Equal(new[] { 2 }, vis.RayHitsPerObject);
+            Assert.Equal(new[] { 30.0, 30.0 }, vis.Points[0].Select(p => Math.Round(p.X / 0.3048, 6)));
         }
 
         [Fact]

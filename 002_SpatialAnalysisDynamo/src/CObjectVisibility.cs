@@ -68,6 +68,10 @@ namespace SpatialAnalysisDynamo
             {
                 double minDist;
                 int closestLine = GetClosestLineForElement(intersections[i].IntersectionPoint, intersections[i].ElementIndex, rVisibility, out minDist);
+                // An element hit where the section gives it no line (such as a low one hit by a
+                // 3D isovist's ray) has no line to take the hit.
+                if (closestLine == -1)
+                    continue;
                 rVisibility.ElementsHitCounts[intersections[i].ElementIndex]++;
                 rVisibility.LinesHitCounts[closestLine]++;
                 rVisibility.LinesHitCountsNormalized[closestLine] = rVisibility.LinesHitCountsNormalized[closestLine] + (1.0 / rVisibility.ElementLines[closestLine].Length);
@@ -108,6 +112,10 @@ namespace SpatialAnalysisDynamo
             {
                 double minDist;
                 int closestLine = GetClosestLineForElement(intersections[i].IntersectionPoint, intersections[i].ElementIndex, rVisibility, out minDist);
+                // An element hit where the section gives it no line (such as a low one hit by a
+                // 3D isovist's ray) has no line to take the hit.
+                if (closestLine == -1)
+                    continue;
                 rVisibility.ElementsHitCounts[intersections[i].ElementIndex]++;
                 rVisibility.LinesHitCounts[closestLine]++;
                 rVisibility.LinesHitCountsNormalized[closestLine] = rVisibility.LinesHitCountsNormalized[closestLine] + (1.0 / rVisibility.ElementLines[closestLine].Length);

@@ -228,10 +228,11 @@ namespace SpatialAnalysisDynamo
                                         if (pStartPnt.DistanceTo(intersection) < pStartPnt.DistanceTo(pEndPnt))
                                         {
                                             // A hit is dropped when this element already has a
-                                            // point with the same X and Y, rounded to 6 decimals.
-                                            // Z is not compared, so two hits that differ only in
-                                            // height are counted once.
-                                            if (!Points[j].Exists(s => Math.Round(s.X, 6) == Math.Round(intersection.X, 6) && Math.Round(s.Y, 6) == Math.Round(intersection.Y, 6)))
+                                            // point with the same X and Y, in metres as Points
+                                            // holds them, rounded to 6 decimals. Z is not
+                                            // compared, so two hits that differ only in height
+                                            // are counted once.
+                                            if (!Points[j].Exists(s => Math.Round(s.X, 6) == Math.Round(intersection.X * 0.3048, 6) && Math.Round(s.Y, 6) == Math.Round(intersection.Y * 0.3048, 6)))
                                             {
                                                 RayHitsPerPointTempMat[i, j]++;
                                                 RayHitsPerObject[j]++;
@@ -519,7 +520,7 @@ namespace SpatialAnalysisDynamo
                 GeometryElement geo = internalElement.get_Geometry(opt);
                 geo = geo.GetTransformed(Transform.Identity);
                 List<FaceArray> FA = geo.Where(s => s is Solid).Select(s => s as Solid).Select(s => s.Faces).ToList();
-                IEnumerable<GeometryElement> GeoIns = geo.Where(s => s is GeometryInstance).Select(s => s as GeometryInstance).Select(s => s.SymbolGeometry);
+                IEnumerable<GeometryElement> GeoIns = geo.Where(s => s is GeometryInstance).Select(s => s as GeometryInstance).Select(s => s.GetInstanceGeometry());
                 // Solids of geometry instances are added after the element's own solids, and this
                 // order sets the triangle order.
                 FA.AddRange(GeoIns.SelectMany(s => s).Select(s => s as Solid).Where(s => s != null).Select(s => s.Faces).ToList());
@@ -543,8 +544,9 @@ namespace SpatialAnalysisDynamo
                 var newCount = Triangles.Count() - 1;
                 // The range is inclusive at both ends. If the first element has 12 triangles, it
                 // maps to (0, 11) and the next element starts at 12. An element with no triangles
-                // gets (n, n-1), which no index can fall inside, so it never receives hits.
-                trianglesToElementId.Add(Tuple.Create(prevCount, newCount), i);
+                // gets no range (two in a row would both give (n, n-1)), so it never receives hits.
+                if (newCount >= prevCount)
+                    trianglesToElementId.Add(Tuple.Create(prevCount, newCount), i);
                 elementsFaces.Add(Faces);
             }
             return Triangles;
