@@ -142,9 +142,8 @@ namespace SpatialAnalysisDynamo
                 throw new Exception(log.ToString());
             }
 
-            // The graph is built with a fixed height of 1.6, regardless of the ViewHeight
-            // argument.
-            var VisibilityGraph = new VisibilityGraph(Grid, 1.6);
+            // The graph records the ViewHeight (metres) that the native side used.
+            var VisibilityGraph = new VisibilityGraph(Grid, ViewHeight);
             VisibilityGraph.GlobalVisibilityAdjMatrix = new float[matrixSize];
             VisibilityGraph.GlobalVisibilityDistMatrix = dist;
             VisibilityGraph.GlobalVisibilityTurnMatrix = turns;
@@ -267,6 +266,10 @@ namespace SpatialAnalysisDynamo
             // arc are included. For example, 360 / 10 gives 37 rays.
             CalculateIsovist2D(vp, vd, vp.Count(), lines.ToArray(), lines.Count(), ViewHeightFeet, ViewRange / 0.30479999999999996, ViewAngle, Precision
                 , filepath, out hit, out props, out hitsSize, out propsSize, log, LogPath);
+            if (log.ToString().Contains("ERROR"))
+            {
+                throw new Exception(log.ToString());
+            }
 
             //Create Rays
             var pointsPerRay = ((int)(ViewAngle / Precision) + 1);
@@ -290,10 +293,6 @@ namespace SpatialAnalysisDynamo
                     p2.Dispose();
                 }
                 v.Dispose();
-            }
-            if (log.ToString().Contains("ERROR"))
-            {
-                throw new Exception(log.ToString());
             }
 
             sw.Stop();
@@ -333,6 +332,10 @@ namespace SpatialAnalysisDynamo
 
             CalculateIsovist3D(vp, vd, vp.Count(), ViewHeightFeet, ViewRange / 0.30479999999999996, HorizontalViewAngle, HorizontalPrecision, VerticalViewAngle, VerticalPrecision
                 , filepath, out hit, out props, out hitsSize, out propsSize, log, LogPath);
+            if (log.ToString().Contains("ERROR"))
+            {
+                throw new Exception(log.ToString());
+            }
 
             //Create Rays
             var RaysPerVantage = ((int)(HorizontalViewAngle / HorizontalPrecision) + 1) * ((int)(VerticalViewAngle / VerticalPrecision) + 1);
@@ -353,10 +356,6 @@ namespace SpatialAnalysisDynamo
                     p2.Dispose();
                 }
                 v.Dispose();
-            }
-            if (log.ToString().Contains("ERROR"))
-            {
-                throw new Exception(log.ToString());
             }
 
             sw.Stop();
@@ -451,9 +450,10 @@ namespace SpatialAnalysisDynamo
 
                 //Get Geometry from internal GeometryInstance
                 var blockInstances = el.Where(s => s is GeometryInstance).Select(s => s as GeometryInstance);
-                var blockGeometry = blockInstances.Select(s => s.SymbolGeometry);
-                // Faces inside family instances live in the symbol geometry. Without this step,
-                // instance-based elements would contribute no triangles and could never be hit.
+                var blockGeometry = blockInstances.Select(s => s.GetInstanceGeometry());
+                // Faces inside family instances live in the instance geometry, in the model's
+                // coordinates. Without this step, instance-based elements would contribute no
+                // triangles and could never be hit.
                 faceArrayList.AddRange(
                     blockGeometry.SelectMany(s => s)
                     .Select(s => s as Solid).Where(s => s != null)
@@ -477,10 +477,11 @@ namespace SpatialAnalysisDynamo
                 }
                 // Each element owns the inclusive triangle range from triidxbefore to triangleidx.
                 // For example, with 10 triangles before it and 4 of its own, the range is (10,
-                // 13). An element with no triangles gets a range whose start is past its end, so
-                // no index falls inside it.
+                // 13). An element with no triangles gets no range (two in a row would give the
+                // same key), so no index falls to it.
                 var triangleidx = triangles.Count() - 1;
-                triidxtoelementidx.Add(new Tuple<int, int>(triidxbefore, triangleidx), i);
+                if (triangleidx >= triidxbefore)
+                    triidxtoelementidx.Add(new Tuple<int, int>(triidxbefore, triangleidx), i);
                 FacesForElements.Add(ElementFaces);
             }
 
@@ -504,7 +505,7 @@ namespace SpatialAnalysisDynamo
             objlist.AddRange(faces);
 
             // The GUID gives each run its own temp file, so concurrent or repeated runs do not
-            // overwrite one another.
+            // overwrite one another. It is deleted once the native call has read it.
             var path = System.IO.Path.GetTempPath() + "revitobj" + Guid.NewGuid() + ".obj";
             File.WriteAllLines(path, objlist);
 
@@ -523,7 +524,7 @@ namespace SpatialAnalysisDynamo
             CalculateObjectVisibility(vpsensor, vpsensor.Count(), posray, vpsensor.Count(), numpoints, path,
                 ViewHeightFeetVisibility
                 , out Vector, out triIdx, out hitsSize, log, logPath);
-            
+            File.Delete(path);
 
             int[] TotalScore = new int[Elements.Count()];
             float[] TotalScorePercentage = new float[Elements.Count()];
@@ -704,7 +705,7 @@ namespace SpatialAnalysisDynamo
                     .Select(s => s.Faces).ToList();
                 //Get Geometry from internal GeometryInstance
                 var eBlockInstances = el.Where(s => s is GeometryInstance).Select(s => s as GeometryInstance);
-                var eBlockGeometry = eBlockInstances.Select(s => s.SymbolGeometry);
+                var eBlockGeometry = eBlockInstances.Select(s => s.GetInstanceGeometry());
 
                 eSolids.AddRange(
                     eBlockGeometry.SelectMany(s => s)
@@ -836,7 +837,7 @@ namespace SpatialAnalysisDynamo
 
                 //Get Geometry from internal GeometryInstance
                 var eBlockInstances = el.Where(s => s is GeometryInstance).Select(s => s as GeometryInstance);
-                var eBlockGeometry = eBlockInstances.Select(s => s.SymbolGeometry);
+                var eBlockGeometry = eBlockInstances.Select(s => s.GetInstanceGeometry());
 
                 eSolids.AddRange(
                     eBlockGeometry.SelectMany(s => s)
