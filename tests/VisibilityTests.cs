@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitServices.Persistence;
@@ -152,6 +153,16 @@ namespace Tests
             Assert.Equal(Result.Succeeded, app.OnStartup(host));
             Assert.Same(app, SpatialAnalysisDynamo.Helpers.App.Instance);
             Assert.Equal(Result.Succeeded, app.OnShutdown(host));
+        }
+
+        [Fact]
+        public void App_ShowFormTwiceBeforeASave_HooksTheSaveOnce()
+        {
+            var doc = Model.Open();
+            SpatialAnalysisDynamo.Helpers.App.ShowForm(DocumentManager.Instance.CurrentUIApplication);
+            SpatialAnalysisDynamo.Helpers.App.ShowForm(DocumentManager.Instance.CurrentUIApplication);
+            var saving = (Delegate)typeof(Document).GetField("DocumentSaving", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(doc);
+            Assert.Single(saving.GetInvocationList());
         }
     }
 }

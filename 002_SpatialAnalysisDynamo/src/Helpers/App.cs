@@ -55,11 +55,12 @@ namespace SpatialAnalysisDynamo.Helpers
         public static void ShowForm(UIApplication uiapp)
         {
 
-            // Hooks the save event only when no live form exists. The tooltip then starts on the
-            // next save of the current Dynamo document.
+            // Hooks the save event, once, only when no live form exists. The tooltip then starts
+            // on the next save of the current Dynamo document.
             if (_form == null || _form.IsDisposed) {
                 Document currentDoc =
                RevitServices.Persistence.DocumentManager.Instance.CurrentDBDocument;
+                currentDoc.DocumentSaving -= new EventHandler<DocumentSavingEventArgs>(TestHandler2);
                 currentDoc.DocumentSaving += new EventHandler<DocumentSavingEventArgs>(TestHandler2);
                 
             }
