@@ -286,8 +286,11 @@ namespace SpatialAnalysisDynamo
                 Document doc = DocumentManager.Instance.CurrentDBDocument;
                 // The idling handler is not attached directly. IdlingHandler2 attaches it on the
                 // first DocumentChanged event and then detaches itself, so the tooltip only starts
-                // tracking after the model has changed once.
+                // tracking after the model has changed once. The handler is hooked once, and a
+                // window still open from an earlier call is closed.
+                uiApp.Application.DocumentChanged -= IdlingHandler2;
                 uiApp.Application.DocumentChanged += IdlingHandler2;
+                if (LineTooltipWindow != null) LineTooltipWindow.Close();
                 LineTooltipWindow = new GUIHelpers.Forms.LineTooltip();
             }
             else
@@ -296,10 +299,12 @@ namespace SpatialAnalysisDynamo
                 {
                     LineTooltipWindow.Hide();
                     LineTooltipWindow.Close();
+                    LineTooltipWindow = null;
                 }
-                // Turning the tooltip off removes the idling handler. A DocumentChanged
-                // subscription still pending from an earlier call is left in place.
+                // Turning the tooltip off removes the idling handler and a DocumentChanged
+                // subscription still pending from an earlier call.
                 uiApp.Idling -= IdlingHandler;
+                uiApp.Application.DocumentChanged -= IdlingHandler2;
             }
             return $"{CurrentLineId}";
         }
@@ -332,6 +337,7 @@ namespace SpatialAnalysisDynamo
             UIApplication uiApp = DocumentManager.Instance.CurrentUIApplication;
             UIDocument uiDoc = uiApp.ActiveUIDocument;
 
+            uiApp.Idling -= IdlingHandler;
             uiApp.Idling += new EventHandler<IdlingEventArgs>(
                IdlingHandler);
 
