@@ -234,11 +234,11 @@ namespace SpatialAnalysisDynamo.Helpers
 
                     // Accepts only elements whose insertion point lies within ±0.656 feet (Revit
                     // internal units) of the view's associated level.
-                    if (level.Elevation - 0.6561679790026248 < lp.Point.Z && lp.Point.Z < level.Elevation + 0.6561679790026248)
+                    if (lp != null && level.Elevation - 0.6561679790026248 < lp.Point.Z && lp.Point.Z < level.Elevation + 0.6561679790026248)
                     {
 
                         // Matches the hit element to a recorded result by its element id.
-                        dynamic referenceOBJ = objects_list.Where(ee => ((dynamic)ee).revit_id == e.Id.IntegerValue).First();
+                        dynamic referenceOBJ = objects_list.Where(ee => ((dynamic)ee).revit_id == e.Id.IntegerValue).FirstOrDefault();
 
                         if (referenceOBJ != null)
                         {
@@ -257,9 +257,11 @@ namespace SpatialAnalysisDynamo.Helpers
                             // Offset keeps the tooltip beside the cursor instead of under it.
                             _form.Location = mousePos + new Size(_form.Offset);
                         }
+                        else { _form.Hide(); }
 
 
                     }
+                    else { _form.Hide(); }
 
                 }
 
@@ -270,7 +272,7 @@ namespace SpatialAnalysisDynamo.Helpers
             }
 
 
-            catch (Exception ex) { Exception exx = ex; }
+            catch (Exception ex) { Exception exx = ex; _form.Hide(); }
 
 
 
