@@ -46,6 +46,7 @@ namespace SpatialAnalysisDynamo.Helpers
             label1.Text = result.parent.sessionData.participantName + " : " + result.Id;
 
 
+            foreach (TabPage page in tabControl1.TabPages.Cast<TabPage>().ToList()) page.Dispose();
             tabControl1.TabPages.Clear();
             TabPage imgtab = new TabPage("Image");
             tabControl1.TabPages.Add(imgtab);
@@ -87,6 +88,7 @@ namespace SpatialAnalysisDynamo.Helpers
 
             label1.Text = result1.title;
 
+            foreach (TabPage page in tabControl1.TabPages.Cast<TabPage>().ToList()) page.Dispose();
             tabControl1.TabPages.Clear();
             foreach (CSpatialExperience spatialelem in VR.spatial_exp_results)
             {
@@ -103,9 +105,10 @@ namespace SpatialAnalysisDynamo.Helpers
                         int width2 = 250;
                         double height = 20;
                         double gap = height + 5;
-                        // Height estimate: (questions + 2) rows of 25 px plus 20 px of margin.
-                        // Example: 3 questions give 5*25+10+10 = 145.
-                        double bottomgap = (surveysobj.questions.Count() + 2) * gap + startPosY + 10;
+                        // Height estimate: (questions + rating rows + 2) rows of 25 px plus 20 px
+                        // of margin. Example: 3 questions with one rating row each give
+                        // 8*25+10+10 = 220.
+                        double bottomgap = (surveysobj.questions.Count() + surveysobj.questions.Sum(q => q.semanticDifferentials.Count()) + 2) * gap + startPosY + 10;
 
                         tabPage.Controls.Clear();
                         foreach (CQuestion question in surveysobj.questions)
