@@ -257,9 +257,8 @@ namespace SpatialAnalysisDynamo
                 GroupProperty = groupProperty;
             }
             /// <summary>
-            /// Equality depends only on the grouping property, with a missing key treated as the
-            /// text "null". GetHashCode, however, uses ElementId, so hash-based LINQ operations
-            /// will keep results with equal properties but different ids apart.
+            /// Equality and the hash depend only on the grouping property, with a missing key
+            /// treated as the text "null".
             /// </summary>
             public bool Equals(UngrouppedResult x, UngrouppedResult y)
             {
@@ -274,7 +273,10 @@ namespace SpatialAnalysisDynamo
 
             public int GetHashCode(UngrouppedResult x)
             {
-                return x.ElementId.GetHashCode();
+                string x_ = "null";
+                if (x.Properties.ContainsKey(GroupProperty))
+                    x_ = x.Properties[GroupProperty];
+                return x_ == null ? 0 : x_.GetHashCode();
             }
         }
         [IsVisibleInDynamoLibrary(false)]
@@ -473,6 +475,8 @@ namespace SpatialAnalysisDynamo
                     break;
                 }
             }
+            // A line id not in the list has no rays.
+            if (positionInList == -1) return raysPerLine;
 
             // Collects every ray whose assigned line index equals the found position.
             for (int i = 0; i < Visibility.RayToLineIdPerRay.Count(); i++)
@@ -480,7 +484,6 @@ namespace SpatialAnalysisDynamo
                 if (Visibility.RayToLineIdPerRay[i] == positionInList)
                     raysPerLine.Add(i);
             }
-            // If LineId was not found, positionInList stays -1 and these indexers throw.
             HitPerc = Visibility.RayHitsPerLinePercentage[positionInList];
             HitCount = Visibility.LinesHitCounts[positionInList];
 
@@ -574,8 +577,8 @@ namespace SpatialAnalysisDynamo
                     }
                     ParameterSet paramSet = room.Parameters;
                     ElementType elementType = doc.GetElement(room.GetTypeId()) as ElementType;
-                    // Assumes every hit element has an ElementType. A null type here throws.
-                    ParameterSet paramTypeSet = elementType.Parameters;
+                    // A hit element without an ElementType, such as a room, has no type parameters.
+                    ParameterSet paramTypeSet = elementType?.Parameters;
 
                     UngrouppedResult specRes = new UngrouppedResult(new Autodesk.Revit.DB.ElementId(HitIndexes[i][j]));
 
@@ -594,7 +597,7 @@ namespace SpatialAnalysisDynamo
                     // Type parameters are consulted only when the instance gave fewer than
                     // ElementId + VisibilityTag + every requested parameter. A duplicate name
                     // found at both instance and type level would make Add throw.
-                    if (specRes.Properties.Count != ParametersToInclude.Count + 2)
+                    if (paramTypeSet != null && ParametersToInclude != null && specRes.Properties.Count != ParametersToInclude.Count + 2)
                     {
                         foreach (Parameter param in paramTypeSet)
                         {
