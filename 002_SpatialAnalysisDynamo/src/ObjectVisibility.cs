@@ -257,9 +257,8 @@ namespace SpatialAnalysisDynamo
                 GroupProperty = groupProperty;
             }
             /// <summary>
-            /// Equality depends only on the grouping property, with a missing key treated as the
-            /// text "null". GetHashCode, however, uses ElementId, so hash-based LINQ operations
-            /// will keep results with equal properties but different ids apart.
+            /// Equality and the hash depend only on the grouping property, with a missing key
+            /// treated as the text "null".
             /// </summary>
             public bool Equals(UngrouppedResult x, UngrouppedResult y)
             {
@@ -274,7 +273,10 @@ namespace SpatialAnalysisDynamo
 
             public int GetHashCode(UngrouppedResult x)
             {
-                return x.ElementId.GetHashCode();
+                string x_ = "null";
+                if (x.Properties.ContainsKey(GroupProperty))
+                    x_ = x.Properties[GroupProperty];
+                return x_ == null ? 0 : x_.GetHashCode();
             }
         }
         [IsVisibleInDynamoLibrary(false)]
@@ -286,8 +288,11 @@ namespace SpatialAnalysisDynamo
                 Document doc = DocumentManager.Instance.CurrentDBDocument;
                 // The idling handler is not attached directly. IdlingHandler2 attaches it on the
                 // first DocumentChanged event and then detaches itself, so the tooltip only starts
-                // tracking after the model has changed once.
+                // tracking after the model has changed once. The handler is hooked once, and a
+                // window still open from an earlier call is closed.
+                uiApp.Application.DocumentChanged -= IdlingHandler2;
                 uiApp.Application.DocumentChanged += IdlingHandler2;
+                if (LineTooltipWindow != null) LineTooltipWindow.Close();
                 LineTooltipWindow = new GUIHelpers.Forms.LineTooltip();
             }
             else
@@ -296,10 +301,12 @@ namespace SpatialAnalysisDynamo
                 {
                     LineTooltipWindow.Hide();
                     LineTooltipWindow.Close();
+                    LineTooltipWindow = null;
                 }
-                // Turning the tooltip off removes the idling handler. A DocumentChanged
-                // subscription still pending from an earlier call is left in place.
+                // Turning the tooltip off removes the idling handler and a DocumentChanged
+                // subscription still pending from an earlier call.
                 uiApp.Idling -= IdlingHandler;
+                uiApp.Application.DocumentChanged -= IdlingHandler2;
             }
             return $"{CurrentLineId}";
         }
@@ -332,6 +339,7 @@ namespace SpatialAnalysisDynamo
             UIApplication uiApp = DocumentManager.Instance.CurrentUIApplication;
             UIDocument uiDoc = uiApp.ActiveUIDocument;
 
+            uiApp.Idling -= IdlingHandler;
             uiApp.Idling += new EventHandler<IdlingEventArgs>(
                IdlingHandler);
 
@@ -467,6 +475,8 @@ namespace SpatialAnalysisDynamo
                     break;
                 }
             }
+            // A line id not in the list has no rays.
+            if (positionInList == -1) return raysPerLine;
 
             // Collects every ray whose assigned line index equals the found position.
             for (int i = 0; i < Visibility.RayToLineIdPerRay.Count(); i++)
@@ -474,7 +484,6 @@ namespace SpatialAnalysisDynamo
                 if (Visibility.RayToLineIdPerRay[i] == positionInList)
                     raysPerLine.Add(i);
             }
-            // If LineId was not found, positionInList stays -1 and these indexers throw.
             HitPerc = Visibility.RayHitsPerLinePercentage[positionInList];
             HitCount = Visibility.LinesHitCounts[positionInList];
 
@@ -568,8 +577,8 @@ namespace SpatialAnalysisDynamo
                     }
                     ParameterSet paramSet = room.Parameters;
                     ElementType elementType = doc.GetElement(room.GetTypeId()) as ElementType;
-                    // Assumes every hit element has an ElementType. A null type here throws.
-                    ParameterSet paramTypeSet = elementType.Parameters;
+                    // A hit element without an ElementType, such as a room, has no type parameters.
+                    ParameterSet paramTypeSet = elementType?.Parameters;
 
                     UngrouppedResult specRes = new UngrouppedResult(new Autodesk.Revit.DB.ElementId(HitIndexes[i][j]));
 
@@ -588,7 +597,7 @@ namespace SpatialAnalysisDynamo
                     // Type parameters are consulted only when the instance gave fewer than
                     // ElementId + VisibilityTag + every requested parameter. A duplicate name
                     // found at both instance and type level would make Add throw.
-                    if (specRes.Properties.Count != ParametersToInclude.Count + 2)
+                    if (paramTypeSet != null && ParametersToInclude != null && specRes.Properties.Count != ParametersToInclude.Count + 2)
                     {
                         foreach (Parameter param in paramTypeSet)
                         {
