@@ -299,7 +299,6 @@ namespace Autodesk.Revit.DB
         public GeometryElement GetInstanceGeometry() => Geometry;
         /// <summary>The family's own geometry, in the family's coordinates.</summary>
         public GeometryElement GetSymbolGeometry() => FamilyGeometry;
-        public GeometryElement SymbolGeometry => FamilyGeometry;
         public Transform Transform { get; internal set; } = Transform.Identity;
         public ElementType Symbol => (Owner as FamilyInstance)?.Symbol ?? Owner?.Document?.GetElement(Owner.GetTypeId()) as ElementType;
     }
