@@ -16,7 +16,7 @@ using Dynamo.Wpf;
 
 namespace GUIComponents
 {
-    #region interfaces
+    #region active types grid
     /*
         ******************** ACTIVE TYPES GRID
         ******************** -------------------------------------------------
@@ -87,7 +87,6 @@ namespace GUIComponents
         /// </summary>
         public ActiveTypesGridCustomNodeModel()
         {
-            AssociativeNode node = new ExprListNode();
             InPorts.Add(new PortModel(PortType.Input, this, new PortData("VisibilityGraph", "Calculated visibility graph.")));
             InPorts.Add(new PortModel(PortType.Input, this, new PortData("Origins", "List of origin points with associated activity types (See \"ActivityTypes\" component) from which paths should be build.")));
             InPorts.Add(new PortModel(PortType.Input, this, new PortData("Destinations", "List of destination points with associated activity types (See \"ActivityTypes\" component) from which paths should be build.")));
@@ -137,19 +136,19 @@ namespace GUIComponents
         /// </summary>
         private void DataBridgeCallback(object data)
         {
-            var da = data as ArrayList;
+            var dataArray = data as ArrayList;
 
-            // A null da, or a slot 0 that is not an OutPortList, makes val.Value throw.
-            // resultObject must also be a List<object>, or the cast below fails.
-            var val = da[0] as SpatialAnalysisDynamo.SpatialRelations.OutPortList?;
-            var res = new List<object>();
-            foreach (var item in (List<object>)val.Value.resultObject)
+            // A null dataArray, or a slot 0 that is not an OutPortList, makes activities.Value
+            // throw. resultObject must also be a List<object>, or the cast below fails.
+            var activities = dataArray[0] as SpatialAnalysisDynamo.SpatialRelations.OutPortList?;
+            var rows = new List<object>();
+            foreach (var item in (List<object>)activities.Value.resultObject)
             {
                 // Items go into a new list so the Results setter gets a fresh reference and the
                 // grid rebinds.
-                res.Add(item);     
+                rows.Add(item);     
             }
-            Results = res;
+            Results = rows;
         }
 
         /// <summary>
@@ -187,16 +186,16 @@ namespace GUIComponents
         {
 
 
-            ActiveTypesGridControl ele = new ActiveTypesGridControl(); // Actual WPF UI customization
-            var results_binding = new Binding("Results")
+            ActiveTypesGridControl control = new ActiveTypesGridControl(); // Actual WPF UI customization
+            var resultsBinding = new Binding("Results")
             {
                 Source = model
             };
             // Only the DataGrid gets the binding. The rest of the control keeps its own
             // DataContext.
-            ele.DataGrid.SetBinding(System.Windows.Controls.DataGrid.DataContextProperty, results_binding);
+            control.DataGrid.SetBinding(System.Windows.Controls.DataGrid.DataContextProperty, resultsBinding);
 
-            nodeView.inputGrid.Children.Add(ele);
+            nodeView.inputGrid.Children.Add(control);
         }
 
         public void Dispose()
@@ -297,7 +296,6 @@ namespace GUIComponents
 
         public LineTooltipNodeModel()
         {
-            AssociativeNode node = new ExprListNode();
             InPorts.Add(new PortModel(PortType.Input, this, new PortData("Visibility", "Visibility object.")));
             InPorts.Add(new PortModel(PortType.Input, this, new PortData("Off", "If set to true, then tooltip window will stop appearing.")));
             InPorts.Add(new PortModel(PortType.Input, this, new PortData("Func", "Allows to set a function in order to add custom text into tooltip. \nWaits Python function of two parameters: LineIndex(int) and Visibility(object) \nand with return type of string(as object). \nExample of Python output: OUT = Func[int, object,  object](f1) \nwhere f1 is described earlier function.")));
@@ -334,7 +332,7 @@ namespace GUIComponents
             // A deleted node or a closed graph leaves no handler behind in Revit.
             UIApplication uiApp = DocumentManager.Instance.CurrentUIApplication;
             uiApp.Idling -= IdlingHandler;
-            uiApp.Application.DocumentChanged -= IdlingHandler2;
+            uiApp.Application.DocumentChanged -= DocumentChangedHandler;
         }
 
         /// <summary>
@@ -343,29 +341,26 @@ namespace GUIComponents
         /// </summary>
         private void DataBridgeCallback(object data)
         {
-            var da = data as ArrayList;
-            var vis = da[0] as SpatialAnalysisDynamo.RVisibility;
-            bool? enabled = da[1] as bool?;
+            var dataArray = data as ArrayList;
+            bool? off = dataArray[1] as bool?;
 
             UIApplication uiApp = DocumentManager.Instance.CurrentUIApplication;
             // The tooltip is on unless Off is true. It does not start tracking now; it waits for
             // the next model change in Revit, which is why the node description says to move an
             // object.
-            if (!(enabled ?? false) == true)
+            if (!(off ?? false))
             {
-                Document doc = DocumentManager.Instance.CurrentDBDocument;
-
                 // Removing it first keeps one handler however often the node runs before the next
                 // document change.
-                uiApp.Application.DocumentChanged -= IdlingHandler2;
-                uiApp.Application.DocumentChanged += IdlingHandler2;
+                uiApp.Application.DocumentChanged -= DocumentChangedHandler;
+                uiApp.Application.DocumentChanged += DocumentChangedHandler;
             }
             else
             {
                 // Off removes the Idling handler and a pending DocumentChanged handler, so no later
                 // model change starts the tooltip again.
                 uiApp.Idling -= IdlingHandler;
-                uiApp.Application.DocumentChanged -= IdlingHandler2;
+                uiApp.Application.DocumentChanged -= DocumentChangedHandler;
             }
         }
 
@@ -373,15 +368,14 @@ namespace GUIComponents
         /// This fires once. It swaps itself for the Idling handler, so the line under the cursor is
         /// polled only after the model has changed.
         /// </summary>
-        void IdlingHandler2(object sender, DocumentChangedEventArgs e)
+        void DocumentChangedHandler(object sender, DocumentChangedEventArgs e)
         {
-            UIApplication uiapp2 = DocumentManager.Instance.CurrentUIApplication;
-            UIDocument uiDoc = uiapp2.ActiveUIDocument;
+            UIApplication uiApp = DocumentManager.Instance.CurrentUIApplication;
 
             //check doc changes after script execution 
-            uiapp2.Idling -= IdlingHandler;
-            uiapp2.Idling += IdlingHandler;
-            uiapp2.Application.DocumentChanged -= IdlingHandler2;
+            uiApp.Idling -= IdlingHandler;
+            uiApp.Idling += IdlingHandler;
+            uiApp.Application.DocumentChanged -= DocumentChangedHandler;
         }
 
         /// <summary>
@@ -426,12 +420,12 @@ namespace GUIComponents
 
         public void CustomizeView(LineTooltipNodeModel model, NodeView nodeView)
         {
-            var ele = new LineTooltipControl(); // Actual WPF UI customization
-            nodeView.inputGrid.Children.Add(ele);
+            var control = new LineTooltipControl(); // Actual WPF UI customization
+            nodeView.inputGrid.Children.Add(control);
 
             // The whole control binds to the model, so its bindings use the property names
             // declared above.
-            ele.DataContext = model;
+            control.DataContext = model;
         }
 
         public void Dispose()
@@ -485,7 +479,6 @@ namespace GUIComponents
 
         public SpatialRelationsActivityTypesCustomNodeModel()
         {
-            AssociativeNode node = new ExprListNode();
             InPorts.Add(new PortModel(PortType.Input, this, new PortData("LocationPoints", "Location points which are needed to be labeled with selected activity type.")));
             InPorts.Add(new PortModel(PortType.Input, this, new PortData("CustomType", "Allows to set custom activity type which is not in the default list.", AstFactory.BuildStringNode(""))));
             OutPorts.Add(new PortModel(PortType.Output, this, new PortData("Result", "Result list with assigned activity type for each input point.")));
@@ -520,12 +513,11 @@ namespace GUIComponents
         }
 
         /// <summary>
-        /// The callback only casts its input and ignores it. The output comes from the compiled
-        /// node, not from this model.
+        /// The callback ignores its input. The output comes from the compiled node, not from this
+        /// model.
         /// </summary>
         private void DataBridgeCallback(object data)
         {
-            var da = data as ArrayList;
         }
 
         /// <summary>
@@ -566,13 +558,13 @@ namespace GUIComponents
         public void CustomizeView(SpatialRelationsActivityTypesCustomNodeModel model, NodeView nodeView)
         {
 
-            var ele = new SpatialRelationsActivityTypes(); // Actual WPF UI customization
-            nodeView.inputGrid.Children.Add(ele);
+            var control = new SpatialRelationsActivityTypes(); // Actual WPF UI customization
+            nodeView.inputGrid.Children.Add(control);
 
-            ele.DataContext = model;
+            control.DataContext = model;
             // A saved SelectedItem that is not in the map, for example a custom type, throws here
             // while the view is being built.
-            ele.cb_activity.SelectedIndex = activities[model.SelectedItem];
+            control.cb_activity.SelectedIndex = activities[model.SelectedItem];
         }
 
         public void Dispose()
