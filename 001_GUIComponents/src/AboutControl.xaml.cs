@@ -30,8 +30,8 @@ namespace GUIComponents
                           RoutedEventArgs e)
         {
             // The cast holds because this handler is wired only to myLink's event.
-            Hyperlink hl = (Hyperlink)sender;
-            string navigateUri = hl.NavigateUri.ToString();
+            Hyperlink link = (Hyperlink)sender;
+            string navigateUri = link.NavigateUri.ToString();
 
 
             Process.Start(navigateUri);

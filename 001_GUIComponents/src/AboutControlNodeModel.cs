@@ -86,15 +86,15 @@ namespace GUIComponents
 
         public async void CustomizeView(AboutControlNodeModel model, NodeView nodeView)
         {
-            var uc = new AboutControl();
+            var control = new AboutControl();
             
             // This string is compared verbatim with the server value, so formats must match
             // exactly or the link shows even when versions agree.
             string currentVersion = Utils.GetAssemblyVersion();
 
-            uc.labelVersion.Content =  "Current version: " + currentVersion;
-            nodeView.inputGrid.Children.Add(uc);
-            uc.DataContext = model;
+            control.labelVersion.Content =  "Current version: " + currentVersion;
+            nodeView.inputGrid.Children.Add(control);
+            control.DataContext = model;
             
             client.DefaultRequestHeaders.Accept.Clear();
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
@@ -104,11 +104,10 @@ namespace GUIComponents
                 // The request is awaited, so the UI thread goes on while it runs and the labels
                 // below are set when it ends; any failure, including a missing "v" field or a
                 // non-JSON body, falls to the catch and leaves newVersion empty.
-                var response2 = await client.GetStringAsync("http://updates.example/sad/home/GetVersion");
-                var json = JsonConvert.DeserializeObject(response2);
-                dynamic stuff = json;
+                var response = await client.GetStringAsync("http://updates.example/sad/home/GetVersion");
+                dynamic versionInfo = JsonConvert.DeserializeObject(response);
 
-                newVersion = (string)stuff.v.Value;
+                newVersion = (string)versionInfo.v.Value;
             }
             catch (Exception)
             {
@@ -119,8 +118,8 @@ namespace GUIComponents
             // value that differs from the installed one; otherwise they keep their default state.
             if (!string.IsNullOrEmpty(newVersion) && currentVersion != newVersion)
             {
-                uc.labelNewVersion.Content = "Available version: " + newVersion;
-                uc.labelNewLink.Visibility = Visibility.Visible;
+                control.labelNewVersion.Content = "Available version: " + newVersion;
+                control.labelNewLink.Visibility = Visibility.Visible;
             }
         }
         public void Dispose() { }
