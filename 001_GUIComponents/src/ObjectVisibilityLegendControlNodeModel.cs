@@ -133,12 +133,11 @@ namespace GUIComponents
             {
                 // Parsing through float loses precision beyond about seven digits; the values are
                 // only used for legend labels.
-                vals.Add((double)float.Parse(val_list[i].ToString()));
+                vals.Add(float.Parse(val_list[i].ToString()));
             }
             for (int i = 0; i < col_list.Count; i++)
             {
-                DSCore.Color col = col_list[i] as DSCore.Color;
-                cols.Add(col);
+                cols.Add(col_list[i] as DSCore.Color);
             }
 
             // An empty parameter list is passed, so colour positions come from the colour range's
@@ -152,10 +151,10 @@ namespace GUIComponents
 
             // Each colour row gets an equal star share; for 10 groups rowHeight is 0.1, and the
             // extra title row takes the same share.
-            double rowHeight = (double)1 / n_groups;
+            double rowHeight = 1.0 / n_groups;
             // stepVal spreads the colour parameter from 1 down to 0 across the groups; with 10
             // groups it is 1/9, so row 9 samples parameter 0. A single group samples parameter 1.
-            double stepVal = n_groups > 1 ? (double)1 / (n_groups-1) : 0;
+            double stepVal = n_groups > 1 ? 1.0 / (n_groups-1) : 0;
             double maxVal = vals.Max();
             double minVal = vals.Min();
 
@@ -176,9 +175,9 @@ namespace GUIComponents
         }
         private void AddNewColorRow(SolidColorBrush color, string text, int rowIndex, double rowHeight )
         {
-            RowDefinition gridRow1 = new RowDefinition();
-            gridRow1.Height = new System.Windows.GridLength(rowHeight, System.Windows.GridUnitType.Star);
-            subWindow.gridLegend.RowDefinitions.Add(gridRow1);
+            RowDefinition gridRow = new RowDefinition();
+            gridRow.Height = new System.Windows.GridLength(rowHeight, System.Windows.GridUnitType.Star);
+            subWindow.gridLegend.RowDefinitions.Add(gridRow);
 
             System.Windows.Shapes.Rectangle rect = new System.Windows.Shapes.Rectangle
             {
@@ -207,9 +206,9 @@ namespace GUIComponents
         }
         private void AddNewLastRow(string textMax, string textTitle, int rowIndex, double rowHeight)
         {
-            RowDefinition gridRow1 = new RowDefinition();
-            gridRow1.Height = new System.Windows.GridLength(rowHeight, System.Windows.GridUnitType.Star);
-            subWindow.gridLegend.RowDefinitions.Add(gridRow1);
+            RowDefinition gridRow = new RowDefinition();
+            gridRow.Height = new System.Windows.GridLength(rowHeight, System.Windows.GridUnitType.Star);
+            subWindow.gridLegend.RowDefinitions.Add(gridRow);
 
             System.Windows.Controls.Label maxLabel = new System.Windows.Controls.Label
             {
@@ -244,12 +243,12 @@ namespace GUIComponents
 
     public class ObjectVisibilityLegendNodeViewCustomization : Dynamo.Wpf.INodeViewCustomization<ObjectVisibilityLegendControlNodeModel>
     {
-        public async void CustomizeView(ObjectVisibilityLegendControlNodeModel model, Dynamo.Controls.NodeView nodeView)
+        public void CustomizeView(ObjectVisibilityLegendControlNodeModel model, Dynamo.Controls.NodeView nodeView)
         {
-            ObjectVisibilityLegend aboutControl = new ObjectVisibilityLegend();
+            ObjectVisibilityLegend legendControl = new ObjectVisibilityLegend();
 
-            aboutControl.DataContext = model;
-            nodeView.inputGrid.Children.Add(aboutControl);
+            legendControl.DataContext = model;
+            nodeView.inputGrid.Children.Add(legendControl);
         }
 
         public void Dispose()
