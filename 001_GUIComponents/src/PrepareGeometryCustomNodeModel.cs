@@ -48,8 +48,6 @@ namespace GUIComponents
 
   public class PrepareGeometryCustomNodeModel : NodeModel
   {
-    System.Collections.Generic.List<Element> elements;
-    private PrepareGeometryCustomNodeModel storethis;
     [JsonIgnore]
     [IsVisibleInDynamoLibrary(false)]
     public DelegateCommand ButtonCommand { get; set; }
@@ -100,9 +98,6 @@ namespace GUIComponents
 
     public PrepareGeometryCustomNodeModel()
     {
-      // Created but never used as a port default; the ports below build their own defaults.
-      AssociativeNode defaultValue = new ExprListNode();
-
       // Port order is positional and must match InPortNames and the inputs the compiled function
       // expects. A null default means "take all supported categories from the scene".
       InPorts.Add(new PortModel(PortType.Input, this, new PortData("Elements", "Revit geometry which need to be processed. If not specified then all Walls, Floors, \nStairs, Ramps, Columns and Masses will taken from scene.",
@@ -162,7 +157,6 @@ namespace GUIComponents
       DataBridge.Instance.UnregisterCallback(GUID.ToString());
     }
 
-    public delegate System.Collections.Generic.List<Element> abc(string x, SpatialAnalysisDynamo.Geometry y);
     /// <summary>
     /// Receives the node's evaluated output through DataBridge. The payload is treated as an
     /// ArrayList whose second item is the Geometry result; any other item type leaves all counters
@@ -170,9 +164,9 @@ namespace GUIComponents
     /// </summary>
     private void DataBridgeCallback(object data)
     {
-      var a = data as System.Collections.ArrayList;
+      var dataArray = data as System.Collections.ArrayList;
 
-      var newGeometry = a[1] as SpatialAnalysisDynamo.Geometry;
+      var newGeometry = dataArray[1] as SpatialAnalysisDynamo.Geometry;
 
       // A failed or non-Geometry evaluation keeps the previous counters instead of clearing them.
       if (newGeometry == null) return;
