@@ -35,9 +35,9 @@ namespace GUIComponents
             // "to" type.
             node.From = (string)(((dynamic)cell.DataContext).RowTitle.Value);
             node.To = cell.Column.Header as string;
-            var bc = new BrushConverter();
+            var brushConverter = new BrushConverter();
             // MouseLeave always resets to white, not to any earlier background.
-            cell.Background = (Brush)bc.ConvertFrom("#7ed8d0");
+            cell.Background = (Brush)brushConverter.ConvertFrom("#7ed8d0");
         }
 
         private void DataGridCell_MouseLeave(object sender, MouseEventArgs e)

@@ -18,21 +18,21 @@ namespace GUIComponents
         private void CheckBox_Click(object sender, RoutedEventArgs e)
         {
             var node = this.DataContext as Isovist2DCheckBoxCustomNodeModel;
-            var cb = sender as CheckBox;
-            var tempList = node.SelectionList;
-            var textbox = cb.Content as TextBox;
+            var checkBox = sender as CheckBox;
+            var selectionList = node.SelectionList;
+            var textbox = checkBox.Content as TextBox;
             // Items are matched by text, so only the first item with this text changes.
             for(int i=0; i<node.SelectionList.Count; i++)
             {
-                if (node.SelectionList[i].TheText == textbox.Text.ToString())
+                if (node.SelectionList[i].TheText == textbox.Text)
                 {
-                    tempList[i].IsSelected = cb.IsChecked == true;
+                    selectionList[i].IsSelected = checkBox.IsChecked == true;
                     break;
                 }
             }
             // Assigning the list back runs the node's SelectionList setter even though the same
             // list was edited.
-            node.SelectionList = tempList;
+            node.SelectionList = selectionList;
         }
     }
 }

@@ -13,9 +13,9 @@ namespace GUIComponents
         /// </summary>
         public void CustomizeView(Isovist2DCheckBoxCustomNodeModel model, NodeView nodeView)
         {
-            var uc = new CheckBoxControl();
-            nodeView.inputGrid.Children.Add(uc);
-            uc.DataContext = model;
+            var control = new CheckBoxControl();
+            nodeView.inputGrid.Children.Add(control);
+            control.DataContext = model;
         }
 
         public void Dispose() { }

@@ -14,9 +14,9 @@ namespace GUIComponents
     {
       // The control binds to the model's counters through DataContext, so the property names in
       // RaisePropertyChanged must match the bindings.
-      var c = new PrepareGeometryControl();
-      nodeView.inputGrid.Children.Add(c);
-      c.DataContext = model;
+      var control = new PrepareGeometryControl();
+      nodeView.inputGrid.Children.Add(control);
+      control.DataContext = model;
     }
     /// <summary>
     /// The control needs no teardown here.
