@@ -43,7 +43,7 @@ namespace SpatialAnalysisDynamo
             }
             // Revit works internally in feet, so the metre input is divided by 0.3048. For
             // example, 0.6 m becomes about 1.97 ft.
-            LinkSize /= 0.30479999999999996;
+            LinkSize /= Utils.FtToM;
             AccessibilityGraph AccessibilityGraph = new AccessibilityGraph(
                 Geometry, 
                 Section,
@@ -68,10 +68,10 @@ namespace SpatialAnalysisDynamo
             timer.Stop();
             // Whole elapsed milliseconds are divided by 1000.0, so Time is fractional seconds. For
             // example, 1234 ms gives 1.234.
-            double dif = timer.ElapsedMilliseconds;
+            double elapsedMs = timer.ElapsedMilliseconds;
             var returnValue = new Dictionary<string, object>{
                        { "AccessibilityGraph", AccessibilityGraph },
-                       { "Time", dif/1000.0 }
+                       { "Time", elapsedMs/1000.0 }
                         };
             return returnValue;
         }
@@ -94,10 +94,10 @@ namespace SpatialAnalysisDynamo
             }
             // Converts metres to Revit's internal feet. With the default, 0.42426 / 0.3048 gives
             // about 1.392 ft.
-            LinkSize /= 0.30479999999999996;
+            LinkSize /= Utils.FtToM;
             // View height is converted here too, unlike the non-simple builders. For example, 1.6
             // m becomes about 5.249 ft.
-            ViewHeight /= 0.30479999999999996;
+            ViewHeight /= Utils.FtToM;
             AccessibilityGraphSimple AccessibilityGraph = new AccessibilityGraphSimple(
                 Geometry,
                  VantagePoints,
@@ -118,10 +118,10 @@ namespace SpatialAnalysisDynamo
 
             //stop measuring algorithm time
             timer.Stop();
-            double dif = timer.ElapsedMilliseconds;
+            double elapsedMs = timer.ElapsedMilliseconds;
             var returnValue = new Dictionary<string, object>{
                        { "AccessibilityGraph", AccessibilityGraph },
-                       { "Time", dif/1000.0 }
+                       { "Time", elapsedMs/1000.0 }
                         };
             return returnValue;
         }
@@ -145,7 +145,7 @@ namespace SpatialAnalysisDynamo
             {
                 elementsIds.Add(new ElementId(item.Id));
             }
-            LinkSize /= 0.30479999999999996;
+            LinkSize /= Utils.FtToM;
             VisibilityGraph VisibilityGraph = new VisibilityGraph(
                 Geometry,
                 Section,
@@ -167,10 +167,10 @@ namespace SpatialAnalysisDynamo
 
             //stop measuring algorithm time
             timer.Stop();
-            double dif = timer.ElapsedMilliseconds;
+            double elapsedMs = timer.ElapsedMilliseconds;
             var returnValue = new Dictionary<string, object>{
                        { "VisibilityGraph", VisibilityGraph },
-                       { "Time", dif/1000.0 }
+                       { "Time", elapsedMs/1000.0 }
                         };
             return returnValue;
         }
@@ -196,8 +196,8 @@ namespace SpatialAnalysisDynamo
             }
 
             // Converts metres to feet before the graph is built.
-            LinkSize /= 0.30479999999999996;
-            ViewHeight /= 0.30479999999999996;
+            LinkSize /= Utils.FtToM;
+            ViewHeight /= Utils.FtToM;
 
             VisibilityGraphSimple VisibilityGraph = new VisibilityGraphSimple(
                 Geometry,
@@ -221,10 +221,10 @@ namespace SpatialAnalysisDynamo
 
             //stop measuring algorithm time
             timer.Stop();
-            double dif = timer.ElapsedMilliseconds;
+            double elapsedMs = timer.ElapsedMilliseconds;
             var returnValue = new Dictionary<string, object>{
                        { "VisibilityGraph", VisibilityGraph },
-                       { "Time", dif/1000.0 }
+                       { "Time", elapsedMs/1000.0 }
                         };
             return returnValue;
         }
@@ -281,7 +281,7 @@ namespace SpatialAnalysisDynamo
             // Sized to the destination count. It first holds the header cells, then each origin
             // loop replaces it with a fresh array, so header text never leaks into a data row.
             string[] row = new string[Destinations.Count()];
-            string[] rows = new string[Destinations.Count()];
+            string[] stepsRow = new string[Destinations.Count()];
             // Titled ids and headers are used only when both title lists match their point lists
             // in length. Otherwise the plain index form "o/d" is used, and titles are ignored even
             // if one list matches.
@@ -296,7 +296,7 @@ namespace SpatialAnalysisDynamo
                 for (int o = 0; o < Origins.Count(); o++)
                 {
                     row = new string[Destinations.Count()];
-                    rows = new string[Destinations.Count()];
+                    stepsRow = new string[Destinations.Count()];
                     for (int d = 0; d < Destinations.Count(); d++)
                     {
                         // The id includes both indices as well as the titles, so repeated titles
@@ -313,7 +313,7 @@ namespace SpatialAnalysisDynamo
                         // metres.
                         double distance = VisibilityGraph.GlobalVisibilityDistMatrix[
                             originIndex * Enumerable.Count(VisibilityGraph.Grid.Global1DGrid) + destinationIndex]
-                            * 0.30479999999999996;
+                            * Utils.FtToM;
                         // Uses the same flattened index as the distance. The stored value is cast
                         // to int, so any fractional part is dropped.
                         int steps = (int)VisibilityGraph.GlobalVisibilityTurnMatrix[
@@ -324,12 +324,12 @@ namespace SpatialAnalysisDynamo
                         // ToString uses the current culture. A decimal comma is still safe here
                         // because cells are separated by ';'.
                         row[d] = distance.ToString();
-                        rows[d] = steps.ToString();
+                        stepsRow[d] = steps.ToString();
                     }
                     // Each row starts with its origin label, so the CSV has one label column
                     // followed by one column per destination.
                     stringMatricesDistance.AppendLine(String.Format("{0}_{1};", o, OriginsTitles[o]) + string.Join(";", row));
-                    stringMatricesSteps.AppendLine(String.Format("{0}_{1};", o, OriginsTitles[o]) + string.Join(";", rows));
+                    stringMatricesSteps.AppendLine(String.Format("{0}_{1};", o, OriginsTitles[o]) + string.Join(";", stepsRow));
                 }
             }
             else
@@ -344,7 +344,7 @@ namespace SpatialAnalysisDynamo
                 for (int o = 0; o < Origins.Count(); o++)
                 {
                     row = new string[Destinations.Count()];
-                    rows = new string[Destinations.Count()];
+                    stepsRow = new string[Destinations.Count()];
                     for (int d = 0; d < Destinations.Count(); d++)
                     {
                         string id = String.Format("{0}/{1}", o, d);
@@ -354,17 +354,17 @@ namespace SpatialAnalysisDynamo
                             Origins[o], Destinations[d], out originIndex, out destinationIndex));
                         double distance = VisibilityGraph.GlobalVisibilityDistMatrix[
                             originIndex * Enumerable.Count(VisibilityGraph.Grid.Global1DGrid) + destinationIndex]
-                            * 0.30479999999999996;
+                            * Utils.FtToM;
                         int steps = (int)VisibilityGraph.GlobalVisibilityTurnMatrix[
                             originIndex * Enumerable.Count(VisibilityGraph.Grid.Global1DGrid) + destinationIndex];
 
                         MetricDistance.Add(id, distance);
                         Steps.Add(id, steps);
                         row[d] = distance.ToString();
-                        rows[d] = steps.ToString();
+                        stepsRow[d] = steps.ToString();
                     }
                     stringMatricesDistance.AppendLine(String.Format("{0};", o) + string.Join(";", row));
-                    stringMatricesSteps.AppendLine(String.Format("{0};", o) + string.Join(";", rows));
+                    stringMatricesSteps.AppendLine(String.Format("{0};", o) + string.Join(";", stepsRow));
                 }
             }
 
@@ -460,7 +460,7 @@ namespace SpatialAnalysisDynamo
                             double distance = 
                                 VisibilityGraph.GlobalVisibilityDistMatrix[
                                 originIndex * Enumerable.Count(VisibilityGraph.VantagePoints) + destinationIndex] 
-                                * 0.30479999999999996;
+                                * Utils.FtToM;
                             int steps = (int)VisibilityGraph.GlobalVisibilityTurnMatrix[
                                 originIndex * Enumerable.Count(VisibilityGraph.VantagePoints) + destinationIndex];
 
