@@ -66,20 +66,20 @@ namespace SpatialAnalysisDynamo
                         }
 
                         // The name ends with "<source id> <property>", for example "SRAnalysis L1
-                        // 12345 count" gives 12345. lev[0] throws if the name does not have this
+                        // 12345 count" gives 12345. idMatches[0] throws if the name does not have this
                         // shape.
-                        MatchCollection lev = Regex.Matches(activeView.Name.ToLower(), "[0-9]+ [a-z2-3]+$");
-                        lev = Regex.Matches(lev[0].Value, "[0-9]+");
-                        int lv = Int32.Parse(lev[0].Value);
-                        ResultView = ViewLevelByName(string.Format("{0} {1}",
-                                                                    lv,
+                        MatchCollection idMatches = Regex.Matches(activeView.Name.ToLower(), "[0-9]+ [a-z2-3]+$");
+                        idMatches = Regex.Matches(idMatches[0].Value, "[0-9]+");
+                        int sourceViewId = Int32.Parse(idMatches[0].Value);
+                        ResultView = ViewByNameEnding(string.Format("{0} {1}",
+                                                                    sourceViewId,
                                                                     properiesName.ToLower())
                                                                     , doc);
                         if (!(ResultView is null)) break;
 
                         // No sibling copy was found, so the loop restarts from the source view
                         // with that id, and a new copy is made from it.
-                        activeView = doc.GetElement(new ElementId(lv)) as Autodesk.Revit.DB.View; //if it is gen level
+                        activeView = doc.GetElement(new ElementId(sourceViewId)) as Autodesk.Revit.DB.View; //if it is gen level
                         continue;
 
 
@@ -88,7 +88,7 @@ namespace SpatialAnalysisDynamo
 
                     // An existing copy of the view is reused, else a new one is duplicated. If the
                     // view cannot be duplicated, ResultView stays null and the check below throws.
-                    ResultView = ViewLevelByName(string.Format("{0} {1}",
+                    ResultView = ViewByNameEnding(string.Format("{0} {1}",
                                                                 activeView.Id,
                                                                 properiesName.ToLower())
                                                                 , doc);
@@ -178,16 +178,16 @@ namespace SpatialAnalysisDynamo
 
                             // The same pattern as above, so that the all-in-one view's name, whose
                             // suffix holds a digit, matches here too.
-                            MatchCollection lev = Regex.Matches(activeView.Name.ToLower(), "[0-9]+ [a-z2-3]+$");
-                            lev = Regex.Matches(lev[0].Value, "[0-9]+");
-                            int lv = Int32.Parse(lev[0].Value);
-                            ResultView = ViewLevelByName(string.Format("{0} {1}",
-                                                                        lv,
+                            MatchCollection idMatches = Regex.Matches(activeView.Name.ToLower(), "[0-9]+ [a-z2-3]+$");
+                            idMatches = Regex.Matches(idMatches[0].Value, "[0-9]+");
+                            int sourceViewId = Int32.Parse(idMatches[0].Value);
+                            ResultView = ViewByNameEnding(string.Format("{0} {1}",
+                                                                        sourceViewId,
                                                                         name.ToLower())
                                                                         , doc);
                             if (!(ResultView is null)) break;
 
-                            activeView = doc.GetElement(new ElementId(lv)) as Autodesk.Revit.DB.View; //if it is gen level
+                            activeView = doc.GetElement(new ElementId(sourceViewId)) as Autodesk.Revit.DB.View; //if it is gen level
 
 
 
@@ -199,7 +199,7 @@ namespace SpatialAnalysisDynamo
 
                         // As in the all-in-one branch, an existing copy of a plain view is looked
                         // up before a new one is duplicated.
-                        ResultView = ViewLevelByName(string.Format("{0} {1}",
+                        ResultView = ViewByNameEnding(string.Format("{0} {1}",
                                                                     activeView.Id,
                                                                     name.ToLower())
                                                                     , doc);
@@ -249,19 +249,19 @@ namespace SpatialAnalysisDynamo
         }
 
                 /// <summary>
-                /// Returns the first view whose lower-cased name ends with a space and LevelName, so
-                /// LevelName must already be lower case. "12 count" does not match a view named
+                /// Returns the first view whose lower-cased name ends with a space and NameEnding, so
+                /// NameEnding must already be lower case. "12 count" does not match a view named
                 /// "112 count" nor "12 counts".
                 /// </summary>
-                internal static Autodesk.Revit.DB.View ViewLevelByName(string LevelName, Autodesk.Revit.DB.Document Doc)
+                internal static Autodesk.Revit.DB.View ViewByNameEnding(string NameEnding, Autodesk.Revit.DB.Document Doc)
         {
             FilteredElementCollector viewcol = new FilteredElementCollector(Doc);
             viewcol.OfClass(typeof(Autodesk.Revit.DB.View));
             foreach (Element el in viewcol)
             {
-                Autodesk.Revit.DB.View vg = (Autodesk.Revit.DB.View)el;
+                Autodesk.Revit.DB.View view = (Autodesk.Revit.DB.View)el;
 
-                if (vg.Name.ToLower().EndsWith(" " + LevelName)) return vg;
+                if (view.Name.ToLower().EndsWith(" " + NameEnding)) return view;
             }
 
             return null;
@@ -335,8 +335,8 @@ namespace SpatialAnalysisDynamo
 
             // There is always one open primitive, which is filled on every 1000th point, after
             // which a new one is opened. The last one gets the remainder and may be empty.
-            int numberOfSF = sfm.AddSpatialFieldPrimitive();
-            SFPids[activeview.Id.IntegerValue].Add(numberOfSF);
+            int primitiveIndex = sfm.AddSpatialFieldPrimitive();
+            SFPids[activeview.Id.IntegerValue].Add(primitiveIndex);
             
             var j = 1;
             for (int i = 0; i < VantagePoints.Count(); i++)
@@ -348,8 +348,8 @@ namespace SpatialAnalysisDynamo
                 // ft) of the view level elevation are shown. Skipped points do not advance j.
                 if (activeview.GetType().Name != "View3D" && activeview.GenLevel != null)
                 {
-                    var ampl = activeview.GenLevel.Elevation;
-                    if (ampl + 1/3.048 <= point.Z / 0.3048 || point.Z / 0.3048 <= ampl - 1/3.048) { continue; }
+                    var levelElevation = activeview.GenLevel.Elevation;
+                    if (levelElevation + 1/3.048 <= point.Z / 0.3048 || point.Z / 0.3048 <= levelElevation - 1/3.048) { continue; }
 
 
                 }
@@ -364,9 +364,9 @@ namespace SpatialAnalysisDynamo
 
                     FieldDomainPointsByXYZ pointsByXYZ = new FieldDomainPointsByXYZ(points);
                     FieldValues valueList = new FieldValues(values);
-                    sfm.UpdateSpatialFieldPrimitive(numberOfSF, pointsByXYZ, valueList, resultIndex);
-                    numberOfSF = sfm.AddSpatialFieldPrimitive();
-                    SFPids[activeview.Id.IntegerValue].Add(numberOfSF);
+                    sfm.UpdateSpatialFieldPrimitive(primitiveIndex, pointsByXYZ, valueList, resultIndex);
+                    primitiveIndex = sfm.AddSpatialFieldPrimitive();
+                    SFPids[activeview.Id.IntegerValue].Add(primitiveIndex);
                     values.Clear();
                     points.Clear();
 
@@ -378,7 +378,7 @@ namespace SpatialAnalysisDynamo
             // adding the rest 
             FieldDomainPointsByXYZ pointsByXYZ1 = new FieldDomainPointsByXYZ(points);
             FieldValues valueList1 = new FieldValues(values);
-            sfm.UpdateSpatialFieldPrimitive(numberOfSF, pointsByXYZ1, valueList1, resultIndex);
+            sfm.UpdateSpatialFieldPrimitive(primitiveIndex, pointsByXYZ1, valueList1, resultIndex);
 
             using (Transaction t = new Transaction(doc))
             {
@@ -461,8 +461,8 @@ namespace SpatialAnalysisDynamo
             }
 
 
-            int numberOfSF = sfm.AddSpatialFieldPrimitive();
-            SFPids[activeview.Id.IntegerValue].Add(numberOfSF);
+            int primitiveIndex = sfm.AddSpatialFieldPrimitive();
+            SFPids[activeview.Id.IntegerValue].Add(primitiveIndex);
 
             var j = 1;
             for (int i = 0; i < VantagePoints.Count(); i++)
@@ -479,8 +479,8 @@ namespace SpatialAnalysisDynamo
 
                 if (activeview.GetType().Name != "View3D" && activeview.GenLevel != null)
                 {
-                    var ampl = activeview.GenLevel.Elevation;
-                    if (ampl + 1 / 3.048 <= point.Z / 0.3048 || point.Z / 0.3048 <= ampl - 1 / 3.048) { continue; }
+                    var levelElevation = activeview.GenLevel.Elevation;
+                    if (levelElevation + 1 / 3.048 <= point.Z / 0.3048 || point.Z / 0.3048 <= levelElevation - 1 / 3.048) { continue; }
 
 
                 }
@@ -494,9 +494,9 @@ namespace SpatialAnalysisDynamo
 
                     FieldDomainPointsByXYZ pointsByXYZ = new FieldDomainPointsByXYZ(points);
                     FieldValues valueList = new FieldValues(values);
-                    sfm.UpdateSpatialFieldPrimitive(numberOfSF, pointsByXYZ, valueList, resultIndex);
-                    numberOfSF = sfm.AddSpatialFieldPrimitive();
-                    SFPids[activeview.Id.IntegerValue].Add(numberOfSF);
+                    sfm.UpdateSpatialFieldPrimitive(primitiveIndex, pointsByXYZ, valueList, resultIndex);
+                    primitiveIndex = sfm.AddSpatialFieldPrimitive();
+                    SFPids[activeview.Id.IntegerValue].Add(primitiveIndex);
                     values.Clear();
                     points.Clear();
 
@@ -508,7 +508,7 @@ namespace SpatialAnalysisDynamo
             // adding the rest 
             FieldDomainPointsByXYZ pointsByXYZ1 = new FieldDomainPointsByXYZ(points);
             FieldValues valueList1 = new FieldValues(values);
-            sfm.UpdateSpatialFieldPrimitive(numberOfSF, pointsByXYZ1, valueList1, resultIndex);
+            sfm.UpdateSpatialFieldPrimitive(primitiveIndex, pointsByXYZ1, valueList1, resultIndex);
 
 
 
