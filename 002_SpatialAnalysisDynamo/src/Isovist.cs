@@ -157,9 +157,9 @@ namespace SpatialAnalysisDynamo
                 Autodesk.Revit.DB.ElementType dup = elementType.Duplicate(TypeName);
 
                 RegionType = Revit.Elements.FilledRegionType.ByName(TypeName);
-                Autodesk.Revit.DB.FilledRegionType RegionType2 = RegionType.InternalElement as Autodesk.Revit.DB.FilledRegionType;
-                RegionType2.ForegroundPatternColor = new Autodesk.Revit.DB.Color(126, 216, 208);
-                RegionType2.IsMasking = false;
+                Autodesk.Revit.DB.FilledRegionType dbRegionType = RegionType.InternalElement as Autodesk.Revit.DB.FilledRegionType;
+                dbRegionType.ForegroundPatternColor = new Autodesk.Revit.DB.Color(126, 216, 208);
+                dbRegionType.IsMasking = false;
             }
             RevitServices.Transactions.TransactionManager.Instance.TransactionTaskDone();
 
@@ -287,11 +287,10 @@ namespace SpatialAnalysisDynamo
             {
                 resultIdx = result.First();
             }
-            FieldDomainPointsByUV pnts3;
-            FieldValues vals3;
+            FieldDomainPointsByUV fieldPoints;
+            FieldValues fieldValues;
 
 
-            List<double[]> allVals = new List<double[]>();
             Dictionary<int, Tuple<int, List<int>>> AVF2Faces = new Dictionary<int, Tuple<int, List<int>>>();
 
             for (int f = 0; f < HitValues.Count; f++)
@@ -302,20 +301,20 @@ namespace SpatialAnalysisDynamo
                 if ((int)Geometry.FacesToCategory[face] == (int)Autodesk.Revit.DB.BuiltInCategory.OST_Stairs) { continue; }
                 if ((int)Geometry.FacesToCategory[face] == (int)Autodesk.Revit.DB.BuiltInCategory.OST_Floors) { continue; }
                 if (doc.GetElement(Geometry.FaceToElements[face]).IsHidden(activeView)) { continue; }
-                Autodesk.Revit.DB.Face sphFc = Geometry.Faces[face];
-                Autodesk.Revit.DB.XYZ normal = sphFc.ComputeNormal(new Autodesk.Revit.DB.UV());
+                Autodesk.Revit.DB.Face revitFace = Geometry.Faces[face];
+                Autodesk.Revit.DB.XYZ normal = revitFace.ComputeNormal(new Autodesk.Revit.DB.UV());
                 normal = normal.Normalize();
                 // The unit normal divided by FtToM gives an offset of one metre expressed in feet,
                 // lifting the coloured face off the model surface.
                 normal = normal / Utils.FtToM;
                 Autodesk.Revit.DB.Transform off = Autodesk.Revit.DB.Transform.CreateTranslation(normal);
-                int id = sfm.AddSpatialFieldPrimitive(sphFc, off);
+                int id = sfm.AddSpatialFieldPrimitive(revitFace, off);
                 // The same hit count at all four UV corners colours the face uniformly.
                 valList = Enumerable.Repeat(new ValueAtPoint(new Double[] { HitValues[f]}), 4).ToList();
-                pnts3 = new Autodesk.Revit.DB.Analysis.FieldDomainPointsByUV(uvPts);
-                vals3 = new Autodesk.Revit.DB.Analysis.FieldValues(valList);
+                fieldPoints = new Autodesk.Revit.DB.Analysis.FieldDomainPointsByUV(uvPts);
+                fieldValues = new Autodesk.Revit.DB.Analysis.FieldValues(valList);
 
-                sfm.UpdateSpatialFieldPrimitive(id, pnts3, vals3, resultIdx);
+                sfm.UpdateSpatialFieldPrimitive(id, fieldPoints, fieldValues, resultIdx);
 
             }
 
@@ -371,11 +370,10 @@ namespace SpatialAnalysisDynamo
             {
                 resultIdx = result.First();
             }
-            FieldDomainPointsByUV pnts3;
-            FieldValues vals3;
+            FieldDomainPointsByUV fieldPoints;
+            FieldValues fieldValues;
 
 
-            List<double[]> allVals = new List<double[]>();
 
            
             int count = 1;
@@ -403,11 +401,11 @@ namespace SpatialAnalysisDynamo
 
                 if (!AVF2Faces.ContainsKey(face))
                 {
-                    Autodesk.Revit.DB.Face sphFc = Geometry.Faces[face];
+                    Autodesk.Revit.DB.Face revitFace = Geometry.Faces[face];
                     // The face is raised 0.005 m (converted to feet) along Z so the colours sit
                     // just above it.
                     Autodesk.Revit.DB.Transform off = Autodesk.Revit.DB.Transform.CreateTranslation(new Autodesk.Revit.DB.XYZ(0, 0, 0.005 / Utils.FtToM));
-                    int id = sfm.AddSpatialFieldPrimitive(sphFc, off);
+                    int id = sfm.AddSpatialFieldPrimitive(revitFace, off);
                     AVF2Faces[face] = new Tuple<int, List<int>>(id, new List<int>());
                 }
                 AVF2Faces[face].Item2.Add(i);
@@ -424,8 +422,8 @@ namespace SpatialAnalysisDynamo
                     Vector3d p = Section.Global1DGrid[kvp.Value.Item2[v]];
                     double[] vals = Properties[kvp.Value.Item2[v]];
                     Autodesk.Revit.DB.XYZ pt = new Autodesk.Revit.DB.XYZ(p.X, p.Y, p.Z);
-                    Autodesk.Revit.DB.Face sphFc = Geometry.Faces[kvp.Key];
-                    Autodesk.Revit.DB.IntersectionResult res = sphFc.Project(pt);
+                    Autodesk.Revit.DB.Face revitFace = Geometry.Faces[kvp.Key];
+                    Autodesk.Revit.DB.IntersectionResult res = revitFace.Project(pt);
                     // Points that cannot be projected onto their face are skipped and do not count
                     // toward the batch size.
                     if (res == null) { continue; }
@@ -436,18 +434,18 @@ namespace SpatialAnalysisDynamo
                     // final one of 500 after the loop.
                     if (count % 1000 == 0)
                     {
-                        pnts3 = new Autodesk.Revit.DB.Analysis.FieldDomainPointsByUV(uvPts);
-                        vals3 = new Autodesk.Revit.DB.Analysis.FieldValues(valList);
-                        sfm.UpdateSpatialFieldPrimitive(avfidx, pnts3, vals3, resultIdx);
+                        fieldPoints = new Autodesk.Revit.DB.Analysis.FieldDomainPointsByUV(uvPts);
+                        fieldValues = new Autodesk.Revit.DB.Analysis.FieldValues(valList);
+                        sfm.UpdateSpatialFieldPrimitive(avfidx, fieldPoints, fieldValues, resultIdx);
 
                         valList.Clear();
                         uvPts.Clear();
                     }
                     count++;
                 }
-                pnts3 = new Autodesk.Revit.DB.Analysis.FieldDomainPointsByUV(uvPts);
-                vals3 = new Autodesk.Revit.DB.Analysis.FieldValues(valList);
-                sfm.UpdateSpatialFieldPrimitive(avfidx, pnts3, vals3, resultIdx);
+                fieldPoints = new Autodesk.Revit.DB.Analysis.FieldDomainPointsByUV(uvPts);
+                fieldValues = new Autodesk.Revit.DB.Analysis.FieldValues(valList);
+                sfm.UpdateSpatialFieldPrimitive(avfidx, fieldPoints, fieldValues, resultIdx);
                 valList.Clear();
                 uvPts.Clear();
             }
@@ -608,15 +606,15 @@ namespace SpatialAnalysisDynamo
             };
             for (int e = 0; e < Elements.Count; e++)
             {
-                Revit.Elements.Element ele = Elements[e];
+                Revit.Elements.Element element = Elements[e];
                 Autodesk.DesignScript.Geometry.Point loc = null;
                 // Point-located elements use their point, and curve-located ones use the curve's
                 // point at parameter 0.5. Any other location kind leaves cur null, and the element
                 // gets no note.
-                if (ele.GetLocation() is Autodesk.DesignScript.Geometry.Point) loc = (ele.GetLocation() as Autodesk.DesignScript.Geometry.Point);
+                if (element.GetLocation() is Autodesk.DesignScript.Geometry.Point) loc = (element.GetLocation() as Autodesk.DesignScript.Geometry.Point);
                 else
                 {
-                    Autodesk.DesignScript.Geometry.Curve cur = ele.GetLocation() as Autodesk.DesignScript.Geometry.Curve;
+                    Autodesk.DesignScript.Geometry.Curve cur = element.GetLocation() as Autodesk.DesignScript.Geometry.Curve;
                     if (cur == null) continue;
                     loc = cur.PointAtParameter(0.5);
                 }
@@ -627,14 +625,14 @@ namespace SpatialAnalysisDynamo
                 Autodesk.Revit.DB.TextNote textNote = null;
                 // A stored note id may point to a deleted element. GetElement then yields null,
                 // and a new note is created and recorded.
-                if (ObjectTags.ContainsKey(ele.Id))
+                if (ObjectTags.ContainsKey(element.Id))
                 {
-                    textNote = doc.GetElement(ObjectTags[ele.Id]) as Autodesk.Revit.DB.TextNote;
+                    textNote = doc.GetElement(ObjectTags[element.Id]) as Autodesk.Revit.DB.TextNote;
                 }
                 if (textNote == null)
                 {
                     textNote = Autodesk.Revit.DB.TextNote.Create(doc, activeView.Id, point, txt, textNoteOptions);
-                    ObjectTags[ele.Id] = textNote.Id;
+                    ObjectTags[element.Id] = textNote.Id;
                 }
                 else
                 {
