@@ -43,9 +43,7 @@ namespace SpatialAnalysisDynamo
         [IsVisibleInDynamoLibrary(false)]
         public static string[] BuildCheckboxList(List<string> list)
         {
-            var rc = list.ToArray();
-
-            return rc;
+            return list.ToArray();
         }
 
         [IsVisibleInDynamoLibrary(false)]
