@@ -132,7 +132,7 @@ namespace SpatialAnalysisDynamo
             // The view height is divided by 0.3048 to turn metres into feet, the unit of the Revit
             // model. For example, 1.6 m becomes about 5.249 ft. The grid points are passed
             // unconverted.
-            CalculateVisibilityGraph(vp, size, ViewHeight / 0.30479999999999996, filepath, out hits, out dist, out turns, out parent, out matrixSize, log, LogPath);
+            CalculateVisibilityGraph(vp, size, ViewHeight / Utils.FtToM, filepath, out hits, out dist, out turns, out parent, out matrixSize, log, LogPath);
 
 
             // Failures are reported only through text in the log buffer, not through a return
@@ -239,12 +239,12 @@ namespace SpatialAnalysisDynamo
             [DefaultArgument("Vector.ByCoordinates(0, 1, 0)")] List<Vector> ViewDirections,
             double ViewAngle = 360, double Precision = 10, bool CreateRays = false, string LogPath = "")
         {
-            var ViewHeightFeet = ViewHeight / 0.30479999999999996;
+            var ViewHeightFeet = ViewHeight / Utils.FtToM;
             var sw = Stopwatch.StartNew();
 
             // Vantage points are converted from metres to feet for the native side. View
             // directions are unit vectors and are passed unscaled.
-            var vp = VantagePoints.Select(s => new SharedPoint { x = (float)(s.X / 0.30479999999999996), y = (float)(s.Y / 0.30479999999999996), z = (float)(s.Z / 0.30479999999999996) }).ToArray();
+            var vp = VantagePoints.Select(s => new SharedPoint { x = (float)(s.X / Utils.FtToM), y = (float)(s.Y / Utils.FtToM), z = (float)(s.Z / Utils.FtToM) }).ToArray();
             var vd = ViewDirections.Select(s => new SharedPoint { x = (float)(s.X), y = (float)(s.Y), z = (float)(s.Z) }).ToArray();
 
 
@@ -264,7 +264,7 @@ namespace SpatialAnalysisDynamo
 
             // Ray count per vantage point is floor(ViewAngle / Precision) + 1, so both ends of the
             // arc are included. For example, 360 / 10 gives 37 rays.
-            CalculateIsovist2D(vp, vd, vp.Count(), lines.ToArray(), lines.Count(), ViewHeightFeet, ViewRange / 0.30479999999999996, ViewAngle, Precision
+            CalculateIsovist2D(vp, vd, vp.Count(), lines.ToArray(), lines.Count(), ViewHeightFeet, ViewRange / Utils.FtToM, ViewAngle, Precision
                 , filepath, out hit, out props, out hitsSize, out propsSize, log, LogPath);
             if (log.ToString().Contains("ERROR"))
             {
@@ -288,7 +288,7 @@ namespace SpatialAnalysisDynamo
                     var idx = i * pointsPerRay + j;
                     // Hit points come back in feet and are scaled back to metres to match the
                     // Dynamo geometry.
-                    var p2 = Point.ByCoordinates(hit[idx].x * 0.30479999999999996, hit[idx].y * 0.30479999999999996, hit[idx].z * 0.30479999999999996);
+                    var p2 = Point.ByCoordinates(hit[idx].x * Utils.FtToM, hit[idx].y * Utils.FtToM, hit[idx].z * Utils.FtToM);
                     revitRays.Add(Line.ByStartPointEndPoint(v, p2));
                     p2.Dispose();
                 }
@@ -318,10 +318,10 @@ namespace SpatialAnalysisDynamo
             double HorizontalViewAngle = 360, double HorizontalPrecision = 10, double VerticalViewAngle = 90.0, double VerticalPrecision = 10,
             bool CreateRays = false, string LogPath = "", string FilePath = "")
         {
-            var ViewHeightFeet = ViewHeight / 0.30479999999999996;
+            var ViewHeightFeet = ViewHeight / Utils.FtToM;
             var sw = Stopwatch.StartNew();
 
-            var vp = VantagePoints.Select(s => new SharedPoint { x = (float)(s.X / 0.30479999999999996), y = (float)(s.Y / 0.30479999999999996), z = (float)(s.Z / 0.30479999999999996) }).ToArray();
+            var vp = VantagePoints.Select(s => new SharedPoint { x = (float)(s.X / Utils.FtToM), y = (float)(s.Y / Utils.FtToM), z = (float)(s.Z / Utils.FtToM) }).ToArray();
             var vd = ViewDirections.Select(s => new SharedPoint { x = (float)(s.X), y = (float)(s.Y), z = (float)(s.Z) }).ToArray();
 
             var filepath = FilePath;
@@ -330,7 +330,7 @@ namespace SpatialAnalysisDynamo
             float[] props;
             int hitsSize = 0, propsSize = 0;
 
-            CalculateIsovist3D(vp, vd, vp.Count(), ViewHeightFeet, ViewRange / 0.30479999999999996, HorizontalViewAngle, HorizontalPrecision, VerticalViewAngle, VerticalPrecision
+            CalculateIsovist3D(vp, vd, vp.Count(), ViewHeightFeet, ViewRange / Utils.FtToM, HorizontalViewAngle, HorizontalPrecision, VerticalViewAngle, VerticalPrecision
                 , filepath, out hit, out props, out hitsSize, out propsSize, log, LogPath);
             if (log.ToString().Contains("ERROR"))
             {
@@ -348,7 +348,7 @@ namespace SpatialAnalysisDynamo
                 {
                     
                     var idx = i * RaysPerVantage + j;
-                    var p2 = Point.ByCoordinates(hit[idx].x * 0.30479999999999996, hit[idx].y * 0.30479999999999996, hit[idx].z * 0.30479999999999996);
+                    var p2 = Point.ByCoordinates(hit[idx].x * Utils.FtToM, hit[idx].y * Utils.FtToM, hit[idx].z * Utils.FtToM);
                     revitRays.Add(Line.ByStartPointEndPoint(v, p2));
                     // HitPoints are kept in feet, unlike the rays. They are fed straight into
                     // GPUObjectVisibility, which passes them on without conversion.
@@ -509,10 +509,10 @@ namespace SpatialAnalysisDynamo
             var path = System.IO.Path.GetTempPath() + "revitobj" + Guid.NewGuid() + ".obj";
             File.WriteAllLines(path, objlist);
 
-            var vpsensor = VantagePoints.Select(s => new SharedPoint { x = (float)(s.X / 0.30479999999999996), y = (float)(s.Y / 0.30479999999999996), z = (float)(s.Z / 0.30479999999999996) }).ToArray();
+            var vpsensor = VantagePoints.Select(s => new SharedPoint { x = (float)(s.X / Utils.FtToM), y = (float)(s.Y / Utils.FtToM), z = (float)(s.Z / Utils.FtToM) }).ToArray();
             var posray = HitPoints.Select(s => new SharedPoint { x = (float)s.X, y = (float)s.Y, z = (float)s.Z }).ToArray();
             StringBuilder log = new StringBuilder(256);
-            var ViewHeightFeetVisibility = ViewHeight / 0.30479999999999996;
+            var ViewHeightFeetVisibility = ViewHeight / Utils.FtToM;
             string logPath = "";
             SharedPoint[] Vector;
             int[] triIdx;
@@ -580,7 +580,7 @@ namespace SpatialAnalysisDynamo
                     // length of about 3.28 ft, so each coloured copy is drawn 1 m off its face
                     // along that normal.
                     XYZ normal = f.ComputeNormal(new UV());
-                    normal = (normal.Normalize()) / 0.30479999999999996;
+                    normal = (normal.Normalize()) / Utils.FtToM;
                     Autodesk.Revit.DB.Transform translation = Autodesk.Revit.DB.Transform.CreateTranslation(normal);
 
                     var SpatialFieldPrimitiveId = sfm.AddSpatialFieldPrimitive(f,
@@ -654,12 +654,12 @@ namespace SpatialAnalysisDynamo
                 t.Start("Create view BoundingBox");
 
                 sectionBox = new Autodesk.Revit.DB.BoundingBoxXYZ();
-                var x1 = BoundingBox.MinPoint.X / 0.30479999999999996;
-                var y1 = BoundingBox.MinPoint.Y / 0.30479999999999996;
+                var x1 = BoundingBox.MinPoint.X / Utils.FtToM;
+                var y1 = BoundingBox.MinPoint.Y / Utils.FtToM;
                 // The box spans 1 ft, from Height - 1 up to Height, with Height already in feet.
                 var z1 = Height - 1;
-                var x2 = BoundingBox.MaxPoint.X / 0.30479999999999996;
-                var y2 = BoundingBox.MaxPoint.Y / 0.30479999999999996;
+                var x2 = BoundingBox.MaxPoint.X / Utils.FtToM;
+                var y2 = BoundingBox.MaxPoint.Y / Utils.FtToM;
                 var z2 = Height;
 
                 var center = new Autodesk.Revit.DB.XYZ((x2 + x1) / 2, (y2 + y1) / 2, (z2 + z1) / 2);
@@ -777,7 +777,7 @@ namespace SpatialAnalysisDynamo
             var doc = DocumentManager.Instance.CurrentDBDocument;
             // The height is converted once to feet, and every later use of height in this method
             // is in feet.
-            height /= 0.30479999999999996;
+            height /= Utils.FtToM;
 
             Autodesk.Revit.DB.BoundingBoxXYZ sectionBox;
             var bbox = view.BoundingBox;
@@ -787,19 +787,19 @@ namespace SpatialAnalysisDynamo
                 t.Start("Create View Section");
 
                 sectionBox = new Autodesk.Revit.DB.BoundingBoxXYZ();
-                var x1 = bbox.MinPoint.X / 0.30479999999999996;
-                var y1 = bbox.MinPoint.Y / 0.30479999999999996;
+                var x1 = bbox.MinPoint.X / Utils.FtToM;
+                var y1 = bbox.MinPoint.Y / Utils.FtToM;
                 var z1 = height - 1;
-                var x2 = bbox.MaxPoint.X / 0.30479999999999996;
-                var y2 = bbox.MaxPoint.Y / 0.30479999999999996;
+                var x2 = bbox.MaxPoint.X / Utils.FtToM;
+                var y2 = bbox.MaxPoint.Y / Utils.FtToM;
                 var z2 = height;
                 var center = new Autodesk.Revit.DB.XYZ((x2 + x1) / 2, (y2 + y1) / 2, (z2 + z1) / 2);
                 var axis = new Autodesk.Revit.DB.XYZ(axisdsg.X, axisdsg.Y, axisdsg.Z);
                 // An angle of 0 leaves the box unrotated.
                 var transform = Autodesk.Revit.DB.Transform.CreateRotationAtPoint(axis, anglerad, center);
                 sectionBox.Transform = sectionBox.Transform.Multiply(transform);
-                sectionBox.Min = new Autodesk.Revit.DB.XYZ(bbox.MinPoint.X / 0.30479999999999996, bbox.MinPoint.Y / 0.30479999999999996, height - 1);
-                sectionBox.Max = new Autodesk.Revit.DB.XYZ(bbox.MaxPoint.X / 0.30479999999999996, bbox.MaxPoint.Y / 0.30479999999999996, height);
+                sectionBox.Min = new Autodesk.Revit.DB.XYZ(bbox.MinPoint.X / Utils.FtToM, bbox.MinPoint.Y / Utils.FtToM, height - 1);
+                sectionBox.Max = new Autodesk.Revit.DB.XYZ(bbox.MaxPoint.X / Utils.FtToM, bbox.MaxPoint.Y / Utils.FtToM, height);
 
                 t.Commit();
             }
@@ -866,13 +866,13 @@ namespace SpatialAnalysisDynamo
                                     for (int j = 0; j < tes.Count - 1; j++)
                                     {
                                         var p0 = Autodesk.DesignScript.Geometry.Point.ByCoordinates(
-                                            (float)(tes[j].X * 0.30479999999999996),
-                                            (float)(tes[j].Y * 0.30479999999999996),
-                                            (float)(tes[j].Z * 0.30479999999999996));
+                                            (float)(tes[j].X * Utils.FtToM),
+                                            (float)(tes[j].Y * Utils.FtToM),
+                                            (float)(tes[j].Z * Utils.FtToM));
                                         var p1 = Autodesk.DesignScript.Geometry.Point.ByCoordinates(
-                                            (float)(tes[j + 1].X * 0.30479999999999996),
-                                            (float)(tes[j + 1].Y * 0.30479999999999996),
-                                            (float)(tes[j + 1].Z * 0.30479999999999996));
+                                            (float)(tes[j + 1].X * Utils.FtToM),
+                                            (float)(tes[j + 1].Y * Utils.FtToM),
+                                            (float)(tes[j + 1].Z * Utils.FtToM));
                                         // Points are compared after rounding to float and
                                         // converting to metres. As above, reversed segments and
                                         // segments differing only in Z count as duplicates.

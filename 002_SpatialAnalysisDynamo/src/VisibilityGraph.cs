@@ -53,7 +53,7 @@ namespace SpatialAnalysisDynamo
             this.View3D = View3D;
             // Input is metres and the model works in feet, so 1.6 m becomes 1.6 / 0.3048 ≈ 5.25
             // ft.
-            this.ViewHeight = ViewHeight / 0.30479999999999996;
+            this.ViewHeight = ViewHeight / Utils.FtToM;
             this.LinkSize = LinkSize;
 
             doc = RevS.Persistence.DocumentManager.Instance.CurrentDBDocument;
@@ -66,7 +66,7 @@ namespace SpatialAnalysisDynamo
         public VisibilityGraph(CMap Grid, double ViewHeight = 1.6)
         {
             this.Grid = Grid;
-            this.ViewHeight = ViewHeight / 0.30479999999999996;
+            this.ViewHeight = ViewHeight / Utils.FtToM;
         }
         /// <summary>
         /// Calculates Visibility and Shortest relationships using CPU
@@ -436,8 +436,8 @@ namespace SpatialAnalysisDynamo
         {
             // Dynamo points are in metres and the grid in feet, so both ends are scaled before the
             // nearest grid points are found.
-            Vector3d From1 = new Vector3d(From.X / 0.30479999999999996, From.Y / 0.30479999999999996, From.Z / 0.30479999999999996),
-                     To1 = new Vector3d(To.X / 0.30479999999999996, To.Y / 0.30479999999999996, To.Z / 0.30479999999999996);
+            Vector3d From1 = new Vector3d(From.X / Utils.FtToM, From.Y / Utils.FtToM, From.Z / Utils.FtToM),
+                     To1 = new Vector3d(To.X / Utils.FtToM, To.Y / Utils.FtToM, To.Z / Utils.FtToM);
 
             List<int> Paths = new List<int>();
 
@@ -459,7 +459,7 @@ namespace SpatialAnalysisDynamo
                 );
                 // The height goes back to metres here, since the line points are scaled from feet
                 // to metres.
-                var Lines = CreateLinesFromPoints(Paths, ViewHeight * 0.30479999999999996);
+                var Lines = CreateLinesFromPoints(Paths, ViewHeight * Utils.FtToM);
                 return Lines;
             }
         }
@@ -467,8 +467,8 @@ namespace SpatialAnalysisDynamo
 
         public List<CLine> FindShortVisibilityCPath(DSCore.Point From, DSCore.Point To, out int FromInd, out int Toind)
         {
-            Vector3d From1 = new Vector3d(From.X / 0.30479999999999996, From.Y / 0.30479999999999996, From.Z / 0.30479999999999996),
-                     To1 = new Vector3d(To.X / 0.30479999999999996, To.Y / 0.30479999999999996, To.Z / 0.30479999999999996);
+            Vector3d From1 = new Vector3d(From.X / Utils.FtToM, From.Y / Utils.FtToM, From.Z / Utils.FtToM),
+                     To1 = new Vector3d(To.X / Utils.FtToM, To.Y / Utils.FtToM, To.Z / Utils.FtToM);
 
             List<int> Paths = new List<int>();
 
@@ -484,7 +484,7 @@ namespace SpatialAnalysisDynamo
                                                Grid.Global1DGrid.Count(),
                                                Paths
                 );
-                var CLines = CreateLinesFromCPoints(Paths, ViewHeight * 0.30479999999999996);
+                var CLines = CreateLinesFromCPoints(Paths, ViewHeight * Utils.FtToM);
                 return CLines;
             }
         }
@@ -501,8 +501,8 @@ namespace SpatialAnalysisDynamo
 
             for (int i = 0; i < path.Count() - 1; i++)
             {
-                Vector3d From1 = Grid.Global1DGrid[path[i]] * 0.30479999999999996;
-                Vector3d To1 = Grid.Global1DGrid[path[i + 1]] * 0.30479999999999996;
+                Vector3d From1 = Grid.Global1DGrid[path[i]] * Utils.FtToM;
+                Vector3d To1 = Grid.Global1DGrid[path[i + 1]] * Utils.FtToM;
                 // The temporary end points are disposed once the line is made, as Dynamo geometry
                 // holds native resources.
                 DSCore.Point From = DYP.Point.ByCoordinates(From1.X, From1.Y, From1.Z + ZOffset);
@@ -523,9 +523,9 @@ namespace SpatialAnalysisDynamo
 
             for (int i = 0; i < path.Count() - 1; i++)
             {
-                Vector3d From1 = Grid.Global1DGrid[path[i]] * 0.30479999999999996;
+                Vector3d From1 = Grid.Global1DGrid[path[i]] * Utils.FtToM;
                 From1.Z += ZOffset;
-                Vector3d To1 = Grid.Global1DGrid[path[i + 1]] * 0.30479999999999996;
+                Vector3d To1 = Grid.Global1DGrid[path[i + 1]] * Utils.FtToM;
                 To1.Z += ZOffset;
                 CLine cLine = new CLine(From1, To1);
                 lines.Add(cLine);
@@ -544,7 +544,7 @@ namespace SpatialAnalysisDynamo
             double[][] values;
             int N = Grid.Global1DGrid.Count();
             InitMatrice(N, PropertiesCount, out values);
-            Grid.GetClosestPointOnGridForOnePoint(new Vector3d(From.X / 0.30479999999999996, From.Y / 0.30479999999999996, From.Z / 0.30479999999999996), out int fromId);
+            Grid.GetClosestPointOnGridForOnePoint(new Vector3d(From.X / Utils.FtToM, From.Y / Utils.FtToM, From.Z / Utils.FtToM), out int fromId);
             int count = Grid.Global1DGrid.Count();
 
             // Max throws if this row has no reachable entry; the largest reachable turn count then
