@@ -272,20 +272,20 @@ namespace SpatialAnalysisDynamo
             }
 
             //Create Rays
-            var pointsPerRay = ((int)(ViewAngle / Precision) + 1);
+            var RaysPerVantage = ((int)(ViewAngle / Precision) + 1);
             var revitRays = new List<Line>();
             
             // The hit array is read in fixed blocks, with vantage point i owning indices i *
-            // pointsPerRay to i * pointsPerRay + pointsPerRay - 1. The native side must use the
+            // RaysPerVantage to i * RaysPerVantage + RaysPerVantage - 1. The native side must use the
             // same ray count.
             for (int i = 0; i < vp.Count(); i++)
             {
                 // Rays start at the vantage point's X and Y, with Z replaced by ViewHeight in
                 // metres. The vantage point's own Z is ignored here.
                 var v = Point.ByCoordinates(VantagePoints[i].X, VantagePoints[i].Y, ViewHeight);
-                for (int j = 0; j < pointsPerRay; j++)
+                for (int j = 0; j < RaysPerVantage; j++)
                 {
-                    var idx = i * pointsPerRay + j;
+                    var idx = i * RaysPerVantage + j;
                     // Hit points come back in feet and are scaled back to metres to match the
                     // Dynamo geometry.
                     var p2 = Point.ByCoordinates(hit[idx].x * Utils.FtToM, hit[idx].y * Utils.FtToM, hit[idx].z * Utils.FtToM);
@@ -352,7 +352,7 @@ namespace SpatialAnalysisDynamo
                     revitRays.Add(Line.ByStartPointEndPoint(v, p2));
                     // HitPoints are kept in feet, unlike the rays. They are fed straight into
                     // GPUObjectVisibility, which passes them on without conversion.
-                    hitPoints.Add(new Vector3d((double)hit[idx].x, (double)hit[idx].y, (double)hit[idx].z));
+                    hitPoints.Add(new Vector3d(hit[idx].x, hit[idx].y, hit[idx].z));
                     p2.Dispose();
                 }
                 v.Dispose();
@@ -514,7 +514,7 @@ namespace SpatialAnalysisDynamo
             StringBuilder log = new StringBuilder(256);
             var ViewHeightFeetVisibility = ViewHeight / Utils.FtToM;
             string logPath = "";
-            SharedPoint[] Vector;
+            SharedPoint[] hits;
             int[] triIdx;
             int hitsSize = 0;
             // This is the number of hit points per vantage point. Integer division assumes
@@ -523,7 +523,7 @@ namespace SpatialAnalysisDynamo
             int numpoints = HitPoints.Count() / vpsensor.Count();
             CalculateObjectVisibility(vpsensor, vpsensor.Count(), posray, vpsensor.Count(), numpoints, path,
                 ViewHeightFeetVisibility
-                , out Vector, out triIdx, out hitsSize, log, logPath);
+                , out hits, out triIdx, out hitsSize, log, logPath);
             File.Delete(path);
 
             int[] TotalScore = new int[Elements.Count()];
@@ -541,16 +541,16 @@ namespace SpatialAnalysisDynamo
                     {
                         // The first range containing the triangle index names the element. Ranges
                         // are consecutive and do not overlap, so at most one matches.
-                        var convexElementTriangleIndices = triidxtoelementidx
+                        var elementRange = triidxtoelementidx
                             .Where(el => (el.Key.Item1 <= triIdx[hitidx] && el.Key.Item2 >= triIdx[hitidx])).First();
 
-                        TotalScore[convexElementTriangleIndices.Value]++;
+                        TotalScore[elementRange.Value]++;
                         RayHitsPerPoint[i]++;
                     }
                 }
             }
             //Create result list
-            var PercentScale = 100.0f / (float)HitPoints.Count();
+            var PercentScale = 100.0f / HitPoints.Count();
             for (int i = 0; i < Elements.Count(); i++)
             {
                 TotalScorePercentage[i] = TotalScore[i] * PercentScale;
@@ -558,15 +558,15 @@ namespace SpatialAnalysisDynamo
 
 
             //Color Sensors in Elements
-            Solid pnt = Utils.CreateCube(0.01);
+            Solid legendCube = Utils.CreateCube(0.01);
             // Two faces of a tiny cube carry the values Max and Min, which pins the colour legend
             // to the Min to Max range instead of to the range of the actual scores.
-            var SpatialFieldPointMaxId = sfm.AddSpatialFieldPrimitive(pnt.Faces[0], Autodesk.Revit.DB.Transform.Identity);
+            var SpatialFieldPointMaxId = sfm.AddSpatialFieldPrimitive(legendCube.Faces[0], Autodesk.Revit.DB.Transform.Identity);
             FieldDomainPoints fdPntMax = new FieldDomainPointsByUV(uvPts);
             // Each of the four UV corners gets the same value, so the face shows one flat colour.
             FieldValues vValMax = new FieldValues(Enumerable.Repeat(new ValueAtPoint(new double[] { Max }), 4).ToList<ValueAtPoint>());
             sfm.UpdateSpatialFieldPrimitive(SpatialFieldPointMaxId, fdPntMax, vValMax, regId);
-            var SpatialFieldPointMinId = sfm.AddSpatialFieldPrimitive(pnt.Faces[1], Autodesk.Revit.DB.Transform.Identity);
+            var SpatialFieldPointMinId = sfm.AddSpatialFieldPrimitive(legendCube.Faces[1], Autodesk.Revit.DB.Transform.Identity);
             FieldDomainPoints fdPntMin = new FieldDomainPointsByUV(uvPts);
             FieldValues vValMin = new FieldValues(Enumerable.Repeat(new ValueAtPoint(new double[] { Min }), 4).ToList<ValueAtPoint>());
             sfm.UpdateSpatialFieldPrimitive(SpatialFieldPointMinId, fdPntMin, vValMin, regId);
@@ -601,13 +601,12 @@ namespace SpatialAnalysisDynamo
 
             sw.Stop();
             var time = sw.ElapsedMilliseconds;
-            var ret = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                 { "RayHitsPerObject", TotalScore },
                 { "RayHitsPerPoint", RayHitsPerPoint },
                 { "RayHitsPerObjectPercentage", TotalScorePercentage }
             };
-            return ret;
         }
 
         /// <summary>
@@ -644,7 +643,7 @@ namespace SpatialAnalysisDynamo
         private static List<SharedLine> GetSectionLinesLoc(Geometry Geometry, Autodesk.DesignScript.Geometry.BoundingBox BoundingBox, double Height)
         {
             var doc = DocumentManager.Instance.CurrentDBDocument;
-            var rvtd = new List<SharedLine>();
+            var sectionLines = new List<SharedLine>();
             // Any transaction left open by the Dynamo transaction manager is closed first, so that
             // the Revit transactions below can start.
             TransactionManager.Instance.ForceCloseTransaction();
@@ -677,9 +676,9 @@ namespace SpatialAnalysisDynamo
             // Only elements from Geometry whose bounding boxes meet the section box are scanned.
             Autodesk.Revit.DB.Outline outLn = new Autodesk.Revit.DB.Outline(sectionBox.Min, sectionBox.Max);
             Autodesk.Revit.DB.BoundingBoxIntersectsFilter bbfilter = new Autodesk.Revit.DB.BoundingBoxIntersectsFilter(outLn);
-            var intersectedIds = Geometry.ElementIds.Select(s => new ElementId(s.Key)).ToList();
+            var geometryElementIds = Geometry.ElementIds.Select(s => new ElementId(s.Key)).ToList();
             var filteredElementIds =
-            new FilteredElementCollector(doc, intersectedIds).WherePasses(bbfilter).ToElementIds();
+            new FilteredElementCollector(doc, geometryElementIds).WherePasses(bbfilter).ToElementIds();
 
             var viewFamilyType = DocumentManager.Instance.ElementsOfType<ViewFamilyType>().FirstOrDefault(x => x.ViewFamily == Autodesk.Revit.DB.ViewFamily.Section);
             Autodesk.Revit.DB.ViewSection viewSec;
@@ -742,10 +741,10 @@ namespace SpatialAnalysisDynamo
                                         // A segment is skipped if an equal one already exists in
                                         // either direction. Only X and Y are compared, so segments
                                         // differing only in Z count as duplicates.
-                                        if (!rvtd.Exists(line =>
+                                        if (!sectionLines.Exists(line =>
                                          !((line.e.x != p0x || line.e.y != p0y) || (line.s.x != p1x || line.s.y != p1y)) 
                                          || !((line.s.x != p0x || line.s.y != p0y) || (line.e.x != p1x || line.e.y != p1y))))
-                                            rvtd.Add(new SharedLine { s = new SharedPoint { x = p0x, y = p0y, z = p0z}, e = new SharedPoint { x =p1x, y = p1y, z = p1z } });
+                                            sectionLines.Add(new SharedLine { s = new SharedPoint { x = p0x, y = p0y, z = p0z}, e = new SharedPoint { x =p1x, y = p1y, z = p1z } });
                                     }
                                 }
                             }
@@ -761,7 +760,7 @@ namespace SpatialAnalysisDynamo
                 doc.Delete(viewSec.Id);
                 t.Commit();
             }
-            return rvtd;
+            return sectionLines;
         }
 
         /// <summary>
@@ -902,11 +901,10 @@ namespace SpatialAnalysisDynamo
                 doc.Delete(viewSec.Id);
                 t.Commit();
             }
-            var ret = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                 { "Lines", cLines }
             };
-            return ret;
         }
     }
 }
