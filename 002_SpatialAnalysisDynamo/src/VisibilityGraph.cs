@@ -7,10 +7,8 @@ namespace SpatialAnalysisDynamo
     using System.Text;
     using System.Runtime.InteropServices;
     using System.Threading.Tasks;
-    using DSService = DynamoServices;
     using RevS = RevitServices;
     using DSCore = Autodesk.DesignScript.Geometry;
-    using DYP = Autodesk.DesignScript.Geometry;
 
     [Autodesk.DesignScript.Runtime.IsVisibleInDynamoLibrary(false)]
 
@@ -396,11 +394,11 @@ namespace SpatialAnalysisDynamo
             {
                 // Ray against box rejects whole elements before any triangle is tested; one
                 // triangle hit is enough to block the line.
-                bool test1 = Utils.AABBHitRay(source, target, dir, ElementBB[i].Item1, ElementBB[i].Item2);
-                if (test1)
+                bool hitsBox = Utils.AABBHitRay(source, target, dir, ElementBB[i].Item1, ElementBB[i].Item2);
+                if (hitsBox)
                 {
-                    var colTraing = ElementTriangles[i];
-                    foreach (var triangle in colTraing)
+                    var triangles = ElementTriangles[i];
+                    foreach (var triangle in triangles)
                     {
                         if (triangle.isIntersect(source, dir)) return true;
                     }
@@ -459,8 +457,7 @@ namespace SpatialAnalysisDynamo
                 );
                 // The height goes back to metres here, since the line points are scaled from feet
                 // to metres.
-                var Lines = CreateLinesFromPoints(Paths, ViewHeight * Utils.FtToM);
-                return Lines;
+                return CreateLinesFromPoints(Paths, ViewHeight * Utils.FtToM);
             }
         }
 
@@ -484,8 +481,7 @@ namespace SpatialAnalysisDynamo
                                                Grid.Global1DGrid.Count(),
                                                Paths
                 );
-                var CLines = CreateLinesFromCPoints(Paths, ViewHeight * Utils.FtToM);
-                return CLines;
+                return CreateLinesFromCPoints(Paths, ViewHeight * Utils.FtToM);
             }
         }
 
@@ -505,8 +501,8 @@ namespace SpatialAnalysisDynamo
                 Vector3d To1 = Grid.Global1DGrid[path[i + 1]] * Utils.FtToM;
                 // The temporary end points are disposed once the line is made, as Dynamo geometry
                 // holds native resources.
-                DSCore.Point From = DYP.Point.ByCoordinates(From1.X, From1.Y, From1.Z + ZOffset);
-                DSCore.Point To = DYP.Point.ByCoordinates(To1.X, To1.Y, To1.Z + ZOffset);
+                DSCore.Point From = DSCore.Point.ByCoordinates(From1.X, From1.Y, From1.Z + ZOffset);
+                DSCore.Point To = DSCore.Point.ByCoordinates(To1.X, To1.Y, To1.Z + ZOffset);
                 DSCore.Line line = DSCore.Line.ByStartPointEndPoint(From, To);
                 lines.Add(line);
                 From.Dispose();
@@ -549,36 +545,36 @@ namespace SpatialAnalysisDynamo
 
             // Max throws if this row has no reachable entry; the largest reachable turn count then
             // stands in for every point with no route.
-            double NullMeasual = Enumerable.Take(Enumerable.Skip(GlobalVisibilityTurnMatrix, fromId * N), N).Where(a => a != float.MaxValue && a != float.PositiveInfinity).Max();
+            double maxTurns = Enumerable.Take(Enumerable.Skip(GlobalVisibilityTurnMatrix, fromId * N), N).Where(a => a != float.MaxValue && a != float.PositiveInfinity).Max();
 
             Parallel.For(0, count, pOp, i =>
             {
-                int a = i * N;
+                int row = i * N;
                 for (int j = 0; j < count; j++)
                 {
                     // Column 0 sums the finite distances from point i and column 1 counts its
                     // visible points; values are summed across all points j.
-                    if (GlobalVisibilityDistMatrix[a + j] != float.MaxValue && GlobalVisibilityDistMatrix[a + j] != float.PositiveInfinity)
+                    if (GlobalVisibilityDistMatrix[row + j] != float.MaxValue && GlobalVisibilityDistMatrix[row + j] != float.PositiveInfinity)
                     {
-                        values[i][0] += (GlobalVisibilityDistMatrix[a + j]);
+                        values[i][0] += (GlobalVisibilityDistMatrix[row + j]);
                     }
-                    if (GlobalVisibilityAdjMatrix[a + j] != float.PositiveInfinity)
+                    if (GlobalVisibilityAdjMatrix[row + j] != float.PositiveInfinity)
                     {
-                        values[i][1] += GlobalVisibilityAdjMatrix[a + j];
+                        values[i][1] += GlobalVisibilityAdjMatrix[row + j];
                     }
                 }
                 // The start point's own turn value is left at 0.
                 if (fromId != i)
                 {
-                    values[i][2] = (GlobalVisibilityTurnMatrix[fromId * N + i] != float.MaxValue && GlobalVisibilityTurnMatrix[fromId * N + i] != float.PositiveInfinity) ? GlobalVisibilityTurnMatrix[fromId * N + i] : NullMeasual;
+                    values[i][2] = (GlobalVisibilityTurnMatrix[fromId * N + i] != float.MaxValue && GlobalVisibilityTurnMatrix[fromId * N + i] != float.PositiveInfinity) ? GlobalVisibilityTurnMatrix[fromId * N + i] : maxTurns;
                 }
             });
-            var MaxD = values.Select(s => s[0]).Max();
+            var maxDistSum = values.Select(s => s[0]).Max();
             for (int i = 0; i < count; i++)
             {
                 // Points whose distance sum is 0 or 1 are set to the largest sum found, so the
                 // emptiest points rank with the farthest.
-                if (values[i][0] == 1 || values[i][0] == 0) values[i][0] = MaxD;
+                if (values[i][0] == 1 || values[i][0] == 0) values[i][0] = maxDistSum;
             }
             return values;
         }
