@@ -31,7 +31,6 @@ namespace SpatialAnalysisDynamo
         private List<Tuple<Vector3d, Vector3d>> ElementBB;
         public List<Vector3d> VantagePoints;
 
-        private double LinkSize = 600;
         private double LinkSizeFt = 600;
 
         private View3D View3D;
@@ -123,7 +122,7 @@ namespace SpatialAnalysisDynamo
             {
                 // The native adjacency may hold distances; every finite entry is reduced to 1 so
                 // the adjacency count in the measures works the same as after a CPU run.
-                this.GlobalVisibilityAdjMatrix[i] = float.IsInfinity(this.GlobalVisibilityAdjMatrix[i]) ? float.PositiveInfinity : (float)1.0;
+                this.GlobalVisibilityAdjMatrix[i] = float.IsInfinity(this.GlobalVisibilityAdjMatrix[i]) ? float.PositiveInfinity : 1;
             }
         }
 
@@ -157,23 +156,23 @@ namespace SpatialAnalysisDynamo
                 // element bounding box.
                 if (!Geometry.ElementIds.ContainsKey(elementId.IntegerValue))
                 {
-                    GeometryElement gee = e.get_Geometry(op);
+                    GeometryElement eGeometry = e.get_Geometry(op);
 
-                    List<FaceArray> fas = gee.Where(s => s is Solid).Select(s => s as Solid).Select(s => s.Faces).ToList();
-                    IEnumerable<GeometryElement> gex = gee.Where(s => s is GeometryInstance).Select(s => s as GeometryInstance).Select(s => s.GetInstanceGeometry());
+                    List<FaceArray> solidFaceArray = eGeometry.Where(s => s is Solid).Select(s => s as Solid).Select(s => s.Faces).ToList();
+                    IEnumerable<GeometryElement> geometryInstances = eGeometry.Where(s => s is GeometryInstance).Select(s => s as GeometryInstance).Select(s => s.GetInstanceGeometry());
 
                     // Instance geometry items that are not solids give null after the cast and are
                     // dropped.
-                    fas.AddRange(gex.SelectMany(s => s).Select(s => s as Solid).Where(s => s != null).Select(s => s.Faces));
+                    solidFaceArray.AddRange(geometryInstances.SelectMany(s => s).Select(s => s as Solid).Where(s => s != null).Select(s => s.Faces));
 
                     List<CTriangle> CTriangles = new List<CTriangle>();
-                    foreach (var fa in fas)
+                    foreach (var faceArray in solidFaceArray)
                     { 
-                        for (int j = 0; j < fa.Size; j++)
+                        for (int j = 0; j < faceArray.Size; j++)
                         {
-                            Face f1 = fa[j];
+                            Face face = faceArray[j];
 
-                            Mesh m = f1.Triangulate();
+                            Mesh m = face.Triangulate();
 
                             for (int i = 0; i < m.NumTriangles; i++)
                             {
@@ -236,19 +235,19 @@ namespace SpatialAnalysisDynamo
             Parallel.For(0, VantagePoints.Count(), pOp, i =>
             {
                 var v1 = VantagePoints[i];
-                Vector3d sf = new Vector3d(v1.X, v1.Y, v1.Z);
+                Vector3d source = new Vector3d(v1.X, v1.Y, v1.Z);
                 for (int j = 0; j < VantagePoints.Count(); j++)
                 {
                     var v2 = VantagePoints[j];
-                    Vector3d st = new Vector3d(v2.X, v2.Y, v2.Z);
+                    Vector3d target = new Vector3d(v2.X, v2.Y, v2.Z);
                     // The distance is the edge weight, in feet, written to the distance matrix.
                     float dist = (float)v1.DistanceTo(v2, 10);
 
                     // With UseLinkSize only pairs within LinkSizeFt are tested and linked.
                     if (!UseLinkSize || dist <= LinkSizeFt)
                     {
-                        if (!CheckIntersectionKD(sf, st))
-                            AddToGlobalVisibilityAdjMatrix((int)i, (int)j, dist);
+                        if (!CheckIntersectionKD(source, target))
+                            AddToGlobalVisibilityAdjMatrix(i, j, dist);
                     }
                 }
             }
@@ -284,16 +283,16 @@ namespace SpatialAnalysisDynamo
         /// </summary>
         private void AddToGlobalVisibilityAdjMatrix(int i, int j, float value)
         {
-            GlobalVisibilityAdjMatrix[i * VantagePoints.Count() + j] = (float)1.0;
-            GlobalVisibilityAdjMatrix[j * VantagePoints.Count() + i] = (float)1.0;
+            GlobalVisibilityAdjMatrix[i * VantagePoints.Count() + j] = 1;
+            GlobalVisibilityAdjMatrix[j * VantagePoints.Count() + i] = 1;
 
             GlobalVisibilityDistMatrix[i * VantagePoints.Count() + j] = value;
             GlobalVisibilityDistMatrix[j * VantagePoints.Count() + i] = value;
 
             // A direct sight line counts as one turn, so the turn matrix counts the segments on a
             // path.
-            GlobalVisibilityTurnMatrix[i * VantagePoints.Count() + j] = (float)1.0;
-            GlobalVisibilityTurnMatrix[j * VantagePoints.Count() + i] = (float)1.0;
+            GlobalVisibilityTurnMatrix[i * VantagePoints.Count() + j] = 1;
+            GlobalVisibilityTurnMatrix[j * VantagePoints.Count() + i] = 1;
         }
 
 
@@ -301,13 +300,13 @@ namespace SpatialAnalysisDynamo
         {
             // The query points are converted the same way as the vantage points, without
             // GridZLift, so the nearest-point search compares positions in the same feet space.
-            Vector3d fromv = new Vector3d(From.X / 0.3048, From.Y / 0.3048, From.Z / 0.3048 + SectionHeightFt);
-            Vector3d tovv = new Vector3d(To.X / 0.3048, To.Y / 0.3048, To.Z / 0.3048 + SectionHeightFt);
+            Vector3d fromFt = new Vector3d(From.X / 0.3048, From.Y / 0.3048, From.Z / 0.3048 + SectionHeightFt);
+            Vector3d toFt = new Vector3d(To.X / 0.3048, To.Y / 0.3048, To.Z / 0.3048 + SectionHeightFt);
 
             List<int> path = new List<int>();
 
-            GetClosestPointOnGridForFromAndToPoints(fromv,
-                                                    tovv,
+            GetClosestPointOnGridForFromAndToPoints(fromFt,
+                                                    toFt,
                                                     out FromInd,
                                                     out Toind);
 
@@ -321,20 +320,18 @@ namespace SpatialAnalysisDynamo
             // Remove reads the distance and adjacency matrices to drop needless inner points
             // from the path; it changes only the path, not the matrices.
             FloydWarshallPathFinder.Remove(GlobalVisibilityDistMatrix, GlobalVisibilityAdjMatrix, VantagePoints.Count(), path);
-            var result = CreateLinesFromPoints(path,0);
-
-            return result;
+            return CreateLinesFromPoints(path,0);
         }
 
         public List<CLine> FindShortVisibilityCPath(Autodesk.DesignScript.Geometry.Point From, Autodesk.DesignScript.Geometry.Point To, out int FromInd, out int Toind)
         {
-            Vector3d fromv = new Vector3d(From.X / 0.3048, From.Y / 0.3048, From.Z / 0.3048 + SectionHeightFt);
-            Vector3d tovv = new Vector3d(To.X / 0.3048, To.Y / 0.3048, To.Z / 0.3048 + SectionHeightFt);
+            Vector3d fromFt = new Vector3d(From.X / 0.3048, From.Y / 0.3048, From.Z / 0.3048 + SectionHeightFt);
+            Vector3d toFt = new Vector3d(To.X / 0.3048, To.Y / 0.3048, To.Z / 0.3048 + SectionHeightFt);
 
             List<int> path = new List<int>();
 
-            GetClosestPointOnGridForFromAndToPoints(fromv,
-                                                    tovv,
+            GetClosestPointOnGridForFromAndToPoints(fromFt,
+                                                    toFt,
                                                     out FromInd,
                                                     out Toind);
 
@@ -344,9 +341,7 @@ namespace SpatialAnalysisDynamo
 
             FloydWarshallPathFinder.GetShortestPathIds(GlobalVisibilityNextMatrix, VantagePoints.Count(), FromInd, Toind, ref path);
             FloydWarshallPathFinder.Remove(GlobalVisibilityDistMatrix, GlobalVisibilityAdjMatrix, VantagePoints.Count(), path);
-            var result = CreateLinesFromCPoints(path, 0);
-
-            return result;
+            return CreateLinesFromCPoints(path, 0);
         }
 
 
@@ -386,7 +381,7 @@ namespace SpatialAnalysisDynamo
             }
             return result;
         }
-        //---------------------------relationaing both graphs---------------------------
+        //---------------------------relations measures---------------------------
         public double[][] СalculateVisibilityRelationsMeasures(Autodesk.DesignScript.Geometry.Point From,int PropertiesCount)
         {
             double[][] Values;
@@ -402,37 +397,37 @@ namespace SpatialAnalysisDynamo
             // This is the largest finite turn count from the start row. Unreachable points get it
             // as their value in column 2, so they do not show as 0 turns. Max throws if the row
             // has no finite entry.
-            float max = GlobalVisibilityTurnMatrix.Skip(fromId * N).Take(N).Where(a => a != float.MaxValue && a != float.PositiveInfinity).Max();
+            float maxTurns = GlobalVisibilityTurnMatrix.Skip(fromId * N).Take(N).Where(a => a != float.MaxValue && a != float.PositiveInfinity).Max();
             Parallel.For(0, count, pOp, i =>
             {
-                int t1 = i * N;
+                int row = i * N;
                 for (int j = 0; j < count; j++)
                 {
                     // Column 0 adds up the finite distances from point i, and column 1 counts the
                     // points it can see.
-                    if (GlobalVisibilityDistMatrix[t1 + j] != float.MaxValue && GlobalVisibilityDistMatrix[t1 + j] != float.PositiveInfinity)
+                    if (GlobalVisibilityDistMatrix[row + j] != float.MaxValue && GlobalVisibilityDistMatrix[row + j] != float.PositiveInfinity)
                     {
-                        Values[i][0] += GlobalVisibilityDistMatrix[t1 + j];
+                        Values[i][0] += GlobalVisibilityDistMatrix[row + j];
                     }
-                    if (GlobalVisibilityAdjMatrix[t1 + j] != float.PositiveInfinity)
+                    if (GlobalVisibilityAdjMatrix[row + j] != float.PositiveInfinity)
                     {
-                        Values[i][1] += GlobalVisibilityAdjMatrix[t1 + j];
+                        Values[i][1] += GlobalVisibilityAdjMatrix[row + j];
                     }
                 }
                 // The start point keeps 0 in column 2.
                 if (fromId != i)
                 {
                     Values[i][2] = (GlobalVisibilityTurnMatrix[(fromId * N) + i] != (float.MaxValue) && GlobalVisibilityTurnMatrix[(fromId * N) + i] != float.PositiveInfinity) ?
-                                  (GlobalVisibilityTurnMatrix[(fromId * N) + i]) : max;
+                                  (GlobalVisibilityTurnMatrix[(fromId * N) + i]) : maxTurns;
                 }
             });
-            double max1 = Values.Select(s => s[0]).Max();
+            double maxDistSum = Values.Select(s => s[0]).Max();
             for (int i = 0; i < count; i++)
             {
                 // Rows whose distance sum is 0 or 1 are set to the largest sum, so isolated points
                 // rank as least integrated and do not look like the best.
                 if (Values[i][0] == 1.0 || Values[i][0] == 0)
-                    Values[i][0] = max1;
+                    Values[i][0] = maxDistSum;
             }
 
             return Values;
