@@ -132,7 +132,7 @@ namespace SpatialAnalysisDynamo
             // The view height is divided by 0.3048 to turn metres into feet, the unit of the Revit
             // model. For example, 1.6 m becomes about 5.249 ft. The grid points are passed
             // unconverted.
-            CalculateVisibilityGraph(vp, size, ViewHeight / 0.30479999999999996, filepath, out hits, out dist, out turns, out parent, out matrixSize, log, LogPath);
+            CalculateVisibilityGraph(vp, size, ViewHeight / Utils.FtToM, filepath, out hits, out dist, out turns, out parent, out matrixSize, log, LogPath);
 
 
             // Failures are reported only through text in the log buffer, not through a return
@@ -239,12 +239,12 @@ namespace SpatialAnalysisDynamo
             [DefaultArgument("Vector.ByCoordinates(0, 1, 0)")] List<Vector> ViewDirections,
             double ViewAngle = 360, double Precision = 10, bool CreateRays = false, string LogPath = "")
         {
-            var ViewHeightFeet = ViewHeight / 0.30479999999999996;
+            var ViewHeightFeet = ViewHeight / Utils.FtToM;
             var sw = Stopwatch.StartNew();
 
             // Vantage points are converted from metres to feet for the native side. View
             // directions are unit vectors and are passed unscaled.
-            var vp = VantagePoints.Select(s => new SharedPoint { x = (float)(s.X / 0.30479999999999996), y = (float)(s.Y / 0.30479999999999996), z = (float)(s.Z / 0.30479999999999996) }).ToArray();
+            var vp = VantagePoints.Select(s => new SharedPoint { x = (float)(s.X / Utils.FtToM), y = (float)(s.Y / Utils.FtToM), z = (float)(s.Z / Utils.FtToM) }).ToArray();
             var vd = ViewDirections.Select(s => new SharedPoint { x = (float)(s.X), y = (float)(s.Y), z = (float)(s.Z) }).ToArray();
 
 
@@ -264,7 +264,7 @@ namespace SpatialAnalysisDynamo
 
             // Ray count per vantage point is floor(ViewAngle / Precision) + 1, so both ends of the
             // arc are included. For example, 360 / 10 gives 37 rays.
-            CalculateIsovist2D(vp, vd, vp.Count(), lines.ToArray(), lines.Count(), ViewHeightFeet, ViewRange / 0.30479999999999996, ViewAngle, Precision
+            CalculateIsovist2D(vp, vd, vp.Count(), lines.ToArray(), lines.Count(), ViewHeightFeet, ViewRange / Utils.FtToM, ViewAngle, Precision
                 , filepath, out hit, out props, out hitsSize, out propsSize, log, LogPath);
             if (log.ToString().Contains("ERROR"))
             {
@@ -272,23 +272,23 @@ namespace SpatialAnalysisDynamo
             }
 
             //Create Rays
-            var pointsPerRay = ((int)(ViewAngle / Precision) + 1);
+            var RaysPerVantage = ((int)(ViewAngle / Precision) + 1);
             var revitRays = new List<Line>();
             
             // The hit array is read in fixed blocks, with vantage point i owning indices i *
-            // pointsPerRay to i * pointsPerRay + pointsPerRay - 1. The native side must use the
+            // RaysPerVantage to i * RaysPerVantage + RaysPerVantage - 1. The native side must use the
             // same ray count.
             for (int i = 0; i < vp.Count(); i++)
             {
                 // Rays start at the vantage point's X and Y, with Z replaced by ViewHeight in
                 // metres. The vantage point's own Z is ignored here.
                 var v = Point.ByCoordinates(VantagePoints[i].X, VantagePoints[i].Y, ViewHeight);
-                for (int j = 0; j < pointsPerRay; j++)
+                for (int j = 0; j < RaysPerVantage; j++)
                 {
-                    var idx = i * pointsPerRay + j;
+                    var idx = i * RaysPerVantage + j;
                     // Hit points come back in feet and are scaled back to metres to match the
                     // Dynamo geometry.
-                    var p2 = Point.ByCoordinates(hit[idx].x * 0.30479999999999996, hit[idx].y * 0.30479999999999996, hit[idx].z * 0.30479999999999996);
+                    var p2 = Point.ByCoordinates(hit[idx].x * Utils.FtToM, hit[idx].y * Utils.FtToM, hit[idx].z * Utils.FtToM);
                     revitRays.Add(Line.ByStartPointEndPoint(v, p2));
                     p2.Dispose();
                 }
@@ -318,10 +318,10 @@ namespace SpatialAnalysisDynamo
             double HorizontalViewAngle = 360, double HorizontalPrecision = 10, double VerticalViewAngle = 90.0, double VerticalPrecision = 10,
             bool CreateRays = false, string LogPath = "", string FilePath = "")
         {
-            var ViewHeightFeet = ViewHeight / 0.30479999999999996;
+            var ViewHeightFeet = ViewHeight / Utils.FtToM;
             var sw = Stopwatch.StartNew();
 
-            var vp = VantagePoints.Select(s => new SharedPoint { x = (float)(s.X / 0.30479999999999996), y = (float)(s.Y / 0.30479999999999996), z = (float)(s.Z / 0.30479999999999996) }).ToArray();
+            var vp = VantagePoints.Select(s => new SharedPoint { x = (float)(s.X / Utils.FtToM), y = (float)(s.Y / Utils.FtToM), z = (float)(s.Z / Utils.FtToM) }).ToArray();
             var vd = ViewDirections.Select(s => new SharedPoint { x = (float)(s.X), y = (float)(s.Y), z = (float)(s.Z) }).ToArray();
 
             var filepath = FilePath;
@@ -330,7 +330,7 @@ namespace SpatialAnalysisDynamo
             float[] props;
             int hitsSize = 0, propsSize = 0;
 
-            CalculateIsovist3D(vp, vd, vp.Count(), ViewHeightFeet, ViewRange / 0.30479999999999996, HorizontalViewAngle, HorizontalPrecision, VerticalViewAngle, VerticalPrecision
+            CalculateIsovist3D(vp, vd, vp.Count(), ViewHeightFeet, ViewRange / Utils.FtToM, HorizontalViewAngle, HorizontalPrecision, VerticalViewAngle, VerticalPrecision
                 , filepath, out hit, out props, out hitsSize, out propsSize, log, LogPath);
             if (log.ToString().Contains("ERROR"))
             {
@@ -348,11 +348,11 @@ namespace SpatialAnalysisDynamo
                 {
                     
                     var idx = i * RaysPerVantage + j;
-                    var p2 = Point.ByCoordinates(hit[idx].x * 0.30479999999999996, hit[idx].y * 0.30479999999999996, hit[idx].z * 0.30479999999999996);
+                    var p2 = Point.ByCoordinates(hit[idx].x * Utils.FtToM, hit[idx].y * Utils.FtToM, hit[idx].z * Utils.FtToM);
                     revitRays.Add(Line.ByStartPointEndPoint(v, p2));
                     // HitPoints are kept in feet, unlike the rays. They are fed straight into
                     // GPUObjectVisibility, which passes them on without conversion.
-                    hitPoints.Add(new Vector3d((double)hit[idx].x, (double)hit[idx].y, (double)hit[idx].z));
+                    hitPoints.Add(new Vector3d(hit[idx].x, hit[idx].y, hit[idx].z));
                     p2.Dispose();
                 }
                 v.Dispose();
@@ -509,12 +509,12 @@ namespace SpatialAnalysisDynamo
             var path = System.IO.Path.GetTempPath() + "revitobj" + Guid.NewGuid() + ".obj";
             File.WriteAllLines(path, objlist);
 
-            var vpsensor = VantagePoints.Select(s => new SharedPoint { x = (float)(s.X / 0.30479999999999996), y = (float)(s.Y / 0.30479999999999996), z = (float)(s.Z / 0.30479999999999996) }).ToArray();
+            var vpsensor = VantagePoints.Select(s => new SharedPoint { x = (float)(s.X / Utils.FtToM), y = (float)(s.Y / Utils.FtToM), z = (float)(s.Z / Utils.FtToM) }).ToArray();
             var posray = HitPoints.Select(s => new SharedPoint { x = (float)s.X, y = (float)s.Y, z = (float)s.Z }).ToArray();
             StringBuilder log = new StringBuilder(256);
-            var ViewHeightFeetVisibility = ViewHeight / 0.30479999999999996;
+            var ViewHeightFeetVisibility = ViewHeight / Utils.FtToM;
             string logPath = "";
-            SharedPoint[] Vector;
+            SharedPoint[] hits;
             int[] triIdx;
             int hitsSize = 0;
             // This is the number of hit points per vantage point. Integer division assumes
@@ -523,7 +523,7 @@ namespace SpatialAnalysisDynamo
             int numpoints = HitPoints.Count() / vpsensor.Count();
             CalculateObjectVisibility(vpsensor, vpsensor.Count(), posray, vpsensor.Count(), numpoints, path,
                 ViewHeightFeetVisibility
-                , out Vector, out triIdx, out hitsSize, log, logPath);
+                , out hits, out triIdx, out hitsSize, log, logPath);
             File.Delete(path);
 
             int[] TotalScore = new int[Elements.Count()];
@@ -541,16 +541,16 @@ namespace SpatialAnalysisDynamo
                     {
                         // The first range containing the triangle index names the element. Ranges
                         // are consecutive and do not overlap, so at most one matches.
-                        var convexElementTriangleIndices = triidxtoelementidx
+                        var elementRange = triidxtoelementidx
                             .Where(el => (el.Key.Item1 <= triIdx[hitidx] && el.Key.Item2 >= triIdx[hitidx])).First();
 
-                        TotalScore[convexElementTriangleIndices.Value]++;
+                        TotalScore[elementRange.Value]++;
                         RayHitsPerPoint[i]++;
                     }
                 }
             }
             //Create result list
-            var PercentScale = 100.0f / (float)HitPoints.Count();
+            var PercentScale = 100.0f / HitPoints.Count();
             for (int i = 0; i < Elements.Count(); i++)
             {
                 TotalScorePercentage[i] = TotalScore[i] * PercentScale;
@@ -558,15 +558,15 @@ namespace SpatialAnalysisDynamo
 
 
             //Color Sensors in Elements
-            Solid pnt = Utils.CreateCube(0.01);
+            Solid legendCube = Utils.CreateCube(0.01);
             // Two faces of a tiny cube carry the values Max and Min, which pins the colour legend
             // to the Min to Max range instead of to the range of the actual scores.
-            var SpatialFieldPointMaxId = sfm.AddSpatialFieldPrimitive(pnt.Faces[0], Autodesk.Revit.DB.Transform.Identity);
+            var SpatialFieldPointMaxId = sfm.AddSpatialFieldPrimitive(legendCube.Faces[0], Autodesk.Revit.DB.Transform.Identity);
             FieldDomainPoints fdPntMax = new FieldDomainPointsByUV(uvPts);
             // Each of the four UV corners gets the same value, so the face shows one flat colour.
             FieldValues vValMax = new FieldValues(Enumerable.Repeat(new ValueAtPoint(new double[] { Max }), 4).ToList<ValueAtPoint>());
             sfm.UpdateSpatialFieldPrimitive(SpatialFieldPointMaxId, fdPntMax, vValMax, regId);
-            var SpatialFieldPointMinId = sfm.AddSpatialFieldPrimitive(pnt.Faces[1], Autodesk.Revit.DB.Transform.Identity);
+            var SpatialFieldPointMinId = sfm.AddSpatialFieldPrimitive(legendCube.Faces[1], Autodesk.Revit.DB.Transform.Identity);
             FieldDomainPoints fdPntMin = new FieldDomainPointsByUV(uvPts);
             FieldValues vValMin = new FieldValues(Enumerable.Repeat(new ValueAtPoint(new double[] { Min }), 4).ToList<ValueAtPoint>());
             sfm.UpdateSpatialFieldPrimitive(SpatialFieldPointMinId, fdPntMin, vValMin, regId);
@@ -580,7 +580,7 @@ namespace SpatialAnalysisDynamo
                     // length of about 3.28 ft, so each coloured copy is drawn 1 m off its face
                     // along that normal.
                     XYZ normal = f.ComputeNormal(new UV());
-                    normal = (normal.Normalize()) / 0.30479999999999996;
+                    normal = (normal.Normalize()) / Utils.FtToM;
                     Autodesk.Revit.DB.Transform translation = Autodesk.Revit.DB.Transform.CreateTranslation(normal);
 
                     var SpatialFieldPrimitiveId = sfm.AddSpatialFieldPrimitive(f,
@@ -601,13 +601,12 @@ namespace SpatialAnalysisDynamo
 
             sw.Stop();
             var time = sw.ElapsedMilliseconds;
-            var ret = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                 { "RayHitsPerObject", TotalScore },
                 { "RayHitsPerPoint", RayHitsPerPoint },
                 { "RayHitsPerObjectPercentage", TotalScorePercentage }
             };
-            return ret;
         }
 
         /// <summary>
@@ -644,7 +643,7 @@ namespace SpatialAnalysisDynamo
         private static List<SharedLine> GetSectionLinesLoc(Geometry Geometry, Autodesk.DesignScript.Geometry.BoundingBox BoundingBox, double Height)
         {
             var doc = DocumentManager.Instance.CurrentDBDocument;
-            var rvtd = new List<SharedLine>();
+            var sectionLines = new List<SharedLine>();
             // Any transaction left open by the Dynamo transaction manager is closed first, so that
             // the Revit transactions below can start.
             TransactionManager.Instance.ForceCloseTransaction();
@@ -654,12 +653,12 @@ namespace SpatialAnalysisDynamo
                 t.Start("Create view BoundingBox");
 
                 sectionBox = new Autodesk.Revit.DB.BoundingBoxXYZ();
-                var x1 = BoundingBox.MinPoint.X / 0.30479999999999996;
-                var y1 = BoundingBox.MinPoint.Y / 0.30479999999999996;
+                var x1 = BoundingBox.MinPoint.X / Utils.FtToM;
+                var y1 = BoundingBox.MinPoint.Y / Utils.FtToM;
                 // The box spans 1 ft, from Height - 1 up to Height, with Height already in feet.
                 var z1 = Height - 1;
-                var x2 = BoundingBox.MaxPoint.X / 0.30479999999999996;
-                var y2 = BoundingBox.MaxPoint.Y / 0.30479999999999996;
+                var x2 = BoundingBox.MaxPoint.X / Utils.FtToM;
+                var y2 = BoundingBox.MaxPoint.Y / Utils.FtToM;
                 var z2 = Height;
 
                 var center = new Autodesk.Revit.DB.XYZ((x2 + x1) / 2, (y2 + y1) / 2, (z2 + z1) / 2);
@@ -677,9 +676,9 @@ namespace SpatialAnalysisDynamo
             // Only elements from Geometry whose bounding boxes meet the section box are scanned.
             Autodesk.Revit.DB.Outline outLn = new Autodesk.Revit.DB.Outline(sectionBox.Min, sectionBox.Max);
             Autodesk.Revit.DB.BoundingBoxIntersectsFilter bbfilter = new Autodesk.Revit.DB.BoundingBoxIntersectsFilter(outLn);
-            var intersectedIds = Geometry.ElementIds.Select(s => new ElementId(s.Key)).ToList();
+            var geometryElementIds = Geometry.ElementIds.Select(s => new ElementId(s.Key)).ToList();
             var filteredElementIds =
-            new FilteredElementCollector(doc, intersectedIds).WherePasses(bbfilter).ToElementIds();
+            new FilteredElementCollector(doc, geometryElementIds).WherePasses(bbfilter).ToElementIds();
 
             var viewFamilyType = DocumentManager.Instance.ElementsOfType<ViewFamilyType>().FirstOrDefault(x => x.ViewFamily == Autodesk.Revit.DB.ViewFamily.Section);
             Autodesk.Revit.DB.ViewSection viewSec;
@@ -742,10 +741,10 @@ namespace SpatialAnalysisDynamo
                                         // A segment is skipped if an equal one already exists in
                                         // either direction. Only X and Y are compared, so segments
                                         // differing only in Z count as duplicates.
-                                        if (!rvtd.Exists(line =>
+                                        if (!sectionLines.Exists(line =>
                                          !((line.e.x != p0x || line.e.y != p0y) || (line.s.x != p1x || line.s.y != p1y)) 
                                          || !((line.s.x != p0x || line.s.y != p0y) || (line.e.x != p1x || line.e.y != p1y))))
-                                            rvtd.Add(new SharedLine { s = new SharedPoint { x = p0x, y = p0y, z = p0z}, e = new SharedPoint { x =p1x, y = p1y, z = p1z } });
+                                            sectionLines.Add(new SharedLine { s = new SharedPoint { x = p0x, y = p0y, z = p0z}, e = new SharedPoint { x =p1x, y = p1y, z = p1z } });
                                     }
                                 }
                             }
@@ -761,7 +760,7 @@ namespace SpatialAnalysisDynamo
                 doc.Delete(viewSec.Id);
                 t.Commit();
             }
-            return rvtd;
+            return sectionLines;
         }
 
         /// <summary>
@@ -777,7 +776,7 @@ namespace SpatialAnalysisDynamo
             var doc = DocumentManager.Instance.CurrentDBDocument;
             // The height is converted once to feet, and every later use of height in this method
             // is in feet.
-            height /= 0.30479999999999996;
+            height /= Utils.FtToM;
 
             Autodesk.Revit.DB.BoundingBoxXYZ sectionBox;
             var bbox = view.BoundingBox;
@@ -787,19 +786,19 @@ namespace SpatialAnalysisDynamo
                 t.Start("Create View Section");
 
                 sectionBox = new Autodesk.Revit.DB.BoundingBoxXYZ();
-                var x1 = bbox.MinPoint.X / 0.30479999999999996;
-                var y1 = bbox.MinPoint.Y / 0.30479999999999996;
+                var x1 = bbox.MinPoint.X / Utils.FtToM;
+                var y1 = bbox.MinPoint.Y / Utils.FtToM;
                 var z1 = height - 1;
-                var x2 = bbox.MaxPoint.X / 0.30479999999999996;
-                var y2 = bbox.MaxPoint.Y / 0.30479999999999996;
+                var x2 = bbox.MaxPoint.X / Utils.FtToM;
+                var y2 = bbox.MaxPoint.Y / Utils.FtToM;
                 var z2 = height;
                 var center = new Autodesk.Revit.DB.XYZ((x2 + x1) / 2, (y2 + y1) / 2, (z2 + z1) / 2);
                 var axis = new Autodesk.Revit.DB.XYZ(axisdsg.X, axisdsg.Y, axisdsg.Z);
                 // An angle of 0 leaves the box unrotated.
                 var transform = Autodesk.Revit.DB.Transform.CreateRotationAtPoint(axis, anglerad, center);
                 sectionBox.Transform = sectionBox.Transform.Multiply(transform);
-                sectionBox.Min = new Autodesk.Revit.DB.XYZ(bbox.MinPoint.X / 0.30479999999999996, bbox.MinPoint.Y / 0.30479999999999996, height - 1);
-                sectionBox.Max = new Autodesk.Revit.DB.XYZ(bbox.MaxPoint.X / 0.30479999999999996, bbox.MaxPoint.Y / 0.30479999999999996, height);
+                sectionBox.Min = new Autodesk.Revit.DB.XYZ(bbox.MinPoint.X / Utils.FtToM, bbox.MinPoint.Y / Utils.FtToM, height - 1);
+                sectionBox.Max = new Autodesk.Revit.DB.XYZ(bbox.MaxPoint.X / Utils.FtToM, bbox.MaxPoint.Y / Utils.FtToM, height);
 
                 t.Commit();
             }
@@ -866,13 +865,13 @@ namespace SpatialAnalysisDynamo
                                     for (int j = 0; j < tes.Count - 1; j++)
                                     {
                                         var p0 = Autodesk.DesignScript.Geometry.Point.ByCoordinates(
-                                            (float)(tes[j].X * 0.30479999999999996),
-                                            (float)(tes[j].Y * 0.30479999999999996),
-                                            (float)(tes[j].Z * 0.30479999999999996));
+                                            (float)(tes[j].X * Utils.FtToM),
+                                            (float)(tes[j].Y * Utils.FtToM),
+                                            (float)(tes[j].Z * Utils.FtToM));
                                         var p1 = Autodesk.DesignScript.Geometry.Point.ByCoordinates(
-                                            (float)(tes[j + 1].X * 0.30479999999999996),
-                                            (float)(tes[j + 1].Y * 0.30479999999999996),
-                                            (float)(tes[j + 1].Z * 0.30479999999999996));
+                                            (float)(tes[j + 1].X * Utils.FtToM),
+                                            (float)(tes[j + 1].Y * Utils.FtToM),
+                                            (float)(tes[j + 1].Z * Utils.FtToM));
                                         // Points are compared after rounding to float and
                                         // converting to metres. As above, reversed segments and
                                         // segments differing only in Z count as duplicates.
@@ -902,11 +901,10 @@ namespace SpatialAnalysisDynamo
                 doc.Delete(viewSec.Id);
                 t.Commit();
             }
-            var ret = new Dictionary<string, object>
+            return new Dictionary<string, object>
             {
                 { "Lines", cLines }
             };
-            return ret;
         }
     }
 }

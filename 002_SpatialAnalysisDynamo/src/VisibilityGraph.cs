@@ -7,10 +7,8 @@ namespace SpatialAnalysisDynamo
     using System.Text;
     using System.Runtime.InteropServices;
     using System.Threading.Tasks;
-    using DSService = DynamoServices;
     using RevS = RevitServices;
     using DSCore = Autodesk.DesignScript.Geometry;
-    using DYP = Autodesk.DesignScript.Geometry;
 
     [Autodesk.DesignScript.Runtime.IsVisibleInDynamoLibrary(false)]
 
@@ -53,7 +51,7 @@ namespace SpatialAnalysisDynamo
             this.View3D = View3D;
             // Input is metres and the model works in feet, so 1.6 m becomes 1.6 / 0.3048 ≈ 5.25
             // ft.
-            this.ViewHeight = ViewHeight / 0.30479999999999996;
+            this.ViewHeight = ViewHeight / Utils.FtToM;
             this.LinkSize = LinkSize;
 
             doc = RevS.Persistence.DocumentManager.Instance.CurrentDBDocument;
@@ -66,7 +64,7 @@ namespace SpatialAnalysisDynamo
         public VisibilityGraph(CMap Grid, double ViewHeight = 1.6)
         {
             this.Grid = Grid;
-            this.ViewHeight = ViewHeight / 0.30479999999999996;
+            this.ViewHeight = ViewHeight / Utils.FtToM;
         }
         /// <summary>
         /// Calculates Visibility and Shortest relationships using CPU
@@ -396,11 +394,11 @@ namespace SpatialAnalysisDynamo
             {
                 // Ray against box rejects whole elements before any triangle is tested; one
                 // triangle hit is enough to block the line.
-                bool test1 = Utils.AABBHitRay(source, target, dir, ElementBB[i].Item1, ElementBB[i].Item2);
-                if (test1)
+                bool hitsBox = Utils.AABBHitRay(source, target, dir, ElementBB[i].Item1, ElementBB[i].Item2);
+                if (hitsBox)
                 {
-                    var colTraing = ElementTriangles[i];
-                    foreach (var triangle in colTraing)
+                    var triangles = ElementTriangles[i];
+                    foreach (var triangle in triangles)
                     {
                         if (triangle.isIntersect(source, dir)) return true;
                     }
@@ -436,8 +434,8 @@ namespace SpatialAnalysisDynamo
         {
             // Dynamo points are in metres and the grid in feet, so both ends are scaled before the
             // nearest grid points are found.
-            Vector3d From1 = new Vector3d(From.X / 0.30479999999999996, From.Y / 0.30479999999999996, From.Z / 0.30479999999999996),
-                     To1 = new Vector3d(To.X / 0.30479999999999996, To.Y / 0.30479999999999996, To.Z / 0.30479999999999996);
+            Vector3d From1 = new Vector3d(From.X / Utils.FtToM, From.Y / Utils.FtToM, From.Z / Utils.FtToM),
+                     To1 = new Vector3d(To.X / Utils.FtToM, To.Y / Utils.FtToM, To.Z / Utils.FtToM);
 
             List<int> Paths = new List<int>();
 
@@ -459,16 +457,15 @@ namespace SpatialAnalysisDynamo
                 );
                 // The height goes back to metres here, since the line points are scaled from feet
                 // to metres.
-                var Lines = CreateLinesFromPoints(Paths, ViewHeight * 0.30479999999999996);
-                return Lines;
+                return CreateLinesFromPoints(Paths, ViewHeight * Utils.FtToM);
             }
         }
 
 
         public List<CLine> FindShortVisibilityCPath(DSCore.Point From, DSCore.Point To, out int FromInd, out int Toind)
         {
-            Vector3d From1 = new Vector3d(From.X / 0.30479999999999996, From.Y / 0.30479999999999996, From.Z / 0.30479999999999996),
-                     To1 = new Vector3d(To.X / 0.30479999999999996, To.Y / 0.30479999999999996, To.Z / 0.30479999999999996);
+            Vector3d From1 = new Vector3d(From.X / Utils.FtToM, From.Y / Utils.FtToM, From.Z / Utils.FtToM),
+                     To1 = new Vector3d(To.X / Utils.FtToM, To.Y / Utils.FtToM, To.Z / Utils.FtToM);
 
             List<int> Paths = new List<int>();
 
@@ -484,8 +481,7 @@ namespace SpatialAnalysisDynamo
                                                Grid.Global1DGrid.Count(),
                                                Paths
                 );
-                var CLines = CreateLinesFromCPoints(Paths, ViewHeight * 0.30479999999999996);
-                return CLines;
+                return CreateLinesFromCPoints(Paths, ViewHeight * Utils.FtToM);
             }
         }
 
@@ -501,12 +497,12 @@ namespace SpatialAnalysisDynamo
 
             for (int i = 0; i < path.Count() - 1; i++)
             {
-                Vector3d From1 = Grid.Global1DGrid[path[i]] * 0.30479999999999996;
-                Vector3d To1 = Grid.Global1DGrid[path[i + 1]] * 0.30479999999999996;
+                Vector3d From1 = Grid.Global1DGrid[path[i]] * Utils.FtToM;
+                Vector3d To1 = Grid.Global1DGrid[path[i + 1]] * Utils.FtToM;
                 // The temporary end points are disposed once the line is made, as Dynamo geometry
                 // holds native resources.
-                DSCore.Point From = DYP.Point.ByCoordinates(From1.X, From1.Y, From1.Z + ZOffset);
-                DSCore.Point To = DYP.Point.ByCoordinates(To1.X, To1.Y, To1.Z + ZOffset);
+                DSCore.Point From = DSCore.Point.ByCoordinates(From1.X, From1.Y, From1.Z + ZOffset);
+                DSCore.Point To = DSCore.Point.ByCoordinates(To1.X, To1.Y, To1.Z + ZOffset);
                 DSCore.Line line = DSCore.Line.ByStartPointEndPoint(From, To);
                 lines.Add(line);
                 From.Dispose();
@@ -523,9 +519,9 @@ namespace SpatialAnalysisDynamo
 
             for (int i = 0; i < path.Count() - 1; i++)
             {
-                Vector3d From1 = Grid.Global1DGrid[path[i]] * 0.30479999999999996;
+                Vector3d From1 = Grid.Global1DGrid[path[i]] * Utils.FtToM;
                 From1.Z += ZOffset;
-                Vector3d To1 = Grid.Global1DGrid[path[i + 1]] * 0.30479999999999996;
+                Vector3d To1 = Grid.Global1DGrid[path[i + 1]] * Utils.FtToM;
                 To1.Z += ZOffset;
                 CLine cLine = new CLine(From1, To1);
                 lines.Add(cLine);
@@ -544,41 +540,41 @@ namespace SpatialAnalysisDynamo
             double[][] values;
             int N = Grid.Global1DGrid.Count();
             InitMatrice(N, PropertiesCount, out values);
-            Grid.GetClosestPointOnGridForOnePoint(new Vector3d(From.X / 0.30479999999999996, From.Y / 0.30479999999999996, From.Z / 0.30479999999999996), out int fromId);
+            Grid.GetClosestPointOnGridForOnePoint(new Vector3d(From.X / Utils.FtToM, From.Y / Utils.FtToM, From.Z / Utils.FtToM), out int fromId);
             int count = Grid.Global1DGrid.Count();
 
             // Max throws if this row has no reachable entry; the largest reachable turn count then
             // stands in for every point with no route.
-            double NullMeasual = Enumerable.Take(Enumerable.Skip(GlobalVisibilityTurnMatrix, fromId * N), N).Where(a => a != float.MaxValue && a != float.PositiveInfinity).Max();
+            double maxTurns = Enumerable.Take(Enumerable.Skip(GlobalVisibilityTurnMatrix, fromId * N), N).Where(a => a != float.MaxValue && a != float.PositiveInfinity).Max();
 
             Parallel.For(0, count, pOp, i =>
             {
-                int a = i * N;
+                int row = i * N;
                 for (int j = 0; j < count; j++)
                 {
                     // Column 0 sums the finite distances from point i and column 1 counts its
                     // visible points; values are summed across all points j.
-                    if (GlobalVisibilityDistMatrix[a + j] != float.MaxValue && GlobalVisibilityDistMatrix[a + j] != float.PositiveInfinity)
+                    if (GlobalVisibilityDistMatrix[row + j] != float.MaxValue && GlobalVisibilityDistMatrix[row + j] != float.PositiveInfinity)
                     {
-                        values[i][0] += (GlobalVisibilityDistMatrix[a + j]);
+                        values[i][0] += (GlobalVisibilityDistMatrix[row + j]);
                     }
-                    if (GlobalVisibilityAdjMatrix[a + j] != float.PositiveInfinity)
+                    if (GlobalVisibilityAdjMatrix[row + j] != float.PositiveInfinity)
                     {
-                        values[i][1] += GlobalVisibilityAdjMatrix[a + j];
+                        values[i][1] += GlobalVisibilityAdjMatrix[row + j];
                     }
                 }
                 // The start point's own turn value is left at 0.
                 if (fromId != i)
                 {
-                    values[i][2] = (GlobalVisibilityTurnMatrix[fromId * N + i] != float.MaxValue && GlobalVisibilityTurnMatrix[fromId * N + i] != float.PositiveInfinity) ? GlobalVisibilityTurnMatrix[fromId * N + i] : NullMeasual;
+                    values[i][2] = (GlobalVisibilityTurnMatrix[fromId * N + i] != float.MaxValue && GlobalVisibilityTurnMatrix[fromId * N + i] != float.PositiveInfinity) ? GlobalVisibilityTurnMatrix[fromId * N + i] : maxTurns;
                 }
             });
-            var MaxD = values.Select(s => s[0]).Max();
+            var maxDistSum = values.Select(s => s[0]).Max();
             for (int i = 0; i < count; i++)
             {
                 // Points whose distance sum is 0 or 1 are set to the largest sum found, so the
                 // emptiest points rank with the farthest.
-                if (values[i][0] == 1 || values[i][0] == 0) values[i][0] = MaxD;
+                if (values[i][0] == 1 || values[i][0] == 0) values[i][0] = maxDistSum;
             }
             return values;
         }
