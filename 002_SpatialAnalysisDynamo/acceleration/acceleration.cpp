@@ -622,7 +622,7 @@ ACC_EXPORT void CalculateAccessibilityMeasures(const float* dist, const int* nex
         float maxRow = -INF;
         for (size_t y = 0; y < N; ++y)
             if (!std::isinf(row[y]) && row[y] != std::numeric_limits<float>::max()) maxRow = std::max(maxRow, row[y]);
-        double surrounding = maxRow * 0.3048;
+        double surrounding = maxRow * FT_TO_M;
         #pragma omp parallel
         {
             std::vector<double> local(N, 0);
@@ -642,7 +642,7 @@ ACC_EXPORT void CalculateAccessibilityMeasures(const float* dist, const int* nex
                 }
                 if (i != fromId) {
                     float d = row[i];
-                    step[i] = (d == std::numeric_limits<float>::max() || std::isinf(d)) ? surrounding : d * 0.3048;
+                    step[i] = (d == std::numeric_limits<float>::max() || std::isinf(d)) ? surrounding : d * FT_TO_M;
                 }
             }
             #pragma omp critical
