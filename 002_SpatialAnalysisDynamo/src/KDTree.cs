@@ -41,8 +41,6 @@ namespace SpatialAnalysisDynamo
         {
             this.Grid = Grid;
             ElementIds = new List<Autodesk.Revit.DB.ElementId>();
-
-            Autodesk.Revit.DB.View3D ActiveView = null; 
         }
 
         public SpatialGraph(Geometry Geometry, CMap Grid, List<Revit.Elements.Element> Elements, bool isCompare=false, bool AllowDiagonal=false, bool isCUDA=false, double ViewHeight = 1.6)
@@ -93,11 +91,11 @@ namespace SpatialAnalysisDynamo
                 // Each grid point is scaled by 0.3048 before drawing, so a coordinate of 10
                 // becomes 3.048; both ends of a segment must use the same factor or consecutive
                 // lines stop meeting.
-                Vector3d V1 = Grid.Global1DGrid[path[i]]*0.30479999999999996;
-                Vector3d V2 = Grid.Global1DGrid[path[i + 1]]*0.30479999999999996;
+                Vector3d start = Grid.Global1DGrid[path[i]]*Utils.FtToM;
+                Vector3d end = Grid.Global1DGrid[path[i + 1]]*Utils.FtToM;
 
-                startPoint = Autodesk.DesignScript.Geometry.Point.ByCoordinates(V1.X, V1.Y, V1.Z+ ZOffset);
-                endPoint = Autodesk.DesignScript.Geometry.Point.ByCoordinates(V2.X, V2.Y, V2.Z+ ZOffset);
+                startPoint = Autodesk.DesignScript.Geometry.Point.ByCoordinates(start.X, start.Y, start.Z+ ZOffset);
+                endPoint = Autodesk.DesignScript.Geometry.Point.ByCoordinates(end.X, end.Y, end.Z+ ZOffset);
                 Line l = Autodesk.DesignScript.Geometry.Line.ByStartPointEndPoint(startPoint, endPoint);
                 lines.Add(l);
                 
@@ -170,7 +168,7 @@ namespace SpatialAnalysisDynamo
         }
 
 
-        internal bool hit2(Vector3d L1, Vector3d L2)
+        internal bool hitSeparatingAxis(Vector3d L1, Vector3d L2)
         {
             Vector3d P1 = L1;
             Vector3d P2 = L2;
@@ -452,7 +450,6 @@ namespace SpatialAnalysisDynamo
             }
 
             node.bbox = new CBoundingBox(objects);
-            List<Vector3d> points = new List<Vector3d>();
             List<Vector3d> midpoints = new List<Vector3d>();
 
             foreach (CTriangle obj in objects)
@@ -535,7 +532,7 @@ namespace SpatialAnalysisDynamo
             if (node.bbox == null)
                 return false;
 
-            if (!node.bbox.hit2(ray_start, ray_end))
+            if (!node.bbox.hitSeparatingAxis(ray_start, ray_end))
                 return false;
             else
             {
@@ -619,7 +616,7 @@ namespace SpatialAnalysisDynamo
             if (node.bbox == null)
                 return false;
 
-            if (!node.bbox.hit2(ray_start, ray_end))
+            if (!node.bbox.hitSeparatingAxis(ray_start, ray_end))
                 return false;
             else
             {
