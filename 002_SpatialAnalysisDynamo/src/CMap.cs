@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Policy;
-using System.Windows.Media.Media3D;
 using Autodesk.DesignScript.Geometry;
 using Autodesk.DesignScript.Runtime;
 using Autodesk.Revit.DB;
@@ -49,7 +47,7 @@ namespace SpatialAnalysisDynamo
         public List<Autodesk.DesignScript.Geometry.Point> GlobalPoints
         {
             // Internal coordinates are in feet and are converted to metres by 0.3048 for output.
-            get { return Global1DGrid.Select(s => Autodesk.DesignScript.Geometry.Point.ByCoordinates(s.X * 0.30479999999999996, s.Y * 0.30479999999999996, s.Z * 0.30479999999999996)).ToList(); }
+            get { return Global1DGrid.Select(s => Autodesk.DesignScript.Geometry.Point.ByCoordinates(s.X * Utils.FtToM, s.Y * Utils.FtToM, s.Z * Utils.FtToM)).ToList(); }
         }
 
         internal double ViewHeight;
@@ -130,7 +128,7 @@ namespace SpatialAnalysisDynamo
                 geometry.GenerateSectionLines(FaceBBox, secHeightFt + FaceBBox.Min.Z, out localSecLines, out Ids, Elements);
                 // SegmentLength is converted by the metre-per-foot factor 0.3048. 1.0 gives about
                 // 3.28 in feet.
-                double segmentLengthFt = SegmentLength / 0.30479999999999996;
+                double segmentLengthFt = SegmentLength / Utils.FtToM;
                 if (localSecLines != null && localSecLines.Count > 0)
                 {
                     for (int k = 0; k < localSecLines.Count; k++)
@@ -234,7 +232,6 @@ namespace SpatialAnalysisDynamo
                         List<Vector3d> vectorGrid = GenerateGridForFaceNew(face, faceindex, FaceBBox, FaceOutlineLines, localSecLines, out gridindexed);
                         if (vectorGrid == null)
                         {
-                            grid = new List<Vector3d>();
                             grid = GenerateGridForRamps(face);
                         }
                         else
@@ -247,7 +244,6 @@ namespace SpatialAnalysisDynamo
                                 IntersectionResult iResult = face.Project(new XYZ(p.X, p.Y, p.Z));
                                 if (iResult == null)
                                 {
-                                    grid = new List<Vector3d>();
                                     grid = GenerateGridForRamps(face);
                                     gridindexed = null;
                                     break;
@@ -308,8 +304,8 @@ namespace SpatialAnalysisDynamo
         {
             Document doc = DocumentManager.Instance.CurrentDBDocument;
             ElementCategoryFilter filter = new ElementCategoryFilter(BuiltInCategory.OST_Rooms);
-            FilteredElementCollector levelCollector = new FilteredElementCollector(doc);
-            IList<Element> roomCollector = levelCollector.WherePasses(filter).
+            FilteredElementCollector collector = new FilteredElementCollector(doc);
+            IList<Element> rooms = collector.WherePasses(filter).
                                                    WhereElementIsNotElementType().
                                                    ToElements();
             int[,] gridindexed = null;
@@ -337,7 +333,6 @@ namespace SpatialAnalysisDynamo
                         List<Vector3d> vectorGrid = GenerateGridForFaceNew(face, faceindex, FaceBBox, FaceOutlineLines, localSecLines, out gridindexed);
                         if (vectorGrid == null)
                         {
-                            grid = new List<Vector3d>();
                             grid = GenerateGridForRamps(face);
                         }
                         else
@@ -347,7 +342,6 @@ namespace SpatialAnalysisDynamo
                                 IntersectionResult iResult = face.Project(new XYZ(p.X, p.Y, p.Z));
                                 if (iResult == null)
                                 {
-                                    grid = new List<Vector3d>();
                                     grid = GenerateGridForRamps(face);
                                     gridindexed = null;
                                     break;
@@ -386,7 +380,7 @@ namespace SpatialAnalysisDynamo
                     }
                 }
             }
-            foreach (Room room in roomCollector)
+            foreach (Room room in rooms)
             {
                 //Get location point
                 LocationPoint lp = room.Location as LocationPoint;
@@ -626,7 +620,7 @@ namespace SpatialAnalysisDynamo
             this.GlobalFaceForEachLocalGrid.Add(faceIndex);
         }
 
-        private void DrawBMP(Bitmap BMP, System.Drawing.Point Point, int SurfaceIndex)
+        private void DrawBMP(Bitmap BMP, System.Drawing.Point Point, int RoomId)
         {
             // Marks the seed pixel blue before saving, so the seed is visible in the saved image.
             BMP.SetPixel(Point.X, Point.Y, System.Drawing.Color.Blue);
@@ -634,7 +628,7 @@ namespace SpatialAnalysisDynamo
             {
                 // Writes the bitmap to the temp folder as <id>.bmp, overwriting the file from any
                 // earlier run with the same id.
-                using (FileStream file = new FileStream(string.Format("{0}{1}.bmp", Path.GetTempPath(), SurfaceIndex), FileMode.Create, FileAccess.ReadWrite))
+                using (FileStream file = new FileStream(string.Format("{0}{1}.bmp", Path.GetTempPath(), RoomId), FileMode.Create, FileAccess.ReadWrite))
                 {
                     BMP.Save(ms, ImageFormat.Bmp);
 
@@ -750,9 +744,8 @@ namespace SpatialAnalysisDynamo
             Bitmap bmp = new Bitmap(countX + 1, countY + 1);
             Graphics graph = Graphics.FromImage(bmp);
             Pen pen = new System.Drawing.Pen(Brushes.Red);
-            foreach (var l in FaceOutlineLines)
+            foreach (SharedLine line in FaceOutlineLines)
             {
-                SharedLine line = l;
                 // Lines are shifted by the negative-coordinate offset and then measured from min,
                 // which already includes that offset, so the offset cancels and only the distance
                 // from the box corner remains.
@@ -769,9 +762,8 @@ namespace SpatialAnalysisDynamo
                 System.Drawing.Point B = new System.Drawing.Point((int)x, (int)y);
                 graph.DrawLine(pen, A, B);
             }
-            foreach (var l in SectionLines)
+            foreach (SharedLine line in SectionLines)
             {
-                SharedLine line = l;
                 Vector3d testLineSTart = new Vector3d(line.s.x - min.X + XOffset, line.s.y - min.Y + YOffset);
                 Vector3d testLineEnd = new Vector3d(line.e.x - min.X + XOffset, line.e.y - min.Y + YOffset);
                 Drawpixellines(confBBoxWidth, confBBoxHeight, countX, countY, graph, pen, testLineSTart, testLineEnd);
@@ -799,9 +791,8 @@ namespace SpatialAnalysisDynamo
             Bitmap bmp = new Bitmap(countX + 1, countY + 1);
             Graphics graph = Graphics.FromImage(bmp);
             Pen pen = new System.Drawing.Pen(Brushes.Red);
-            foreach (var l in FaceOutlineLines)
+            foreach (SharedLine line in FaceOutlineLines)
             {
-                SharedLine line = l;
                 Vector3d testLineSTart = new Vector3d(line.s.x - min.X + XOffset, line.s.y - min.Y + YOffset);
                 Vector3d testLineEnd = new Vector3d(line.e.x - min.X + XOffset, line.e.y - min.Y + YOffset);
                 double x = Math.Round(testLineSTart.X / confBBoxWidth * countX);
@@ -812,9 +803,8 @@ namespace SpatialAnalysisDynamo
                 System.Drawing.Point B = new System.Drawing.Point((int)x, (int)y);
                 graph.DrawLine(pen, A, B);
             }
-            foreach (var l in SectionLines)
+            foreach (SharedLine line in SectionLines)
             {
-                SharedLine line = l;
                 Vector3d testLineSTart = new Vector3d(line.s.x - min.X + XOffset, line.s.y - min.Y + YOffset);
                 Vector3d testLineEnd = new Vector3d(line.e.x - min.X + XOffset, line.e.y - min.Y + YOffset);
                 Drawpixellines(confBBoxWidth, confBBoxHeight, countX, countY, graph, pen, testLineSTart, testLineEnd);
@@ -823,24 +813,24 @@ namespace SpatialAnalysisDynamo
             graph.Dispose();
             Autodesk.Revit.DB.Mesh mesh = Face.Triangulate();
             // Centroid of a triangle: the mean of its three vertex coordinates.
-            Func<double, double, double, double> s = (a, b, c) => (a + b + c) / 3.0;
+            Func<double, double, double, double> average = (a, b, c) => (a + b + c) / 3.0;
             Color col = Color.Red;
             int index = 0;
-            List<MeshTriangle> meshTries = new List<MeshTriangle>();
+            List<MeshTriangle> meshTriangles = new List<MeshTriangle>();
             for (int k = 0; k < mesh.NumTriangles; k++)
             {
-                meshTries.Add(mesh.get_Triangle(k));
+                meshTriangles.Add(mesh.get_Triangle(k));
             }
             // Largest triangles first, because their centroids are the most likely to fall clearly
             // inside the face rather than on a drawn edge.
-            meshTries = meshTries.OrderByDescending(ms => Utils.AreaOfTriangle(ms.get_Vertex(0), ms.get_Vertex(1), ms.get_Vertex(2))).ToList();
+            meshTriangles = meshTriangles.OrderByDescending(ms => Utils.AreaOfTriangle(ms.get_Vertex(0), ms.get_Vertex(1), ms.get_Vertex(2))).ToList();
 
             // Looks for a fill seed that is not on an outline pixel, trying triangle centroids
             // from largest to smallest area. The loop stops after the last triangle even if every
             // centroid lands on red, and then the last tried pixel is kept as the seed.
             while (col.R == 255 && col.G == 0 && col.B == 0)
             {
-                XYZ pt = new XYZ(s.Invoke(meshTries[index].get_Vertex(0).X, meshTries[index].get_Vertex(1).X, meshTries[index].get_Vertex(2).X), s.Invoke(meshTries[index].get_Vertex(0).Y, meshTries[index].get_Vertex(1).Y, meshTries[index].get_Vertex(2).Y), s.Invoke(meshTries[index].get_Vertex(0).Z, meshTries[index].get_Vertex(1).Z, meshTries[index].get_Vertex(2).Z));
+                XYZ pt = new XYZ(average.Invoke(meshTriangles[index].get_Vertex(0).X, meshTriangles[index].get_Vertex(1).X, meshTriangles[index].get_Vertex(2).X), average.Invoke(meshTriangles[index].get_Vertex(0).Y, meshTriangles[index].get_Vertex(1).Y, meshTriangles[index].get_Vertex(2).Y), average.Invoke(meshTriangles[index].get_Vertex(0).Z, meshTriangles[index].get_Vertex(1).Z, meshTriangles[index].get_Vertex(2).Z));
                 StartPoint = CalculateFillPoint(min, pt, XOffset, YOffset, confBBoxWidth, confBBoxHeight, countX, countY);
                 // GetPixel needs the seed inside the bitmap. A centroid mapped outside 0..countX
                 // or 0..countY would throw here.
@@ -854,14 +844,12 @@ namespace SpatialAnalysisDynamo
 
         private static System.Drawing.Point CalculateFillPoint(XYZ minPoint, XYZ pointOnFace, double xOffset, double yOffset, double boundBoxWidth, double boundBoxHeight, int countX, int countY)
         {
-            System.Drawing.Point FilledPt;
             Vector3d offsetedPt = new Vector3d(pointOnFace.X - minPoint.X + xOffset, pointOnFace.Y - minPoint.Y + yOffset);
             // Maps a point on the face to its pixel with the same rounding as the outline drawing,
             // so seed and outlines agree.
             int ptPixelX = (int)Math.Round(offsetedPt.X / boundBoxWidth * countX);
             int ptPixelY = (int)Math.Round(offsetedPt.Y / boundBoxHeight * countY);
-            FilledPt = new System.Drawing.Point(ptPixelX, ptPixelY);
-            return FilledPt;
+            return new System.Drawing.Point(ptPixelX, ptPixelY);
         }
 
         private static void Drawpixellines(double boundBoxWidth, double boundBoxHeight, int countX, int countY, Graphics graph, Pen pen, Vector3d p1, Vector3d p2)
