@@ -146,9 +146,9 @@ namespace SpatialAnalysisDynamo
                 // Ramp sub-grids are only skipped when empty, while stair sub-grids never get
                 // links inside themselves; stairs are joined only through
                 // CalculateAdjacencyBetweenGrid.
-                bool IsAdaptive = (int)Geometry.FacesToCategory[Grid.GlobalFaceForEachLocalGrid[SubGridIndex]] == (int)BuiltInCategory.OST_Ramps;
-                bool IsStairs = (int)Geometry.FacesToCategory[Grid.GlobalFaceForEachLocalGrid[SubGridIndex]] == (int)BuiltInCategory.OST_Stairs; // Is STair
-                if (IsAdaptive)
+                bool IsRamp = (int)Geometry.FacesToCategory[Grid.GlobalFaceForEachLocalGrid[SubGridIndex]] == (int)BuiltInCategory.OST_Ramps;
+                bool IsStairs = (int)Geometry.FacesToCategory[Grid.GlobalFaceForEachLocalGrid[SubGridIndex]] == (int)BuiltInCategory.OST_Stairs;
+                if (IsRamp)
                 {
                     if (Grid.GlobalGrid[SubGridIndex].Count == 0)
                         return;
@@ -160,30 +160,30 @@ namespace SpatialAnalysisDynamo
             }
             for (int i = 0; i < Grid.GlobalGrid[SubGridIndex].Count(); i++)
             {
-                int oo = Grid.GlobalGrid[SubGridIndex][i];
-                Vector3d oaa = Grid.Global1DGrid[oo];
+                int sourceId = Grid.GlobalGrid[SubGridIndex][i];
+                Vector3d source = Grid.Global1DGrid[sourceId];
                 // Both ends of the test ray are lifted one unit above the grid points so the ray
                 // does not start on the floor face it stands on and report that face as a blocker.
-                XYZ ls = new XYZ(oaa.X, oaa.Y, oaa.Z + 1);
+                XYZ ls = new XYZ(source.X, source.Y, source.Z + 1);
                 // The inner loop starts at i, so each point is also tested against itself; with
                 // distance 0 the intersection check returns false and the diagonal entry becomes
                 // 0.
                 for (int j = i; j < Grid.GlobalGrid[SubGridIndex].Count(); j++)
                 {
-                    int oe = Grid.GlobalGrid[SubGridIndex][j];
+                    int targetId = Grid.GlobalGrid[SubGridIndex][j];
                     // A pair already linked, for example by the symmetric write for an earlier
                     // pair, is skipped so each link is ray-tested only once.
-                    if (GlobalAccessAdjMatrix[oo * Grid.Global1DGrid.Count() + oe] != float.PositiveInfinity)
+                    if (GlobalAccessAdjMatrix[sourceId * Grid.Global1DGrid.Count() + targetId] != float.PositiveInfinity)
                         continue;
-                    Vector3d oaa2 = Grid.Global1DGrid[oe];
-                    XYZ le = new XYZ(oaa2.X, oaa2.Y, oaa2.Z + 1);
-                    float Dist = (float)oaa.DistanceTo(oaa2, 10);
+                    Vector3d target = Grid.Global1DGrid[targetId];
+                    XYZ le = new XYZ(target.X, target.Y, target.Z + 1);
+                    float Dist = (float)source.DistanceTo(target, 10);
                     // The 0.01 margin lets exact diagonal neighbours through despite float
                     // rounding: with DiagonalDist 1.414 a computed 1.4142 still passes.
                     if (Dist <= AdjacencyDist + 0.01f)
                     {
                         if (!CheckIntersectionRevitApi(ls, le, Dist))
-                            AddToGlobalAccessAdjMatrix(oo, oe, Dist);
+                            AddToGlobalAccessAdjMatrix(sourceId, targetId, Dist);
                     }
                 }
             }
@@ -195,21 +195,21 @@ namespace SpatialAnalysisDynamo
             AdjacencyDist = (float)(UseLinkSize ? LinkSize : AdjacencyDist);
             for (int x = 0; x < Grid.GlobalGrid[SubGridIndex1].Count(); x++)
             {
-                int oo = Grid.GlobalGrid[SubGridIndex1][x];
-                Vector3d oaa = Grid.Global1DGrid[oo];
-                XYZ ls = new XYZ(oaa.X, oaa.Y, oaa.Z + 1);
+                int sourceId = Grid.GlobalGrid[SubGridIndex1][x];
+                Vector3d source = Grid.Global1DGrid[sourceId];
+                XYZ ls = new XYZ(source.X, source.Y, source.Z + 1);
                 for (int y = 0; y < Grid.GlobalGrid[SubGridIndex2].Count(); y++)
                 {
-                    int oe = Grid.GlobalGrid[SubGridIndex2][y];
-                    Vector3d oaa2 = Grid.Global1DGrid[oe];
-                    XYZ le = new XYZ(oaa2.X, oaa2.Y, oaa2.Z + 1);
-                    float Dist = (float)oaa.DistanceTo(oaa2, 10);
+                    int targetId = Grid.GlobalGrid[SubGridIndex2][y];
+                    Vector3d target = Grid.Global1DGrid[targetId];
+                    XYZ le = new XYZ(target.X, target.Y, target.Z + 1);
+                    float Dist = (float)source.DistanceTo(target, 10);
                     // Links between sub-grids use the plain limit with no margin, so a pair
                     // exactly at the limit may be rejected here but kept inside one sub-grid.
                     if (Dist <= AdjacencyDist)
                     {
                         if (!CheckIntersectionRevitApi(ls, le, Dist))
-                            AddToGlobalAccessAdjMatrix(oo, oe, Dist);
+                            AddToGlobalAccessAdjMatrix(sourceId, targetId, Dist);
                     }
                 }
             }
@@ -293,16 +293,15 @@ namespace SpatialAnalysisDynamo
         public List<Line> FindShortAccessibilityPath(Point From, Point To)
         {
             // to feet
-            Vector3d From1 = new Vector3d(From.X / 0.3048, From.Y / 0.3048, From.Z / 0.3048);
-            Vector3d To1 = new Vector3d(To.X / 0.3048, To.Y / 0.3048, To.Z / 0.3048);
-            Grid.GetClosestPointOnGridForFromAndToPoints(From1, To1, out int fromId, out int toId);
+            Vector3d fromFt = new Vector3d(From.X / 0.3048, From.Y / 0.3048, From.Z / 0.3048);
+            Vector3d toFt = new Vector3d(To.X / 0.3048, To.Y / 0.3048, To.Z / 0.3048);
+            Grid.GetClosestPointOnGridForFromAndToPoints(fromFt, toFt, out int fromId, out int toId);
             // Points with no route between them return null instead of an empty list.
             if (GlobalAccessDistMatrix[fromId * Grid.Global1DGrid.Count() + toId] == float.PositiveInfinity)
                 return null;
             List<int> path = new List<int>();
             FloydWarshallPathFinder.GetShortestPathIds(GlobalAccessNextMatrix, Grid.Global1DGrid.Count(), fromId, toId, ref path);
-            List<Line> lines = CreateLinesFromPoints(path);
-            return lines;
+            return CreateLinesFromPoints(path);
         }
 
         private List<Line> CreateLinesFromPoints(List<int> path, double ZOffset = 0)
@@ -352,7 +351,6 @@ namespace SpatialAnalysisDynamo
             // the caller must ask for at least three properties.
             Parallel.For(0, count, pOp, delegate (int i)
             {
-                List<int> path = new List<int>();
                 int v = i * Grid.Global1DGrid.Count();
                 int j = i;
                 for (int y = 0; y < count; y++)
@@ -390,8 +388,8 @@ namespace SpatialAnalysisDynamo
                     // The start point keeps 0 in column 2.
                     if (fromId != i)
                     {
-                        float aa1 = GlobalAccessDistMatrix[fromId * Grid.Global1DGrid.Count() + i];
-                        values[i][2] = (aa1 == float.MaxValue || aa1 == float.PositiveInfinity) ? SurroundingDist : aa1 * 0.3048;
+                        float distFromStart = GlobalAccessDistMatrix[fromId * Grid.Global1DGrid.Count() + i];
+                        values[i][2] = (distFromStart == float.MaxValue || distFromStart == float.PositiveInfinity) ? SurroundingDist : distFromStart * 0.3048;
                     }
                 }
 
@@ -412,7 +410,7 @@ namespace SpatialAnalysisDynamo
 
         internal List<Vector> GetFieldPath(Geometry geometry, CMap section, AccessibilityGraph accessibilityGraph, Point From)
         {
-            Vector[] lines = new Vector[section.Global1DGrid.Count()];
+            Vector[] vectors = new Vector[section.Global1DGrid.Count()];
             for (int k = 0; k < section.GlobalGridIndexed.Count(); k++)
             {
                 int[,] grid = section.GlobalGridIndexed[k];
@@ -444,7 +442,6 @@ namespace SpatialAnalysisDynamo
                         else
                             bt = section.GlobalGrid[k][grid[i, j - 1]];
 
-                        int count = Grid.Global1DGrid.Count();
                         // The start point is looked up again for every cell, giving the same
                         // fromId each time.
                         Grid.GetClosestPointOnGridForOnePoint(new Vector3d(From.X / 0.3048, From.Y / 0.3048, From.Z / 0.3048), out int fromId);
@@ -455,7 +452,7 @@ namespace SpatialAnalysisDynamo
                         float x2y2 = GlobalAccessDistMatrix[fromId * Grid.Global1DGrid.Count() + tt];
                         // Calculate the direction vector which points to the lower position value.
                         // Note: In interpolation, if no data value at x,y, the direction is chosen base on interpolation.
-                        lines[s] = Vector.ByCoordinates((x1y2 - x2y2) * 0.3048, (x1y1 - x2y1) * 0.3048, 0).Normalized();
+                        vectors[s] = Vector.ByCoordinates((x1y2 - x2y2) * 0.3048, (x1y1 - x2y1) * 0.3048, 0).Normalized();
 
                         // These checks look two and three cells away and throw near grid edges;
                         // the catch then keeps the vector above.
@@ -464,7 +461,7 @@ namespace SpatialAnalysisDynamo
                             // When two empty cells are followed by a filled one on one side, the
                             // second component is dropped so the vector runs along the gap.
                             if (grid[i - 1, j] == -1 && grid[i - 2, j] == -1 && grid[i - 3, j] != -1 && grid[i, j + 1] != -1)
-                                lines[s] = Vector.ByCoordinates((x1y2 - x2y2) * 0.3048, (0) * 0.3048, 0).Normalized();
+                                vectors[s] = Vector.ByCoordinates((x1y2 - x2y2) * 0.3048, (0) * 0.3048, 0).Normalized();
                         }
                         catch (Exception)
                         {
@@ -473,7 +470,7 @@ namespace SpatialAnalysisDynamo
                         try
                         {
                             if (grid[i + 1, j] == -1 && grid[i + 2, j] == -1 && grid[i + 3, j] != -1 && grid[i, j - 1] != -1 && x2y1 - x1y1 < 0)
-                                lines[s] = Vector.ByCoordinates((x1y2 - x2y2) * 0.3048, (0) * 0.3048, 0).Normalized();
+                                vectors[s] = Vector.ByCoordinates((x1y2 - x2y2) * 0.3048, (0) * 0.3048, 0).Normalized();
                         }
                         catch (Exception)
                         {
@@ -481,7 +478,7 @@ namespace SpatialAnalysisDynamo
                     }
                 }
             }
-            return lines.ToList();
+            return vectors.ToList();
         }
 
 
@@ -493,14 +490,14 @@ namespace SpatialAnalysisDynamo
             List<Point> points = Grid.Global1DGrid.Select(s => Point.ByCoordinates(s.X * 0.3048, s.Y * 0.3048, 0)).ToList();
             for (int g = 0; g < StartPoints.Count(); g++)
             {
-                List<Point> pto = new List<Point>();
+                List<Point> path = new List<Point>();
 
                 Point currLoc = StartPoints[g];
 
-                pto.Add(currLoc);
-                Vector3d s1 = new Vector3d(StartPoints[g].X / 0.3048, StartPoints[g].Y / 0.3048, StartPoints[g].Z / 0.3048);
+                path.Add(currLoc);
+                Vector3d startFt = new Vector3d(StartPoints[g].X / 0.3048, StartPoints[g].Y / 0.3048, StartPoints[g].Z / 0.3048);
 
-                Grid.GetClosestPointOnGridForOnePoint(s1, out int fromId);
+                Grid.GetClosestPointOnGridForOnePoint(startFt, out int fromId);
 
                 for (int i = 0; i < StepSize; i++)
                 {
@@ -537,12 +534,12 @@ namespace SpatialAnalysisDynamo
                     // left to the geometry library.
                     nextStep = nextStep.Normalized().Scale(Step);
                     Point newLoc = currLoc.Add(nextStep);
-                    pto.Add(newLoc);
+                    path.Add(newLoc);
 
                     currLoc = newLoc;
                 }
 
-                output.Add(pto);
+                output.Add(path);
             }
 
             return output;
@@ -560,44 +557,38 @@ namespace SpatialAnalysisDynamo
         {
             List<Line> lines = new List<Line>();
             // to feet
-            Vector3d From1 = new Vector3d(From.X / 0.3048, From.Y / 0.3048, From.Z / 0.3048);
-            Vector3d To1 = new Vector3d(To.X / 0.3048, To.Y / 0.3048, To.Z / 0.3048);
-            Grid.GetClosestPointOnGridForFromAndToPoints(From1, To1, out int fromId, out int toId);
+            Vector3d fromFt = new Vector3d(From.X / 0.3048, From.Y / 0.3048, From.Z / 0.3048);
+            Vector3d toFt = new Vector3d(To.X / 0.3048, To.Y / 0.3048, To.Z / 0.3048);
+            Grid.GetClosestPointOnGridForFromAndToPoints(fromFt, toFt, out int fromId, out int toId);
             if (GlobalAccessDistMatrix[fromId * Grid.Global1DGrid.Count() + toId] == float.PositiveInfinity)
                 return null;
             List<int> path = new List<int>();
             FloydWarshallPathFinder.GetShortestPathIds(GlobalAccessNextMatrix, Grid.Global1DGrid.Count(), fromId, toId, ref path);
-            Vector Cr = Vector.ByCoordinates(Grid.Global1DGrid[path.First()].X * 0.3048, Grid.Global1DGrid[path.First()].Y * 0.3048, 0);
-            Vector Old = Vector.ByCoordinates(Grid.Global1DGrid[path.First()].X * 0.3048, Grid.Global1DGrid[path.First()].Y * 0.3048, 0);
-            Vector dir = Vector.ByCoordinates(0, 0, 0);
-            Vector ret = Vector.ByCoordinates(0, 0, 0);
+            Vector current = Vector.ByCoordinates(Grid.Global1DGrid[path.First()].X * 0.3048, Grid.Global1DGrid[path.First()].Y * 0.3048, 0);
+            Vector previous = Vector.ByCoordinates(Grid.Global1DGrid[path.First()].X * 0.3048, Grid.Global1DGrid[path.First()].Y * 0.3048, 0);
             int ind = path.First();
-            int lastTarget = path.First();
             // The walk follows the field vector of the nearest grid point at Speed metres per
             // step, for at most Iterations steps.
             for (int i = 0; i < Iterations; i++)
             {
                 Vector speedVect = Vectors[ind].Normalized().Scale(Speed);
-                Cr = Cr.Add(speedVect);
-
-                XYZ start = new XYZ(Cr.X / 0.3048, Cr.Y / 0.3048, 1);
-                XYZ target = new XYZ(Grid.Global1DGrid[ind].X, Grid.Global1DGrid[ind].Y, 1);
+                current = current.Add(speedVect);
 
                 Point P1 = null;
                 Point P2 = null;
 
-                P1 = Point.ByCoordinates(Old.X, Old.Y, 0);
-                P2 = Point.ByCoordinates(Cr.X, Cr.Y, 0);
+                P1 = Point.ByCoordinates(previous.X, previous.Y, 0);
+                P2 = Point.ByCoordinates(current.X, current.Y, 0);
 
                 Line l = Line.ByStartPointEndPoint(P1, P2);
                 P1.Dispose();
                 P2.Dispose();
 
-                Old = Vector.ByCoordinates(Cr.X, Cr.Y, 0);
+                previous = Vector.ByCoordinates(current.X, current.Y, 0);
                 lines.Add(l);
 
 
-                Grid.GetClosestPointOnGridForOnePoint(new Vector3d(Cr.X / 0.3048, Cr.Y / 0.3048, 0), out ind);
+                Grid.GetClosestPointOnGridForOnePoint(new Vector3d(current.X / 0.3048, current.Y / 0.3048, 0), out ind);
                 // The loop stops early once the walker reaches the end point, where the field
                 // converges.
                 if (ind == toId)
