@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using RevitE = Revit.Elements.Element;
-using V = Autodesk.Revit.DB.View;
 
 namespace SpatialAnalysisDynamo
 {
@@ -231,7 +230,7 @@ namespace SpatialAnalysisDynamo
             Autodesk.Revit.DB.Options zoptions = new Autodesk.Revit.DB.Options();
             // With a view set, Revit returns geometry as the section shows it. Non-visible objects
             // are also included, so hidden solids still give edges.
-            zoptions.View = (Autodesk.Revit.DB.View)viewSection;
+            zoptions.View = viewSection;
             zoptions.IncludeNonVisibleObjects = true;
             zoptions.ComputeReferences = false;
 
@@ -239,7 +238,6 @@ namespace SpatialAnalysisDynamo
             {
                 Autodesk.Revit.DB.GeometryElement geomElem = doc.GetElement(StructuralElemID).get_Geometry(zoptions);
 
-                List<Autodesk.Revit.DB.FaceArray> faceArrays = geomElem.Where(s => s is Autodesk.Revit.DB.Solid).Select(s => s as Autodesk.Revit.DB.Solid).Select(s => s.Faces).ToList();
                 List<Autodesk.Revit.DB.EdgeArray> edgeArrays = geomElem.Where(s => s is Autodesk.Revit.DB.Solid).Select(s => s as Autodesk.Revit.DB.Solid).Select(s => s.Edges).ToList();
                 // Columns and ramps may hold solids directly or inside family instances, so both
                 // levels are walked and every solid goes through FromSolid.
@@ -315,14 +313,14 @@ namespace SpatialAnalysisDynamo
                                 SectionLinesToElementIds.Add(StructuralElemID);
                                 SharedPoint sp = new SharedPoint
                                 {
-                                    x = (float)(curve.StartPoint.X / 0.30479999999999996),
-                                    y = (float)(curve.StartPoint.Y / 0.30479999999999996),
+                                    x = (float)(curve.StartPoint.X / Utils.FtToM),
+                                    y = (float)(curve.StartPoint.Y / Utils.FtToM),
                                     z = (float)Height
                                 };
                                 SharedPoint ep = new SharedPoint
                                 {
-                                    x = (float)(curve.EndPoint.X / 0.30479999999999996),
-                                    y = (float)(curve.EndPoint.Y / 0.30479999999999996),
+                                    x = (float)(curve.EndPoint.X / Utils.FtToM),
+                                    y = (float)(curve.EndPoint.Y / Utils.FtToM),
                                     z = (float)Height
                                 };
                                 SectionLines.Add(new SharedLine { s = sp, e = ep });
@@ -351,14 +349,14 @@ namespace SpatialAnalysisDynamo
                                         SectionLinesToElementIds.Add(StructuralElemID);
                                         SharedPoint sp = new SharedPoint
                                         {
-                                            x = (float)(crv.StartVertex.PointGeometry.X / 0.30479999999999996),
-                                            y = (float)(crv.StartVertex.PointGeometry.Y / 0.30479999999999996),
+                                            x = (float)(crv.StartVertex.PointGeometry.X / Utils.FtToM),
+                                            y = (float)(crv.StartVertex.PointGeometry.Y / Utils.FtToM),
                                             z = (float)Height
                                         };
                                         SharedPoint ep = new SharedPoint
                                         {
-                                            x = (float)(crv.EndVertex.PointGeometry.X / 0.30479999999999996),
-                                            y = (float)(crv.EndVertex.PointGeometry.Y / 0.30479999999999996),
+                                            x = (float)(crv.EndVertex.PointGeometry.X / Utils.FtToM),
+                                            y = (float)(crv.EndVertex.PointGeometry.Y / Utils.FtToM),
                                             z = (float)Height
                                         };
                                         SectionLines.Add(new SharedLine { s = sp, e = ep });
@@ -454,8 +452,7 @@ namespace SpatialAnalysisDynamo
                 }
             }
 
-            object[] returnObj = converted.ToArray();
-            return returnObj;
+            return converted.ToArray();
 
         }
 
@@ -482,9 +479,7 @@ namespace SpatialAnalysisDynamo
             }
 
             var useSymbolGeometry = false;
-            var geometry = CollectConcreteGeometry(geometryElement, useSymbolGeometry);
-
-            return geometry;
+            return CollectConcreteGeometry(geometryElement, useSymbolGeometry);
         }
 
         /// <summary>
@@ -519,9 +514,7 @@ namespace SpatialAnalysisDynamo
 
             // Solids with no faces are filtered out, while curves, points and other non-solid
             // objects are all kept.
-            var solids = geometryObjects.Where(x => !(x is Autodesk.Revit.DB.Solid) || (x as Autodesk.Revit.DB.Solid).Faces.Size > 0);
-
-            return solids;
+            return geometryObjects.Where(x => !(x is Autodesk.Revit.DB.Solid) || (x as Autodesk.Revit.DB.Solid).Faces.Size > 0);
         }
 
         /// <summary>
@@ -842,7 +835,6 @@ namespace SpatialAnalysisDynamo
                     }
                 }
 
-                faces5 = new List<Autodesk.Revit.DB.Face>();
                 // counter indexes categories in step with faceArrays, since both are appended
                 // together only for solids that are kept.
                 int counter = 0;
@@ -1075,7 +1067,6 @@ namespace SpatialAnalysisDynamo
                 {
                     var toadd = this.GetAllSrf(faceArray);
 
-                    int other = Faces.Count();
                     AddFace(toadd, e.Id, Autodesk.Revit.DB.BuiltInCategory.OST_Mass, ref FaceIdsObstacle);
                     toadd.Clear();
                 }
@@ -1110,7 +1101,6 @@ namespace SpatialAnalysisDynamo
                 {
                     var toadd = this.GetAllSrf(faceArray);
 
-                    int other = Faces.Count();
                     AddFace(toadd, e.Id, Autodesk.Revit.DB.BuiltInCategory.OST_Mass, ref FaceIdsObstacle);
                     toadd.Clear();
                 }
@@ -1162,7 +1152,6 @@ namespace SpatialAnalysisDynamo
                     List<int> facesToProject;
                     var toadd = GetOnlyVerticalSrf(faceArray, CellSize, UV, Tolerance, out facesToProject);
 
-                    int other = Faces.Count();
                     AddFace(toadd, e.Id, Autodesk.Revit.DB.BuiltInCategory.OST_Doors, ref FaceIdsObstacle);
                     toadd.Clear();
                 }
@@ -1176,13 +1165,12 @@ namespace SpatialAnalysisDynamo
             foreach (Autodesk.Revit.DB.Element e in curtainPanels)
             {
                 Autodesk.Revit.DB.GeometryElement geomElef = e.get_Geometry(options);
-                Autodesk.Revit.DB.ParameterSet parameterSet = e.Parameters;
 
                 // Panels are skipped when their type is not a PanelType. With no material,
                 // transparency counts as 0, so the panel is kept.
                 var panelType = doc.GetElement(e.GetTypeId()) as Autodesk.Revit.DB.PanelType;
                 if (panelType == null) continue;
-                Autodesk.Revit.DB.ElementId matid = panelType.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.PANEL_MATERIAL).AsElementId() as Autodesk.Revit.DB.ElementId;
+                Autodesk.Revit.DB.ElementId matid = panelType.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.PANEL_MATERIAL).AsElementId();
                 Autodesk.Revit.DB.Material mat = doc.GetElement(matid) as Autodesk.Revit.DB.Material;
                 int transp = 0;
                 if (mat == null) transp=0; else transp = mat.Transparency;
@@ -1215,7 +1203,6 @@ namespace SpatialAnalysisDynamo
                     List<int> facesToProject;
                     var toadd = GetOnlyVerticalSrf(faceArray, CellSize, UV, Tolerance, out facesToProject);
 
-                    int other = Faces.Count();
                     AddFace(toadd, e.Id, Autodesk.Revit.DB.BuiltInCategory.OST_CurtainWallPanels, ref FaceIdsObstacle);
                     
                     toadd.Clear();
@@ -1235,7 +1222,6 @@ namespace SpatialAnalysisDynamo
                 {
                     List<int> facesToProject;
                     var toadd = GetOnlyVerticalSrf(faceArray, CellSize, UV, Tolerance, out facesToProject);
-                    int other = Faces.Count();
 
                     AddFace(toadd, e.Id, Autodesk.Revit.DB.BuiltInCategory.OST_CurtainWallMullions, ref FaceIdsObstacle);
                     toadd.Clear();
@@ -1257,7 +1243,6 @@ namespace SpatialAnalysisDynamo
                 {
                     var toadd = this.GetAllSrf(faceArray);
 
-                    int other = Faces.Count();
                     AddFace(toadd, e.Id, Autodesk.Revit.DB.BuiltInCategory.OST_Roofs, ref FaceIdsObstacle);
                     toadd.Clear();
                 }
@@ -1271,7 +1256,6 @@ namespace SpatialAnalysisDynamo
             foreach (Autodesk.Revit.DB.Element e in windows)
             {
                 Autodesk.Revit.DB.GeometryElement geomElef = e.get_Geometry(options);
-                Autodesk.Revit.DB.ParameterSet parameterSet = e.Parameters;
                 Autodesk.Revit.DB.Material mat = GetMaterial(doc, (e as Autodesk.Revit.DB.FamilyInstance).Symbol);
 
                 bool skipTransparent;
@@ -1316,7 +1300,6 @@ namespace SpatialAnalysisDynamo
                     List<int> facesToProject;
                     var toadd = GetOnlyVerticalSrf(faceArray, CellSize, UV, Tolerance, out facesToProject);
 
-                    int other = Faces.Count();
                     AddFace(toadd, e.Id, Autodesk.Revit.DB.BuiltInCategory.OST_Windows, ref FaceIdsObstacle);
                     toadd.Clear();
                 }
@@ -1438,7 +1421,6 @@ namespace SpatialAnalysisDynamo
         List<Autodesk.Revit.DB.Face> GetOnlyTopSrf(Autodesk.Revit.DB.FaceArray FaceArray, double CellSizeSQR, Autodesk.Revit.DB.UV UV, List<Autodesk.Revit.DB.Face> obstacles)
         {
             List<Autodesk.Revit.DB.Face> faces = new List<Autodesk.Revit.DB.Face>();
-            Autodesk.Revit.DB.XYZ projZUnit = new Autodesk.Revit.DB.XYZ(0, 0, 1);
 
             for (int i = 0; i < FaceArray.Size; i++)
             {
