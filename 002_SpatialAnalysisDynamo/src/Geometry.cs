@@ -337,26 +337,26 @@ namespace SpatialAnalysisDynamo
                         {
                             if (obj1 is Autodesk.DesignScript.Geometry.Solid)
                             {
-                                Autodesk.DesignScript.Geometry.Solid curve = obj1 as Autodesk.DesignScript.Geometry.Solid;
-                                foreach (Edge crv in curve.Edges)
+                                Autodesk.DesignScript.Geometry.Solid solid = obj1 as Autodesk.DesignScript.Geometry.Solid;
+                                foreach (Edge edge in solid.Edges)
                                 {
                                     // Here too exact Z equality is required, and the lines are
                                     // flattened to Height. These lines skip the duplicate test in
                                     // CreateSectionLines.
-                                    if (crv.StartVertex.PointGeometry.Z == crv.EndVertex.PointGeometry.Z)
+                                    if (edge.StartVertex.PointGeometry.Z == edge.EndVertex.PointGeometry.Z)
                                     {
 
                                         SectionLinesToElementIds.Add(StructuralElemID);
                                         SharedPoint sp = new SharedPoint
                                         {
-                                            x = (float)(crv.StartVertex.PointGeometry.X / Utils.FtToM),
-                                            y = (float)(crv.StartVertex.PointGeometry.Y / Utils.FtToM),
+                                            x = (float)(edge.StartVertex.PointGeometry.X / Utils.FtToM),
+                                            y = (float)(edge.StartVertex.PointGeometry.Y / Utils.FtToM),
                                             z = (float)Height
                                         };
                                         SharedPoint ep = new SharedPoint
                                         {
-                                            x = (float)(crv.EndVertex.PointGeometry.X / Utils.FtToM),
-                                            y = (float)(crv.EndVertex.PointGeometry.Y / Utils.FtToM),
+                                            x = (float)(edge.EndVertex.PointGeometry.X / Utils.FtToM),
+                                            y = (float)(edge.EndVertex.PointGeometry.Y / Utils.FtToM),
                                             z = (float)Height
                                         };
                                         SectionLines.Add(new SharedLine { s = sp, e = ep });
@@ -525,13 +525,13 @@ namespace SpatialAnalysisDynamo
             List<SharedLine> SectionLines,
             List<Autodesk.Revit.DB.ElementId> SectionLinesToElementIds,
             Autodesk.Revit.DB.ElementId elid,
-            Autodesk.Revit.DB.Solid solidObj2)
+            Autodesk.Revit.DB.Solid solid)
         {
-            if (solidObj2 != null)
+            if (solid != null)
             {
-                for (int i = 0; i < solidObj2.Edges.Size; i++)
+                for (int i = 0; i < solid.Edges.Size; i++)
                 {
-                    Autodesk.Revit.DB.Edge Edge = solidObj2.Edges[i];
+                    Autodesk.Revit.DB.Edge Edge = solid.Edges[i];
                     Autodesk.Revit.DB.Curve Curve = Edge.AsCurve();
                     var pointStart = Curve.GetEndPoint(0);
                     var pointEnd = Curve.GetEndPoint(1);
@@ -709,19 +709,19 @@ namespace SpatialAnalysisDynamo
             FaceIdsObstacle = new List<int>();
             FaceIdsAnalysis = new List<int>();
 
-            Autodesk.Revit.DB.ElementCategoryFilter flrFilt17 = new Autodesk.Revit.DB.ElementCategoryFilter(Autodesk.Revit.DB.BuiltInCategory.OST_Floors);
-            Autodesk.Revit.DB.ElementCategoryFilter wFilt2 = new Autodesk.Revit.DB.ElementCategoryFilter(Autodesk.Revit.DB.BuiltInCategory.OST_Walls);
+            Autodesk.Revit.DB.ElementCategoryFilter floorsFilt = new Autodesk.Revit.DB.ElementCategoryFilter(Autodesk.Revit.DB.BuiltInCategory.OST_Floors);
+            Autodesk.Revit.DB.ElementCategoryFilter wallsFilt = new Autodesk.Revit.DB.ElementCategoryFilter(Autodesk.Revit.DB.BuiltInCategory.OST_Walls);
             Autodesk.Revit.DB.ElementCategoryFilter stairsRunsFilt = new Autodesk.Revit.DB.ElementCategoryFilter(Autodesk.Revit.DB.BuiltInCategory.OST_StairsRuns);
             Autodesk.Revit.DB.ElementCategoryFilter multiStairsFilt = new Autodesk.Revit.DB.ElementCategoryFilter(Autodesk.Revit.DB.BuiltInCategory.OST_MultistoryStairs);
             Autodesk.Revit.DB.ElementCategoryFilter rampsFilt = new Autodesk.Revit.DB.ElementCategoryFilter(Autodesk.Revit.DB.BuiltInCategory.OST_Ramps);
-            Autodesk.Revit.DB.ElementCategoryFilter col1Filt6 = new Autodesk.Revit.DB.ElementCategoryFilter(Autodesk.Revit.DB.BuiltInCategory.OST_Columns);
+            Autodesk.Revit.DB.ElementCategoryFilter columnsFilt = new Autodesk.Revit.DB.ElementCategoryFilter(Autodesk.Revit.DB.BuiltInCategory.OST_Columns);
             Autodesk.Revit.DB.ElementCategoryFilter massFilt = new Autodesk.Revit.DB.ElementCategoryFilter(Autodesk.Revit.DB.BuiltInCategory.OST_Mass);
             Autodesk.Revit.DB.ElementCategoryFilter panelsFilt = new Autodesk.Revit.DB.ElementCategoryFilter(Autodesk.Revit.DB.BuiltInCategory.OST_CurtainWallPanels);
             Autodesk.Revit.DB.ElementCategoryFilter mullionsFilt = new Autodesk.Revit.DB.ElementCategoryFilter(Autodesk.Revit.DB.BuiltInCategory.OST_CurtainWallMullions);
-            Autodesk.Revit.DB.ElementCategoryFilter rFilt4 = new Autodesk.Revit.DB.ElementCategoryFilter(Autodesk.Revit.DB.BuiltInCategory.OST_Roofs);
+            Autodesk.Revit.DB.ElementCategoryFilter roofsFilt = new Autodesk.Revit.DB.ElementCategoryFilter(Autodesk.Revit.DB.BuiltInCategory.OST_Roofs);
             Autodesk.Revit.DB.ElementCategoryFilter windowsFilt = new Autodesk.Revit.DB.ElementCategoryFilter(Autodesk.Revit.DB.BuiltInCategory.OST_Windows);
             Autodesk.Revit.DB.ElementCategoryFilter doorsFilt = new Autodesk.Revit.DB.ElementCategoryFilter(Autodesk.Revit.DB.BuiltInCategory.OST_Doors);
-            Autodesk.Revit.DB.ElementCategoryFilter gFilt1 = new Autodesk.Revit.DB.ElementCategoryFilter(Autodesk.Revit.DB.BuiltInCategory.OST_GenericModel);
+            Autodesk.Revit.DB.ElementCategoryFilter genericModelsFilt = new Autodesk.Revit.DB.ElementCategoryFilter(Autodesk.Revit.DB.BuiltInCategory.OST_GenericModel);
 
             Autodesk.Revit.DB.Document doc = DocumentManager.Instance.CurrentDBDocument;
 
@@ -748,9 +748,9 @@ namespace SpatialAnalysisDynamo
             // A collector is used up once it has been filtered, so a new one is made for each
             // category.
             var col = GetCollector(doc, ids2, idsOut);
-            System.Collections.Generic.IList<Autodesk.Revit.DB.Element> floors = col.WherePasses(flrFilt17).WhereElementIsNotElementType().ToElements();
+            System.Collections.Generic.IList<Autodesk.Revit.DB.Element> floors = col.WherePasses(floorsFilt).WhereElementIsNotElementType().ToElements();
             col = GetCollector(doc, ids2, idsOut);
-            System.Collections.Generic.IList<Autodesk.Revit.DB.Element> walls = col.WherePasses(wFilt2).WhereElementIsNotElementType().ToElements();
+            System.Collections.Generic.IList<Autodesk.Revit.DB.Element> walls = col.WherePasses(wallsFilt).WhereElementIsNotElementType().ToElements();
             col = GetCollector(doc, ids2, idsOut);
             System.Collections.Generic.IList<Autodesk.Revit.DB.Element> stairsRuns = col.WherePasses(stairsRunsFilt).WhereElementIsNotElementType().ToElements();
             col = GetCollector(doc, ids2, idsOut);
@@ -758,7 +758,7 @@ namespace SpatialAnalysisDynamo
             col = GetCollector(doc, ids2, idsOut);
             System.Collections.Generic.IList<Autodesk.Revit.DB.Element> ramps = col.WherePasses(rampsFilt).WhereElementIsNotElementType().ToElements();
             col = GetCollector(doc, ids2, idsOut);
-            System.Collections.Generic.IList<Autodesk.Revit.DB.Element> columns = col.WherePasses(col1Filt6).WhereElementIsNotElementType().ToElements();
+            System.Collections.Generic.IList<Autodesk.Revit.DB.Element> columns = col.WherePasses(columnsFilt).WhereElementIsNotElementType().ToElements();
             col = GetCollector(doc, ids2, idsOut);
             System.Collections.Generic.IList<Autodesk.Revit.DB.Element> masses = col.WherePasses(massFilt).WhereElementIsNotElementType().ToElements();
             col = GetCollector(doc, ids2, idsOut);
@@ -768,11 +768,11 @@ namespace SpatialAnalysisDynamo
             col = GetCollector(doc, ids2, idsOut);
             System.Collections.Generic.IList<Autodesk.Revit.DB.Element> mullions = col.WherePasses(mullionsFilt).WhereElementIsNotElementType().ToElements();
             col = GetCollector(doc, ids2, idsOut);
-            System.Collections.Generic.IList<Autodesk.Revit.DB.Element> roofs = col.WherePasses(rFilt4).WhereElementIsNotElementType().ToElements();
+            System.Collections.Generic.IList<Autodesk.Revit.DB.Element> roofs = col.WherePasses(roofsFilt).WhereElementIsNotElementType().ToElements();
             col = GetCollector(doc, ids2, idsOut);
             System.Collections.Generic.IList<Autodesk.Revit.DB.Element> windows = col.WherePasses(windowsFilt).WhereElementIsNotElementType().ToElements();
             col = GetCollector(doc, ids2, idsOut);
-            System.Collections.Generic.IList<Autodesk.Revit.DB.Element> genericModels = col.WherePasses(gFilt1).WhereElementIsNotElementType().ToElements();
+            System.Collections.Generic.IList<Autodesk.Revit.DB.Element> genericModels = col.WherePasses(genericModelsFilt).WhereElementIsNotElementType().ToElements();
 
             Autodesk.Revit.DB.Options options = new Autodesk.Revit.DB.Options();
             // Coarse detail keeps the face count low, and references are computed so that faces
@@ -788,7 +788,7 @@ namespace SpatialAnalysisDynamo
             // this is a single sample.
             Autodesk.Revit.DB.UV UV = new Autodesk.Revit.DB.UV(0.5, 0.5);
             double Tolerance = 0.0000001;
-            List<Autodesk.Revit.DB.Face> faces5 = new List<Autodesk.Revit.DB.Face>();
+            List<Autodesk.Revit.DB.Face> topFaces = new List<Autodesk.Revit.DB.Face>();
             List<Autodesk.Revit.DB.ElementId> stairIds = new List<Autodesk.Revit.DB.ElementId>();
 
             // Multistory stairs
@@ -840,14 +840,14 @@ namespace SpatialAnalysisDynamo
                 int counter = 0;
                 foreach (Autodesk.Revit.DB.FaceArray faceArray in faceArrays)
                 {
-                    var term1 = GetOnlyTopHorisontalSrf(faceArray, CellSizeSQR, UV, Filter: false);
+                    var toadd = GetOnlyTopHorisontalSrf(faceArray, CellSizeSQR, UV, Filter: false);
 
                     if (categories[counter] == Autodesk.Revit.DB.BuiltInCategory.OST_Stairs)
-                        term1 = term1.OrderByDescending(s => s.Area).Take(term1.Count / 2).ToList();
+                        toadd = toadd.OrderByDescending(s => s.Area).Take(toadd.Count / 2).ToList();
 
-                    AddFace(term1, e.Id, categories[counter], ref FaceIdsAnalysis);
+                    AddFace(toadd, e.Id, categories[counter], ref FaceIdsAnalysis);
 
-                    term1.Clear();
+                    toadd.Clear();
                     counter++;
                 }
 
@@ -873,28 +873,28 @@ namespace SpatialAnalysisDynamo
                 // which is in the model's coordinates, where the instance is placed.
                 faceArrays.AddRange(query.SelectMany(s => s).Where(s => s as Autodesk.Revit.DB.Solid != null).Select(s => s as Autodesk.Revit.DB.Solid).Select(s => s.Faces).ToList());
 
-                List<Autodesk.Revit.DB.Face> facesOnly = new List<Autodesk.Revit.DB.Face>();
+                List<Autodesk.Revit.DB.Face> obstacles = new List<Autodesk.Revit.DB.Face>();
 
                 if (floorFunction == 1)
                 {
                     foreach (Autodesk.Revit.DB.FaceArray faceArray in faceArrays)
                     {
-                        var term1 =
-                        this.GetOnlyTopSrf(faceArray, CellSizeSQR, UV, facesOnly);
-                        AddFace(term1, e.Id, Autodesk.Revit.DB.BuiltInCategory.OST_Walls, ref FaceIdsObstacle);
-                        term1.Clear();
+                        var toadd =
+                        this.GetOnlyTopSrf(faceArray, CellSizeSQR, UV, obstacles);
+                        AddFace(toadd, e.Id, Autodesk.Revit.DB.BuiltInCategory.OST_Walls, ref FaceIdsObstacle);
+                        toadd.Clear();
                     }
                 }
                 else
                 {
                     foreach (Autodesk.Revit.DB.FaceArray faceArray in faceArrays)
                     {
-                        var term1 =
-                        this.GetOnlyTopSrf(faceArray, CellSizeSQR, UV, facesOnly);
-                        // Faces pointing downward or sideways are gathered into facesOnly and then
+                        var toadd =
+                        this.GetOnlyTopSrf(faceArray, CellSizeSQR, UV, obstacles);
+                        // Faces pointing downward or sideways are gathered into obstacles and then
                         // discarded, so floors add only their top faces.
-                        AddFace(term1, e.Id, Autodesk.Revit.DB.BuiltInCategory.OST_Floors, ref FaceIdsAnalysis);
-                        term1.Clear();
+                        AddFace(toadd, e.Id, Autodesk.Revit.DB.BuiltInCategory.OST_Floors, ref FaceIdsAnalysis);
+                        toadd.Clear();
                     }
                 }
 
@@ -919,11 +919,11 @@ namespace SpatialAnalysisDynamo
                     // The local indices from GetOnlyVerticalSrf are turned into global ones by
                     // adding Faces.Count as it was before AddFace. For example, with 120 faces
                     // already stored, local 2 becomes 122.
-                    int other = Faces.Count();
+                    int facesBefore = Faces.Count();
                     AddFace(toadd, e.Id, Autodesk.Revit.DB.BuiltInCategory.OST_Walls, ref FaceIdsObstacle);
                     foreach (int i in facesToProject)
                     {
-                        int indexGlobal = other + i;
+                        int indexGlobal = facesBefore + i;
                         FaceIdsProject.Add(indexGlobal);
                     }
                     toadd.Clear();
@@ -943,17 +943,17 @@ namespace SpatialAnalysisDynamo
                 var query = geomElef.Where(s => s is Autodesk.Revit.DB.GeometryInstance).Select(s => s as Autodesk.Revit.DB.GeometryInstance).Select(s => s.GetInstanceGeometry());
                 faceArrays.AddRange(query.SelectMany(s => s).Where(s => s as Autodesk.Revit.DB.Solid != null).Select(s => s as Autodesk.Revit.DB.Solid).Select(s => s.Faces).ToList());
 
-                List<Autodesk.Revit.DB.Face> faces2 = new List<Autodesk.Revit.DB.Face>();
-                faces5 = new List<Autodesk.Revit.DB.Face>();
+                List<Autodesk.Revit.DB.Face> obstacles = new List<Autodesk.Revit.DB.Face>();
+                topFaces = new List<Autodesk.Revit.DB.Face>();
                 foreach (Autodesk.Revit.DB.FaceArray faceArray in faceArrays)
                 {
                     // A ramp's faces pointing up are walkable, and its faces pointing sideways or
-                    // down, collected in faces2, are obstacles. Both are added under the ramp's
+                    // down, collected in obstacles, block the way. Both are added under the ramp's
                     // id.
-                    faces5.AddRange(this.GetOnlyTopSrf(faceArray, CellSizeSQR, UV, faces2));
+                    topFaces.AddRange(this.GetOnlyTopSrf(faceArray, CellSizeSQR, UV, obstacles));
                 }
-                AddFace(faces5, e.Id, Autodesk.Revit.DB.BuiltInCategory.OST_Ramps, ref FaceIdsAnalysis);
-                AddFace(faces2, e.Id, Autodesk.Revit.DB.BuiltInCategory.OST_Ramps, ref FaceIdsObstacle);
+                AddFace(topFaces, e.Id, Autodesk.Revit.DB.BuiltInCategory.OST_Ramps, ref FaceIdsAnalysis);
+                AddFace(obstacles, e.Id, Autodesk.Revit.DB.BuiltInCategory.OST_Ramps, ref FaceIdsObstacle);
 
                 // Basic
                 ElementIds.Add(e.Id.IntegerValue, e);
@@ -974,16 +974,16 @@ namespace SpatialAnalysisDynamo
 
                 List<Autodesk.Revit.DB.FaceArray> faceArrays = geomElef.Where(s => s is Autodesk.Revit.DB.Solid).Select(s => s as Autodesk.Revit.DB.Solid).Select(s => s.Faces).ToList();
 
-                faces5 = new List<Autodesk.Revit.DB.Face>();
+                topFaces = new List<Autodesk.Revit.DB.Face>();
 
                 foreach (Autodesk.Revit.DB.FaceArray faceArray in faceArrays)
                 {
-                    faces5.AddRange(this.GetOnlyTopHorisontalSrf(faceArray, CellSizeSQR, UV, Filter: false));
+                    topFaces.AddRange(this.GetOnlyTopHorisontalSrf(faceArray, CellSizeSQR, UV, Filter: false));
                 }
                 // As for multistory stairs, only the larger half of the horizontal up-facing faces
                 // is kept.
-                faces5 = faces5.OrderByDescending(s => s.Area).Take(faces5.Count / 2).ToList();
-                AddFace(faces5, e.Id, Autodesk.Revit.DB.BuiltInCategory.OST_Stairs, ref FaceIdsAnalysis);
+                topFaces = topFaces.OrderByDescending(s => s.Area).Take(topFaces.Count / 2).ToList();
+                AddFace(topFaces, e.Id, Autodesk.Revit.DB.BuiltInCategory.OST_Stairs, ref FaceIdsAnalysis);
 
                 // Basic
                 ElementIds.Add(e.Id.IntegerValue, e);
@@ -1026,11 +1026,11 @@ namespace SpatialAnalysisDynamo
                     List<int> facesToProject;
                     var toadd = GetOnlyVerticalSrf(faceArray, CellSize, UV, Tolerance, out facesToProject);
 
-                    int other = Faces.Count();
+                    int facesBefore = Faces.Count();
                     AddFace(toadd, e.Id, Autodesk.Revit.DB.BuiltInCategory.OST_Columns, ref FaceIdsObstacle);
                     foreach (int i in facesToProject)
                     {
-                        int indexGlobal = other + i;
+                        int indexGlobal = facesBefore + i;
                         FaceIdsProject.Add(indexGlobal);
                     }
                     toadd.Clear();
@@ -1044,19 +1044,19 @@ namespace SpatialAnalysisDynamo
             // Masses
             foreach (Autodesk.Revit.DB.Element e in masses)
             {
-                Autodesk.Revit.DB.ParameterSet aP = e.Parameters;
+                Autodesk.Revit.DB.ParameterSet parameters = e.Parameters;
                 // A mass is an obstacle by default. Only a parameter named IsObstacleTag with
                 // value 0 excludes it, and every face is then kept whatever its size or direction.
-                int atr = 1;
-                foreach (Autodesk.Revit.DB.Parameter p in aP)
+                int obstacleValue = 1;
+                foreach (Autodesk.Revit.DB.Parameter p in parameters)
                 {
                     if (p.Definition.Name.Equals(IsObstacleTag))
                     {
-                        atr = p.AsInteger();
-                        if (atr == 0) { break; }
+                        obstacleValue = p.AsInteger();
+                        if (obstacleValue == 0) { break; }
                     }
                 }
-                if (atr == 0) { continue; }
+                if (obstacleValue == 0) { continue; }
 
                 Autodesk.Revit.DB.GeometryElement geomElef = e.get_Geometry(options);
                 List<Autodesk.Revit.DB.FaceArray> faceArrays = geomElef.Where(s => s is Autodesk.Revit.DB.Solid).Select(s => s as Autodesk.Revit.DB.Solid).Select(s => s.Faces).ToList();
@@ -1080,17 +1080,17 @@ namespace SpatialAnalysisDynamo
             foreach (Autodesk.Revit.DB.Element e in genericModels)
             {
                 // Generic models follow the mass rule and are also stored under the Mass category.
-                Autodesk.Revit.DB.ParameterSet aP = e.Parameters;
-                int atr = 1;
-                foreach (Autodesk.Revit.DB.Parameter p in aP)
+                Autodesk.Revit.DB.ParameterSet parameters = e.Parameters;
+                int obstacleValue = 1;
+                foreach (Autodesk.Revit.DB.Parameter p in parameters)
                 {
                     if (p.Definition.Name.Equals(IsObstacleTag))
                     {
-                        atr = p.AsInteger();
-                        if (atr == 0) { break; }
+                        obstacleValue = p.AsInteger();
+                        if (obstacleValue == 0) { break; }
                     }
                 }
-                if (atr == 0) { continue; }
+                if (obstacleValue == 0) { continue; }
 
                 Autodesk.Revit.DB.GeometryElement geomElef = e.get_Geometry(options);
                 List<Autodesk.Revit.DB.FaceArray> faceArrays = geomElef.Where(s => s is Autodesk.Revit.DB.Solid).Select(s => s as Autodesk.Revit.DB.Solid).Select(s => s.Faces).ToList();
@@ -1114,19 +1114,19 @@ namespace SpatialAnalysisDynamo
             foreach (Autodesk.Revit.DB.Element e in doors)
             {
                 Autodesk.Revit.DB.GeometryElement geomElef = e.get_Geometry(options);
-                Autodesk.Revit.DB.ParameterSet aP = e.Parameters;
+                Autodesk.Revit.DB.ParameterSet parameters = e.Parameters;
                 // Doors default to not being an obstacle. They are kept only when the
                 // IsObstacleTag parameter exists and is non-zero.
-                int atr = 0;
-                foreach (Autodesk.Revit.DB.Parameter p in aP)
+                int obstacleValue = 0;
+                foreach (Autodesk.Revit.DB.Parameter p in parameters)
                 {
                     if (p.Definition.Name.Equals(IsObstacleTag))
                     {
-                        atr = p.AsInteger();
+                        obstacleValue = p.AsInteger();
                         break;
                     }
                 }
-                if (atr == 0) { continue; }
+                if (obstacleValue == 0) { continue; }
 
                 List<Autodesk.Revit.DB.FaceArray> faceArrays = new List<Autodesk.Revit.DB.FaceArray>();
                 foreach (Autodesk.Revit.DB.GeometryObject thisGeometryObject in geomElef)
@@ -1216,9 +1216,9 @@ namespace SpatialAnalysisDynamo
             // Curtain wall mullions
             foreach (Autodesk.Revit.DB.Element e in mullions)
             {
-                var geomElef = GetFaceArrays(e.get_Geometry(options));
+                var faceArrays = GetFaceArrays(e.get_Geometry(options));
 
-                foreach (Autodesk.Revit.DB.FaceArray faceArray in geomElef)
+                foreach (Autodesk.Revit.DB.FaceArray faceArray in faceArrays)
                 {
                     List<int> facesToProject;
                     var toadd = GetOnlyVerticalSrf(faceArray, CellSize, UV, Tolerance, out facesToProject);
@@ -1268,13 +1268,13 @@ namespace SpatialAnalysisDynamo
 
                 if (skipTransparent) { continue; }
 
-                int atr = 0;
+                int obstacleValue = 0;
                 Autodesk.Revit.DB.Parameter obstacleParameter = e.LookupParameter(IsObstacleTag);
-                if (obstacleParameter != null) atr = obstacleParameter.AsInteger();
+                if (obstacleParameter != null) obstacleValue = obstacleParameter.AsInteger();
 
                 // When the threshold is 0, a window must be marked with a non-zero IsObstacleTag
                 // to be kept. With a positive threshold, non-transparent windows are kept anyway.
-                if (atr == 0 && TransparencyThreshold == 0) { continue; }
+                if (obstacleValue == 0 && TransparencyThreshold == 0) { continue; }
 
                 List<Autodesk.Revit.DB.FaceArray> faceArrays = new List<Autodesk.Revit.DB.FaceArray>();
                 foreach (Autodesk.Revit.DB.GeometryObject thisGeometryObject in geomElef)
@@ -1343,11 +1343,11 @@ namespace SpatialAnalysisDynamo
         /// earlier ones. The match needs an ElementId parameter in the materials group, of material
         /// type, whose name contains "Glas".
         /// </summary>
-        public Autodesk.Revit.DB.Material GetMaterial(Autodesk.Revit.DB.Document document, Autodesk.Revit.DB.FamilySymbol familyInstance)
+        public Autodesk.Revit.DB.Material GetMaterial(Autodesk.Revit.DB.Document document, Autodesk.Revit.DB.FamilySymbol familySymbol)
         {
             Autodesk.Revit.DB.Material mat = null;
 
-            foreach (Autodesk.Revit.DB.Parameter parameter in familyInstance.Parameters)
+            foreach (Autodesk.Revit.DB.Parameter parameter in familySymbol.Parameters)
             {
                 Autodesk.Revit.DB.Definition definition = parameter.Definition;
 
@@ -1363,9 +1363,9 @@ namespace SpatialAnalysisDynamo
                         // material, which may also be null.
                         if (Autodesk.Revit.DB.ElementId.InvalidElementId.IntegerValue == id.IntegerValue)
                         {
-                            if (familyInstance.Category != null)
+                            if (familySymbol.Category != null)
                             {
-                                mat = familyInstance.Category.Material;
+                                mat = familySymbol.Category.Material;
                             }
                         }
                         else
@@ -1477,12 +1477,12 @@ namespace SpatialAnalysisDynamo
         }
 
         /// <summary>
-        /// Despite its parameter name, the area limit here is the value passed in, which is
-        /// CellSize in every call. Faces pointing straight down and faces within Tolerance of
+        /// The area limit is the value passed in, which is CellSize, not its square, in every
+        /// call. Faces pointing straight down and faces within Tolerance of
         /// vertical are both kept.
         /// </summary>
         [IsVisibleInDynamoLibrary(false)]
-        List<Autodesk.Revit.DB.Face> GetOnlyVerticalSrf(Autodesk.Revit.DB.FaceArray FaceArray, double CellSizeSQR, Autodesk.Revit.DB.UV UV, double Tolerance, out List<int> FacesToProject, Autodesk.Revit.DB.XYZ Offset = null)
+        List<Autodesk.Revit.DB.Face> GetOnlyVerticalSrf(Autodesk.Revit.DB.FaceArray FaceArray, double MinArea, Autodesk.Revit.DB.UV UV, double Tolerance, out List<int> FacesToProject, Autodesk.Revit.DB.XYZ Offset = null)
         {
             List<Autodesk.Revit.DB.Face> faces = new List<Autodesk.Revit.DB.Face>();
             Autodesk.Revit.DB.XYZ projZ = new Autodesk.Revit.DB.XYZ(0, 0, -1);
@@ -1495,7 +1495,7 @@ namespace SpatialAnalysisDynamo
             for (int i = 0; i < FaceArray.Size; i++)
             {
                 var el = FaceArray[i];
-                if (el.Area < CellSizeSQR)
+                if (el.Area < MinArea)
                     continue;
 
                 Autodesk.Revit.DB.XYZ normal = el.ComputeNormal(UV);
