@@ -27,7 +27,6 @@ namespace SpatialAnalysisDynamo
         {
             Autodesk.Revit.DB.Document doc = RevitServices.Persistence.DocumentManager.Instance.CurrentDBDocument;
             Autodesk.Revit.DB.View3D View = PerspectiveView.InternalElement as Autodesk.Revit.DB.View3D;
-            Autodesk.Revit.DB.ViewOrientation3D rvt = View.GetOrientation();
             Autodesk.Revit.DB.XYZ direction = new Autodesk.Revit.DB.XYZ( Direction.X, Direction.Y, Direction.Z);
             using (Autodesk.Revit.DB.Transaction transaction = new Autodesk.Revit.DB.Transaction(doc))
             {  // Start a new transaction

@@ -67,13 +67,12 @@ namespace SpatialAnalysisDynamo
             List<Line> SectionLines = new List<Line>();
             foreach (GPU.SharedLine line in Section.SectionLines)
             {
-                GPU.SharedLine l = line;
                 // Section lines are held in feet, so each coordinate is scaled back to metres for
                 // display.
-                ProtoGeometry.Point s = ProtoGeometry.Point.ByCoordinates(l.s.x * DynamoConversionFactor, l.s.y * DynamoConversionFactor, l.s.z * DynamoConversionFactor);
-                ProtoGeometry.Point e = ProtoGeometry.Point.ByCoordinates(l.e.x * DynamoConversionFactor, l.e.y * DynamoConversionFactor, l.e.z * DynamoConversionFactor);
-                ProtoGeometry.Line dl = ProtoGeometry.Line.ByStartPointEndPoint(s, e);
-                SectionLines.Add(dl);
+                ProtoGeometry.Point s = ProtoGeometry.Point.ByCoordinates(line.s.x * DynamoConversionFactor, line.s.y * DynamoConversionFactor, line.s.z * DynamoConversionFactor);
+                ProtoGeometry.Point e = ProtoGeometry.Point.ByCoordinates(line.e.x * DynamoConversionFactor, line.e.y * DynamoConversionFactor, line.e.z * DynamoConversionFactor);
+                ProtoGeometry.Line sectionLine = ProtoGeometry.Line.ByStartPointEndPoint(s, e);
+                SectionLines.Add(sectionLine);
                 // The endpoints are needed only to build the line, so they are disposed right
                 // after.
                 s.Dispose();
