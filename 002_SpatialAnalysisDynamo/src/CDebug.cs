@@ -99,8 +99,6 @@ namespace SpatialAnalysisDynamo
                 SingleDirection = true;
             }
 
-            var bytes = VantagePoints.Count();
-
             // Coordinates are divided by 0.3048 to convert metres to feet, which the exported
             // files use; for example, 3.048 m becomes 10 ft. Z is also lowered by the grid's Z
             // lift.
@@ -133,7 +131,7 @@ namespace SpatialAnalysisDynamo
                 // Replacing "," with "." keeps the text readable by the harness on systems whose
                 // culture uses a decimal comma. Each list file starts with a count line, followed
                 // by one entry per line.
-                lines.Add(string.Format("{0} {1} {2}", (float)(p.x), (float)(p.y), (float)(p.z)).Replace(",", "."));
+                lines.Add(string.Format("{0} {1} {2}", p.x, p.y, p.z).Replace(",", "."));
             }
             File.WriteAllLines(FullPath + "vantage_points.txt", lines);
 
@@ -143,7 +141,7 @@ namespace SpatialAnalysisDynamo
             lines.Add(Vectors_.Count().ToString());
             foreach (var p in Vectors_)
             {
-                lines.Add(string.Format("{0} {1} {2}", (float)(p.x), (float)(p.y), (float)(p.z)).Replace(",", "."));
+                lines.Add(string.Format("{0} {1} {2}", p.x, p.y, p.z).Replace(",", "."));
             }
             File.WriteAllLines(FullPath + "vector_directions.txt", lines);
 
@@ -152,9 +150,9 @@ namespace SpatialAnalysisDynamo
             //header
             lines = new List<string>();
             lines.Add(Grid.SectionLines.Count().ToString());
-            foreach (var s in Grid.SectionLines)
+            foreach (var line in Grid.SectionLines)
             {
-                lines.Add(string.Format("{0} {1} {2} {3} {4} {5}", (float)(s.s.x), (float)(s.s.y), (float)(s.s.z), (float)(s.e.x), (float)(s.e.y), (float)(s.e.z)).Replace(",", "."));
+                lines.Add(string.Format("{0} {1} {2} {3} {4} {5}", line.s.x, line.s.y, line.s.z, line.e.x, line.e.y, line.e.z).Replace(",", "."));
             }
             File.WriteAllLines(FullPath + "obstacle_lines.txt", lines);
 
@@ -175,9 +173,9 @@ namespace SpatialAnalysisDynamo
             ///Dispose
             if (SingleDirection)
             {
-                foreach (var ug in ViewDirections)
+                foreach (var direction in ViewDirections)
                 {
-                    ug.Dispose();
+                    direction.Dispose();
                 }
             }
 
@@ -406,8 +404,6 @@ namespace SpatialAnalysisDynamo
                 SingleDirection = true;
             }
 
-            var bytes = VantagePoints.Count();
-
             var VantagePoints_ = VantagePoints.Select(s => new GPU.SharedPoint
             {
                 x = (float)(s.X / 0.3048),
@@ -429,7 +425,7 @@ namespace SpatialAnalysisDynamo
             lines.Add(VantagePoints_.Count().ToString());
             foreach (var p in VantagePoints_)
             {
-                lines.Add(string.Format("{0} {1} {2}", (float)(p.x), (float)(p.y), (float)(p.z)).Replace(",", "."));
+                lines.Add(string.Format("{0} {1} {2}", p.x, p.y, p.z).Replace(",", "."));
             }
             File.WriteAllLines(FullPath + "vantage_points.txt", lines);
 
@@ -439,7 +435,7 @@ namespace SpatialAnalysisDynamo
             lines.Add(Vectors_.Count().ToString());
             foreach (var p in Vectors_)
             {
-                lines.Add(string.Format("{0} {1} {2}", (float)(p.x), (float)(p.y), (float)(p.z)).Replace(",", "."));
+                lines.Add(string.Format("{0} {1} {2}", p.x, p.y, p.z).Replace(",", "."));
             }
             File.WriteAllLines(FullPath + "vector_directions.txt", lines);
             
@@ -462,9 +458,9 @@ namespace SpatialAnalysisDynamo
             ///Dispose
             if (SingleDirection)
             {
-                foreach (var ug in ViewDirections)
+                foreach (var direction in ViewDirections)
                 {
-                    ug.Dispose();
+                    direction.Dispose();
                 }
             }
 
@@ -534,7 +530,7 @@ namespace SpatialAnalysisDynamo
 
             // This is the vantage point count, used below as the header of the metric files, so
             // Properties is expected to hold one row per vantage point.
-            var bytes = VantagePoints.Count();
+            var pointCount = VantagePoints.Count();
 
             var VantagePoints_ = VantagePoints.Select(s => new GPU.SharedPoint
             {
@@ -550,7 +546,7 @@ namespace SpatialAnalysisDynamo
             lines.Add(VantagePoints_.Count().ToString());
             foreach (var p in VantagePoints_)
             {
-                lines.Add(string.Format("{0} {1} {2}", (float)(p.x), (float)(p.y), (float)(p.z)).Replace(",", "."));
+                lines.Add(string.Format("{0} {1} {2}", p.x, p.y, p.z).Replace(",", "."));
             }
             File.WriteAllLines(FullPath + "vantage_points.txt", lines);
 
@@ -594,7 +590,7 @@ namespace SpatialAnalysisDynamo
             // Without Properties only the input and graph files are written.
             if (Properties == null) return;
             lines = new List<string>();
-            lines.Add(bytes.ToString());
+            lines.Add(pointCount.ToString());
             // Columns 0, 1 and 2 of each Properties row go to closeness, betweenness and step
             // depth, narrowed to float.
             foreach (var l in Properties.Select(s => s[0]))
@@ -606,7 +602,7 @@ namespace SpatialAnalysisDynamo
             
             
             lines = new List<string>();
-            lines.Add(bytes.ToString());
+            lines.Add(pointCount.ToString());
             foreach (var l in Properties.Select(s => s[1]))
             {
                 lines.Add(string.Format("{0}", (float)l).Replace(",", "."));
@@ -615,7 +611,7 @@ namespace SpatialAnalysisDynamo
 
 
             lines = new List<string>();
-            lines.Add(bytes.ToString());
+            lines.Add(pointCount.ToString());
             foreach (var l in Properties.Select(s => s[2]))
             {
                 lines.Add(string.Format("{0}", (float)l).Replace(",", "."));
