@@ -286,12 +286,12 @@ namespace SpatialAnalysisDynamo
             if (!Off)
             {
                 Document doc = DocumentManager.Instance.CurrentDBDocument;
-                // The idling handler is not attached directly. IdlingHandler2 attaches it on the
+                // The idling handler is not attached directly. DocumentChangedHandler attaches it on the
                 // first DocumentChanged event and then detaches itself, so the tooltip only starts
                 // tracking after the model has changed once. The handler is hooked once, and a
                 // window still open from an earlier call is closed.
-                uiApp.Application.DocumentChanged -= IdlingHandler2;
-                uiApp.Application.DocumentChanged += IdlingHandler2;
+                uiApp.Application.DocumentChanged -= DocumentChangedHandler;
+                uiApp.Application.DocumentChanged += DocumentChangedHandler;
                 if (LineTooltipWindow != null) LineTooltipWindow.Close();
                 LineTooltipWindow = new GUIHelpers.Forms.LineTooltip();
             }
@@ -306,7 +306,7 @@ namespace SpatialAnalysisDynamo
                 // Turning the tooltip off removes the idling handler and a DocumentChanged
                 // subscription still pending from an earlier call.
                 uiApp.Idling -= IdlingHandler;
-                uiApp.Application.DocumentChanged -= IdlingHandler2;
+                uiApp.Application.DocumentChanged -= DocumentChangedHandler;
             }
             return $"{CurrentLineId}";
         }
@@ -316,8 +316,8 @@ namespace SpatialAnalysisDynamo
             var groups = new List<DSCore.Color>();
 
             var range1d = DSCore.ColorRange1D.ByColorsAndParameters(dsgColors, new List<double> { });
-            var parameterPerGroup = (double)1 / numOfGroups;
-            var parameterPerColor = (double)1 / (numOfGroups - 1);
+            var parameterPerGroup = 1.0 / numOfGroups;
+            var parameterPerColor = 1.0 / (numOfGroups - 1);
 
             // values must be non-empty, since Max throws on an empty list.
             var max = values.Max();
@@ -327,14 +327,14 @@ namespace SpatialAnalysisDynamo
                 // Example with 5 groups: parameterPerColor is 0.25, so 0.6 maps to band 2 and the
                 // colour is sampled at 1 - 0.5 = 0.5, with larger values going toward the start of
                 // the range. numOfGroups of 1 makes parameterPerColor infinite.
-                var per = (int)(Utils.Map(d, 0, max, 0, 1) / parameterPerColor);
-                var color = DSCore.ColorRange1D.GetColorAtParameter(range1d, 1 - per * parameterPerColor);
+                var band = (int)(Utils.Map(d, 0, max, 0, 1) / parameterPerColor);
+                var color = DSCore.ColorRange1D.GetColorAtParameter(range1d, 1 - band * parameterPerColor);
                 groups.Add(color);
             }
             return groups;
         }
         [IsVisibleInDynamoLibrary(false)]
-        private static void IdlingHandler2(object sender, DocumentChangedEventArgs e)
+        private static void DocumentChangedHandler(object sender, DocumentChangedEventArgs e)
         {
             UIApplication uiApp = DocumentManager.Instance.CurrentUIApplication;
             UIDocument uiDoc = uiApp.ActiveUIDocument;
@@ -343,7 +343,7 @@ namespace SpatialAnalysisDynamo
             uiApp.Idling += new EventHandler<IdlingEventArgs>(
                IdlingHandler);
 
-            uiApp.Application.DocumentChanged -= IdlingHandler2;
+            uiApp.Application.DocumentChanged -= DocumentChangedHandler;
         }
 
         [IsVisibleInDynamoLibrary(false)]
@@ -355,7 +355,6 @@ namespace SpatialAnalysisDynamo
         [IsVisibleInDynamoLibrary(false)]
         public static void IdlingHandler(object sender, IdlingEventArgs args)
         {
-            Random r = new Random();
             string lineStyleName = "HitsLineStyle";
 
             UIApplication uiApp = sender as UIApplication;
@@ -400,17 +399,16 @@ namespace SpatialAnalysisDynamo
 
             //any DSG point or XY point with same Z as view direction (plan)
             XYZ cursorPosition = p0 + xs * d.X * XYZ.BasisX + ys * d.Y * XYZ.BasisY;
-            double roundingError = 0.2;
 
             //imaginary line getting initialized here
             var start = cursorPosition - new XYZ(GetRandomNumber(0.1, 0.2), GetRandomNumber(0.1, 0.3), 0);
             var end = cursorPosition + new XYZ(GetRandomNumber(0.2, 0.3), GetRandomNumber(0.2, 0.4), 0);
             //Create ElementCategoryFilter
-            ElementCategoryFilter ecf = new ElementCategoryFilter(BuiltInCategory.OST_Lines);
+            ElementCategoryFilter linesFilter = new ElementCategoryFilter(BuiltInCategory.OST_Lines);
             //Apply filter.
-            FilteredElementCollector fec = new FilteredElementCollector(doc);
-            var elements = fec.WherePasses(ecf).ToElements();
-            var pass = false;
+            FilteredElementCollector collector = new FilteredElementCollector(doc);
+            var elements = collector.WherePasses(linesFilter).ToElements();
+            var lineFound = false;
             foreach (var element in elements)
             {
                 var modelLine = element as ModelLine;
@@ -447,14 +445,14 @@ namespace SpatialAnalysisDynamo
 
                         LineTooltipWindow.Left = cursorUI.X / dpiXF + 10;
                         LineTooltipWindow.Top = cursorUI.Y / dpiYF + 10;
-                        pass = true;
+                        lineFound = true;
                         break;
                     }
                 }
             }
             // When no analysis line is under the cursor, the tooltip is hidden again on each idle
             // tick.
-            if (!pass)
+            if (!lineFound)
             {
                 LineTooltipWindow.Hide();
             }
@@ -553,9 +551,9 @@ namespace SpatialAnalysisDynamo
 
             Document doc = DocumentManager.Instance.CurrentDBDocument;
             //proper room visibility
-            ElementCategoryFilter ecf_2 = new ElementCategoryFilter(BuiltInCategory.OST_Rooms);
-            FilteredElementCollector fec = new FilteredElementCollector(doc);
-            var Rooms = fec.WherePasses(ecf_2).WhereElementIsNotElementType().ToElements();
+            ElementCategoryFilter roomsFilter = new ElementCategoryFilter(BuiltInCategory.OST_Rooms);
+            FilteredElementCollector collector = new FilteredElementCollector(doc);
+            var Rooms = collector.WherePasses(roomsFilter).WhereElementIsNotElementType().ToElements();
 
 
             var ParameterHitsPerPoint = new List<List<UngrouppedResult>>();
@@ -570,13 +568,13 @@ namespace SpatialAnalysisDynamo
 
                     // Hit indexes are treated as raw element id integers. Ids that no longer
                     // resolve are skipped but still count in the percentage denominator below.
-                    Element room = doc.GetElement(new Autodesk.Revit.DB.ElementId(HitIndexes[i][j]));
-                    if (room == null)
+                    Element hitElement = doc.GetElement(new Autodesk.Revit.DB.ElementId(HitIndexes[i][j]));
+                    if (hitElement == null)
                     {
                         continue;
                     }
-                    ParameterSet paramSet = room.Parameters;
-                    ElementType elementType = doc.GetElement(room.GetTypeId()) as ElementType;
+                    ParameterSet paramSet = hitElement.Parameters;
+                    ElementType elementType = doc.GetElement(hitElement.GetTypeId()) as ElementType;
                     // A hit element without an ElementType, such as a room, has no type parameters.
                     ParameterSet paramTypeSet = elementType?.Parameters;
 
@@ -615,16 +613,16 @@ namespace SpatialAnalysisDynamo
                 // Percentages are taken over all hits for the point, including skipped ids.
                 // Example: 4 hits give a ratio of 25, so a group of 3 reads 75%. A point with zero
                 // hits gives an infinite ratio, but it also has no groups.
-                double ratio = (double)100 / HitIndexes[i].Count();
+                double ratio = 100.0 / HitIndexes[i].Count();
                 // Results lacking the grouping parameter fall into the "null" group. Each group's
                 // dictionary key is its formatted summary string from RoomPercentResult.
                 var grouped = ParameterHitsPerPoint[i].GroupBy(x => (x.Properties.ContainsKey(GroupByParameter)) ? x.Properties[GroupByParameter] : "null");
-                var temp_dict = new Dictionary<string, List<UngrouppedResult>>();
+                var groups = new Dictionary<string, List<UngrouppedResult>>();
                 foreach (var group in grouped)
                 {
-                    temp_dict.Add(new RoomPercentResult() { Name = group.Key, Count = group.Count(), Percent = group.Count() * ratio }.ToString(), group.ToList());
+                    groups.Add(new RoomPercentResult() { Name = group.Key, Count = group.Count(), Percent = group.Count() * ratio }.ToString(), group.ToList());
                 }
-                groupedPerPoint[i] = temp_dict;
+                groupedPerPoint[i] = groups;
             }
 
             stopwatch.Stop();
@@ -640,15 +638,15 @@ namespace SpatialAnalysisDynamo
         private static Dictionary<string, object> GroupResultsByParameter(List<UngrouppedResult> Results, string GroupByParameter)
         {
             var grouped = Results.GroupBy(x => (x.Properties.ContainsKey(GroupByParameter)) ? x.Properties[GroupByParameter] : "null");
-            var RettingSubs = new Dictionary<string, List<UngrouppedResult>>();
+            var groups = new Dictionary<string, List<UngrouppedResult>>();
             foreach (var group in grouped)
             {
                 // Only counts are set here, so the key string always reports Percent 0.00%.
-                RettingSubs.Add(new RoomPercentResult() { Name = group.Key, Count = group.Count() }.ToString(), group.ToList());
+                groups.Add(new RoomPercentResult() { Name = group.Key, Count = group.Count() }.ToString(), group.ToList());
             }
             return new Dictionary<string, object>
             {
-                { "ParameterPercentage", RettingSubs },
+                { "ParameterPercentage", groups },
             };
         }
 
