@@ -32,19 +32,19 @@ namespace SpatialAnalysisDynamo
                 int VantagePointIndex = isovist.RaysToVantagePoints[i];
                 Autodesk.Revit.DB.XYZ VantagePoint = new Autodesk.Revit.DB.XYZ(isovist.VantagePointsFt[VantagePointIndex].X, isovist.VantagePointsFt[VantagePointIndex].Y, isovist.VantagePointsFt[VantagePointIndex].Z);
                 Autodesk.Revit.DB.XYZ ray = new Autodesk.Revit.DB.XYZ(isovist.RaysFt[i].X, isovist.RaysFt[i].Y, isovist.RaysFt[i].Z);
-                var rws = rayIntersector.FindNearest(VantagePoint, ray - VantagePoint);
-                if (rws == null) continue;
-                Reference rw = rws.GetReference();
-                Autodesk.Revit.DB.XYZ P2 = rw.GlobalPoint;
-                int ElementIndex = elements.Select((s, ind) => new { Position = ind, Id = s.Id }).Where(s => s.Id == rw.ElementId.IntegerValue).First().Position;
-                if (P2 != null && VantagePoint.DistanceTo(P2) < VantagePoint.DistanceTo(ray))
+                var nearest = rayIntersector.FindNearest(VantagePoint, ray - VantagePoint);
+                if (nearest == null) continue;
+                Reference reference = nearest.GetReference();
+                Autodesk.Revit.DB.XYZ hitPoint = reference.GlobalPoint;
+                int ElementIndex = elements.Select((s, ind) => new { Position = ind, Id = s.Id }).Where(s => s.Id == reference.ElementId.IntegerValue).First().Position;
+                if (hitPoint != null && VantagePoint.DistanceTo(hitPoint) < VantagePoint.DistanceTo(ray))
                 {
-                    RIntersection rint = new RIntersection();
-                    rint.IntersectionPoint = P2;
-                    rint.ElementIndex = ElementIndex;
-                    rint.VantagePointIndex = VantagePointIndex;
-                    rint.RayIndex = i;
-                    intersections.Add(rint);
+                    RIntersection intersection = new RIntersection();
+                    intersection.IntersectionPoint = hitPoint;
+                    intersection.ElementIndex = ElementIndex;
+                    intersection.VantagePointIndex = VantagePointIndex;
+                    intersection.RayIndex = i;
+                    intersections.Add(intersection);
                 }
             }
             return intersections;
@@ -87,7 +87,7 @@ namespace SpatialAnalysisDynamo
                 var angle = System.Math.Acos(((clockwisePerpLine.X * screenVec.X) + (clockwisePerpLine.Y * screenVec.Y)) /
                 (System.Math.Sqrt(clockwisePerpLine.X * clockwisePerpLine.X + clockwisePerpLine.Y * clockwisePerpLine.Y) * System.Math.Sqrt(screenVec.X * screenVec.X + screenVec.Y * screenVec.Y)));
                 rVisibility.RayToLineAnglePerRay[intersections[i].RayIndex] = angle;
-                rVisibility.RayToLineLengthPerRay[intersections[i].RayIndex] = isovist.VantagePointsFt[intersections[i].VantagePointIndex].DistanceTo(intersections[i].IntersectionPoint.X, intersections[i].IntersectionPoint.Y, 10) * 0.30479999999999996;
+                rVisibility.RayToLineLengthPerRay[intersections[i].RayIndex] = isovist.VantagePointsFt[intersections[i].VantagePointIndex].DistanceTo(intersections[i].IntersectionPoint.X, intersections[i].IntersectionPoint.Y, 10) * Utils.FtToM;
                 rVisibility.RayToElementIdPerRay[intersections[i].RayIndex] = intersections[i].ElementIndex;
                 rVisibility.RayToLineIdPerRay[intersections[i].RayIndex] = closestLine;
             }
@@ -131,7 +131,7 @@ namespace SpatialAnalysisDynamo
                 var angle = System.Math.Acos(((clockwisePerpLine.X * screenVec.X) + (clockwisePerpLine.Y * screenVec.Y)) /
                 (System.Math.Sqrt(clockwisePerpLine.X * clockwisePerpLine.X + clockwisePerpLine.Y * clockwisePerpLine.Y) * System.Math.Sqrt(screenVec.X * screenVec.X + screenVec.Y * screenVec.Y)));
                 rVisibility.RayToLineAnglePerRay[intersections[i].RayIndex] = angle;
-                rVisibility.RayToLineLengthPerRay[intersections[i].RayIndex] = isovist.VantagePointsFt[intersections[i].VantagePointIndex].DistanceTo(intersections[i].IntersectionPoint.X, intersections[i].IntersectionPoint.Y, 10) * 0.30479999999999996;
+                rVisibility.RayToLineLengthPerRay[intersections[i].RayIndex] = isovist.VantagePointsFt[intersections[i].VantagePointIndex].DistanceTo(intersections[i].IntersectionPoint.X, intersections[i].IntersectionPoint.Y, 10) * Utils.FtToM;
                 rVisibility.RayToElementIdPerRay[intersections[i].RayIndex] = intersections[i].ElementIndex;
                 rVisibility.RayToLineIdPerRay[intersections[i].RayIndex] = closestLine;
             }
@@ -183,11 +183,11 @@ namespace SpatialAnalysisDynamo
 
                 Autodesk.Revit.DB.XYZ VantagePoint = new Autodesk.Revit.DB.XYZ(isovist.VantagePointsFt[VantagePointIndex].X, isovist.VantagePointsFt[VantagePointIndex].Y, sectionHeightFt);
                 Autodesk.Revit.DB.XYZ ray = new Autodesk.Revit.DB.XYZ(isovist.RaysFt[i].X, isovist.RaysFt[i].Y, sectionHeightFt);
-                double maxDisc = VantagePoint.DistanceTo(ray);
+                double rayLength = VantagePoint.DistanceTo(ray);
                 Autodesk.Revit.DB.XYZ LineDir = ray - VantagePoint;
-                Autodesk.Revit.DB.XYZ LineDir2 = LineDir.Normalize() * (maxDisc + 0.01) + VantagePoint;
+                Autodesk.Revit.DB.XYZ rayEnd = LineDir.Normalize() * (rayLength + 0.01) + VantagePoint;
 
-                Autodesk.Revit.DB.Line revitLine = Autodesk.Revit.DB.Line.CreateBound(VantagePoint, LineDir2);
+                Autodesk.Revit.DB.Line revitLine = Autodesk.Revit.DB.Line.CreateBound(VantagePoint, rayEnd);
                 double maxDist = double.MinValue;
                 for (int j = 0; j < roomCurves.Count; j++)
                 {
@@ -197,7 +197,7 @@ namespace SpatialAnalysisDynamo
                     {
                         XYZ p1 = results.get_Item(0).XYZPoint;
                         var distToPoint = VantagePoint.DistanceTo(p1);
-                        if (distToPoint <= maxDisc + 0.01)
+                        if (distToPoint <= rayLength + 0.01)
                         {
                             var index = roomCurvesToElements[j];
                             double dist;
@@ -228,7 +228,7 @@ namespace SpatialAnalysisDynamo
                     var angle = System.Math.Acos(((clockwisePerpLine.X * LineDir.X) + (clockwisePerpLine.Y * LineDir.Y)) /
                     (System.Math.Sqrt(clockwisePerpLine.X * clockwisePerpLine.X + clockwisePerpLine.Y * clockwisePerpLine.Y) * System.Math.Sqrt(LineDir.X * LineDir.X + LineDir.Y * LineDir.Y)));
                     rVisibility.RayToLineAnglePerRay[i] = angle * (180 / System.Math.PI);
-                    rVisibility.RayToLineLengthPerRay[i] = maxDist * 0.30479999999999996;
+                    rVisibility.RayToLineLengthPerRay[i] = maxDist * Utils.FtToM;
                 }
                 roomsPerRay.Add(tempList);
             }
@@ -319,16 +319,16 @@ namespace SpatialAnalysisDynamo
         internal static void ClearAnalysysLines()
         {
             List<ElementId> elementsToDelete = new List<ElementId>();
-            ElementCategoryFilter genericModelCurvesFilter = new ElementCategoryFilter(BuiltInCategory.OST_Lines);
+            ElementCategoryFilter linesFilter = new ElementCategoryFilter(BuiltInCategory.OST_Lines);
             var Doc = DocumentManager.Instance.CurrentDBDocument;
             FilteredElementCollector collector = new FilteredElementCollector(Doc);
-            var elements = collector.WherePasses(genericModelCurvesFilter).ToElements();
+            var elements = collector.WherePasses(linesFilter).ToElements();
             foreach (var item in elements)
             {
-                var model = item as ModelLine;
-                if (model != null && model.LineStyle.Name.Contains(LineStyleName))
+                var modelLine = item as ModelLine;
+                if (modelLine != null && modelLine.LineStyle.Name.Contains(LineStyleName))
                 {
-                    elementsToDelete.Add(model.Id);
+                    elementsToDelete.Add(modelLine.Id);
                 }
             }
             TransactionManager.Instance.EnsureInTransaction(Doc);
@@ -346,9 +346,9 @@ namespace SpatialAnalysisDynamo
             {
                 Autodesk.Revit.DB.Line line = Autodesk.Revit.DB.Line.CreateBound(p1, p2);
                 SketchPlane sketch = VR.NewSketchPlaneContainLine(DocumentManager.Instance.CurrentDBDocument, line);
-                ModelCurve mDL = DocumentManager.Instance.CurrentDBDocument.Create.NewModelCurve(line, sketch);
-                mDL.LineStyle = gs;
-                id = mDL.Id;
+                ModelCurve modelCurve = DocumentManager.Instance.CurrentDBDocument.Create.NewModelCurve(line, sketch);
+                modelCurve.LineStyle = gs;
+                id = modelCurve.Id;
             }
             catch
             { }
@@ -377,16 +377,16 @@ namespace SpatialAnalysisDynamo
         {
             try
             {
-                foreach (Category temp in doc.Settings.Categories[BuiltInCategory.OST_Lines].SubCategories)
+                foreach (Category existingStyle in doc.Settings.Categories[BuiltInCategory.OST_Lines].SubCategories)
                 {
-                    if (temp.Name == newStyleName && !delete)
+                    if (existingStyle.Name == newStyleName && !delete)
                     {
-                        return temp.GetGraphicsStyle(GraphicsStyleType.Projection);
+                        return existingStyle.GetGraphicsStyle(GraphicsStyleType.Projection);
                     }
-                    else if (temp.Name == newStyleName && delete)
+                    else if (existingStyle.Name == newStyleName && delete)
                     {
                         TransactionManager.Instance.EnsureInTransaction(DocumentManager.Instance.CurrentDBDocument);
-                        doc.Delete(temp.Id);
+                        doc.Delete(existingStyle.Id);
                         TransactionManager.Instance.TransactionTaskDone();
                     }
                 }
@@ -395,9 +395,9 @@ namespace SpatialAnalysisDynamo
             { }
             GraphicsStyle gsCat = null;
             Categories categories = doc.Settings.Categories;
-            Category genericModelCategory = categories.get_Item(BuiltInCategory.OST_Lines);
+            Category linesCategory = categories.get_Item(BuiltInCategory.OST_Lines);
             TransactionManager.Instance.EnsureInTransaction(DocumentManager.Instance.CurrentDBDocument);
-            Category subCategory = categories.NewSubcategory(genericModelCategory, newStyleName);
+            Category subCategory = categories.NewSubcategory(linesCategory, newStyleName);
             subCategory.SetLineWeight(8, GraphicsStyleType.Projection);
             subCategory.LineColor = color;
             gsCat = subCategory.GetGraphicsStyle(GraphicsStyleType.Projection);
