@@ -197,9 +197,9 @@ namespace SpatialAnalysisDynamo
                 Vector3d max = new Vector3d(BB.MaxPoint.X, BB.MaxPoint.Y, BB.MaxPoint.Z);
                 for (int i = 0; i < VantagePoints.Count(); i++)
                 {
-                    Autodesk.DesignScript.Geometry.Point VantagePoint2 = VantagePoints[i];
-                    Vector3d pStart = new Vector3d(VantagePoint2.X, VantagePoint2.Y, VantagePoint2.Z + ViewHeight);
-                    XYZ pStartPnt = new XYZ(pStart.X / 0.3048, pStart.Y / 0.3048, VantagePoint2.Z / 0.3048 + ViewHeightFt);
+                    Autodesk.DesignScript.Geometry.Point VantagePoint = VantagePoints[i];
+                    Vector3d pStart = new Vector3d(VantagePoint.X, VantagePoint.Y, VantagePoint.Z + ViewHeight);
+                    XYZ pStartPnt = new XYZ(pStart.X / 0.3048, pStart.Y / 0.3048, VantagePoint.Z / 0.3048 + ViewHeightFt);
                     
                     for (int k = 0; k < HitPoints[i].Count();k++)        
                     {
@@ -210,10 +210,10 @@ namespace SpatialAnalysisDynamo
                         if (aabbhit)
                         {
                             XYZ pEndPnt = new XYZ(HitPoints[i][k].X, HitPoints[i][k].Y, HitPoints[i][k].Z);
-                            ReferenceWithContext ray = RefIntersector.FindNearest(pStartPnt, pEndPnt - pStartPnt);
-                            if (ray != null)
+                            ReferenceWithContext nearest = RefIntersector.FindNearest(pStartPnt, pEndPnt - pStartPnt);
+                            if (nearest != null)
                             {
-                                Reference nearestReference = ray.GetReference();
+                                Reference nearestReference = nearest.GetReference();
                                 XYZ intersection = nearestReference.GlobalPoint;
 
                                 // A hit counts only when the nearest face along the ray belongs to
@@ -316,10 +316,10 @@ namespace SpatialAnalysisDynamo
         }
         public void GenerateLineStyles(List<CLine> SplittedSectionLines, int[] SectionLinesHits, List<int> SplittedSectionLinesToLineIds, int[] SplittedSectionLinesHits, Autodesk.Revit.DB.Document doc, int RangesCount = 10)
         {
-            List<DSColor> color1 = new List<DSColor>();
-            List<double> colorList1 = CreateParametersForColors(color1);
-            color1.AddRange(DefaultColorRanges.Analysis);
-            ColorRange1D finalColorRange = ColorRange1D.ByColorsAndParameters(color1, colorList1);
+            List<DSColor> colors = new List<DSColor>();
+            List<double> colorParameters = CreateParametersForColors(colors);
+            colors.AddRange(DefaultColorRanges.Analysis);
+            ColorRange1D finalColorRange = ColorRange1D.ByColorsAndParameters(colors, colorParameters);
             LineStyles = new List<GraphicsStyle>();
 
             // This loop makes RangesCount styles at parameters 0, 0.1, … 0.9 when RangesCount is
@@ -370,7 +370,7 @@ namespace SpatialAnalysisDynamo
         static GraphicsStyle CreateModelLineStyle(Autodesk.Revit.DB.Document doc, string newStyleName, Autodesk.Revit.DB.Color color, bool Delete = false)
         {
             FilteredElementCollector collector = new FilteredElementCollector(doc).OfClass(typeof(LinePatternElement));
-            GraphicsStyle GSM;
+            GraphicsStyle graphicsStyle;
             Categories categories;
             Autodesk.Revit.DB.Category category;
 
@@ -407,7 +407,7 @@ namespace SpatialAnalysisDynamo
 
 
 
-            GSM = null;
+            graphicsStyle = null;
             categories = doc.Settings.Categories;
             category = categories.get_Item((BuiltInCategory.OST_Lines));
 
@@ -421,18 +421,18 @@ namespace SpatialAnalysisDynamo
             newLineSubcategory.SetLineWeight(8, GraphicsStyleType.Projection);
             newLineSubcategory.LineColor = color;
 
-            GSM = newLineSubcategory.GetGraphicsStyle(GraphicsStyleType.Projection);
+            graphicsStyle = newLineSubcategory.GetGraphicsStyle(GraphicsStyleType.Projection);
             TransactionManager.Instance.TransactionTaskDone();
 
-            return GSM;
+            return graphicsStyle;
         }
         public void ColorObject(List<Element> Elements)
         {
 
-            List<DSColor> color1 = new List<DSColor>();
-            List<double> colorList1 = CreateParametersForColors(color1);
-            color1.AddRange(DefaultColorRanges.Analysis);
-            ColorRange1D finalColorRange = ColorRange1D.ByColorsAndParameters(color1, colorList1);
+            List<DSColor> colors = new List<DSColor>();
+            List<double> colorParameters = CreateParametersForColors(colors);
+            colors.AddRange(DefaultColorRanges.Analysis);
+            ColorRange1D finalColorRange = ColorRange1D.ByColorsAndParameters(colors, colorParameters);
 
             TransactionManager.Instance.EnsureInTransaction(DocumentManager.Instance.CurrentDBDocument);
             Autodesk.Revit.DB.View activeView = DocumentManager.Instance.CurrentUIDocument.ActiveView;
@@ -457,11 +457,11 @@ namespace SpatialAnalysisDynamo
                 // Hit counts are rescaled from the lowest to the highest count across elements
                 // into Min..Max. With Min 0 and Max 1, the most-hit element gets 1 and the
                 // least-hit gets 0.
-                double myDbl = Map(Convert.ToDouble(RayHits), Convert.ToDouble(RayHitsPerObject.Min()), Convert.ToDouble(RayHitsPerObject.Max()), Convert.ToDouble(Min), Convert.ToDouble(Max));
+                double mappedHits = Map(Convert.ToDouble(RayHits), Convert.ToDouble(RayHitsPerObject.Min()), Convert.ToDouble(RayHitsPerObject.Max()), Convert.ToDouble(Min), Convert.ToDouble(Max));
 
                 // The parameter is inverted, so the most visible element takes the colour at the
                 // start of the range.
-                DSColor col = ColorRange1D.GetColorAtParameter(finalColorRange, 1-myDbl);
+                DSColor col = ColorRange1D.GetColorAtParameter(finalColorRange, 1-mappedHits);
 
                 Autodesk.Revit.DB.Color colorTransparent = new Autodesk.Revit.DB.Color(col.Red, col.Green, col.Blue);
 
@@ -519,13 +519,13 @@ namespace SpatialAnalysisDynamo
                 Autodesk.Revit.DB.Element internalElement = element.InternalElement;
                 GeometryElement geo = internalElement.get_Geometry(opt);
                 geo = geo.GetTransformed(Transform.Identity);
-                List<FaceArray> FA = geo.Where(s => s is Solid).Select(s => s as Solid).Select(s => s.Faces).ToList();
-                IEnumerable<GeometryElement> GeoIns = geo.Where(s => s is GeometryInstance).Select(s => s as GeometryInstance).Select(s => s.GetInstanceGeometry());
+                List<FaceArray> faceArrays = geo.Where(s => s is Solid).Select(s => s as Solid).Select(s => s.Faces).ToList();
+                IEnumerable<GeometryElement> instanceGeometries = geo.Where(s => s is GeometryInstance).Select(s => s as GeometryInstance).Select(s => s.GetInstanceGeometry());
                 // Solids of geometry instances are added after the element's own solids, and this
                 // order sets the triangle order.
-                FA.AddRange(GeoIns.SelectMany(s => s).Select(s => s as Solid).Where(s => s != null).Select(s => s.Faces).ToList());
+                faceArrays.AddRange(instanceGeometries.SelectMany(s => s).Select(s => s as Solid).Where(s => s != null).Select(s => s.Faces).ToList());
                 int prevCount = Triangles.Count();
-                foreach (FaceArray fa in FA)
+                foreach (FaceArray fa in faceArrays)
                 {
 
                     for (int j = 0; j < fa.Size; j++)
@@ -554,25 +554,25 @@ namespace SpatialAnalysisDynamo
         }
         public void WriteSceneObj(string Path, List<MeshTriangle> Triangles)
         {
-            List<string> WriteObj = new List<string>();
+            List<string> objLines = new List<string>();
 
-            List<string> V = new List<string>();
-            List<string> F = new List<string>();
+            List<string> vertexLines = new List<string>();
+            List<string> faceLines = new List<string>();
             for (int i = 0; i < Triangles.Count(); i++)
             {
                 // Replacing commas keeps the decimal separator a dot when the current culture
                 // formats numbers with a comma, so the OBJ file stays parseable.
-                V.Add(string.Format("v {0} {1} {2}", (float)Triangles[i].get_Vertex(0).X, (float)Triangles[i].get_Vertex(0).Y, (float)Triangles[i].get_Vertex(0).Z).Replace(",", "."));
-                V.Add(string.Format("v {0} {1} {2}", (float)Triangles[i].get_Vertex(1).X, (float)Triangles[i].get_Vertex(1).Y, (float)Triangles[i].get_Vertex(1).Z).Replace(",", "."));
-                V.Add(string.Format("v {0} {1} {2}", (float)Triangles[i].get_Vertex(2).X, (float)Triangles[i].get_Vertex(2).Y, (float)Triangles[i].get_Vertex(2).Z).Replace(",", "."));
+                vertexLines.Add(string.Format("v {0} {1} {2}", (float)Triangles[i].get_Vertex(0).X, (float)Triangles[i].get_Vertex(0).Y, (float)Triangles[i].get_Vertex(0).Z).Replace(",", "."));
+                vertexLines.Add(string.Format("v {0} {1} {2}", (float)Triangles[i].get_Vertex(1).X, (float)Triangles[i].get_Vertex(1).Y, (float)Triangles[i].get_Vertex(1).Z).Replace(",", "."));
+                vertexLines.Add(string.Format("v {0} {1} {2}", (float)Triangles[i].get_Vertex(2).X, (float)Triangles[i].get_Vertex(2).Y, (float)Triangles[i].get_Vertex(2).Z).Replace(",", "."));
                 // OBJ vertex indices start at 1, and each triangle writes its own three vertices.
                 // Triangle i uses vertices 3i+1 to 3i+3, so face i in the file is triangle i in
                 // the list. The GPU results depend on that match.
-                F.Add(string.Format("f {0} {1} {2}", i * 3 + 1, i * 3 + 2, i * 3 + 3));
+                faceLines.Add(string.Format("f {0} {1} {2}", i * 3 + 1, i * 3 + 2, i * 3 + 3));
             }
-            WriteObj.AddRange(V);
-            WriteObj.AddRange(F);
-            System.IO.File.WriteAllLines(Path, WriteObj);
+            objLines.AddRange(vertexLines);
+            objLines.AddRange(faceLines);
+            System.IO.File.WriteAllLines(Path, objLines);
         }
     }
 }
