@@ -38,8 +38,8 @@ namespace SpatialAnalysisDynamo.Helpers
         {
             // Returns true only when a form existed, so callers unhook Idling only when there was
             // something to close.
-            bool res = _form != null;
-            if (res)
+            bool hadForm = _form != null;
+            if (hadForm)
             {
                 if (!_form.IsDisposed)
                 {
@@ -49,7 +49,7 @@ namespace SpatialAnalysisDynamo.Helpers
                 // state.
                 _form = null;
             }
-            return res;
+            return hadForm;
         }
 
         public static void ShowForm(UIApplication uiapp)
@@ -60,8 +60,8 @@ namespace SpatialAnalysisDynamo.Helpers
             if (_form == null || _form.IsDisposed) {
                 Document currentDoc =
                RevitServices.Persistence.DocumentManager.Instance.CurrentDBDocument;
-                currentDoc.DocumentSaving -= new EventHandler<DocumentSavingEventArgs>(TestHandler2);
-                currentDoc.DocumentSaving += new EventHandler<DocumentSavingEventArgs>(TestHandler2);
+                currentDoc.DocumentSaving -= new EventHandler<DocumentSavingEventArgs>(DocumentSavingHandler);
+                currentDoc.DocumentSaving += new EventHandler<DocumentSavingEventArgs>(DocumentSavingHandler);
                 
             }
         }
@@ -70,7 +70,7 @@ namespace SpatialAnalysisDynamo.Helpers
         /// Creates the form and subscribes the Idling polling. It then unsubscribes itself, so
         /// later saves do not add duplicate Idling handlers.
         /// </summary>
-        static private void TestHandler2(object sender, DocumentSavingEventArgs e)
+        static private void DocumentSavingHandler(object sender, DocumentSavingEventArgs e)
         {
             Document doc = sender as Document;
             _form = new JtTooltipForm2();
@@ -79,7 +79,7 @@ namespace SpatialAnalysisDynamo.Helpers
 
             // A new delegate instance still removes the handler, because delegate equality
             // compares the target method.
-            doc.DocumentSaving -= new EventHandler<DocumentSavingEventArgs>(TestHandler2);
+            doc.DocumentSaving -= new EventHandler<DocumentSavingEventArgs>(DocumentSavingHandler);
         }
 
         /// <summary>
@@ -92,7 +92,7 @@ namespace SpatialAnalysisDynamo.Helpers
 
 
         //startup method when revit is open
-        public Result OnStartup(UIControlledApplication a)
+        public Result OnStartup(UIControlledApplication application)
         {
 
             _app = this;                      
@@ -102,10 +102,10 @@ namespace SpatialAnalysisDynamo.Helpers
         }
 
         //close the tooltip when revit is closed
-        public Result OnShutdown(UIControlledApplication a)
+        public Result OnShutdown(UIControlledApplication application)
         {
             // Stops the Idling polling on shutdown so the handler does not touch a disposed form.
-            if (CloseForm()) { a.Idling -= new EventHandler<IdlingEventArgs>(IdlingHandler); }
+            if (CloseForm()) { application.Idling -= new EventHandler<IdlingEventArgs>(IdlingHandler); }
 
             return Result.Succeeded;
         }
@@ -219,15 +219,15 @@ namespace SpatialAnalysisDynamo.Helpers
 
                 // Intersection runs in the "{3D}" view, whatever view is active, and returns only
                 // generic models.
-                ReferenceIntersector ri = new ReferenceIntersector(categoryFilter, FindReferenceTarget.Element, view3d);
+                ReferenceIntersector intersector = new ReferenceIntersector(categoryFilter, FindReferenceTarget.Element, view3d);
 
-                ReferenceWithContext res3 = ri.FindNearest(rayTarget, -raydir);
+                ReferenceWithContext nearest = intersector.FindNearest(rayTarget, -raydir);
                 string result = "Element not found";
 
-                if (null != res3)
+                if (null != nearest)
                 {
-                    Reference r = res3.GetReference();
-                    Element e = doc.GetElement(r);
+                    Reference reference = nearest.GetReference();
+                    Element e = doc.GetElement(reference);
 
 
                     LocationPoint lp = e.Location as LocationPoint;
@@ -272,7 +272,7 @@ namespace SpatialAnalysisDynamo.Helpers
             }
 
 
-            catch (Exception ex) { Exception exx = ex; _form.Hide(); }
+            catch (Exception) { _form.Hide(); }
 
 
 
@@ -311,7 +311,7 @@ namespace SpatialAnalysisDynamo.Helpers
             if (null == e) { return "<null>"; }
             FamilyInstance fi = e as FamilyInstance;
             string name = e.Name;
-            string souvenirs = "";
+            string comments = "";
             Debug.WriteLine(name);
 
             if (name == "test")
@@ -321,12 +321,12 @@ namespace SpatialAnalysisDynamo.Helpers
                 {
                     if (ps.Definition.Name.Equals("VRComments"))
                     {
-                        souvenirs += ps.AsString();
+                        comments += ps.AsString();
                     }
                 }
             }
 
-            return souvenirs;
+            return comments;
         }
 
         internal static JtTooltipForm2 _form = null;
