@@ -79,39 +79,39 @@ namespace SpatialAnalysisDynamo.Helpers
         /// Adds one tab per participant whose survey has the same title. Each tab lists the
         /// questions with star rows.
         /// </summary>
-        public void SetExpForm(CSpatialExperienceObject result1)
+        public void SetExpForm(CSpatialExperienceObject result)
         {
             tabControl1.Show();
             // Matching is by title, so surveys with equal titles are treated as the same survey.
-            if (label1.Text == result1.title) return;
+            if (label1.Text == result.title) return;
 
 
-            label1.Text = result1.title;
+            label1.Text = result.title;
 
             foreach (TabPage page in tabControl1.TabPages.Cast<TabPage>().ToList()) page.Dispose();
             tabControl1.TabPages.Clear();
-            foreach (CSpatialExperience spatialelem in VR.spatial_exp_results)
+            foreach (CSpatialExperience spatialExperience in VR.spatial_exp_results)
             {
 
-                foreach (CSpatialExperienceObject surveysobj in spatialelem.surveys)
+                foreach (CSpatialExperienceObject survey in spatialExperience.surveys)
                 {
-                    if (surveysobj.title == result1.title)
+                    if (survey.title == result.title)
                     {
-                        TabPage tabPage = new TabPage(surveysobj.parent.sessionData.participantName);
+                        TabPage tabPage = new TabPage(survey.parent.sessionData.participantName);
                         tabControl1.TabPages.Add(tabPage);
                         int startPosY = 10;
                         int startPosX = 10;
-                        int width1 = 100;
-                        int width2 = 250;
+                        int middleX = 100;
+                        int rightX = 250;
                         double height = 20;
                         double gap = height + 5;
                         // Height estimate: (questions + rating rows + 2) rows of 25 px plus 20 px
                         // of margin. Example: 3 questions with one rating row each give
                         // 8*25+10+10 = 220.
-                        double bottomgap = (surveysobj.questions.Count() + surveysobj.questions.Sum(q => q.semanticDifferentials.Count()) + 2) * gap + startPosY + 10;
+                        double bottomgap = (survey.questions.Count() + survey.questions.Sum(q => q.semanticDifferentials.Count()) + 2) * gap + startPosY + 10;
 
                         tabPage.Controls.Clear();
-                        foreach (CQuestion question in surveysobj.questions)
+                        foreach (CQuestion question in survey.questions)
                         {
                             Label qu = new Label();
                             qu.Location = new System.Drawing.Point(startPosX, startPosY);
@@ -134,13 +134,13 @@ namespace SpatialAnalysisDynamo.Helpers
                                 tabPage.Controls.Add(leftside);
 
                                 Label middleside = new Label();
-                                middleside.Location = new System.Drawing.Point(width1, startPosY);
+                                middleside.Location = new System.Drawing.Point(middleX, startPosY);
                                 middleside.Size = new System.Drawing.Size(140, (int)height);
                                 middleside.Text = String.Join(" ", inputs);
                                 tabPage.Controls.Add(middleside);
 
                                 Label rightside = new Label();
-                                rightside.Location = new System.Drawing.Point(width2, startPosY);
+                                rightside.Location = new System.Drawing.Point(rightX, startPosY);
                                 rightside.Size = new System.Drawing.Size(90, (int)height);
                                 rightside.Text = rank.positivePolar;
                                 tabPage.Controls.Add(rightside);
